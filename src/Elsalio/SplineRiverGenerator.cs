@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Elsalio
+{
+    /// <summary>
+    /// An empty component with no members of its own.
+    /// </summary>
+    public class SplineRiverGenerator : MonoBehaviour
+    {
+    }
+}
