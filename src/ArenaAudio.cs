@@ -61,6 +61,12 @@ namespace MeldeMex
                 Fanfare(new[] { 523.25f, 659.25f, 783.99f, 1046.5f }, true));
             clips[(int)ArenaSound.Defeat] = Clip("Defeat",
                 Fanfare(new[] { 392f, 311.13f, 261.63f, 196f }, false));
+            clips[(int)ArenaSound.Victory] = Clip("Victory fanfare",
+                Fanfare(new[] { 392f, 523.25f, 659.25f, 783.99f, 1046.5f }, true));
+            clips[(int)ArenaSound.Select] = Clip("Select tick", Select(random));
+            clips[(int)ArenaSound.Cast] = Clip("Hero cast", Cast(random));
+            clips[(int)ArenaSound.EnemyAttack] = Clip("Enemy attack", EnemyAttack(random));
+            clips[(int)ArenaSound.EnemyDown] = Clip("Enemy down", EnemyDown(random));
 
             music.clip = (bool)GetComponent<ArenaMedia>() && GetComponent<ArenaMedia>().gameMusic
                 ? GetComponent<ArenaMedia>().gameMusic : Music();
@@ -362,6 +368,72 @@ namespace MeldeMex
             return Reverb(s, 0.15f);
         }
 
+        /// <summary>Picking a target or a spot: a dry wooden tick under a small high bell.</summary>
+        static float[] Select(System.Random r)
+        {
+            float[] s = Buffer(0.22f);
+            var band = new Filter();
+            for (int i = 0; i < s.Length; i++)
+            {
+                float t = T(i);
+                s[i] = band.BandPass(Noise(r), 1800f, 3f) * Mathf.Exp(-t * 90f) * 0.9f
+                     + Bell(1568f, t, 14f) * 0.22f * Attack(t, 0.002f);
+            }
+            return Reverb(s, 0.12f);
+        }
+
+        /// <summary>The hero's cast: a short shimmer that gathers upward before the bolt flies.</summary>
+        static float[] Cast(System.Random r)
+        {
+            float[] s = Buffer(0.45f);
+            var high = new Filter();
+            for (int i = 0; i < s.Length; i++)
+            {
+                float t = T(i);
+                // The pitch glides up from 520 to 1240 Hz, so the gesture reads as charging.
+                float rise = Mathf.Sin(Phase(t, 520f, 1240f, 9f)) * Env(t, 0.04f, 0.3f) * 0.35f;
+                float air = high.HighPass(Noise(r), 3000f) * Env(t, 0.08f, 0.25f) * 0.3f;
+                s[i] = rise + air + Bell(1760f, t, 6f, 0.4f) * 0.12f * Attack(t, 0.05f);
+            }
+            return Reverb(s, 0.3f);
+        }
+
+        /// <summary>A monster's spell: a darker, growling cousin of the hero's bolt.</summary>
+        static float[] EnemyAttack(System.Random r)
+        {
+            float[] s = Buffer(0.7f);
+            var band = new Filter();
+            var crack = new Crackle(r, 120f, 14f);
+            for (int i = 0; i < s.Length; i++)
+            {
+                float t = T(i);
+                // The band climbs only to 1600 Hz, lower than the hero's whoosh, so the two stay
+                // apart in a busy fight.
+                float whoosh = band.BandPass(Noise(r), Mathf.Lerp(300f, 1600f, t / 0.35f), 2.5f) * Env(t, 0.03f, 0.4f) * 0.8f;
+                float growl = Square(Phase(t, 90f, 60f, 4f) + Mathf.Sin(t * 180f) * 0.5f) * Env(t, 0.02f, 0.3f) * 0.14f;
+                s[i] = whoosh + growl + crack.Next(t) * Mathf.Exp(-t * 5f) * 0.3f;
+            }
+            return Reverb(s, 0.25f);
+        }
+
+        /// <summary>A mob falls: a collapsing thud, then a bright two-note chime for the points.</summary>
+        static float[] EnemyDown(System.Random r)
+        {
+            float[] s = Buffer(1.0f);
+            var low = new Filter();
+            for (int i = 0; i < s.Length; i++)
+            {
+                float t = T(i);
+                float thud = Mathf.Sin(Phase(t, 140f, 40f, 7f)) * Mathf.Exp(-t * 8f) * 0.8f
+                           + low.LowPass(Noise(r), 700f) * Mathf.Exp(-t * 12f) * 0.5f;
+                // The chime's notes come in at 0.18 and 0.30 s, after the body has landed.
+                float chime = (t > 0.18f ? Bell(1046.5f, t - 0.18f, 4f) : 0f) * 0.2f
+                            + (t > 0.30f ? Bell(1568f, t - 0.30f, 4f) : 0f) * 0.18f;
+                s[i] = thud + chime;
+            }
+            return Reverb(s, 0.3f);
+        }
+
         /// <summary>A rising arpeggio that rings out into a held chord.</summary>
         static float[] Fanfare(float[] notes, bool bright)
         {
@@ -587,5 +659,5 @@ namespace MeldeMex
     /// These values index the clips array. A new sound needs a clip assigned there too, or Play
     /// stays silent for it.
     /// </summary>
-    public enum ArenaSound { Target, Bolt, Portal, Impact, Hurt, Breath, Down, Fanfare, Defeat, Nova, Storm, Smash, Thunder }
+    public enum ArenaSound { Target, Bolt, Portal, Impact, Hurt, Breath, Down, Fanfare, Defeat, Nova, Storm, Smash, Thunder, EnemyAttack, EnemyDown, Select, Cast, Victory }
 }

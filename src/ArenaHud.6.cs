@@ -542,7 +542,7 @@ namespace MeldeMex
                     + ControlStyle.Help(mode) + "\nSHIFT correr  ·  TAB próximo alvo  ·  RODA zoom  ·  ENTER chat</size>";
 
                 // Ambiente: ciclo dia/noite + vento + chuva.
-                if (WeatherDirector.Mode == WeatherDirector.Daylight.Auto) WeatherDirector.Set(false, false);
+                if (WeatherDirector.Mode == WeatherMode.Auto) WeatherDirector.Set(false, false);
                 windowBody.text += "\n<color=#E8C477>CLIMA: " + WeatherDirector.Current.ToUpper() + "</color>";
                 weatherLabels[0].text = "Período:  " + (WeatherDirector.IsNight ? "<color=#9FC2FF>NOITE</color>" : "<color=#FFE08A>DIA</color>");
                 qualityLabel.text = "Qualidade:  <color=#E8C477>" + PerformanceSettings.Name.ToUpper() + "</color>";

@@ -572,6 +572,17 @@ namespace MeldeMex
             if (child) child.gameObject.SetActive(false);
         }
 
+        /// <summary>
+        /// Finds a HUD part by name anywhere under root, hidden parts included, since the skin
+        /// restyles pieces that are built nested and may not be shown yet. Null when absent.
+        /// </summary>
+        static RectTransform Find(string name, ref RectTransform root)
+        {
+            foreach (RectTransform part in root.GetComponentsInChildren<RectTransform>(true))
+                if (part != root && part.name == name) return part;
+            return null;
+        }
+
         RectTransform WikiFrame(
             RectTransform parent,
             string name,

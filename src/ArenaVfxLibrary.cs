@@ -340,7 +340,7 @@ namespace MeldeMex {
       Burst(Pick(instance.deathSmoke, instance.playerImpactPrefab), position,
         Quaternion.identity, size, 2.4f);
     }
-    public static void CloakPuff(Vector3 position, float size) {
+    public static void CloakPuff(Vector3 position, float size = 1f) {
       Burst(instance ? Pick(instance.deathSmoke, instance.playerImpactPrefab) : null,
         position, Quaternion.identity, size, 2.4f);
     }

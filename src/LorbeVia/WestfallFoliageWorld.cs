@@ -7,6 +7,8 @@ namespace MeldeMex.LorbeVia{
  /// </summary>
  [DefaultExecutionOrder(10000)] public sealed class WestfallFoliageWorld:MonoBehaviour{
   public TundraMapDefinition map,referenceMap;public ExplorerController player;public Vector3 spawn;public Camera referenceCamera;public bool split=true;Camera mainCamera;public bool Ready{get;private set;}const int SaltLayer=29,ReferenceLayer=30;
+  // Swim checks probe the Saltrock ground layer for depth below the water line, as the sibling worlds' 1<<29 does.
+  public const int WaterMask=1<<SaltLayer;
   static void Layer(GameObject root,int layer){foreach(Transform t in root.GetComponentsInChildren<Transform>(true))t.gameObject.layer=layer;}
   IEnumerator Start(){
    player.enabled=false;mainCamera=player.cameraTransform.GetComponent<Camera>();

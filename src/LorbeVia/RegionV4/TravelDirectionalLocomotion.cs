@@ -55,7 +55,7 @@ namespace MeldeMex.LorbeVia.RegionV4 {
                 // Poses skipped here stay unapplied, so Restore leaves them alone.
                 if (!p.subject.gameObject.activeInHierarchy || Mathf.Abs(strideYaw)<0.01f) continue;
                 p.hipsBefore=p.hips.localRotation;p.spineBefore=p.spine.localRotation;p.applied=true;
-                var beforeLower=p.hips.rotation, beforeUpper=p.spine.rotation;
+                var beforeLower=p.hips.rotation; var beforeUpper=p.spine.rotation;
                 var axis=controls.Hero.up;
                 p.hips.rotation=Quaternion.AngleAxis(strideYaw,axis)*p.hips.rotation;
                 // The spine is set from its rotation before the hips turned, so it turns only by

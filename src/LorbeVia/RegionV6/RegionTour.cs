@@ -1,4 +1,3 @@
-using MeldeMex.Travel;
 using UnityEngine;
 namespace MeldeMex.LorbeVia.RegionV6 {
 public sealed class RegionTour : MonoBehaviour {

@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using MeldeMex.Travel;
 using DistantLands.Cozy;
 using TMPro;
 using UnityEngine;

@@ -80,7 +80,7 @@ namespace MeldeMex.LorbeVia.RegionV6
                 pose.hipsBefore = pose.hips.localRotation;
                 pose.spineBefore = pose.spine.localRotation;
                 pose.applied = true;
-                var lowerBefore = pose.hips.rotation, upperBefore = pose.spine.rotation;
+                var lowerBefore = pose.hips.rotation; var upperBefore = pose.spine.rotation;
                 pose.hips.rotation = Quaternion.AngleAxis(strideYaw, controls.Hero.up) * pose.hips.rotation;
                 // The spine is set from its world rotation before the hips turned, so it cancels
                 // the hips' turn up to 65°. Example: a yaw of 80 turns the hips 80° and the spine

@@ -32,9 +32,9 @@ void RealmExchangePage() {
     }
     if(e == null) {
         BodyText("Select a player on the Players page, then invite them.\n\nTrades and wagers require both players to lock and confirm. An offer change clears both confirmations. Soulbound items cannot be offered.\n\nSparring ends at one health. A Death Duel risks only the declared wager; durability loss and death recovery still apply.",520,338,880,230,17);
-        Button(coreBody,"Trade selected",201,150,280,35,() => realm.Command("exchange-request",("target",realm.selectedPlayer),("kind","trade")));
-        Button(coreBody,"Spar selected",518,150,280,35,() => realm.Command("exchange-request",("target",realm.selectedPlayer),("kind","trial"),("stake",0)));
-        Button(coreBody,"Death Duel selected",835,150,280,35,() => realm.Command("exchange-request",("target",realm.selectedPlayer),("kind","duel"),("stake",0)));
+        Button(coreBody,"Trade selected",201,150,280,35,() => realm.Command("exchange-request",("target",realm.selected),("kind","trade")));
+        Button(coreBody,"Spar selected",518,150,280,35,() => realm.Command("exchange-request",("target",realm.selected),("kind","trial"),("stake",0)));
+        Button(coreBody,"Death Duel selected",835,150,280,35,() => realm.Command("exchange-request",("target",realm.selected),("kind","duel"),("stake",0)));
         return;
     }
     Text(coreBody,$"{e.kind.ToUpperInvariant()} · {e.phase} · revision {e.revision}",520,474,910,31,19,TextAlignmentOptions.Center,Gold);
@@ -74,7 +74,7 @@ void RealmExchangePage() {
     }
     RealmBagPager(bag.Length,713,108);
     Text(coreBody,$"{realmOfferItems.Count} stack(s) selected",249,194,385,25,13,TextAlignmentOptions.Center,Silver);
-    Button(coreBody,"Update offer",161,133,215,35,() => RealmExchange("exchange-update","items",realmOfferItems.Select(p => new {key=p.Key,count=p.Value}).ToArray(),"gold",Amount(realmGold,0))).interactable = e.kind != "spar";
+    Button(coreBody,"Update offer",161,133,215,35,() => realm.Command("exchange-update",("items",realmOfferItems.Select(p => new {key=p.Key,count=p.Value}).ToArray()),("gold",Amount(realmGold,0)))).interactable = e.kind != "spar";
     Button(coreBody,"Clear selection",398,133,220,35,() => { realmOfferItems.Clear(); RenderCore(); });
     Button(coreBody,"Lock offer",158,63,210,35,() => realm.Command("exchange-lock"));
     // Confirmation is enabled only once both sides have locked.

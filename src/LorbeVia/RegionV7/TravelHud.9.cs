@@ -91,7 +91,7 @@ public static class AtlasClimate {
 	/// </summary>
 	public static readonly float[] Multipliers = {1,2,2,4,.5f};
 	public static readonly Color[] Colors = {new(.35f,.77f,.73f),new(.32f,.62f,.98f),new(.25f,.49f,.82f),new(.68f,.39f,.92f),new(1,.65f,.29f)};
-	public static readonly (string name,Vector2 world)[] Labels = {
+	public static readonly (string text,Vector2 anchor)[] Labels = {
 		("Elven Island",new Vector2(-1430,1010)),("Titan Valley Forest",new Vector2(-390,1230)),("Titan Valley Pass",new Vector2(-240,1720)),
 		("Brine Pits",new Vector2(1280,1320)),("Valorakk",new Vector2(615,800)),("Valorakk Harbor",new Vector2(1280,620)),
 		("Crystal Spires",new Vector2(-680,440)),("Mountain Watch",new Vector2(405,230)),("Saltwind Mountains",new Vector2(-40,-110)),

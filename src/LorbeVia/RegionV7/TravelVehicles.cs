@@ -110,8 +110,8 @@ namespace MeldeMex.LorbeVia.RegionV7
                 if(mode==Mode.Mounted||mode==Mode.Rowing)ClearSharedPose();
                 // Progress is derived from server milliseconds. With boardingSeconds 10 and until
                 // 4000 ms ahead, progress is 1 - 4000/10000 = 0.6.
-                if(self.boarding!=null){mode=Mode.Boarding;boat=SharedBoat(self.boarding.boat);castProgress=Mathf.Clamp01(1-(self.boarding.until-realm.ServerNow)/(boardingSeconds*1000));}
-                else if(self.mountAt>realm.ServerNow){mode=Mode.MountCasting;castProgress=Mathf.Clamp01(1-(self.mountAt-realm.ServerNow)/(mountCastSeconds*1000));}
+                if(self.boarding!=null){mode=Mode.Boarding;boat=SharedBoat(self.boarding.boat);castProgress=Mathf.Clamp01((float)(1-(self.boarding.until-realm.ServerNow)/(boardingSeconds*1000)));}
+                else if(self.mountAt>realm.ServerNow){mode=Mode.MountCasting;castProgress=Mathf.Clamp01((float)(1-(self.mountAt-realm.ServerNow)/(mountCastSeconds*1000)));}
                 else if(Casting&&!sharedBoardingPending){mode=Mode.OnFoot;castProgress=0;}
             }
             if(!boat)boat=sharedBoats.Values.FirstOrDefault(b=>b.Owner==self.id);

@@ -1,5 +1,4 @@
 using UnityEngine;
-using MeldeMex.LorbeVia.StearnsWood;
 
 namespace MeldeMex.LorbeVia.TravelV2 {
 /// <summary>

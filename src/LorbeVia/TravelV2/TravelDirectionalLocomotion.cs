@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using MeldeMex.LorbeVia.StearnsWood;
 
 namespace MeldeMex.LorbeVia.TravelV2 {
 /// <summary>

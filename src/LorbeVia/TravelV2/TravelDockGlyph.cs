@@ -5,9 +5,10 @@ namespace MeldeMex.LorbeVia.TravelV2 {
 [RequireComponent(typeof(CanvasRenderer))]
 public sealed class TravelDockGlyph : MaskableGraphic {
     /// <summary>
-    /// 0, 1 and any other value select one of three line icons.
+    /// Spellbook (0), Quest (1) and any other value select one of three line icons.
     /// </summary>
-    public int kind;
+    public enum Kind { Spellbook, Quest, Social }
+    public Kind kind;
     protected override void OnPopulateMesh(VertexHelper v) {
         // Points are fractions of the shorter side measured from the pivot, so icons are centred
         // only with a centred pivot.
@@ -22,7 +23,7 @@ public sealed class TravelDockGlyph : MaskableGraphic {
         if(kind==0){Line(new Vector2(0,-.36f),new Vector2(0,.35f));
             for(int side=-1;side<=1;side+=2){Line(new Vector2(0,.3f),new Vector2(side*.4f,.4f));Line(new Vector2(side*.4f,.4f),new Vector2(side*.4f,-.28f));
                 Line(new Vector2(side*.4f,-.28f),new Vector2(0,-.36f));Line(new Vector2(side*.08f,.1f),new Vector2(side*.3f,.16f));Line(new Vector2(side*.08f,-.08f),new Vector2(side*.3f,-.02f));}}
-        else if(kind==1){Line(new Vector2(-.3f,-.38f),new Vector2(-.3f,.4f));Line(new Vector2(-.3f,.4f),new Vector2(.3f,.4f));
+        else if(kind==Kind.Quest){Line(new Vector2(-.3f,-.38f),new Vector2(-.3f,.4f));Line(new Vector2(-.3f,.4f),new Vector2(.3f,.4f));
             Line(new Vector2(.3f,.4f),new Vector2(.3f,-.38f));Line(new Vector2(.3f,-.38f),new Vector2(-.3f,-.38f));
             Line(new Vector2(-.18f,.18f),new Vector2(.18f,.18f));Line(new Vector2(-.18f,0),new Vector2(.18f,0));Line(new Vector2(-.18f,-.18f),new Vector2(.08f,-.18f));}
         else{Circle(new Vector2(0,.23f),.17f);Line(new Vector2(-.28f,-.35f),new Vector2(-.25f,-.06f));Line(new Vector2(-.25f,-.06f),new Vector2(0,.01f));

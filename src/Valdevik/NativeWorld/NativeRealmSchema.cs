@@ -1,4 +1,3 @@
-#if UNITY_WEBGL && !UNITY_EDITOR
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -435,4 +434,3 @@ namespace Valdevik.NativeWorld
         }
     }
 }
-#endif

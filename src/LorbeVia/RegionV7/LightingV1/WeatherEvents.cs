@@ -431,7 +431,7 @@ namespace MeldeMex.LorbeVia.RegionV7.LightingV1
             // In a shared world no damage or push is applied locally.
             if (SharedWorld) return;
             if (!unit || !unit.Alive || (unit.player && (IsGod || study.controls.dead))) return;
-            if (unit.Hit(amount) > 0)
+            if (unit.Hit(amount, null) > 0)
             {
                 // Counts only hits that Hit reports as having an effect.
                 DamageHits++;

@@ -41,7 +41,7 @@ public static class TravelMotor {
  static MotionVector Horizontal(IMotionWorld w,MotionVector p,MotionVector d,bool grounded,CapsuleSpec c){var flat=Move(w,p,d,c);if(!flat.blocked)return flat.p;if(grounded){var up=Move(w,p,new MotionVector(0,.32,0),c);if(!up.blocked){var raised=Move(w,up.p,d,c);if(!raised.blocked){var down=Move(w,raised.p,new MotionVector(0,-.36,0),c);var s=down.blocked?Support(w,down.p,c):null;if(s!=null&&s.Value.normal.y>=Math.Cos(48*Deg)&&down.p.y-p.y<=.321)return down.p;}}}
  // Otherwise the leftover motion is retried one axis at a time, so a wall blocking x still lets
  // the z part slide along it.
- var wanted=p+d-flat.p,slide=Move(w,flat.p,new MotionVector(wanted.x,0,0),c).p,slid=Move(w,slide,new MotionVector(0,0,wanted.z),c).p;return slid;}
+ var wanted=p+d-flat.p;var slide=Move(w,flat.p,new MotionVector(wanted.x,0,0),c).p;var slid=Move(w,slide,new MotionVector(0,0,wanted.z),c).p;return slid;}
  /// <summary>
  /// Horizontal velocity is set only when not airborne, so jumps keep their take-off momentum. Input
  /// longer than 1 is normalised, and vy=-2 keeps the body pressed down. Walking off an edge turns
@@ -91,7 +91,7 @@ public static class TravelMotor {
  static void Mounted(IMotionWorld w,RealmMovementState s,RealmMoveInput i,MotionAuthority a){var b=s.body;if(i!=null&&i.jump){s.suppressJump=true;return;}if(b.grounded&&b.vy<0)b.vy=-2;
  // Unlike on foot, horizontal velocity follows input even in the air. Speed is 1.6× foot speed,
  // halved when dazed.
- var input=Direction(b,i),speed=(i!=null&&i.walk?1.6:4.2)*1.6*(a.mountDazed?.5:1)*a.speedScale*((i?.forward??0)<0?.55:1);b.vy-=Gravity*.02;b.vx=input.x*speed;b.vz=input.z*speed;Position(b,Horizontal(w,Position(b),new MotionVector(b.vx*.02,0,b.vz*.02),b.grounded,Mount));var v=Move(w,Position(b),new MotionVector(0,b.vy*.02,0),Mount);Position(b,v.p);b.grounded=v.blocked&&b.vy<=0;b.airborne=!b.grounded;if(v.blocked)b.vy=b.vy>0?0:-2;s.motion=b.grounded?(Hypot(input.x,input.z)<.1?"Idle":(i!=null&&i.walk?"Walk":"Run")):"Fall";}
+ var input=Direction(b,i);var speed=(i!=null&&i.walk?1.6:4.2)*1.6*(a.mountDazed?.5:1)*a.speedScale*((i?.forward??0)<0?.55:1);b.vy-=Gravity*.02;b.vx=input.x*speed;b.vz=input.z*speed;Position(b,Horizontal(w,Position(b),new MotionVector(b.vx*.02,0,b.vz*.02),b.grounded,Mount));var v=Move(w,Position(b),new MotionVector(0,b.vy*.02,0),Mount);Position(b,v.p);b.grounded=v.blocked&&b.vy<=0;b.airborne=!b.grounded;if(v.blocked)b.vy=b.vy>0?0:-2;s.motion=b.grounded?(Hypot(input.x,input.z)<.1?"Idle":(i!=null&&i.walk?"Walk":"Run")):"Fall";}
  /// <summary>
  /// Zeroing the speed on a clamped axis stops the body pressing on the bound every step.
  /// </summary>

@@ -1,0 +1,121 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Host
+{
+    /// <summary>Does the engine's part for one run: registers the scenes, runs the load hooks,
+    /// loads a scene and carries out the commands a player (or a test) gives.</summary>
+    public sealed class Driver
+    {
+        public const float FrameTime = 1f / 60f;
+
+        public void Start(string scene)
+        {
+            HostLoop.Reset();
+            Scenes.RegisterAll();
+            var game = typeof(MeldeMex.LoginScreen).Assembly;
+            HostLoop.RunInitializeHooks(game, RuntimeInitializeLoadType.SubsystemRegistration);
+            HostLoop.RunInitializeHooks(game, RuntimeInitializeLoadType.AfterAssembliesLoaded);
+            HostLoop.RunInitializeHooks(game, RuntimeInitializeLoadType.BeforeSplashScreen);
+            HostLoop.RunInitializeHooks(game, RuntimeInitializeLoadType.BeforeSceneLoad);
+            SceneManager.LoadScene(scene);
+            HostLoop.RunInitializeHooks(game, RuntimeInitializeLoadType.AfterSceneLoad);
+            HostLoop.Frame(FrameTime);
+        }
+
+        /// <summary>Runs one command line; returns what it prints, or null for quit.</summary>
+        public string Execute(string line)
+        {
+            var parts = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0) return "";
+            switch (parts[0])
+            {
+                case "wait": Wait(Number(parts, 1)); return "";
+                case "hold": Hold(Key(parts[1]), Number(parts, 2)); return "";
+                case "press": Press(Key(parts[1])); return "";
+                case "mouse": Mouse(Number(parts, 1), Number(parts, 2)); return "";
+                case "click": return Click(line.Trim().Substring(6)) ? "" : "nothing to click: " + line.Trim().Substring(6);
+                case "type": return Type(parts[1], parts.Length > 2 ? parts[2] : "") ? "" : "no field: " + parts[1];
+                case "screen": return Screen();
+                case "quit": return null;
+                default: return "commands: wait S | hold KEY S | press KEY | mouse X Y | click NAME | type NAME TEXT | screen | quit";
+            }
+        }
+
+        public void Wait(float seconds)
+        {
+            for (float t = 0f; t < seconds - 1e-4f; t += FrameTime) HostLoop.Frame(FrameTime);
+        }
+
+        public void Hold(KeyCode key, float seconds)
+        {
+            HostInput.Hold(key, true);
+            Wait(Math.Max(seconds, FrameTime));
+            HostInput.Hold(key, false);
+            HostLoop.Frame(FrameTime);
+        }
+
+        public void Press(KeyCode key)
+        {
+            HostInput.Press(key);
+            HostLoop.Frame(FrameTime);
+            HostLoop.Frame(FrameTime);
+        }
+
+        public void Mouse(float x, float y)
+        {
+            HostInput.MouseTo(new Vector2(x, y));
+            HostLoop.Frame(FrameTime);
+        }
+
+        public bool Click(string name)
+        {
+            bool found = HostScreen.Click(name);
+            HostLoop.Frame(FrameTime);
+            HostLoop.Frame(FrameTime);
+            return found;
+        }
+
+        public bool Type(string name, string text)
+        {
+            bool found = HostScreen.Type(name, text);
+            HostLoop.Frame(FrameTime);
+            return found;
+        }
+
+        /// <summary>What a player reads: the scene, where the player stands, the texts and controls.</summary>
+        public string Screen()
+        {
+            var text = new StringBuilder();
+            text.AppendLine("scene: " + SceneManager.GetActiveScene().name);
+            var player = Player();
+            if (player) text.AppendLine("player: " + player.name + " at " + player.position.ToString("F1"));
+            foreach (var line in HostScreen.Lines()) text.AppendLine(line);
+            return text.ToString().TrimEnd();
+        }
+
+        public void Quit()
+        {
+            Application.Quit();
+        }
+
+        /// <summary>The object the player steers: the core hero where there is one.</summary>
+        public static Transform Player()
+        {
+            var hero = UnityEngine.Object.FindAnyObjectByType<MeldeMex.ExplorerController>();
+            if (hero) return hero.transform;
+            var old = UnityEngine.Object.FindAnyObjectByType<MeldeMex.HeroController>();
+            if (old) return old.transform;
+            return Camera.main ? Camera.main.transform : null;
+        }
+
+        static float Number(string[] parts, int i) =>
+            parts.Length > i ? float.Parse(parts[i].Split(' ')[0], CultureInfo.InvariantCulture) : 0f;
+
+        static KeyCode Key(string name) => Enum.Parse<KeyCode>(name.Split(' ')[0], true);
+    }
+}

@@ -1,0 +1,79 @@
+using MeldeMex;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Host
+{
+    public static partial class Scenes
+    {
+        public const string ValeDoMusgo = "ValeDoMusgo";
+        public const string TundraPreview = "TundraPreview";
+
+        static partial void RegisterPrototypes()
+        {
+            Add(ValeDoMusgo, BuildValeDoMusgo);
+            Add(TundraPreview, BuildTundraPreview);
+        }
+
+        /// <summary>The old quest prototype: the hero in the glade, the guide, the guardian in the
+        /// ruins, the relic behind it and the exit arch, with the four texts the scene hands to SetUI.</summary>
+        static void BuildValeDoMusgo()
+        {
+            Sun();
+            Ground("Glade", Vector3.zero, 120f);
+            var heroObject = new GameObject("Hero");
+            var body = heroObject.AddComponent<CharacterController>();
+            body.center = new Vector3(0f, 1f, 0f);
+            var hero = heroObject.AddComponent<HeroController>();
+            var rig = new GameObject("Rig");
+            rig.transform.SetParent(heroObject.transform, false);
+            hero.visual = rig.transform;
+            rig.AddComponent<SimpleRigMotion>().body = rig.transform;
+            var camera = MainCamera();
+            camera.gameObject.AddComponent<OrbitCamera>().target = heroObject.transform;
+
+            var enemyObject = new GameObject("Guardian");
+            enemyObject.transform.position = new Vector3(0f, 0f, 20f);
+            var enemy = enemyObject.AddComponent<EnemyController>();
+
+            Action("Guide", ProximityAction.ActionKind.Guide, new Vector3(0f, 0f, 6f));
+            Action("Relic", ProximityAction.ActionKind.Relic, new Vector3(0f, 0f, 26f));
+            Action("Exit Arch", ProximityAction.ActionKind.Exit, new Vector3(0f, 0f, 40f));
+
+            var game = new GameObject("Prototype Game").AddComponent<PrototypeGame>();
+            game.Hero = hero;
+            game.Enemy = enemy;
+            var canvas = new GameObject("HUD", typeof(RectTransform), typeof(Canvas)).transform;
+            game.SetUI(HudText(canvas, "Objective"), HudText(canvas, "Prompt"), HudText(canvas, "Health"), HudText(canvas, "Toast"));
+        }
+
+        static void Action(string name, ProximityAction.ActionKind kind, Vector3 position)
+        {
+            var go = new GameObject(name);
+            go.transform.position = position;
+            var trigger = go.AddComponent<SphereCollider>();
+            trigger.isTrigger = true;
+            trigger.radius = 2.5f;
+            go.AddComponent<ProximityAction>().kind = kind;
+        }
+
+        static Text HudText(Transform canvas, string name)
+        {
+            var go = new GameObject(name, typeof(RectTransform), typeof(Text));
+            go.transform.SetParent(canvas, false);
+            return go.GetComponent<Text>();
+        }
+
+        /// <summary>The survey scene: a free camera over every chunk of the tundra map.</summary>
+        static void BuildTundraPreview()
+        {
+            Sun();
+            var camera = MainCamera("Survey Camera");
+            camera.transform.position = new Vector3(0f, 120f, -160f);
+            camera.transform.rotation = Quaternion.Euler(35f, 0f, 0f);
+            var preview = new GameObject("Tundra Preview").AddComponent<TundraWorldPreview>();
+            preview.map = DemoMap();
+            preview.surveyCamera = camera;
+        }
+    }
+}
