@@ -40,9 +40,10 @@ namespace Host
                 case "mouse": Mouse(Number(parts, 1), Number(parts, 2)); return "";
                 case "click": return Click(line.Trim().Substring(6)) ? "" : "nothing to click: " + line.Trim().Substring(6);
                 case "type": return Type(parts[1], parts.Length > 2 ? parts[2] : "") ? "" : "no field: " + parts[1];
+                case "keys": Keys(line.Trim().Substring(4).TrimStart()); return "";
                 case "screen": return Screen();
                 case "quit": return null;
-                default: return "commands: wait S | hold KEY S | press KEY | mouse X Y | click NAME | type NAME TEXT | screen | quit";
+                default: return "commands: wait S | hold KEY S | press KEY | mouse X Y | click NAME | type NAME TEXT | keys TEXT | screen | quit";
             }
         }
 
@@ -87,6 +88,15 @@ namespace Host
             return found;
         }
 
+        /// <summary>Characters as the keyboard sends them (Input.inputString), for text the game reads itself, such as the
+        /// login's fields and the chat; \n is Return and \b Backspace.</summary>
+        public void Keys(string text)
+        {
+            HostInput.Type(text.Replace("\\n", "\n").Replace("\\b", "\b"));
+            HostLoop.Frame(FrameTime);
+            HostLoop.Frame(FrameTime);
+        }
+
         /// <summary>What a player reads: the scene, where the player stands, the texts and controls.</summary>
         public string Screen()
         {
@@ -98,9 +108,11 @@ namespace Host
             return text.ToString().TrimEnd();
         }
 
+        /// <summary>Ends the run as the player quitting would: OnApplicationQuit, then PlayerPrefs saved.</summary>
         public void Quit()
         {
             Application.Quit();
+            PlayerPrefs.Save();
         }
 
         /// <summary>The object the player steers: the core hero where there is one.</summary>

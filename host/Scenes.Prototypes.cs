@@ -45,6 +45,33 @@ namespace Host
             game.Enemy = enemy;
             var canvas = new GameObject("HUD", typeof(RectTransform), typeof(Canvas)).transform;
             game.SetUI(HudText(canvas, "Objective"), HudText(canvas, "Prompt"), HudText(canvas, "Health"), HudText(canvas, "Toast"));
+
+            // The touch controls: the stick in the lower left, the attack and interact buttons on the right.
+            canvas.gameObject.AddComponent<GraphicRaycaster>();
+            new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem), typeof(UnityEngine.EventSystems.StandaloneInputModule));
+            var stick = (RectTransform)new GameObject("Joystick", typeof(RectTransform), typeof(Image)).transform;
+            stick.SetParent(canvas, false);
+            stick.anchorMin = stick.anchorMax = Vector2.zero;
+            stick.anchoredPosition = new Vector2(160f, 160f);
+            stick.sizeDelta = new Vector2(200f, 200f);
+            var knob = (RectTransform)new GameObject("Knob", typeof(RectTransform), typeof(Image)).transform;
+            knob.SetParent(stick, false);
+            knob.sizeDelta = new Vector2(80f, 80f);
+            knob.GetComponent<Image>().raycastTarget = false;
+            stick.gameObject.AddComponent<MobileJoystick>().knob = knob;
+            TouchButton(canvas, "Atacar", new Vector2(-160f, 160f)).onClick.AddListener(hero.MobileAttack);
+            TouchButton(canvas, "Interagir", new Vector2(-160f, 300f)).onClick.AddListener(ProximityAction.MobileActivate);
+        }
+
+        static Button TouchButton(Transform canvas, string label, Vector2 position)
+        {
+            var rect = (RectTransform)new GameObject(label, typeof(RectTransform), typeof(Image), typeof(Button)).transform;
+            rect.SetParent(canvas, false);
+            rect.anchorMin = rect.anchorMax = new Vector2(1f, 0f);
+            rect.anchoredPosition = position;
+            rect.sizeDelta = new Vector2(120f, 120f);
+            HudText(rect, "Label").text = label;
+            return rect.GetComponent<Button>();
         }
 
         static void Action(string name, ProximityAction.ActionKind kind, Vector3 position)

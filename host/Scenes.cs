@@ -154,16 +154,102 @@ namespace Host
 
         static void BuildDemo()
         {
-            Sun().gameObject.AddComponent<WeatherDirector>().sun = UnityEngine.Object.FindAnyObjectByType<Light>();
-            Ground("Arena Ground", Vector3.zero, 100f);
+            var sun = Sun();
+            sun.shadows = LightShadows.Soft;
+            RenderSettings.sun = sun;
+            // Prefab assets sit under an inactive holder: never awake, copied by Instantiate.
+            var prefabs = new GameObject("Prefabs");
+            prefabs.SetActive(false);
+            var weather = sun.gameObject.AddComponent<WeatherDirector>();
+            weather.sun = sun;
+            weather.rainPrefab = Prefab(prefabs, "Rain", typeof(ParticleSystem));
+            var post = new GameObject("Global Volume").AddComponent<UnityEngine.Rendering.Volume>();
+            post.profile = Asset<UnityEngine.Rendering.VolumeProfile>("Arena Post");
+            post.profile.Add<UnityEngine.Rendering.Universal.Tonemapping>(true);
+            var ground = Ground("Arena Ground", Vector3.zero, 100f);
+            // The stone floor WeatherDirector wets while it rains.
+            var floor = new GameObject("Arena floor", typeof(MeshFilter), typeof(MeshRenderer));
+            floor.transform.SetParent(ground.transform, false);
+            var stone = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Arena stone" };
+            stone.SetFloat("_Smoothness", 0.2f);
+            floor.GetComponent<MeshRenderer>().sharedMaterial = stone;
             var hero = Hero(new Vector3(0f, 0.1f, 0f));
-            hero.gameObject.AddComponent<ArenaMedia>();
+            var media = hero.gameObject.AddComponent<ArenaMedia>();
+            media.cursorBasic = new Texture2D(32, 32) { name = "cursor_basic" };
+            media.cursorAttack = new Texture2D(32, 32) { name = "cursor_attack" };
+            media.windLoop = Clip("Wind loop", 8f);
+            media.windGust = Clip("Wind gust", 2f);
+            media.cloakOn = Clip("Cloak on", 1f);
+            media.cloakOff = Clip("Cloak off", 1f);
+            var camera = hero.cameraTransform.gameObject;
+            camera.AddComponent<FogPostProcess>().fogMaterial = new Material(Shader.Find("Hidden/HeightFog")) { name = "Height fog" };
+            camera.AddComponent<SetCameraDepthTexture>();
             new GameObject("VFX Library").AddComponent<ArenaVfxLibrary>();
             for (int i = 0; i < 3; i++) Mob("Guardian " + (i + 1), new Vector3(-12f + 12f * i, 0.1f, 18f));
             var world = new GameObject("Chunk World").AddComponent<DemoChunkWorld>();
             world.map = DemoMap();
             world.hasEmbeddedOriginalChunk = true;
             world.originalSceneryScene = world.map.chunkScenes[0];
+
+            // Offline dressing: ground fog in the hollow and a school of fish in the pond.
+            var offline = new GameObject("Offline Content");
+            var fog = new GameObject("Local Fog");
+            fog.transform.SetParent(offline.transform, false);
+            fog.transform.localPosition = new Vector3(-30f, 0.5f, -25f);
+            var mist = new GameObject("Mist", typeof(ParticleSystem));
+            mist.transform.SetParent(fog.transform, false);
+            var shape = mist.GetComponent<ParticleSystem>().shape;
+            shape.shapeType = ParticleSystemShapeType.Circle;
+            shape.radius = 8f;
+            fog.AddComponent<LocalFog>().sourceMaterial = new Material(Shader.Find("Universal Render Pipeline/Particles/Unlit")) { name = "Fog puff" };
+            var pond = new GameObject("Fish School");
+            pond.transform.SetParent(offline.transform, false);
+            pond.transform.localPosition = new Vector3(30f, -1.5f, -30f);
+            var fish = pond.AddComponent<FishSchool>();
+            var fishType = typeof(FishSchool);
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            fishType.GetField("fishPrefab", flags).SetValue(fish, Prefab(prefabs, "Fish", typeof(MeshFilter), typeof(MeshRenderer)));
+            fishType.GetField("fishCount", flags).SetValue(fish, 12);
+            new GameObject("Water Shadows").AddComponent<WaterShadowAutoSetup>();
+            // Ambient wind streaks that follow the hero (AJUSTES switches them off).
+            var wind = new GameObject("Ambient Wind");
+            var streaks = new GameObject("Wind streaks", typeof(ParticleSystem));
+            streaks.transform.SetParent(wind.transform, false);
+            var gusts = streaks.GetComponent<ParticleSystem>();
+            var box = gusts.shape;
+            box.shapeType = ParticleSystemShapeType.Box;
+            box.scale = new Vector3(60f, 8f, 60f);
+            var blow = gusts.emission;
+            blow.rateOverTime = 40f;
+            wind.AddComponent<WindBoost>();
+            var atmosphere = new GameObject("Saltrock Atmosphere").AddComponent<SaltrockAtmosphere>();
+            atmosphere.offlineContent = offline;
+            atmosphere.hero = hero.transform;
+            atmosphere.followCamera = camera.GetComponent<ExplorerCamera>();
+            atmosphere.offlineSpawn = hero.transform.position;
+
+            // The touch stick in the lower left corner.
+            var touch = new GameObject("Touch Controls", typeof(RectTransform), typeof(Canvas));
+            touch.GetComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            var stick = new GameObject("Joystick", typeof(RectTransform), typeof(UnityEngine.UI.Image));
+            var area = (RectTransform)stick.transform;
+            area.SetParent(touch.transform, false);
+            area.anchorMin = area.anchorMax = Vector2.zero;
+            area.anchoredPosition = new Vector2(160f, 160f);
+            area.sizeDelta = new Vector2(200f, 200f);
+            var knob = new GameObject("Knob", typeof(RectTransform), typeof(UnityEngine.UI.Image));
+            knob.transform.SetParent(area, false);
+            ((RectTransform)knob.transform).sizeDelta = new Vector2(80f, 80f);
+            stick.AddComponent<MobileJoystick>().knob = (RectTransform)knob.transform;
+
+            static GameObject Prefab(GameObject holder, string name, params Type[] components)
+            {
+                var prefab = new GameObject(name, components);
+                prefab.transform.SetParent(holder.transform, false);
+                return prefab;
+            }
+            // A blank clip standing in for a recorded sound the scene assigns.
+            static AudioClip Clip(string name, float seconds) => AudioClip.Create(name, (int)(44100 * seconds), 1, 44100, false);
         }
 
         public static ExplorationMob Mob(string name, Vector3 position)

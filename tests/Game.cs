@@ -15,10 +15,10 @@ namespace Tests
     {
         public readonly Driver Driver = new Driver();
 
-        public Game(string scene, Action before = null)
+        /// <summary>Starts the scene; prefs names an earlier run's PlayerPrefs file to start from.</summary>
+        public Game(string scene, string prefs = null)
         {
-            PlayerPrefs.FilePath = Path.Combine(Path.GetTempPath(), "prefs-" + Guid.NewGuid().ToString("N") + ".json");
-            before?.Invoke();
+            PlayerPrefs.FilePath = prefs ?? Path.Combine(Path.GetTempPath(), "prefs-" + Guid.NewGuid().ToString("N") + ".json");
             Driver.Start(scene);
         }
 
@@ -36,6 +36,8 @@ namespace Tests
                 var screen = Screen();
                 if (screen.Contains(text)) return screen;
                 Driver.Wait(0.1f);
+                // Replies from the servers come in real time, not game time.
+                System.Threading.Thread.Sleep(10);
             }
             Assert.Fail("'" + text + "' never showed; the screen reads:\n" + Screen());
             return null;
@@ -46,8 +48,8 @@ namespace Tests
         public void Dispose()
         {
             HostInput.ReleaseAll();
+            Driver.Quit();
             HostLoop.Reset();
-            try { File.Delete(PlayerPrefs.FilePath); } catch (IOException) { }
         }
     }
 }

@@ -161,6 +161,8 @@ namespace Elsalio
                             Debug.LogWarning("Custom Reflection Probe Texture NOT Valid!");
                         break;
                 }
+                // The renderer keeps a copy of the block, so the probe texture is handed over again.
+                if (GetComponent<MeshRenderer>() is MeshRenderer lakeRenderer && lakeRenderer) lakeRenderer.SetPropertyBlock(materialPropertyBlock);
             }
         }
 

@@ -119,9 +119,11 @@ namespace MeldeMex.Net
             Attach();
         }
 
-        private void Start()
+        private IEnumerator Start()
         {
             Instance = this;
+            // The HUD's chat opens in its own Start, which comes after this one on entering: a frame later the notice shows.
+            yield return null;
             player = GetComponent<ExplorerController>();
             heroAnimator = player.animator;
             // Only mobs in the hero's own scene are registered at startup.

@@ -6,6 +6,8 @@ using StylizedWater3;
 using UnityEngine;
 namespace MeldeMex.LorbeVia.RegionV6
 {
+ // RegionV6 has no TravelBoat of its own; the parent namespace's study boat (a 486 m square) would shadow the imported V5 one.
+ using TravelBoat = MeldeMex.LorbeVia.RegionV5.TravelBoat;
  /// <summary>
  /// Runs the wolf mount and owned skiff for one hero. Initialize must come before Tick, and Tick
  /// returns true while it controls the hero's motion.
@@ -84,7 +86,7 @@ namespace MeldeMex.LorbeVia.RegionV6
    Transform Model(string name){var t=new GameObject(name).transform;t.SetParent(root.transform,false);var m=new GameObject("Forward axis").transform;m.SetParent(t,false);m.localRotation=Quaternion.Euler(0,180,0);Instantiate(boatPrefab,m);return t;}
    // A kinematic body without gravity, so physics never moves the skiff. The copies sit on layers
    // 29 and 30, the same layers CreateRider gives the two rider copies.
-   boat=root.AddComponent<TravelBoat>();var body=root.AddComponent<Rigidbody>();body.isKinematic=true;body.useGravity=false;var saltrock=Model("Saltrock skiff");var westfall=Model("Westfall skiff");Layer(saltrock,29);Layer(westfall,30);boat.Initialize(saltrock,westfall,controls.waterLevel);
+   boat=root.AddComponent<TravelBoat>();var body=root.AddComponent<Rigidbody>();body.isKinematic=true;body.useGravity=false;var saltrock=Model("Saltrock skiff");var westfall=Model("Westfall skiff");Layer(saltrock,29);Layer(westfall,30);boat.Initialize(saltrock,westfall,controls.waterLevel);boat.SavePath=System.IO.Path.GetFullPath(System.IO.Path.Combine(Application.dataPath,"../AssetsRaw/SaltrockRegion/v06/LocalSave/owned-skiff.json"));
    // Both hulls get non-convex colliders, but the Westfall copy excludes every layer, so only the
    // Saltrock hull collides.
    foreach(var model in new[]{saltrock,westfall}){var hull=Find(model,"Hull");var col=hull.gameObject.AddComponent<MeshCollider>();col.sharedMesh=hull.GetComponent<MeshFilter>().sharedMesh;col.convex=false;if(model==westfall)col.excludeLayers=~0;}

@@ -194,7 +194,7 @@ namespace UnityEngine
         // Depth-first over this object and its children; inactive ones only when asked.
         private void Collect<T>(bool includeInactive, List<T> results, bool firstOnly)
         {
-            if (!includeInactive && !activeInHierarchy) return;
+            if (!includeInactive && !ActiveForSearch) return;
             foreach (Component c in m_Components)
             {
                 if (!c.m_Destroyed && c is T t)
@@ -260,7 +260,7 @@ namespace UnityEngine
             for (Transform t = transform; t != null; t = t.m_Parent)
             {
                 GameObject go = t.m_GameObject;
-                if (!includeInactive && !go.activeInHierarchy) continue;
+                if (!includeInactive && !go.ActiveForSearch) continue;
                 foreach (Component c in go.m_Components)
                 {
                     if (!c.m_Destroyed && c is T x)

@@ -133,7 +133,7 @@ namespace UnityEngine
             if (type == typeof(GameObject))
             {
                 // A prefab asset: outside every scene, never running; Instantiate makes the live copies.
-                return new GameObject(name, true);
+                return PrefabFromFile(file, name);
             }
             if (typeof(Component).IsAssignableFrom(type))
             {

@@ -6,6 +6,7 @@ namespace UnityEngine
         static partial void FillFromJson(ScriptableObject so, string json)
         {
             JsonUtility.FromJsonOverwrite(json, so);
+            FillReferences(so, json);
         }
     }
 }

@@ -69,7 +69,7 @@ namespace UnityEngine.Rendering
         {
             get
             {
-                if (!defaultMade)
+                if (!defaultMade || (defaultPipeline is object && defaultPipeline == null))
                 {
                     defaultMade = true;
                     defaultPipeline = ScriptableObject.CreateInstance<UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset>();

@@ -82,7 +82,7 @@ namespace UnityEngine
         }
 
         // Moves in steps no longer than part of the radius, pushing the capsule out of what it runs into after each;
-        // a push with an upward part from below the waist is ground, from the top is a ceiling, the rest are sides.
+        // contacts under the bottom sphere's centre are ground, over the top one's a ceiling, the rest sides.
         public CollisionFlags Move(Vector3 motion)
         {
             m_Flags = CollisionFlags.None;
@@ -125,7 +125,8 @@ namespace UnityEngine
             region.Expand(2f * (m_StepOffset + 0.1f));
             foreach (Collider c in Physics.Live(Physics.AllLayers, QueryTriggerInteraction.Ignore))
             {
-                if (c == this || c.gameObject == gameObject || !PhysicsWorld.Collides(this, c)) continue;
+                // The controller's own object and what it carries never block it.
+                if (c == this || c.transform.IsChildOf(transform) || !PhysicsWorld.Collides(this, c)) continue;
                 if (c.WorldBounds().Intersects(region)) near.Add(c);
             }
             return near;

@@ -148,6 +148,8 @@ namespace UnityEngine
         {
             if (IsLeaf(t)) return t != typeof(IntPtr) && t != typeof(UIntPtr);
             if (typeof(Object).IsAssignableFrom(t)) return false;
+            // Runtime types beyond plain values (object, DateTime, ...) are not Unity-serializable.
+            if (t.Assembly == typeof(object).Assembly && !IsList(t)) return false;
             if (t.IsInterface || t.IsAbstract || typeof(Delegate).IsAssignableFrom(t) || t.IsPointer) return false;
             if (t.IsGenericType && !IsList(t) && t.GetGenericTypeDefinition() == typeof(Nullable<>)) return false;
             if (t.Assembly == typeof(Object).Assembly && t.IsValueType) return true;

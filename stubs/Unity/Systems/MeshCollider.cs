@@ -196,6 +196,7 @@ namespace UnityEngine
             public readonly Vector3[] N;
             public readonly int Count;
             public readonly Bounds Box;
+            private readonly Vector3[] m_Min, m_Max;
             private readonly int m_Nx, m_Nz;
             private readonly List<int>[] m_Cells;
             private readonly int[] m_Stamp;
@@ -223,6 +224,8 @@ namespace UnityEngine
                 Count = V.Length / 3;
                 N = new Vector3[Count];
                 m_Stamp = new int[Count];
+                m_Min = new Vector3[Count];
+                m_Max = new Vector3[Count];
                 if (Count == 0) return;
                 Bounds box = new Bounds(V[0], Vector3.zero);
                 for (int i = 0; i < V.Length; i++) box.Encapsulate(V[i]);
@@ -236,6 +239,8 @@ namespace UnityEngine
                     Bounds tb = new Bounds(V[3 * i], Vector3.zero);
                     tb.Encapsulate(V[3 * i + 1]);
                     tb.Encapsulate(V[3 * i + 2]);
+                    m_Min[i] = tb.min;
+                    m_Max[i] = tb.max;
                     Cells(tb, out int x0, out int z0, out int x1, out int z1);
                     for (int z = z0; z <= z1; z++)
                     {
@@ -258,9 +263,10 @@ namespace UnityEngine
                 z1 = Mathf.Clamp((int)Math.Floor((b.max.z - min.z) * fz), 0, m_Nz - 1);
             }
 
-            // Triangles whose cells meet the region's x/z footprint (each once).
+            // Triangles whose own boxes meet the region, found through the cells under its x/z footprint (each once).
             public List<int> Query(Bounds region)
             {
+                Vector3 rmin = region.min, rmax = region.max;
                 m_Found.Clear();
                 if (Count == 0 || !region.Intersects(Box)) return new List<int>();
                 Cells(region, out int x0, out int z0, out int x1, out int z1);
@@ -275,6 +281,8 @@ namespace UnityEngine
                         {
                             if (m_Stamp[i] == m_Now) continue;
                             m_Stamp[i] = m_Now;
+                            Vector3 a = m_Min[i], b = m_Max[i];
+                            if (a.x > rmax.x || b.x < rmin.x || a.y > rmax.y || b.y < rmin.y || a.z > rmax.z || b.z < rmin.z) continue;
                             m_Found.Add(i);
                         }
                     }

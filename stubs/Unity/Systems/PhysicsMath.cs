@@ -211,9 +211,11 @@ namespace UnityEngine
         public static float SegmentDistance(Func<Vector3, Vector3> closest, Vector3 a, Vector3 b, out Vector3 onSegment, out Vector3 onShape)
         {
             float lo = 0f, hi = 1f;
-            if ((b - a).sqrMagnitude > 1e-10f)
+            float len = (b - a).magnitude;
+            if (len > 1e-5f)
             {
-                for (int i = 0; i < 40 && hi - lo > 1e-5f; i++)
+                // Down to a tenth of a millimetre along the segment.
+                for (int i = 0; i < 40 && (hi - lo) * len > 1e-4f; i++)
                 {
                     float m1 = lo + (hi - lo) / 3f, m2 = hi - (hi - lo) / 3f;
                     Vector3 p1 = Vector3.LerpUnclamped(a, b, m1), p2 = Vector3.LerpUnclamped(a, b, m2);

@@ -185,12 +185,16 @@ namespace UnityEngine
                     }
                 }
             }
+            List<Collider> live = Physics.Live(Physics.AllLayers, QueryTriggerInteraction.Collide);
             foreach (Collider m in movers)
             {
                 if (!m.Active || !m.AsQuery(out QueryShape q)) continue;
-                foreach (Collider other in Physics.Overlaps(q, Physics.AllLayers, QueryTriggerInteraction.Collide))
+                Bounds region = q.WorldBounds();
+                foreach (Collider other in live)
                 {
+                    // Only pairs with a trigger on one side count; solid against solid is not a trigger event.
                     if (other == m || (!other.isTrigger && !m.isTrigger)) continue;
+                    if (!other.WorldBounds().Intersects(region) || other.Distance(q, out _, out _) > 0f) continue;
                     if (other.attachedRigidbody != null && other.attachedRigidbody == m.attachedRigidbody) continue;
                     now.Add(Key(m, other));
                 }

@@ -1,0 +1,157 @@
+using System.IO;
+using Host;
+using MeldeMex.LorbeVia.RegionV7;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>RegionV7 "Saltrock Online" offline (issue 28): the ChapterV scene's local entry, one test per job.</summary>
+    public sealed class ChapterVTests
+    {
+        static string SkiffSave => Path.GetFullPath(Path.Combine(Application.dataPath, "../AssetsRaw/SaltrockRegion/v07/LocalSave/owned-skiff.json"));
+        static Transform Hero => Game.Find<MeldeMex.ExplorerController>().transform;
+        static TravelControls Controls => Game.Find<TravelControls>();
+
+        /// <summary>The ChapterV scene run until the shared world's local entry is ready.</summary>
+        public static Game World()
+        {
+            var game = new Game(Scenes.ChapterV);
+            game.WaitFor("SALTROCK TUNDRA · BLOCKOUT", 20f);
+            for (int i = 0; i < 100 && !Game.Find<SharedWorldBootstrap>().Ready; i++) game.Wait(0.1f);
+            Assert.True(Game.Find<SharedWorldBootstrap>().Ready, Game.Find<SharedWorldBootstrap>().failure);
+            game.Wait(1f);
+            return game;
+        }
+
+        [Fact]
+        public void WalkSwimDiveAndBirdsEyeWhileCellsStream()
+        {
+            using var game = new Game(Scenes.ChapterV);
+            Assert.Contains("Loading Saltrock regional detail...", game.Screen());
+            game.WaitFor("SALTROCK TUNDRA · BLOCKOUT", 20f);
+            var world = Game.Find<RegionWorld>();
+            Assert.Equal(81, world.loadedCount);
+            var start = Hero.position;
+            game.Hold(KeyCode.D, 1f);
+            game.Hold(KeyCode.W, 2f);
+            Assert.InRange(Vector3.Distance(start, Hero.position), 6f, 9f);
+            game.Hold(KeyCode.W, 12f);
+            Assert.True(Controls.swimming, "the hero walked from the beach into the sea");
+            game.Hold(KeyCode.X, 3f);
+            Assert.True(Controls.submerged);
+            game.WaitFor("BREATH · ", 1f);
+            game.Press(KeyCode.V);
+            game.Wait(1f);
+            Assert.True(Controls.cameraControl.BirdsEye);
+            Assert.True(Camera.main.transform.position.y - Hero.position.y > 60f, "the camera looks down from high above");
+        }
+
+        [Fact]
+        public void SpaceInTheAirOpensTheIronwingGlider()
+        {
+            using var game = World();
+            Controls.Teleport(Hero.position + new Vector3(0f, 40f, 0f));
+            game.Wait(0.3f);
+            game.Press(KeyCode.Space);
+            game.Wait(0.5f);
+            Assert.True(Controls.Gliding);
+            Assert.True(Controls.gliderPose.Canopy.gameObject.activeSelf, "the Ironwing canopy shows");
+            var from = Hero.position;
+            game.Wait(2f);
+            var flight = Hero.position - from;
+            Assert.InRange(new Vector2(flight.x, flight.z).magnitude, 16f, 24f);
+            Assert.InRange(flight.y, -7f, -3f);
+        }
+
+        [Fact]
+        public void WolfMountAndSkiffBoarding()
+        {
+            if (File.Exists(SkiffSave)) File.Delete(SkiffSave);
+            using var game = World();
+            var vehicles = Game.Find<TravelVehicles>();
+            game.Press(KeyCode.Z);
+            game.WaitFor("Mounted. Space or Z dismounts", 3f);
+            game.Press(KeyCode.Space);
+            Assert.Equal(TravelVehicles.Mode.OnFoot, vehicles.mode);
+            game.Hold(KeyCode.D, 1f);
+            game.Hold(KeyCode.W, 6f);
+            game.Press(KeyCode.R);
+            game.WaitFor("Your skiff is nearby. Right-click its hull to board.", 2f);
+            Assert.True(File.Exists(SkiffSave));
+            var point = Camera.main.WorldToScreenPoint(vehicles.boat.transform.position + Vector3.up * 0.3f);
+            game.Driver.Mouse(point.x, point.y);
+            game.Press(KeyCode.Mouse1);
+            game.Wait(14f);
+            Assert.Equal(TravelVehicles.Mode.Rowing, vehicles.mode);
+            game.Press(KeyCode.Space);
+            game.Wait(0.5f);
+            Assert.Equal(TravelVehicles.Mode.OnFoot, vehicles.mode);
+        }
+
+        [Fact]
+        public void CampWarmsTheHeroInsideItsCircle()
+        {
+            using var game = World();
+            game.Press(KeyCode.F);
+            var camp = Controls.hud.camping;
+            Assert.True(camp.Placing);
+            game.Press(KeyCode.F);
+            Assert.True(camp.Camp, camp.Message);
+            Assert.Contains("Camp lit · stay inside the gold circle to warm up", game.Screen());
+            game.Wait(1f);
+            game.Press(KeyCode.F);
+            game.WaitFor("You are warming up", 2f);
+        }
+
+        [Fact]
+        public void GodModeFliesAndRefusesOfflineTeleports()
+        {
+            using var game = World();
+            var heroAt = Hero.position;
+            game.Press(KeyCode.G);
+            game.WaitFor("GOD MODE · free flight", 1f);
+            var camera = Camera.main.transform;
+            var from = camera.position;
+            game.Hold(KeyCode.W, 1f);
+            Assert.True(Vector3.Distance(from, camera.position) > 150f, "free flight moves at 240 m/s");
+            Assert.True(Vector3.Distance(heroAt, Hero.position) < 0.5f, "the hero stays put");
+            game.Driver.Mouse(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 3f);
+            game.Press(KeyCode.Mouse2);
+            game.WaitFor("Only a connected playtest operator can teleport online", 1f);
+            game.Press(KeyCode.G);
+            game.WaitFor("Returning to player", 1f);
+            game.Wait(3f);
+            Assert.DoesNotContain("GOD MODE · free flight", game.Screen());
+        }
+
+        [Fact]
+        public void TourLiftMineAndTheQuarrySoundtrack()
+        {
+            using var game = World();
+            Assert.Equal(Scenes.RegionQuarry, SceneManager.GetActiveScene().path);
+            var music = Game.Find<Fenvetor.SaltrockAudio.V2.RegionAmbientMusic>();
+            Assert.True(music && music.Source && music.Source.isPlaying, music ? music.Error : "no soundtrack");
+
+            var lift = Game.Find<QuarryLift>();
+            game.Press(KeyCode.F8);
+            game.WaitFor("REGION REVIEW DESTINATIONS", 1f);
+            Assert.True(game.Click("Valorakk Harbor"));
+            game.Wait(4f);
+            Assert.True(Vector3.Distance(RegionLayout.Spot(7), Hero.position) < 3f);
+
+            Controls.Teleport(lift.car.position + Vector3.up * 0.1f);
+            game.WaitFor("Quarry lift · boarding", 2f);
+            game.Wait(lift.dwell + (lift.upper - lift.lower) / lift.speed + 1f);
+            Assert.Equal(1, lift.arrivals);
+            Assert.InRange(Hero.position.y, lift.upper - 0.2f, lift.upper + 0.5f);
+
+            var mine = Game.Find<MineInteriorRegion>().transform.position;
+            Controls.Teleport(mine + new Vector3(0f, -3.5f, 0f));
+            game.Wait(1.5f);
+            Assert.False(Controls.swimming, "water is ignored inside the mine");
+            Assert.InRange(Hero.position.y, -4.2f, -3.8f);
+        }
+    }
+}
