@@ -45,37 +45,8 @@ namespace Host
             return chapterVMap;
         }
 
-        /// <summary>A cell: its TundraChunk's terrain patch on layer 29, shaped by RegionLayout at 10 m spacing.</summary>
-        static void ChapterVCell(int cx, int cz, string name)
-        {
-            const int samples = 11;
-            float step = 10f, x0 = cx * 100f - 2000f, z0 = cz * 100f - 2000f;
-            var vertices = new Vector3[samples * samples];
-            for (int j = 0; j < samples; j++)
-                for (int i = 0; i < samples; i++)
-                    vertices[j * samples + i] = new Vector3(i * step, RegionLayout.Height(x0 + i * step, z0 + j * step), j * step);
-            var triangles = new List<int>();
-            for (int j = 0; j < samples - 1; j++)
-                for (int i = 0; i < samples - 1; i++)
-                {
-                    int a = j * samples + i, b = a + 1, c = a + samples, d = c + 1;
-                    triangles.AddRange(new[] { a, c, d, a, d, b });
-                }
-            var mesh = new Mesh { name = name + " terrain", vertices = vertices, triangles = triangles.ToArray() };
-            mesh.RecalculateNormals();
-            mesh.RecalculateBounds();
-            var root = new GameObject(name);
-            var chunk = root.AddComponent<TundraChunk>();
-            chunk.cell = new Vector2Int(cx, cz);
-            var terrain = new GameObject("Terrain");
-            terrain.layer = 29;
-            terrain.transform.SetParent(root.transform, false);
-            terrain.transform.position = new Vector3(x0, 0f, z0);
-            chunk.terrain = terrain.AddComponent<MeshFilter>();
-            chunk.terrain.sharedMesh = mesh;
-            terrain.AddComponent<MeshRenderer>();
-            terrain.AddComponent<MeshCollider>().sharedMesh = mesh;
-        }
+        /// <summary>A cell: its TundraChunk's terrain patch, shaped by RegionLayout.</summary>
+        static void ChapterVCell(int cx, int cz, string name) => HeightCell(cx, cz, name, RegionLayout.Height);
 
         /// <summary>The beach below the Whalebone Shore's cliff, 60 m from the sea, facing it.</summary>
         public static Vector3 ChapterVSpawn()

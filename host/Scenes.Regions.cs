@@ -64,14 +64,19 @@ namespace Host
             }
         }
 
-        static void RegionCell(int version, int cx, int cz, string name)
+        static void RegionCell(int version, int cx, int cz, string name) =>
+            HeightCell(cx, cz, name, (x, z) => RegionHeight(version, x, z));
+
+        /// <summary>A region cell: one root with its TundraChunk and a 100 m terrain patch on layer 29,
+        /// shaped by the given height at 10 m spacing (cells start at -2000 m).</summary>
+        public static TundraChunk HeightCell(int cx, int cz, string name, Func<float, float, float> height)
         {
             const int samples = 11;
             float cell = 100f, step = cell / (samples - 1), x0 = cx * cell - 2000f, z0 = cz * cell - 2000f;
             var vertices = new Vector3[samples * samples];
             for (int j = 0; j < samples; j++)
                 for (int i = 0; i < samples; i++)
-                    vertices[j * samples + i] = new Vector3(i * step, RegionHeight(version, x0 + i * step, z0 + j * step), j * step);
+                    vertices[j * samples + i] = new Vector3(i * step, height(x0 + i * step, z0 + j * step), j * step);
             var triangles = new List<int>();
             for (int j = 0; j < samples - 1; j++)
                 for (int i = 0; i < samples - 1; i++)
@@ -83,14 +88,17 @@ namespace Host
             mesh.RecalculateNormals();
             mesh.RecalculateBounds();
             var root = new GameObject(name);
-            root.AddComponent<TundraChunk>().cell = new Vector2Int(cx, cz);
+            var chunk = root.AddComponent<TundraChunk>();
+            chunk.cell = new Vector2Int(cx, cz);
             var terrain = new GameObject("Terrain");
             terrain.layer = 29;
             terrain.transform.SetParent(root.transform, false);
             terrain.transform.position = new Vector3(x0, 0f, z0);
-            terrain.AddComponent<MeshFilter>().sharedMesh = mesh;
+            chunk.terrain = terrain.AddComponent<MeshFilter>();
+            chunk.terrain.sharedMesh = mesh;
             terrain.AddComponent<MeshRenderer>();
             terrain.AddComponent<MeshCollider>().sharedMesh = mesh;
+            return chunk;
         }
 
         /// <summary>A shore spot: 3 m inland of the waterline south of the whale-bone shore, so that
