@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Host;
+using MeldeMex;
 using MeldeMex.Net;
 using TMPro;
 using UnityEngine;
@@ -202,6 +203,31 @@ namespace Tests
             Walk(game, new Vector3(60f, 0f, gate.transform.position.z));
             Assert.True(Driver.Player().position.x > 55f, "the hero went through: " + game.Screen());
             Assert.Equal(Scenes.Demo, SceneManager.GetActiveScene().name);
+        }
+
+        [Fact]
+        public void TamedMonsterIsRiddenAndLeft()
+        {
+            using var game = EnterOnline(Unique("Lia"));
+            // A weakened dragon of a streamed tile, registered as the tile loader does (the host's tiles hold no mobs).
+            var hero = Driver.Player();
+            var dragon = Scenes.Mob("Dragon", hero.position + new Vector3(0f, 0f, 4f));
+            dragon.ConfigureNetworkIdentity("t11", "nightmare");
+            Game.Find<NetworkWorld>().RegisterMobs(SceneManager.GetActiveScene());
+            dragon.ApplyNetwork(dragon.NetworkId, dragon.transform.position, 40f, 100f);
+            game.Press(KeyCode.Tab);
+            game.Press(KeyCode.F);
+            game.WaitFor("Dragão do Pesadelo agora é sua montaria");
+            Until(game, () => NetworkWorld.OwnedMount == "nightmare", "the server keeps the tamed mount");
+
+            game.Press(KeyCode.Z);
+            Until(game, () => NetworkWorld.Riding && Game.Find<MountRider>().Mounted, "the hero mounts");
+            Assert.Equal(hero, Game.Find<MountRider>().transform);
+            Assert.NotNull(hero.Find("Mount nightmare"));
+            Assert.InRange(hero.Find("Model").localPosition.y, 1.2f, 1.4f);
+            game.Press(KeyCode.Z);
+            Until(game, () => !NetworkWorld.Riding && !Game.Find<MountRider>().Mounted, "Z gets off");
+            Assert.Null(hero.Find("Mount nightmare"));
         }
 
         // Steps with the movement keys, a quarter second at a time, towards a point on the ground.

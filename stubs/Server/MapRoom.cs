@@ -1,4 +1,4 @@
-// Stand-in for the game server's "map" room (NetworkWorld, MapState): the joined players' state, chat and casts relayed, bag and vitals answered.
+// Stand-in for the game server's "map" room (NetworkWorld, MapState): the joined players' state, chat and casts relayed, bag and vitals answered, monsters tamed and ridden.
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
@@ -19,6 +19,9 @@ namespace StandIn.Server
 
         // The slot each item of the starter kit is worn in.
         static readonly Dictionary<string, string> slots = new Dictionary<string, string> { { "apprentice_staff", "weapon" }, { "leather_tunic", "armor" } };
+
+        // The monsters a player can ride.
+        static readonly HashSet<string> tameable = new HashSet<string> { "nightmare", "soul", "terror", "usurper" };
 
         readonly string mapId;
         readonly Dictionary<string, Player> players = new Dictionary<string, Player>();
@@ -153,7 +156,18 @@ namespace StandIn.Server
                     if (p.pingSent > 0) p.lastRtt = Rooms.Now - p.pingSent;
                     break;
                 case "tame":
-                    session.Message("tame", new { state = "fail", kind = "", reason = "Não há nada para domar aqui." });
+                    // Mob ids read "tile:kind"; the client has checked the target's health, the kind is checked here.
+                    string target = Program.Text(m, "target") ?? "";
+                    string kind = target.Substring(target.IndexOf(':') + 1);
+                    if (!tameable.Contains(kind))
+                    {
+                        session.Message("tame", new { state = "fail", kind, reason = "Só dragões podem ser domados" });
+                        break;
+                    }
+                    session.Message("tame", new { state = "start", kind });
+                    p.ownedMount = kind;
+                    session.Message("tame", new { state = "ok", kind });
+                    Inventory(session, p);
                     break;
                 case "mount":
                     if (p.ownedMount != "") { p.mount = p.mount == "" ? p.ownedMount : ""; dirty = true; }
