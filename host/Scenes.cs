@@ -185,7 +185,9 @@ namespace Host
             camera.AddComponent<FogPostProcess>().fogMaterial = new Material(Shader.Find("Hidden/HeightFog")) { name = "Height fog" };
             camera.AddComponent<SetCameraDepthTexture>();
             new GameObject("VFX Library").AddComponent<ArenaVfxLibrary>();
-            for (int i = 0; i < 3; i++) Mob("Guardian " + (i + 1), new Vector3(-12f + 12f * i, 0.1f, 18f));
+            // The guardians are also the home tile's (t11) mobs online, where the server keeps their health by "tile:kind".
+            var kinds = new[] { "cyclops", "nightmare", "soul" };
+            for (int i = 0; i < 3; i++) Mob("Guardian " + (i + 1), new Vector3(-12f + 12f * i, 0.1f, 18f)).ConfigureNetworkIdentity("t11", kinds[i]);
             var world = new GameObject("Chunk World").AddComponent<DemoChunkWorld>();
             world.map = DemoMap();
             world.hasEmbeddedOriginalChunk = true;
@@ -268,7 +270,12 @@ namespace Host
         /// <summary>An online world tile: its ground square at the tile's place.</summary>
         static void BuildTile(int x, int z)
         {
-            Ground($"Tile {x}{z} Ground", new Vector3((x - 1) * 100f, 0f, (z - 1) * 100f), 100f);
+            var center = new Vector3((x - 1) * 100f, 0f, (z - 1) * 100f);
+            Ground($"Tile {x}{z} Ground", center, 100f);
+            // One monster of the tile, known to the server as "t{x}{z}:kind"; the home tile is the demo scene, its guardians are its mobs.
+            if (x == 1 && z == 1) return;
+            string kind = new[] { "terror", "usurper", "cyclops", "soul" }[(x * 3 + z) % 4];
+            Mob(kind == "cyclops" ? "Ciclope" : MountRider.NameOf(kind), center + new Vector3(10f, 0.1f, 10f)).ConfigureNetworkIdentity($"t{x}{z}", kind);
         }
     }
 }

@@ -209,13 +209,15 @@ namespace Tests
         public void TamedMonsterIsRiddenAndLeft()
         {
             using var game = EnterOnline(Unique("Lia"));
-            // A weakened dragon of a streamed tile, registered as the tile loader does (the host's tiles hold no mobs).
+            // The nearest guardian is the home tile's dragon: F refuses it at full health, an ice orb weakens it on the server.
             var hero = Driver.Player();
-            var dragon = Scenes.Mob("Dragon", hero.position + new Vector3(0f, 0f, 4f));
-            dragon.ConfigureNetworkIdentity("t11", "nightmare");
-            Game.Find<NetworkWorld>().RegisterMobs(SceneManager.GetActiveScene());
-            dragon.ApplyNetwork(dragon.NetworkId, dragon.transform.position, 40f, 100f);
             game.Press(KeyCode.Tab);
+            var dragon = hero.GetComponent<ExplorerController>().Target;
+            Assert.Equal("t11:nightmare", dragon.NetworkId);
+            game.Press(KeyCode.F);
+            game.WaitFor("Enfraqueça o dragão: 100% de vida");
+            game.Press(KeyCode.Alpha4);
+            Until(game, () => dragon.Health == 37f, "the server's hit reaches the dragon");
             game.Press(KeyCode.F);
             game.WaitFor("Dragão do Pesadelo agora é sua montaria");
             Until(game, () => NetworkWorld.OwnedMount == "nightmare", "the server keeps the tamed mount");

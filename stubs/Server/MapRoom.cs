@@ -1,4 +1,4 @@
-// Stand-in for the game server's "map" room (NetworkWorld, MapState): the joined players' state, chat and casts relayed, bag and vitals answered, monsters tamed and ridden.
+// Stand-in for the game server's "map" room (NetworkWorld, MapState): the joined players' state, chat and casts relayed, bag and vitals answered, monsters hit, tamed and ridden.
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
@@ -20,11 +20,22 @@ namespace StandIn.Server
         // The slot each item of the starter kit is worn in.
         static readonly Dictionary<string, string> slots = new Dictionary<string, string> { { "apprentice_staff", "weapon" }, { "leather_tunic", "armor" } };
 
+        sealed class Mob
+        {
+            public string id;
+            public double x, y, z, hp = 100, maxHp = 100;
+        }
+
+        // What a cast at a monster takes from its health (the client's own damage at level 1); other spells don't aim at one.
+        static readonly Dictionary<string, double> damage = new Dictionary<string, double> { { "bolt", 35 }, { "ice", 63 }, { "thunder", 12 }, { "portal", 18 } };
+
         // The monsters a player can ride.
         static readonly HashSet<string> tameable = new HashSet<string> { "nightmare", "soul", "terror", "usurper" };
 
         readonly string mapId;
         readonly Dictionary<string, Player> players = new Dictionary<string, Player>();
+        // The map's monsters, known from the first hit on each (the client names them "tile:kind" and says where they stand).
+        readonly Dictionary<string, Mob> mobs = new Dictionary<string, Mob>();
         double nextPing;
 
         public MapRoom(string mapId)
@@ -62,7 +73,13 @@ namespace StandIn.Server
             }),
         };
 
-        protected override void SendState(Session session) => session.Send(new { op = "state", state = State() });
+        protected override void SendState(Session session)
+        {
+            session.Send(new { op = "state", state = State() });
+            if (mobs.Count > 0) session.Message("mobs", Mobs());
+        }
+
+        object Mobs() => new { mobs = mobs.Values.Select(b => new { b.id, b.x, b.y, b.z, hp = (int)b.hp, maxHp = (int)b.maxHp }).ToArray() };
 
         protected override void Tick()
         {
@@ -102,6 +119,16 @@ namespace StandIn.Server
             else c.bag.Add(new Item { id = id, count = 1 });
         }
 
+        void Hit(string target, string spell, JsonElement cast)
+        {
+            if (!target.Contains(':') || !damage.TryGetValue(spell, out var amount)) return;
+            if (!mobs.TryGetValue(target, out var mob))
+                mobs[target] = mob = new Mob { id = target, x = Rooms.Number(cast, "x"), y = Rooms.Number(cast, "y"), z = Rooms.Number(cast, "z") };
+            if (mob.hp <= 0) return;
+            mob.hp = System.Math.Max(0, mob.hp - amount);
+            Broadcast("mobs", Mobs());
+        }
+
         void Correct(Session s, Player p) => s.Message("correct", new { p.x, p.y, p.z });
 
         protected override void Message(Session session, string type, JsonElement m)
@@ -126,6 +153,7 @@ namespace StandIn.Server
                         id = session.Id, spell = Program.Text(m, "spell"), target = Program.Text(m, "target"),
                         x = Rooms.Number(m, "x"), y = Rooms.Number(m, "y"), z = Rooms.Number(m, "z"),
                     }, session);
+                    Hit(Program.Text(m, "target") ?? "", Program.Text(m, "spell") ?? "", m);
                     break;
                 case "sync":
                     Vitals(session, p);
