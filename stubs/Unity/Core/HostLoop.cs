@@ -488,9 +488,10 @@ namespace UnityEngine
             {
                 Raise(FrameStart);
                 Time.Advance(dt);
+                // Async loads asked for before this frame finish first, so one asked for by a continuation pumped here waits a frame, as in Unity.
+                SceneManagement.SceneManager.RunPendingAsync();
                 s_Context.Pump();
                 CompletePending();
-                SceneManagement.SceneManager.RunPendingAsync();
                 RunStarts();
 
                 s_FixedAccum += Time.s_DeltaTime;
