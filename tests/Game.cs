@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Host;
+using MeldeMex.LorbeVia.RegionV7.OnlineV1;
 using UnityEngine;
 using Xunit;
 
@@ -48,6 +49,8 @@ namespace Tests
         public void Dispose()
         {
             HostInput.ReleaseAll();
+            // A hosted session ends with the process in the game; here the next test runs in the same one.
+            if (OnlineSession.UsingHosted) OnlineSession.ReturnToLogin("");
             Driver.Quit();
             HostLoop.Reset();
         }

@@ -81,8 +81,6 @@ namespace Tests
         public void TheLocalEntrySeesTheOtherPlayerAndMovementIsAcknowledged()
         {
             Local.Value.ToString();
-            // A hosted session of an earlier test ends first: the local entry is the unhosted one.
-            OnlineSession.ReturnToLogin("");
             LocalEntry();
         }
 
