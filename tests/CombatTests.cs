@@ -109,7 +109,11 @@ namespace Tests
             var screen = game.Screen();
             Assert.Contains("TALENT PATHS", screen);
             Assert.Contains("PREVIEW LEVEL  50", screen);
-            Assert.Contains("[button] Choose specialization", screen);
+            Assert.True(game.Click("Choose specialization"));
+            Assert.Contains("CHOOSE PATH FOR SLOT 3", game.Screen());
+            Assert.True(game.Click("Path · Odin · Wanderer"));
+            Assert.Contains("Odin · Wanderer", game.Screen());
+            Assert.Equal(2, JsonUtility.FromJson<TalentPlan>(PlayerPrefs.GetString("RUNEWARD.CoreMenus.v01.TalentPlan", "")).specializations[2]);
             var hud = Game.Find<TravelHud>();
             // The level's "−" is the highest one on the journal page.
             void Lower()

@@ -169,6 +169,29 @@ namespace Tests
             game.WaitFor("That delivery is not waiting for you.", 5f);
         }
 
+        /// <summary>Quests online (issue 29 job 4): the journal's buttons send their commands and show the realm's answer.</summary>
+        [Fact]
+        public void AContractIsAcceptedAbandonedSpokenForAndTurnedIn()
+        {
+            using var game = Online();
+            game.Press(KeyCode.L);
+            game.WaitFor("The Keeper's Word · Lv 1\nAvailable", 5f);
+            Assert.True(game.Click("Accept nearby"));
+            game.WaitFor("0/1 Speak with the Saltrock Keeper", 5f);
+            Assert.Contains("The Keeper's Word\n0/1 Speak with the Saltrock Keeper", game.Screen());
+            Assert.True(game.Click("Turn in nearby"));
+            game.WaitFor("The contract is not finished yet.", 5f);
+            Assert.True(game.Click("Abandon"));
+            game.WaitFor("No tracked quests", 5f);
+            Assert.True(game.Click("Accept nearby"));
+            game.WaitFor("0/1 Speak with the Saltrock Keeper", 5f);
+            Assert.True(game.Click("Interact nearby"));
+            game.WaitFor("1/1 Speak with the Saltrock Keeper", 5f);
+            Assert.True(game.Click("Turn in nearby"));
+            game.WaitFor("The Keeper's Word · Lv 1\nCompleted", 5f);
+            Assert.Contains("No tracked quests", game.Screen());
+        }
+
         [Fact]
         public void DeathOpensHelvegrAndTheGraveIsRecovered()
         {

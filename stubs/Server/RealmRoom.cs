@@ -1,5 +1,5 @@
 // Stand-in for the Saltrock realm's "saltrock" room (SaltrockRealm, NativeRealmState): each session's own view, movement acknowledged,
-// chat relayed, the shared world state (time, weather, mist, hazard) kept, and the social, death and recovery commands answered.
+// chat relayed, the shared world state (time, weather, mist, hazard) kept, and the social, death, recovery and quest commands answered.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,6 +24,13 @@ namespace StandIn.Server
             public Group group;
             public Trial trial;
             public Exchange exchange;
+            public readonly Dictionary<string, QuestState> quests = new Dictionary<string, QuestState>();
+        }
+
+        sealed class QuestState
+        {
+            public int[] progress = new int[1];
+            public double accepted = Rooms.Now, completed;
         }
 
         sealed class Group
@@ -70,6 +77,24 @@ namespace StandIn.Server
             public object hazard;
             public double hazardEnd;
         }
+
+        // One keeper a few metres from the spawn and one contract given and turned in there: speak with the keeper once accepted.
+        static object Keeper => new { id = "keeper", name = "Saltrock Keeper", role = "quest", item = "", ready = true, x = Rooms.Spawn.x + 4, Rooms.Spawn.y, z = Rooms.Spawn.z, yaw = 0 };
+        const string Contract = "keepers-word";
+
+        static object QuestOf(Player p)
+        {
+            p.quests.TryGetValue(Contract, out var state);
+            return new
+            {
+                id = Contract, name = "The Keeper's Word", giver = "keeper", turnin = "keeper", description = "Report to the Saltrock Keeper.",
+                prerequisite = "", repeat = "", available = state == null, level = 1, xp = 50, gold = 5, standing = 10,
+                objectives = new[] { new { kind = "visit", target = "keeper", text = "Speak with the Saltrock Keeper", count = 1 } },
+                state = state == null ? null : new { state.progress, state.accepted, state.completed },
+            };
+        }
+
+        static bool NearKeeper(Player p) => Math.Sqrt(Math.Pow(p.x - Rooms.Spawn.x - 4, 2) + Math.Pow(p.z - Rooms.Spawn.z, 2)) <= 12;
 
         static readonly List<RealmRoom> all = new List<RealmRoom>();
         readonly List<Invite> invites = new List<Invite>();
@@ -179,6 +204,7 @@ namespace StandIn.Server
                 ["ignoredPlayers"] = players.Values.Where(q => self.ignores.Contains(q.profile.Id)).Select(Record).ToArray(),
                 ["environment"] = Environment(), ["group"] = GroupOf(self.group), ["exchange"] = ExchangeOf(self.exchange), ["helvegr"] = TrialOf(self.trial),
                 ["invites"] = invites.Where(i => i.to == self.profile.Id && i.kind == "group").Select(i => new { i.id, i.from, i.to, i.name, i.kind, i.expires }).ToArray(),
+                ["npcs"] = new[] { Keeper }, ["quests"] = new[] { QuestOf(self) },
                 ["graves"] = graves.Select(g => new { g.id, g.owner, g.x, g.y, g.z, yaw = 0, exclusiveMs = 0, remainingMs = g.until - Rooms.Now }).ToArray(),
             };
             if (self.views) view["movement"] = Ack(self);
@@ -428,6 +454,27 @@ namespace StandIn.Server
                     if (p.hp > 0) return "You are alive.";
                     Revive(p, Rooms.Spawn.x, Rooms.Spawn.y, Rooms.Spawn.z);
                     return null;
+                case "quest-accept":
+                case "quest-turnin":
+                case "quest-abandon":
+                case "interact":
+                {
+                    if (type != "quest-abandon" && !NearKeeper(p)) return "Move closer to the Saltrock Keeper.";
+                    string quest = Program.Text(m, "quest") ?? Contract;
+                    if (quest != Contract || (type == "interact" && target != "keeper")) return "Nothing here answers.";
+                    p.quests.TryGetValue(quest, out var state);
+                    if (type == "quest-accept")
+                    {
+                        if (state != null) return "You already have that contract.";
+                        p.quests[quest] = new QuestState();
+                    }
+                    else if (state == null || state.completed > 0) return type == "interact" ? null : "You are not on that contract.";
+                    else if (type == "interact") state.progress[0] = 1;
+                    else if (type == "quest-abandon") p.quests.Remove(quest);
+                    else if (state.progress[0] < 1) return "The contract is not finished yet.";
+                    else state.completed = Rooms.Now;
+                    return null;
+                }
                 case "grave-recover":
                 {
                     var grave = graves.FirstOrDefault(g => g.id == Program.Text(m, "grave"));
