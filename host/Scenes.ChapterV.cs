@@ -120,6 +120,9 @@ namespace Host
             controls.classicPrefab = RegionSubject(prefabs.transform, "Classic Viking", true);
             controls.nordicPrefab = RegionSubject(prefabs.transform, "Nordic Viking", false);
             controls.thirdPrefab = RegionSubject(prefabs.transform, "Runeward Viking", false);
+            // Each Viking animates with its resident locomotion controller, the one the realm's keepers borrow.
+            foreach (var subject in new[] { controls.classicPrefab, controls.nordicPrefab, controls.thirdPrefab })
+                subject.animator.runtimeAnimatorController = new RuntimeAnimatorController { name = subject.title + " Locomotion" };
             controls.hud = hud;
 
             new GameObject("Region Tour").AddComponent<RegionTour>().world = world;

@@ -102,11 +102,11 @@ namespace Tests
             // In front of the camera, where its nameplate shows.
             var near = hero.position + Vector3.ProjectOnPlane(Camera.main.transform.forward, Vector3.up).normalized * 8f;
             peer.Send("move", new Dictionary<string, object> { ["x"] = near.x, ["y"] = near.y, ["z"] = near.z, ["yaw"] = 0f, ["motion"] = "Idle", ["pitch"] = 0f });
-            Until(game, () => Game.Find<RealmEntity>(), "the other player appears");
-            var other = Game.Find<RealmEntity>();
+            RealmEntity Other() => UnityEngine.Object.FindObjectsByType<RealmEntity>(FindObjectsSortMode.None).FirstOrDefault(e => e.id == peer.Id);
+            Until(game, () => Other(), "the other player appears");
+            var other = Other();
             game.Press(KeyCode.O);
             game.WaitFor(peer.Name, 5f);
-            Assert.Equal(peer.Id, other.id);
             peer.Send("move", new Dictionary<string, object> { ["x"] = near.x + 4f, ["y"] = near.y, ["z"] = near.z, ["yaw"] = 90f, ["motion"] = "Run", ["pitch"] = 0f });
             float from = other.transform.position.x;
             Until(game, () => other.transform.position.x > from + 3.5f, "the other player moves smoothly to where it ran");
@@ -174,6 +174,7 @@ namespace Tests
         public void AContractIsAcceptedAbandonedSpokenForAndTurnedIn()
         {
             using var game = Online();
+            game.WaitFor("Saltrock Keeper", 2f);
             game.Press(KeyCode.L);
             game.WaitFor("The Keeper's Word · Lv 1\nAvailable", 5f);
             Assert.True(game.Click("Accept nearby"));
