@@ -110,6 +110,10 @@ namespace Tests
             peer.Send("move", new Dictionary<string, object> { ["x"] = near.x + 4f, ["y"] = near.y, ["z"] = near.z, ["yaw"] = 90f, ["motion"] = "Run", ["pitch"] = 0f });
             float from = other.transform.position.x;
             Until(game, () => other.transform.position.x > from + 3.5f, "the other player moves smoothly to where it ran");
+            // The other jumps and opens its glider in the air: its wings show here.
+            peer.Send("movement-input", new Dictionary<string, object> { ["inputs"] = Enumerable.Range(1, 17)
+                .Select(seq => new Dictionary<string, object> { ["epoch"] = 1, ["seq"] = seq, ["yaw"] = 90f, ["jump"] = seq == 6 || seq == 17 }).ToArray() });
+            Until(game, () => other.GetComponentsInChildren<Transform>().Any(t => t.name == "Ironwing(Clone)"), "the other's glider opens");
 
             var start = hero.position;
             game.Hold(KeyCode.W, 1.5f);

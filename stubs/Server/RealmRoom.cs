@@ -1,9 +1,11 @@
-// Stand-in for the Saltrock realm's "saltrock" room (SaltrockRealm, NativeRealmState): each session's own view, movement acknowledged,
+// Stand-in for the Saltrock realm's "saltrock" room (SaltrockRealm, NativeRealmState): each session's own view, movement stepped by the game's motor and acknowledged,
 // chat relayed, the shared world state (time, weather, mist, hazard) kept, and the social, death, recovery and quest commands answered.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
+using MeldeMex.LorbeVia.RegionV7.NetworkV5;
+using MeldeMex.LorbeVia.RegionV7.RealmV1;
 
 namespace StandIn.Server
 {
@@ -14,6 +16,7 @@ namespace StandIn.Server
             public RealmProfile profile;
             public bool views;               // schema-v1: state views; otherwise "snapshot" messages
             public double x, y, z, yaw, pitch;
+            public RealmMovementState motor;    // null until the next input: set from x, y, z when they were placed
             public string motion = "Idle";
             public double hp = 100, maxHp = 100, mana = 100;
             public int stream, epoch = 1, seq, step;
@@ -157,7 +160,7 @@ namespace StandIn.Server
         static Dictionary<string, object> Record(Player p) => new Dictionary<string, object>
         {
             ["id"] = p.profile.Id, ["name"] = p.profile.Name, ["x"] = p.x, ["y"] = p.y, ["z"] = p.z, ["yaw"] = p.yaw,
-            ["motion"] = p.motion, ["motionPitch"] = p.pitch, ["vehicle"] = "", ["group"] = p.group?.id ?? "", ["oath"] = p.oath, ["zone"] = p.zone,
+            ["motion"] = p.motion, ["motionPitch"] = p.pitch, ["vehicle"] = "", ["gliding"] = p.motor?.mode == "glide", ["group"] = p.group?.id ?? "", ["oath"] = p.oath, ["zone"] = p.zone,
             ["level"] = 1, ["xp"] = 0, ["gold"] = 0, ["hp"] = p.hp, ["maxHp"] = p.maxHp, ["mana"] = p.mana, ["rage"] = 0,
             ["movementScale"] = 1, ["durability"] = p.durability, ["online"] = true, ["voluntary"] = p.voluntary, ["ignores"] = p.ignores.ToArray(),
             ["death"] = p.hp > 0 ? null : new { p.cause, at = p.deathAt, protectionUntil = p.deathAt, returnPoint = new { x = Rooms.Spawn.x, y = Rooms.Spawn.y, z = Rooms.Spawn.z, yaw = 0 } },
@@ -188,11 +191,7 @@ namespace StandIn.Server
         static object Ack(Player p) => new
         {
             p.epoch, p.seq, p.step, now = Rooms.Now,
-            state = new
-            {
-                body = new { p.x, p.y, p.z, p.yaw, vx = 0, vy = 0, vz = 0, grounded = true, airborne = false, p.motion },
-                mode = "foot", p.motion,
-            },
+            state = JsonSerializer.SerializeToElement(Motor(p), Fields),
         };
 
         Dictionary<string, object> View(Player self)
@@ -245,6 +244,7 @@ namespace StandIn.Server
                     p.x = Rooms.Number(m, "x", p.x); p.y = Rooms.Number(m, "y", p.y); p.z = Rooms.Number(m, "z", p.z);
                     p.yaw = Rooms.Number(m, "yaw", p.yaw); p.pitch = Rooms.Number(m, "pitch");
                     p.motion = Program.Text(m, "motion") ?? p.motion;
+                    p.motor = null;
                     dirty = true;
                     break;
                 case "movement-input":
@@ -258,20 +258,29 @@ namespace StandIn.Server
             }
         }
 
-        // Flat ground, one 20 ms tick an input, at the foot speeds the client's motor uses; no terrain here, so height is kept.
+        // Open ground level with the spawn: the stand-in has no terrain, props or sea.
+        sealed class Ground : IMotionWorld
+        {
+            public bool Capsule(MotionVector a, MotionVector b, double radius) => Math.Min(a.y, b.y) - radius < Rooms.Spawn.y;
+            public bool Box(MotionVector center, MotionVector half, double yaw) => center.y - half.y < Rooms.Spawn.y;
+            public MotionSurface? Floor(double x, double z, double top, double bottom) =>
+                Rooms.Spawn.y <= top && Rooms.Spawn.y >= bottom ? new MotionSurface { point = new MotionVector(x, Rooms.Spawn.y, z), normal = new MotionVector(0, 1, 0) } : null;
+        }
+
+        static readonly JsonSerializerOptions Fields = new JsonSerializerOptions { IncludeFields = true };
+
+        // A body placed under the open ground stands on it.
+        static RealmMovementState Motor(Player p) => p.motor ??= TravelMotor.Origin(p.x, Math.Max(p.y, Rooms.Spawn.y), p.z, p.yaw);
+
+        // One 20 ms tick an input, through the game's own motor, as the client predicts it.
         static void Step(Player p, JsonElement input)
         {
-            int seq = (int)Rooms.Number(input, "seq", -1);
-            if ((int)Rooms.Number(input, "epoch", p.epoch) != p.epoch || seq <= p.seq) return;
-            double forward = Rooms.Number(input, "forward"), strafe = Rooms.Number(input, "strafe");
-            bool walk = Rooms.Number(input, "walk") != 0;
-            p.yaw = Rooms.Number(input, "yaw", p.yaw);
-            double magnitude = Math.Max(1, Math.Sqrt(forward * forward + strafe * strafe)), yaw = p.yaw * Math.PI / 180;
-            double speed = (walk ? 1.6 : 4.2) * (forward < 0 ? .55 : 1) * .02 / magnitude;
-            p.x += (Math.Sin(yaw) * forward + Math.Cos(yaw) * strafe) * speed;
-            p.z += (Math.Cos(yaw) * forward - Math.Sin(yaw) * strafe) * speed;
-            p.motion = Math.Sqrt(forward * forward + strafe * strafe) > .001 ? (!walk && forward >= 0 ? "Run" : "Walk") : "Idle";
-            p.seq = seq;
+            var i = input.Deserialize<RealmMoveInput>(Fields);
+            if (i.epoch != p.epoch || i.seq <= p.seq) return;
+            bool alive = p.hp > 0 && p.trial == null;
+            var s = p.motor = TravelMotor.Advance(new Ground(), Motor(p), i, new MotionAuthority { alive = alive, canGlide = alive, surfaceAt = _ => double.NegativeInfinity, dryInterior = _ => false });
+            (p.x, p.y, p.z, p.yaw, p.motion, p.pitch) = (s.body.x, s.body.y, s.body.z, s.body.yaw, s.motion, i.pitch);
+            p.seq = i.seq;
             p.step++;
         }
 
@@ -493,6 +502,7 @@ namespace StandIn.Server
         {
             p.hp = p.maxHp; p.trial = null; p.cause = "";
             (p.x, p.y, p.z) = (x, y, z);
+            p.motor = null;
             // A new movement epoch: the client rebases its motor on the server's pose.
             p.epoch++; p.seq = 0;
         }
