@@ -38,47 +38,10 @@ namespace UnityEngine
             b = c - Vector3.up * half;
         }
 
-        internal override Bounds WorldBounds()
+        internal override bool CapsuleCore(out Vector3 a, out Vector3 b, out float r)
         {
-            World(out Vector3 a, out Vector3 b, out float r);
-            return QueryShape.MakeCapsule(a, b, r).WorldBounds();
-        }
-
-        internal override bool AsQuery(out QueryShape q)
-        {
-            World(out Vector3 a, out Vector3 b, out float r);
-            q = QueryShape.MakeCapsule(a, b, r);
+            World(out a, out b, out r);
             return true;
-        }
-
-        internal override bool RayShape(Vector3 o, Vector3 d, float max, out float t, out Vector3 n)
-        {
-            World(out Vector3 a, out Vector3 b, out float r);
-            return PhysicsMath.RayCapsule(o, d, max, a, b, r, out t, out n);
-        }
-
-        internal override Vector3 ClosestShape(Vector3 p, out bool inside)
-        {
-            World(out Vector3 a, out Vector3 b, out float r);
-            Vector3 core = PhysicsMath.ClosestOnSegment(p, a, b, out _);
-            Vector3 off = p - core;
-            inside = off.sqrMagnitude <= r * r;
-            return inside ? p : core + off.normalized * r;
-        }
-
-        internal override Vector3 Exit(Vector3 p, out float depth)
-        {
-            World(out Vector3 a, out Vector3 b, out float r);
-            Vector3 off = p - PhysicsMath.ClosestOnSegment(p, a, b, out _);
-            float m = off.magnitude;
-            depth = r - m;
-            return m > 1e-6f ? off / m : Vector3.up;
-        }
-
-        internal override float BoxSeparation(Vector3 bc, Quaternion brot, Vector3 bhalf)
-        {
-            World(out Vector3 a, out Vector3 b, out float r);
-            return CoreBoxSeparation(a, b, r, bc, brot, bhalf);
         }
 
         // Moves in steps no longer than part of the radius, pushing the capsule out of what it runs into after each;

@@ -64,12 +64,26 @@ namespace UnityEngine
             get { return !m_Destroyed && m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy; }
         }
 
-        // ---- the shape, in world space; a bare Collider has none ----
+        // ---- the shape, in world space; a bare Collider has none, a capsule answers from its core segment ----
 
         // The collider's own volume as a query, for overlap tests between colliders.
         internal virtual bool AsQuery(out QueryShape q)
         {
+            if (CapsuleCore(out Vector3 a, out Vector3 b, out float r))
+            {
+                q = QueryShape.MakeCapsule(a, b, r);
+                return true;
+            }
             q = default(QueryShape);
+            return false;
+        }
+
+        // Capsule shapes (CapsuleCollider, CharacterController) give their core segment and radius, and the shape's
+        // answers below come from it.
+        internal virtual bool CapsuleCore(out Vector3 a, out Vector3 b, out float r)
+        {
+            a = b = Vector3.zero;
+            r = 0f;
             return false;
         }
 
@@ -92,10 +106,15 @@ namespace UnityEngine
             return QueryShape.MakeCapsule(c + u, c - u, r);
         }
 
-        internal virtual Bounds WorldBounds() { return new Bounds(transform.position, Vector3.zero); }
+        internal virtual Bounds WorldBounds()
+        {
+            if (CapsuleCore(out Vector3 a, out Vector3 b, out float r)) return QueryShape.MakeCapsule(a, b, r).WorldBounds();
+            return new Bounds(transform.position, Vector3.zero);
+        }
 
         internal virtual bool RayShape(Vector3 o, Vector3 d, float max, out float t, out Vector3 n)
         {
+            if (CapsuleCore(out Vector3 a, out Vector3 b, out float r)) return PhysicsMath.RayCapsule(o, d, max, a, b, r, out t, out n);
             t = 0f;
             n = Vector3.zero;
             return false;
@@ -103,6 +122,13 @@ namespace UnityEngine
 
         internal virtual Vector3 ClosestShape(Vector3 p, out bool inside)
         {
+            if (CapsuleCore(out Vector3 a, out Vector3 b, out float r))
+            {
+                Vector3 core = PhysicsMath.ClosestOnSegment(p, a, b, out _);
+                Vector3 off = p - core;
+                inside = off.sqrMagnitude <= r * r;
+                return inside ? p : core + off.normalized * r;
+            }
             inside = false;
             return transform.position;
         }
@@ -110,12 +136,22 @@ namespace UnityEngine
         // For a point inside the shape: the way out and how far it is.
         internal virtual Vector3 Exit(Vector3 p, out float depth)
         {
+            if (CapsuleCore(out Vector3 a, out Vector3 b, out float r))
+            {
+                Vector3 off = p - PhysicsMath.ClosestOnSegment(p, a, b, out _);
+                float m = off.magnitude;
+                depth = r - m;
+                return m > 1e-6f ? off / m : Vector3.up;
+            }
             depth = 0f;
             return Vector3.up;
         }
 
         // A lower bound of the gap between the shape and an oriented box (at most zero when they touch).
-        internal virtual float BoxSeparation(Vector3 c, Quaternion rot, Vector3 half) { return float.MaxValue; }
+        internal virtual float BoxSeparation(Vector3 c, Quaternion rot, Vector3 half)
+        {
+            return CapsuleCore(out Vector3 a, out Vector3 b, out float r) ? CoreBoxSeparation(a, b, r, c, rot, half) : float.MaxValue;
+        }
 
         // Sphere and capsule shapes: the gap from their core segment to the box, less the radius.
         internal static float CoreBoxSeparation(Vector3 a, Vector3 b, float r, Vector3 c, Quaternion rot, Vector3 half)
@@ -302,47 +338,10 @@ namespace UnityEngine
             b = c - u * half;
         }
 
-        internal override Bounds WorldBounds()
+        internal override bool CapsuleCore(out Vector3 a, out Vector3 b, out float r)
         {
-            World(out Vector3 a, out Vector3 b, out float r);
-            return QueryShape.MakeCapsule(a, b, r).WorldBounds();
-        }
-
-        internal override bool AsQuery(out QueryShape q)
-        {
-            World(out Vector3 a, out Vector3 b, out float r);
-            q = QueryShape.MakeCapsule(a, b, r);
+            World(out a, out b, out r);
             return true;
-        }
-
-        internal override bool RayShape(Vector3 o, Vector3 d, float max, out float t, out Vector3 n)
-        {
-            World(out Vector3 a, out Vector3 b, out float r);
-            return PhysicsMath.RayCapsule(o, d, max, a, b, r, out t, out n);
-        }
-
-        internal override Vector3 ClosestShape(Vector3 p, out bool inside)
-        {
-            World(out Vector3 a, out Vector3 b, out float r);
-            Vector3 core = PhysicsMath.ClosestOnSegment(p, a, b, out _);
-            Vector3 off = p - core;
-            inside = off.sqrMagnitude <= r * r;
-            return inside ? p : core + off.normalized * r;
-        }
-
-        internal override Vector3 Exit(Vector3 p, out float depth)
-        {
-            World(out Vector3 a, out Vector3 b, out float r);
-            Vector3 off = p - PhysicsMath.ClosestOnSegment(p, a, b, out _);
-            float m = off.magnitude;
-            depth = r - m;
-            return m > 1e-6f ? off / m : Vector3.up;
-        }
-
-        internal override float BoxSeparation(Vector3 bc, Quaternion brot, Vector3 bhalf)
-        {
-            World(out Vector3 a, out Vector3 b, out float r);
-            return CoreBoxSeparation(a, b, r, bc, brot, bhalf);
         }
     }
 }
