@@ -174,6 +174,8 @@ namespace Host
             stone.SetFloat("_Smoothness", 0.2f);
             floor.GetComponent<MeshRenderer>().sharedMaterial = stone;
             var hero = Hero(new Vector3(0f, 0.1f, 0f));
+            // The Saltrock arena's HUD wears the Norse skin, with its F6 camera comparison.
+            hero.gameObject.AddComponent<ArenaHud>().useNorseSkin = true;
             var media = hero.gameObject.AddComponent<ArenaMedia>();
             media.cursorBasic = new Texture2D(32, 32) { name = "cursor_basic" };
             media.cursorAttack = new Texture2D(32, 32) { name = "cursor_attack" };

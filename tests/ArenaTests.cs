@@ -120,7 +120,7 @@ namespace Tests
             game.WaitFor("Mundo carregado");
             foreach (var mob in UnityEngine.Object.FindObjectsByType<ExplorationMob>(FindObjectsSortMode.None)) mob.TakeDamage(1000f);
             game.WaitFor("LEVEL UP!", 2f);
-            game.WaitFor("3 / 3   inimigos eliminados");
+            game.WaitFor("3 / 3 guardiões");
             Assert.Equal(300, ExplorationMob.Score);
             Assert.Equal(3, ExplorationMob.Defeated);
             game.Wait(3.5f);
@@ -159,7 +159,7 @@ namespace Tests
             game.Press(KeyCode.C);
             Hero.TakeDamage(30f);
             game.WaitFor("VIDA  70 / 100");
-            game.WaitFor("Vida 70 / 100");
+            game.WaitFor("\n70 / 100\n");
             Assert.DoesNotContain("Sua mochila está vazia", game.Screen());
             game.Press(KeyCode.Escape);
             Assert.DoesNotContain("VIDA  70", game.Screen());
@@ -173,6 +173,11 @@ namespace Tests
             Assert.True(game.Click("Reiniciar (R)"));
             Assert.True(Flat(Hero.transform.position, Vector3.zero) < 0.5f);
             Assert.DoesNotContain("AJUSTES", game.Screen());
+
+            // F6 compares the close camera with the earlier, farther one.
+            game.Press(KeyCode.F6);
+            game.WaitFor("Câmera: anterior · F6", 1f);
+            Assert.Equal(16f, Camera.main.GetComponent<ExplorerCamera>().distance);
 
             var map = UnityEngine.Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).Single(c => c.orthographic);
             float size = map.orthographicSize;
