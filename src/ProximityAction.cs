@@ -29,8 +29,9 @@ namespace MeldeMex
             inside = hero && Vector3.Distance(hero.transform.position, transform.position) < range;
             if (!inside)
             {
-                if (Current == this) Current = null;
-                // Out-of-range actions clear the shared prompt every frame.
+                // Only the action that was showing the shared prompt clears it, so one in range keeps its prompt.
+                if (Current != this) return;
+                Current = null;
                 if (PrototypeGame.Instance) PrototypeGame.Instance.ClearPrompt();
                 return;
             }

@@ -19,6 +19,7 @@ namespace Tests
             Assert.Contains("OBJETIVO  •  Encontre a guia na clareira", game.Screen());
             Assert.Contains("❤  100 / 100", game.Screen());
             game.Hold(KeyCode.W, 1.2f);
+            Assert.Contains("[E] Interagir", game.Screen());
             game.Press(KeyCode.E);
             Assert.Contains("OBJETIVO  •  Derrote o guardião nas ruínas", game.Screen());
             Assert.Contains("A relíquia espera nas ruínas", game.Screen());
