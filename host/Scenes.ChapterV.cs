@@ -57,14 +57,7 @@ namespace Host
             return shore;
         }
 
-        static GameObject ChapterVPrefab(Transform holder, string name)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(holder, false);
-            go.AddComponent<MeshFilter>();
-            go.AddComponent<MeshRenderer>();
-            return go;
-        }
+        static GameObject ChapterVPrefab(Transform holder, string name) => Prefab(holder.gameObject, name, typeof(MeshFilter), typeof(MeshRenderer));
 
         static void BuildChapterV()
         {

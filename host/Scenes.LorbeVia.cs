@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using DistantLands.Cozy;
 using MeldeMex;
 using MeldeMex.LorbeVia;
@@ -109,9 +108,9 @@ namespace Host
         {
             var hero = WestfallCoast();
             var study = new GameObject("Westfall Study").AddComponent(type);
-            LorbeSet(study, "map", WestfallMap());
-            LorbeSet(study, "player", hero);
-            LorbeSet(study, "spawn", WestfallSpawn);
+            SetField(study, "map", WestfallMap());
+            SetField(study, "player", hero);
+            SetField(study, "spawn", WestfallSpawn);
         }
 
         /// <summary>The split-screen comparison: its maps list no scenes (the chunks are open already, as
@@ -172,10 +171,10 @@ namespace Host
             var subjectType = type.GetField("classicPrefab").FieldType;
             var go = new GameObject(type.Name);
             var root = go.AddComponent(type);
-            LorbeSet(root, "world", world);
-            LorbeSet(root, "classicPrefab", VikingSubject(subjectType, prefabs.transform, "Westfall Classic Viking", true));
-            LorbeSet(root, "nordicPrefab", VikingSubject(subjectType, prefabs.transform, "Saltrock Nordic Viking", false));
-            LorbeSet(root, "thirdPrefab", VikingSubject(subjectType, prefabs.transform, "Saltrock fitted Classic Viking", true));
+            SetField(root, "world", world);
+            SetField(root, "classicPrefab", VikingSubject(subjectType, prefabs.transform, "Westfall Classic Viking", true));
+            SetField(root, "nordicPrefab", VikingSubject(subjectType, prefabs.transform, "Saltrock Nordic Viking", false));
+            SetField(root, "thirdPrefab", VikingSubject(subjectType, prefabs.transform, "Saltrock fitted Classic Viking", true));
             var hudField = type.GetField("hud");
             if (hudField != null)
             {
@@ -188,16 +187,16 @@ namespace Host
             if (vehiclesField != null)
             {
                 var vehicles = go.AddComponent(vehiclesField.FieldType);
-                LorbeSet(vehicles, "classicWolfPrefab", RegionWolf(prefabs.transform, "Black Wolf"));
-                LorbeSet(vehicles, "nordicWolfPrefab", RegionWolf(prefabs.transform, "Nordic Wolf"));
-                LorbeSet(vehicles, "boatPrefab", RegionSkiff(prefabs.transform));
-                LorbeSet(vehicles, "ridingController", VikingController("Riding"));
+                SetField(vehicles, "classicWolfPrefab", RegionWolf(prefabs.transform, "Black Wolf"));
+                SetField(vehicles, "nordicWolfPrefab", RegionWolf(prefabs.transform, "Nordic Wolf"));
+                SetField(vehicles, "boatPrefab", RegionSkiff(prefabs.transform));
+                SetField(vehicles, "ridingController", VikingController("Riding"));
                 vehiclesField.SetValue(root, vehicles);
             }
             if (type == typeof(TunedVikingWorld))
             {
-                LorbeSet(root, "tunedController", VikingController("Saltrock movement tuned"));
-                LorbeSet(root, "originalController", VikingController("Saltrock movement purchased"));
+                SetField(root, "tunedController", VikingController("Saltrock movement tuned"));
+                SetField(root, "originalController", VikingController("Saltrock movement purchased"));
             }
         }
 
@@ -258,13 +257,13 @@ namespace Host
             if (!classic) animator.avatar = new Avatar { name = "Nordic humanoid", isHuman = true };
             var appearance = go.AddComponent<RunewardNordicAppearance>();
             var subject = go.AddComponent(type);
-            LorbeSet(subject, "animator", animator);
-            LorbeSet(subject, "appearance", appearance);
-            LorbeSet(subject, "classicRig", classic);
-            LorbeSet(subject, "title", name);
-            LorbeSet(subject, "weaponBone", sword);
-            LorbeSet(subject, "weaponHand", arm[1, 2]);
-            LorbeSet(subject, "weaponRotation", Quaternion.identity);
+            SetField(subject, "animator", animator);
+            SetField(subject, "appearance", appearance);
+            SetField(subject, "classicRig", classic);
+            SetField(subject, "title", name);
+            SetField(subject, "weaponBone", sword);
+            SetField(subject, "weaponHand", arm[1, 2]);
+            SetField(subject, "weaponRotation", Quaternion.identity);
             if (subject is NewVikingSubject viking)
             {
                 var equipment = go.AddComponent<NewVikingEquipment>();
@@ -299,8 +298,8 @@ namespace Host
                     return subject;
                 }).ToArray();
             var studio = new GameObject(typeof(TStudio).Name).AddComponent<TStudio>();
-            LorbeSet(studio, "subjects", subjects);
-            LorbeSet(studio, "view", MainCamera());
+            SetField(studio, "subjects", subjects);
+            SetField(studio, "view", MainCamera());
         }
 
         /// <summary>The gait review: the original human male, the previous Viking and the corrected one,
@@ -322,13 +321,6 @@ namespace Host
             review.actors = actors;
             review.labels = labels;
             review.cameraView = MainCamera();
-        }
-
-        static void LorbeSet(object target, string field, object value)
-        {
-            var info = target.GetType().GetField(field, BindingFlags.Public | BindingFlags.Instance)
-                ?? throw new MissingFieldException(target.GetType().FullName, field);
-            info.SetValue(target, value);
         }
     }
 }

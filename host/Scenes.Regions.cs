@@ -114,9 +114,10 @@ namespace Host
 
         static Component AddRegion(GameObject go, int version, string type) => go.AddComponent(RegionType(version, type));
 
+        /// <summary>Sets a serialized field, public or private, as the scene file holds it.</summary>
         static void SetField(object target, string field, object value)
         {
-            var info = target.GetType().GetField(field, BindingFlags.Public | BindingFlags.Instance)
+            var info = target.GetType().GetField(field, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
                 ?? throw new MissingFieldException(target.GetType().FullName, field);
             info.SetValue(target, value);
         }

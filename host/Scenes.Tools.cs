@@ -43,16 +43,6 @@ namespace Host
             return camera;
         }
 
-        static GameObject ToolPrefab(GameObject holder, string name, params Type[] components)
-        {
-            var prefab = new GameObject(name, components);
-            prefab.transform.SetParent(holder.transform, false);
-            return prefab;
-        }
-
-        /// <summary>Sets a serialized private field, as the scene file holds it.</summary>
-        static void ToolSet(object target, string field, object value) =>
-            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
 
         static Material ToolMaterial(string shader, string name) => new Material(Shader.Find(shader)) { name = name };
 
@@ -113,13 +103,13 @@ namespace Host
             laser.continuous = true;
             laser.HitEffect = hit;
             laser.FlashEffect = flash;
-            laser.enemyHitEffectPrefab = ToolPrefab(prefabs, "Enemy Hit Sparks", typeof(ParticleSystem));
+            laser.enemyHitEffectPrefab = Prefab(prefabs, "Enemy Hit Sparks", typeof(ParticleSystem));
             var sparks = laser.enemyHitEffectPrefab.GetComponent<ParticleSystem>().main;
             sparks.loop = false;
             sparks.duration = 0.3f;
             sparks.startLifetime = 0.3f;
 
-            var enemy = ToolPrefab(prefabs, "Enemy", typeof(MeshFilter), typeof(MeshRenderer));
+            var enemy = Prefab(prefabs, "Enemy", typeof(MeshFilter), typeof(MeshRenderer));
             var body = enemy.AddComponent<SphereCollider>();
             body.center = new Vector3(0f, 0.5f, 0f);
             body.radius = 0.5f;
@@ -130,7 +120,7 @@ namespace Host
             pool.healthCamera = camera;
 
             var falling = new GameObject("Falling Objects").AddComponent<HS_FallingObjects>();
-            falling.prefab = ToolPrefab(prefabs, "Crate", typeof(MeshFilter), typeof(MeshRenderer), typeof(Rigidbody));
+            falling.prefab = Prefab(prefabs, "Crate", typeof(MeshFilter), typeof(MeshRenderer), typeof(Rigidbody));
             falling.spawnCenter = new Vector3(-16f, 8f, 0f);
             falling.poolSize = 10;
 
@@ -141,7 +131,7 @@ namespace Host
             once.duration = 1f;
             once.startLifetime = 0.5f;
             once.stopAction = ParticleSystemStopAction.Callback;
-            ToolSet(burst.AddComponent<HS_CallBackParent>(), "parentObject", muzzle);
+            SetField(burst.AddComponent<HS_CallBackParent>(), "parentObject", muzzle);
         }
 
         /// <summary>The scanner on the main camera above a field of tagged targets; LMB sends a wave
@@ -158,7 +148,7 @@ namespace Host
             prefabs.SetActive(false);
             var scanner = camera.gameObject.AddComponent<HS_Map_scanner_Multi>();
             scanner.screenMat = ToolMaterial("Quaranix/ScannerPostProcess", "Scanner");
-            scanner.prefabToPlace = ToolPrefab(prefabs, "Scan Marker", typeof(MeshFilter), typeof(MeshRenderer));
+            scanner.prefabToPlace = Prefab(prefabs, "Scan Marker", typeof(MeshFilter), typeof(MeshRenderer));
             for (int i = 0; i < 4; i++)
             {
                 var target = new GameObject("Target " + (i + 1), typeof(MeshFilter), typeof(MeshRenderer));
@@ -198,7 +188,7 @@ namespace Host
             var proxy = new GameObject("Spine Proxy").transform;
             proxy.SetParent(archer.transform, false);
             proxy.localPosition = spine.localPosition;
-            ToolSet(proxy.gameObject.AddComponent<SpineProxy>(), "originalSpine", spine);
+            SetField(proxy.gameObject.AddComponent<SpineProxy>(), "originalSpine", spine);
             var arrow = new GameObject("Arrow", typeof(MeshFilter), typeof(MeshRenderer));
             arrow.transform.position = new Vector3(0f, 1.4f, 0.5f);
             arrow.AddComponent<HumanArcherArrow>();
@@ -240,8 +230,8 @@ namespace Host
             var school = new GameObject("Fish School");
             school.transform.position = new Vector3(10f, -1.5f, 0f);
             var fish = school.AddComponent<FishSchool>();
-            ToolSet(fish, "fishPrefab", ToolPrefab(prefabs, "Fish", typeof(MeshFilter), typeof(MeshRenderer)));
-            ToolSet(fish, "fishCount", 12);
+            SetField(fish, "fishPrefab", Prefab(prefabs, "Fish", typeof(MeshFilter), typeof(MeshRenderer)));
+            SetField(fish, "fishCount", 12);
 
             new GameObject("Water Shadows").AddComponent<WaterShadowAutoSetup>();
 

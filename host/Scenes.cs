@@ -210,10 +210,8 @@ namespace Host
             pond.transform.SetParent(offline.transform, false);
             pond.transform.localPosition = new Vector3(30f, -1.5f, -30f);
             var fish = pond.AddComponent<FishSchool>();
-            var fishType = typeof(FishSchool);
-            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-            fishType.GetField("fishPrefab", flags).SetValue(fish, Prefab(prefabs, "Fish", typeof(MeshFilter), typeof(MeshRenderer)));
-            fishType.GetField("fishCount", flags).SetValue(fish, 12);
+            SetField(fish, "fishPrefab", Prefab(prefabs, "Fish", typeof(MeshFilter), typeof(MeshRenderer)));
+            SetField(fish, "fishCount", 12);
             new GameObject("Water Shadows").AddComponent<WaterShadowAutoSetup>();
             // Ambient wind streaks that follow the hero (AJUSTES switches them off).
             var wind = new GameObject("Ambient Wind");
@@ -246,14 +244,16 @@ namespace Host
             ((RectTransform)knob.transform).sizeDelta = new Vector2(80f, 80f);
             stick.AddComponent<MobileJoystick>().knob = (RectTransform)knob.transform;
 
-            static GameObject Prefab(GameObject holder, string name, params Type[] components)
-            {
-                var prefab = new GameObject(name, components);
-                prefab.transform.SetParent(holder.transform, false);
-                return prefab;
-            }
             // A blank clip standing in for a recorded sound the scene assigns.
             static AudioClip Clip(string name, float seconds) => AudioClip.Create(name, (int)(44100 * seconds), 1, 44100, false);
+        }
+
+        /// <summary>A prefab asset under an inactive holder, with the given components.</summary>
+        static GameObject Prefab(GameObject holder, string name, params Type[] components)
+        {
+            var prefab = new GameObject(name, components);
+            prefab.transform.SetParent(holder.transform, false);
+            return prefab;
         }
 
         public static ExplorationMob Mob(string name, Vector3 position)
