@@ -82,7 +82,8 @@ namespace StandIn.Server
         }
 
         // One keeper a few metres from the spawn and one contract given and turned in there: speak with the keeper once accepted.
-        static object Keeper => new { id = "keeper", name = "Saltrock Keeper", role = "quest", item = "", ready = true, x = Rooms.Spawn.x + 4, Rooms.Spawn.y, z = Rooms.Spawn.z, yaw = 0 };
+        static double KeeperX => Rooms.Spawn.x + 4;
+        static object Keeper => new { id = "keeper", name = "Saltrock Keeper", role = "quest", item = "", ready = true, x = KeeperX, Rooms.Spawn.y, z = Rooms.Spawn.z, yaw = 0 };
         const string Contract = "keepers-word";
 
         static object QuestOf(Player p)
@@ -97,7 +98,7 @@ namespace StandIn.Server
             };
         }
 
-        static bool NearKeeper(Player p) => Math.Sqrt(Math.Pow(p.x - Rooms.Spawn.x - 4, 2) + Math.Pow(p.z - Rooms.Spawn.z, 2)) <= 12;
+        static bool NearKeeper(Player p) => Math.Sqrt(Math.Pow(p.x - KeeperX, 2) + Math.Pow(p.z - Rooms.Spawn.z, 2)) <= 12;
 
         static readonly List<RealmRoom> all = new List<RealmRoom>();
         readonly List<Invite> invites = new List<Invite>();
