@@ -259,6 +259,10 @@ namespace Tests
                     Assert.True(game.Click("CARGO") && game.Click(leave));
                     Assert.Contains("You left the skiff", game.Screen());
                     left = boat.transform.position;
+                    // Then swimming into the hull leaves the hero beside it.
+                    Hero.rotation = Quaternion.LookRotation(Vector3.ProjectOnPlane(boat.transform.position - Hero.position, Vector3.up));
+                    game.Hold(KeyCode.W, 1f);
+                    Assert.InRange(Vector3.Distance(Hero.position, boat.transform.position), 0.5f, 4f);
                 }
                 Assert.True(File.Exists(path));
                 using (var game = new Game(scene))

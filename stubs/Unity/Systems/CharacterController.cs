@@ -143,7 +143,7 @@ namespace UnityEngine
                         {
                             Vector3 flat = new Vector3(n.x, 0f, n.z);
                             float fl = flat.magnitude;
-                            if (fl > 1e-4f) push = flat / fl * (depth / fl);
+                            if (fl > 1e-4f) push = flat / fl * Math.Min(depth / fl, r);
                         }
                     }
                     t.position += push;
