@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -36,6 +38,10 @@ namespace Host
             {
                 case "wait": Wait(Number(parts, 1)); return "";
                 case "hold": Hold(Key(parts[1]), Number(parts, 2)); return "";
+                case "down": Down(Key(parts[1]), true); return "";
+                case "up": Down(Key(parts[1]), false); return "";
+                case "scroll": Scroll(Number(parts, 1)); return "";
+                case "call": return Call(line.Trim().Substring(4).TrimStart()) ? "" : "nothing to call: " + line.Trim().Substring(4).TrimStart();
                 case "press": Press(Key(parts[1])); return "";
                 case "mouse": Mouse(Number(parts, 1), Number(parts, 2)); return "";
                 case "click": return Click(line.Trim().Substring(6)) ? "" : "nothing to click: " + line.Trim().Substring(6);
@@ -43,7 +49,7 @@ namespace Host
                 case "keys": Keys(line.Trim().Substring(4).TrimStart()); return "";
                 case "screen": return Screen();
                 case "quit": return null;
-                default: return "commands: wait S | hold KEY S | press KEY | mouse X Y | click NAME | type NAME TEXT | keys TEXT | screen | quit";
+                default: return "commands: wait S | hold KEY S | down KEY | up KEY | press KEY | mouse X Y | scroll AMOUNT | click NAME | type NAME TEXT | keys TEXT | call OBJECT METHOD [TEXT] | screen | quit";
             }
         }
 
@@ -58,6 +64,46 @@ namespace Host
             Wait(Math.Max(seconds, FrameTime));
             HostInput.Hold(key, false);
             HostLoop.Frame(FrameTime);
+        }
+
+        /// <summary>A key or mouse button held across commands until it is let go, for keys held together and drags.</summary>
+        public void Down(KeyCode key, bool down)
+        {
+            HostInput.Hold(key, down);
+            HostLoop.Frame(FrameTime);
+        }
+
+        public void Scroll(float amount)
+        {
+            HostInput.Scroll(amount);
+            HostLoop.Frame(FrameTime);
+        }
+
+        /// <summary>The editor's part: runs a component's public or [ContextMenu] method (by name or menu item) on the named
+        /// object, with the rest of the line as its one string argument, as a coroutine when it returns one.</summary>
+        public bool Call(string text)
+        {
+            foreach (var component in UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+            {
+                string name = component.gameObject.name;
+                if (!text.StartsWith(name + " ")) continue;
+                string rest = text.Substring(name.Length + 1);
+                foreach (var method in component.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                {
+                    var menu = method.GetCustomAttribute<ContextMenu>();
+                    if (!method.IsPublic && menu == null) continue;
+                    string label = new[] { method.Name, menu?.menuItem }.FirstOrDefault(l => l != null && (rest == l || rest.StartsWith(l + " ")));
+                    var parameters = method.GetParameters();
+                    if (label == null || parameters.Length > 1 || parameters.Length == 1 && parameters[0].ParameterType != typeof(string)) continue;
+                    string argument = rest.Substring(label.Length).Trim();
+                    if ((parameters.Length == 1) != (argument.Length > 0)) continue;
+                    object result = method.Invoke(component, parameters.Length == 1 ? new object[] { argument } : null);
+                    if (result is IEnumerator routine) component.StartCoroutine(routine);
+                    HostLoop.Frame(FrameTime);
+                    return true;
+                }
+            }
+            return false;
         }
 
         public void Press(KeyCode key)

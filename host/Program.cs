@@ -4,7 +4,7 @@ using System.Linq;
 namespace Host
 {
     /// <summary>Loads the scene named on the command line (the core login when none is) and
-    /// runs frames as standard input asks: wait, hold, press, mouse, click, type, keys, screen, quit.</summary>
+    /// runs frames as standard input asks: wait, hold, down, up, press, mouse, scroll, click, type, keys, call, screen, quit.</summary>
     public static class Program
     {
         public static int Main(string[] args)

@@ -18,13 +18,13 @@ namespace Tests
         static dynamic Root(string scene) => Object.FindAnyObjectByType(typeof(ExplorerController).Assembly.GetType(
             scene.StartsWith("TravelV") || scene.StartsWith("Expansion") ? $"MeldeMex.LorbeVia.{scene}.TravelControls" : "MeldeMex.LorbeVia." + scene));
 
-        /// <summary>Runs the capture coroutine into a fresh temp folder and removes it afterwards.</summary>
-        static string Capture(Game game, MonoBehaviour owner, Func<string, System.Collections.IEnumerator> capture, float seconds, string file)
+        /// <summary>Calls the capture tool as the editor would, into a fresh temp folder, and removes it afterwards.</summary>
+        static string Capture(Game game, string call, float seconds, string file)
         {
             string folder = Path.Combine(Path.GetTempPath(), "lorbevia-" + Guid.NewGuid().ToString("N"));
             try
             {
-                owner.StartCoroutine(capture(folder));
+                Assert.Equal("", game.Driver.Execute("call " + call + " " + folder));
                 game.Wait(seconds);
                 return File.ReadAllText(Path.Combine(folder, file));
             }
@@ -119,7 +119,7 @@ namespace Tests
                 Assert.True(subject.GetComponent<Animator>().GetCurrentAnimatorStateInfo(0).IsName("Run"));
             foreach (var fit in Object.FindObjectsByType<TwoHandSwordFit>(FindObjectsSortMode.None))
                 Assert.InRange(fit.leftContactError, 0f, 0.01f);
-            string json = Capture(game, studio, (Func<string, System.Collections.IEnumerator>)(f => studio.CaptureCycles(f)), 2f, "poses.json");
+            string json = Capture(game, scene + " CaptureCycles", 2f, "poses.json");
             Assert.Equal(records, json.Split("\"variant\"").Length - 1);
             Assert.Equal("Idle", (string)studio.state);
         }
@@ -133,9 +133,9 @@ namespace Tests
             Assert.True(review.actors.All(a => a.GetCurrentAnimatorStateInfo(0).IsName("Run")));
             Assert.True(game.Click("Side"));
             Assert.Equal(90f, review.yaw);
-            Assert.StartsWith("Eight samples", Capture(game, review, review.Cycles, 1.5f, "complete.txt"));
+            Assert.StartsWith("Eight samples", Capture(game, "Nordic Gait Review Cycles", 1.5f, "complete.txt"));
             string path = Path.Combine(Path.GetTempPath(), "gait-" + Guid.NewGuid().ToString("N") + ".json");
-            review.Metrics(path);
+            Assert.Equal("", game.Driver.Execute("call Nordic Gait Review Metrics " + path));
             var rows = JsonUtility.FromJson<NordicGaitReview.PoseReport>(File.ReadAllText(path)).poses;
             File.Delete(path);
             Assert.Equal(9 * 9 * 3, rows.Length);
@@ -186,9 +186,9 @@ namespace Tests
             Assert.InRange((float)root.breath.remaining, 52f, 58.5f);
             Assert.Contains("BREATH · ", game.Screen());
             Assert.True((bool)root.underwaterView.CameraUnderwater, "the camera follows the diver under and tints the view");
-            HostInput.Hold(KeyCode.Space, true);
+            game.Driver.Down(KeyCode.Space, true);
             game.WaitFor("CATCHING BREATH", 2f);
-            HostInput.Hold(KeyCode.Space, false);
+            game.Driver.Down(KeyCode.Space, false);
             Assert.False((bool)root.submerged);
             if (scene == "DivingControls") return;
             game.Press(KeyCode.B);

@@ -179,10 +179,9 @@ namespace Tests
                     }
                     // The sea lies behind the camera: a left drag of 1000 pixels turns the view half round.
                     game.Driver.Mouse(300f, 540f);
-                    HostInput.Hold(KeyCode.Mouse0, true);
-                    game.Driver.Mouse(300f, 540f);
+                    game.Driver.Down(KeyCode.Mouse0, true);
                     game.Driver.Mouse(1300f, 540f);
-                    HostInput.Hold(KeyCode.Mouse0, false);
+                    game.Driver.Down(KeyCode.Mouse0, false);
                     game.Wait(0.1f);
                     RightClickHull();
                     game.WaitFor("Boarding skiff — stay still for ten seconds.", 8f);

@@ -178,9 +178,9 @@ namespace Tests
             var at = fish[0].position;
             game.Wait(0.5f);
             Assert.InRange(Vector3.Distance(at, fish[0].position), 1f, 2f);
-            foreach (var action in new[] { "ManualRegenerate", "ManualClear" })
+            foreach (var action in new[] { "Regenerate Fish", "Clear Fish" })
             {
-                typeof(FishSchool).GetMethod(action, Private).Invoke(school, null);
+                Assert.Equal("", game.Driver.Execute("call Fish School " + action));
                 game.Wait(0.05f);
                 var renewed = school.transform.Cast<Transform>().ToArray();
                 Assert.Equal(12, renewed.Length);
