@@ -247,15 +247,24 @@ namespace Host
                 for (int i = 1; i <= 3; i++) link = Bone("cape.0" + i + "." + chain, link, chain == "C" ? 0f : chain == "L" ? -0.1f : 0.1f, i == 1 ? 0.1f : -0.25f);
             }
             var sword = Bone("Sword", go.transform, 0f, 0f);
-            sword.gameObject.AddComponent<MeshRenderer>();
-            foreach (var skin in new[] { "Armor", "Cloak" })
-                Bone(skin, go.transform, 0f, 0f).gameObject.AddComponent<SkinnedMeshRenderer>().sharedMesh = RegionBox(new Vector3(0f, 0.95f, 0f), new Vector3(0.6f, 1.9f, 0.35f), inward: false);
+            var weapon = sword.gameObject.AddComponent<MeshRenderer>();
+            Renderer Skin(string part)
+            {
+                var skin = Bone(part, go.transform, 0f, 0f).gameObject.AddComponent<SkinnedMeshRenderer>();
+                skin.sharedMesh = RegionBox(new Vector3(0f, 0.95f, 0f), new Vector3(0.6f, 1.9f, 0.35f), inward: false);
+                return skin;
+            }
+            var armor = Skin("Armor");
+            var cloak = Skin("Cloak");
             var belt = Bone("Belt", go.transform, 0f, 0f).gameObject.AddComponent<MeshRenderer>();
             var animator = go.AddComponent<Animator>();
             animator.runtimeAnimatorController = VikingController(classic ? "Classic movement" : "Purchased movement");
             // The purchased Nordic rig is imported as a humanoid; the classic skeleton is generic.
             if (!classic) animator.avatar = new Avatar { name = "Nordic humanoid", isHuman = true };
             var appearance = go.AddComponent<RunewardNordicAppearance>();
+            appearance.armor = new[] { armor };
+            appearance.cloak = new[] { cloak };
+            appearance.weapon = new Renderer[] { weapon };
             var subject = go.AddComponent(type);
             SetField(subject, "animator", animator);
             SetField(subject, "appearance", appearance);

@@ -227,6 +227,7 @@ namespace Host
             var spine = Bone(classicRig ? "bone_SpineLow" : "spine", hips, 0f, 0.2f);
             var chest = Bone(classicRig ? "bone_SpineUp" : "chest", spine, 0f, 0.25f);
             Bone(classicRig ? "bone_Head" : "head", chest, 0f, 0.35f);
+            Renderer weapon = null;
             foreach (var side in new[] { "L", "R" })
             {
                 float s = side == "L" ? -1f : 1f;
@@ -235,18 +236,21 @@ namespace Host
                     : Bone("hand." + side, Bone("forearm." + side, Bone("upper_arm." + side, chest, 0.2f * s, 0.1f), 0.28f * s, 0f), 0.25f * s, 0f);
                 if (classicRig) Bone("bone_Foot" + side, Bone("bone_Calf" + side, Bone("bone_Leg" + side, hips, 0.1f * s, -0.05f), 0f, -0.45f), 0f, -0.45f);
                 else Bone("foot." + side, Bone("shin." + side, Bone("thigh." + side, hips, 0.1f * s, -0.05f), 0f, -0.45f), 0f, -0.45f);
-                if (side == "R") Bone("Sword", hand, 0f, 0f).gameObject.AddComponent<MeshRenderer>();
+                if (side == "R") weapon = Bone("Sword", hand, 0f, 0f).gameObject.AddComponent<MeshRenderer>();
             }
             foreach (var chain in new[] { "C", "L", "R" })
             {
                 var link = chest;
                 for (int i = 1; i <= 3; i++) link = Bone("cape.0" + i + "." + chain, link, chain == "C" ? 0f : chain == "L" ? -0.1f : 0.1f, i == 1 ? 0.1f : -0.25f);
             }
-            Bone("Armor", go.transform, 0f, 0f).gameObject.AddComponent<SkinnedMeshRenderer>();
+            var armor = Bone("Armor", go.transform, 0f, 0f).gameObject.AddComponent<SkinnedMeshRenderer>();
             var belt = Bone("Belt", go.transform, 0f, 0f).gameObject.AddComponent<MeshRenderer>();
             var subject = go.AddComponent<NewVikingSubject>();
             subject.animator = go.AddComponent<Animator>();
             subject.appearance = go.AddComponent<RunewardNordicAppearance>();
+            subject.appearance.armor = new Renderer[] { armor };
+            subject.appearance.cloak = new Renderer[0];
+            subject.appearance.weapon = new Renderer[] { weapon };
             subject.classicRig = classicRig;
             subject.title = name;
             var equipment = go.AddComponent<NewVikingEquipment>();

@@ -75,9 +75,9 @@ namespace Host
             }
         }
 
-        /// <summary>The laser arena: a turret (the "Player") whose continuous beam looks down +z, the
-        /// enemy pool sending enemies at it, a falling-objects spawner and a burst that returns to
-        /// the turret's muzzle when its particles stop.</summary>
+        /// <summary>The laser arena: a turret (the "Player") whose continuous beam looks down +z, three
+        /// enemies placed through their pool, one in the beam, a falling-objects spawner and a burst
+        /// that returns to the turret's muzzle when its particles stop.</summary>
         static void BuildLaser()
         {
             Sun();
@@ -115,9 +115,11 @@ namespace Host
             body.radius = 0.5f;
             enemy.AddComponent<Rigidbody>();
             var pool = new GameObject("Enemy Pool").AddComponent<HS_EnemyPool>();
-            pool.prefab = enemy.AddComponent<HS_Enemy>();
             pool.player = turret.transform;
             pool.healthCamera = camera;
+            var kind = enemy.AddComponent<HS_Enemy>();
+            foreach (var place in new[] { new Vector3(0f, 0f, 5f), new Vector3(-5f, 0f, 7f), new Vector3(5f, 0f, 7f) })
+                pool.Spawn(kind, place, Quaternion.LookRotation(-place));
 
             var falling = new GameObject("Falling Objects").AddComponent<HS_FallingObjects>();
             falling.prefab = Prefab(prefabs, "Crate", typeof(MeshFilter), typeof(MeshRenderer), typeof(Rigidbody));
@@ -157,8 +159,8 @@ namespace Host
             }
         }
 
-        /// <summary>The explosion test: the frame-rate buttons and an explosion whose impulse shakes
-        /// the camera when it goes off.</summary>
+        /// <summary>The explosion test: the frame-rate buttons and an explosion that sends its
+        /// Cinemachine impulse when it goes off.</summary>
         static void BuildExplosions()
         {
             Sun();
@@ -172,8 +174,8 @@ namespace Host
             explosion.AddComponent<CustomImpulse>();
         }
 
-        /// <summary>The archer: its spine follows the aiming proxy, and the loosed arrow flies down the
-        /// range at the target.</summary>
+        /// <summary>The archer: its spine follows the aiming proxy, and an arrow flies down the range
+        /// for two seconds.</summary>
         static void BuildArcher()
         {
             Sun();

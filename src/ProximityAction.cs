@@ -29,7 +29,8 @@ namespace MeldeMex
             inside = hero && Vector3.Distance(hero.transform.position, transform.position) < range;
             if (!inside)
             {
-                // Only the action that was showing the shared prompt clears it, so one in range keeps its prompt.
+                // Only the action that was showing the shared prompt clears it, so one in range keeps
+                // its prompt.
                 if (Current != this) return;
                 Current = null;
                 if (PrototypeGame.Instance) PrototypeGame.Instance.ClearPrompt();

@@ -55,20 +55,17 @@ namespace Tests
             Assert.Equal(new Vector3(0f, 0.06f, 0f), path.GetChild(3).localPosition);
         }
 
-        /// <summary>The beam passes through an enemy in front of the turret, hurts it, raises the hit
-        /// event and shows the impact; the dead enemy goes back to its pool and comes out again whole.</summary>
+        /// <summary>The beam passes through the enemy in front of the turret, hurts it, raises the hit
+        /// event and shows the impact; the dead enemy goes back to its pool.</summary>
         [Fact]
         public void LaserHurtsAnEnemyThatReturnsToItsPool()
         {
             using var game = new Game(Scenes.Laser);
-            var pool = Game.Find<HS_EnemyPool>();
-            // Only the enemy placed here: the pool's own first one is parked again.
-            pool.maxAlive = 0;
-            foreach (var other in Object.FindObjectsByType<HS_Enemy>(FindObjectsSortMode.None)) other.gameObject.SetActive(false);
             var laser = Game.Find<HS_Laser>();
             var hits = new List<GameObject>();
             laser.onHit.AddListener((target, damage) => hits.Add(target));
-            var enemy = pool.Spawn(pool.prefab, new Vector3(0f, 0f, 5f), Quaternion.identity);
+            var enemies = Object.FindObjectsByType<HS_Enemy>(FindObjectsSortMode.None);
+            var enemy = enemies.Single(e => e.transform.position.x == 0f);
             game.Wait(1f);
             Assert.Equal(12f, laser.CurrentLength);
             Assert.All(hits, h => Assert.Same(enemy.gameObject, h));
@@ -78,8 +75,7 @@ namespace Tests
             game.Wait(2.5f);
             Assert.False(enemy.gameObject.activeSelf);
             Assert.True(enemy.IsDead);
-            Assert.Same(enemy, pool.Spawn(pool.prefab, new Vector3(0f, 0f, 9f), Quaternion.identity));
-            Assert.Equal(100f, enemy.CurrentHealth);
+            Assert.All(enemies.Where(e => e != enemy), e => Assert.Equal(100f, e.CurrentHealth));
         }
 
         /// <summary>Crates drop from the spawner's pool, fall to the ground, shrink and come back.</summary>

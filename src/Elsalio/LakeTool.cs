@@ -162,7 +162,12 @@ namespace Elsalio
                         break;
                 }
                 // The renderer keeps a copy of the block, so the probe texture is handed over again.
-                if (GetComponent<MeshRenderer>() is MeshRenderer lakeRenderer && lakeRenderer) lakeRenderer.SetPropertyBlock(materialPropertyBlock);
+                MeshRenderer meshRenderer = GetComponent<MeshRenderer>();
+
+                if (meshRenderer != null)
+                {
+                    meshRenderer.SetPropertyBlock(materialPropertyBlock);
+                }
             }
         }
 

@@ -400,9 +400,7 @@ namespace MeldeMex.LorbeVia
 
     /// <summary>
     /// The Viking subject's outfit: which of its armour, cloak and weapon renderers are shown.
-    /// Subjects set the three flags and call Apply; the renderer lists come with the subject, and
-    /// any list left unset is gathered from the subject's renderers by the names its parts carry
-    /// (as the gait review hides the "Cloak" meshes by name).
+    /// Subjects set the three flags and call Apply; the renderer lists come with the subject.
     /// </summary>
     public sealed class RunewardNordicAppearance : MonoBehaviour
     {
@@ -411,18 +409,9 @@ namespace MeldeMex.LorbeVia
 
         public void Apply()
         {
-            if (armor == null) armor = Named("Armor", "Armour");
-            if (cloak == null) cloak = Named("Cloak", "Cape");
-            if (weapon == null) weapon = Named("Sword", "Axe", "Blade", "Weapon");
             Show(armor, armorEquipped);
             Show(cloak, cloakEquipped);
             Show(weapon, weaponEquipped);
-        }
-
-        Renderer[] Named(params string[] parts)
-        {
-            return GetComponentsInChildren<Renderer>(true)
-                .Where(r => parts.Any(p => r.name.IndexOf(p, StringComparison.OrdinalIgnoreCase) >= 0)).ToArray();
         }
 
         static void Show(Renderer[] renderers, bool shown)

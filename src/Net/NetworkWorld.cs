@@ -122,7 +122,8 @@ namespace MeldeMex.Net
         private IEnumerator Start()
         {
             Instance = this;
-            // The HUD's chat opens in its own Start, which comes after this one on entering: a frame later the notice shows.
+            // The HUD's chat opens in its own Start, which comes after this one on entering: a
+            // frame later the notice shows.
             yield return null;
             player = GetComponent<ExplorerController>();
             heroAnimator = player.animator;

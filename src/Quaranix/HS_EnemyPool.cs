@@ -4,33 +4,16 @@ using UnityEngine;
 namespace Quaranix
 {
     /// <summary>
-    /// Keeps enemies coming for the laser demo: up to maxAlive at a time, one every spawnInterval,
-    /// on a ring around this object, walking at the player. Dead or disabled enemies are kept per
-    /// prefab and reused, refilled to full health by their own OnEnable.
+    /// The laser demo's enemies are spawned through this pool, facing the player. Dead or disabled
+    /// enemies are kept per prefab and reused, refilled to full health by their own OnEnable.
     /// </summary>
     public class HS_EnemyPool : MonoBehaviour, IHS_EnemyPool
     {
-        public HS_Enemy prefab;
         public Transform player;
         public Camera healthCamera;
-        [Min(0)] public int maxAlive = 6;
-        [Min(0.05f)] public float spawnInterval = 1.5f;
-        [Min(0f)] public float spawnRadius = 8f;
 
         readonly HashSet<HS_Enemy> alive = new HashSet<HS_Enemy>();
         readonly Dictionary<HS_Enemy, Stack<HS_Enemy>> free = new Dictionary<HS_Enemy, Stack<HS_Enemy>>();
-        float nextSpawn;
-
-        void Update()
-        {
-            if (!prefab || alive.Count >= maxAlive || Time.time < nextSpawn) return;
-            nextSpawn = Time.time + spawnInterval;
-            Vector2 ring = Random.insideUnitCircle.normalized * spawnRadius;
-            Vector3 position = transform.position + new Vector3(ring.x, 0f, ring.y);
-            Vector3 toPlayer = player ? player.position - position : -new Vector3(ring.x, 0f, ring.y);
-            toPlayer.y = 0f;
-            Spawn(prefab, position, toPlayer.sqrMagnitude > 0.0001f ? Quaternion.LookRotation(toPlayer) : Quaternion.identity);
-        }
 
         /// <summary>
         /// Reuses a parked enemy of this prefab when one is left, else makes a new one owned by
