@@ -96,7 +96,8 @@ namespace Host
         {
             Sun();
             var camera = MainCamera("Survey Camera");
-            camera.transform.position = new Vector3(0f, 120f, -160f);
+            // Above and south of the demo map's two chunks (x -500…-300, z -100…0).
+            camera.transform.position = new Vector3(-400f, 120f, -210f);
             camera.transform.rotation = Quaternion.Euler(35f, 0f, 0f);
             var preview = new GameObject("Tundra Preview").AddComponent<TundraWorldPreview>();
             preview.map = DemoMap();

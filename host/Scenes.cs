@@ -109,19 +109,25 @@ namespace Host
             return asset;
         }
 
-        /// <summary>A chunk scene holds one root with its TundraChunk and a ground square that
-        /// spans the chunk from its origin corner.</summary>
+        /// <summary>A chunk scene holds one root, saved at the map's origin for its cell, with its
+        /// TundraChunk and a ground square that spans the chunk from that corner.</summary>
         public static void AddChunkScenes(TundraMapDefinition map)
         {
-            foreach (var path in map.AllScenes)
+            var scenes = map.AllScenes;
+            for (int i = 0; i < scenes.Length; i++)
             {
-                if (names.Contains(path)) continue;
-                string file = System.IO.Path.GetFileNameWithoutExtension(path);
+                if (names.Contains(scenes[i])) continue;
+                string file = System.IO.Path.GetFileNameWithoutExtension(scenes[i]);
                 float size = map.chunkSize;
-                Add(path, () =>
+                var origin = map.ChunkOrigin(i);
+                // The cell whose origin this is (a connecting scene's lies off the grid's own cells).
+                var cell = new Vector2Int(Mathf.RoundToInt(origin.x / size + map.grid.x * 0.5f), Mathf.RoundToInt(origin.z / size + map.grid.y * 0.5f));
+                Add(scenes[i], () =>
                 {
                     var root = new GameObject(file);
+                    root.transform.position = origin;
                     var chunk = root.AddComponent<TundraChunk>();
+                    chunk.cell = cell;
                     chunk.size = size;
                     Ground("Ground", new Vector3(size * 0.5f, 0f, size * 0.5f), size, root.transform);
                 });
@@ -141,14 +147,15 @@ namespace Host
         public static TundraMapDefinition DemoMap()
         {
             if (demoMap) return demoMap;
+            // 8 × 2 chunks: with DemoChunkWorld's mapOffset the first cell lies east of the arena,
+            // behind the loading gate at x = 50.
             demoMap = Asset<TundraMapDefinition>("SaltrockDemoMap");
-            demoMap.grid = new Vector2Int(2, 1);
+            demoMap.grid = new Vector2Int(8, 2);
             demoMap.chunkSize = 100f;
-            demoMap.chunkScenes = new[]
-            {
-                "Assets/MeldeMex/Chunks/Saltrock_Chunk_0_0.unity",
-                "Assets/MeldeMex/Chunks/Saltrock_Chunk_1_0.unity",
-            };
+            demoMap.chunkScenes = new[] { "Assets/MeldeMex/Chunks/Saltrock_Chunk_1_0.unity" };
+            // The arena's own chunk, which the demo embeds: placed off the grid, at the arena's square.
+            demoMap.connectingScenes = new[] { "Assets/MeldeMex/Chunks/Saltrock_Chunk_0_0.unity" };
+            demoMap.connectingOrigins = new[] { new Vector3(-500f, 0f, -100f) };
             return demoMap;
         }
 
@@ -193,7 +200,7 @@ namespace Host
             var world = new GameObject("Chunk World").AddComponent<DemoChunkWorld>();
             world.map = DemoMap();
             world.hasEmbeddedOriginalChunk = true;
-            world.originalSceneryScene = world.map.chunkScenes[0];
+            world.originalSceneryScene = world.map.connectingScenes[0];
 
             // Offline dressing: ground fog in the hollow and a school of fish in the pond.
             var offline = new GameObject("Offline Content");

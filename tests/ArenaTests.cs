@@ -207,16 +207,20 @@ namespace Tests
             Assert.Null(world.Error);
             Assert.Equal(2, world.LoadedCount);
             var chunk = Game.Find<TundraChunk>();
-            Assert.Equal(world.OriginFor(Scenes.DemoMap().chunkScenes[1]), chunk.transform.position);
+            Assert.Equal(world.OriginFor(Scenes.DemoMap().chunkScenes[0]), chunk.transform.position);
             Assert.True(world.ReadyAt(chunk.transform.position + new Vector3(50f, 0f, 50f)));
             Assert.False(world.ReadyAt(new Vector3(-80f, 0f, 0f)));
-            // West of the arena is the world's edge: walking into it stops at the wall.
-            Hero.PlaceAt(new Vector3(-44f, 0.1f, 0f), -90f);
+            // The east trail leads through the opened gate onto the chunk; the wall stands at the map's edge.
+            Hero.PlaceAt(new Vector3(44f, 0.1f, -25f), 90f);
             ControlStyle.Mode = ControlMode.Zelda;
-            Game.Find<ExplorerCamera>().yaw = -90f;
+            Game.Find<ExplorerCamera>().yaw = 90f;
+            game.Hold(KeyCode.W, 2f);
+            Assert.InRange(Hero.transform.position.x, 54f, 60f);
+            Assert.InRange(Hero.transform.position.y, -0.1f, 0.1f);
+            Hero.PlaceAt(new Vector3(144f, 0.1f, -25f), 90f);
             game.Hold(KeyCode.W, 2f);
             ControlStyle.Mode = ControlMode.Priston;
-            Assert.InRange(Hero.transform.position.x, -50f, -45f);
+            Assert.InRange(Hero.transform.position.x, 145f, 150f);
         }
 
         [Fact]

@@ -95,7 +95,12 @@ namespace Tests
             Application.logMessageReceived -= log;
             Assert.Equal("TUNDRA_PREVIEW_READY: 2 chunks loaded.", ready);
             Assert.Contains("SaltrockDemoMap  |  2 chunks", game.Screen());
-            Assert.Equal(2, Object.FindObjectsByType<TundraChunk>(FindObjectsSortMode.None).Length);
+            // Each chunk stands at its place on the map, the arena's west of the first cell.
+            var chunks = Object.FindObjectsByType<TundraChunk>(FindObjectsSortMode.None).OrderBy(c => c.transform.position.x).ToArray();
+            Assert.Equal(2, chunks.Length);
+            Assert.Equal(new Vector3(-400f, 0f, -100f), chunks[1].transform.position);
+            Assert.Equal(new Vector3(100f, 0f, 0f), chunks[1].transform.position - chunks[0].transform.position);
+            Assert.Equal(new Vector2Int(0, 0), chunks[1].cell);
             Assert.True(SceneManager.GetSceneByName("Saltrock_Chunk_1_0").isLoaded);
             var camera = Game.Find<TundraWorldPreview>().surveyCamera.transform;
             var start = camera.position;
