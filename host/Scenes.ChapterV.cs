@@ -2,27 +2,31 @@ using System.Collections.Generic;
 using DistantLands.Cozy;
 using MeldeMex;
 using MeldeMex.LorbeVia.RegionV7;
+using MeldeMex.LorbeVia.RegionV7.LightingV1;
 using MeldeMex.LorbeVia.RegionV7.OnlineV1;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace Host
 {
-    /// <summary>RegionV7 "Saltrock Online": the login scene and the shared world (ChapterV), which stands
-    /// at the quarry region's path that the V2 soundtrack waits for.</summary>
+    /// <summary>RegionV7 "Saltrock Online": the login scene, the shared world (ChapterV) and the region on
+    /// its own at the quarry path that the V2 soundtrack waits for (Saltrock_Region_Quarry).</summary>
     public static partial class Scenes
     {
         public const string ChapterV = "ChapterV";
         public const string ChapterVLogin = "SaltrockOnlineLogin";
         public const string RegionQuarry = Fenvetor.SaltrockAudio.V2.RegionAmbientMusic.TargetScene;
+        public const string RegionQuarryName = "Saltrock_Region_Quarry";
         static TundraMapDefinition chapterVMap;
 
         static partial void RegisterChapterV()
         {
             Add(ChapterVLogin, () => new GameObject("Online Login").AddComponent<OnlineLogin>());
-            // Loaded by name from OnlineSession; its Scene.path reads as the quarry region's path.
-            SceneManager.Register(ChapterV, RegionQuarry, BuildChapterV);
+            // Loaded by name from OnlineSession: a file of its own beside the shared world's assets.
+            SceneManager.Register("Assets/LorbeVia/SaltrockRegion/v07/SharedWorld/v01/ChapterV.unity", BuildChapterV);
             names.Add(ChapterV);
+            SceneManager.Register(RegionQuarry, BuildRegionQuarry);
+            names.Add(RegionQuarryName);
             var map = ChapterVMap();
             for (int i = 0; i < map.chunkScenes.Length; i++)
             {
@@ -59,7 +63,40 @@ namespace Host
 
         static GameObject ChapterVPrefab(Transform holder, string name) => Prefab(holder.gameObject, name, typeof(MeshFilter), typeof(MeshRenderer));
 
+        /// <summary>The shared world: the region with the bootstrap that enters it as one realm.</summary>
         static void BuildChapterV()
+        {
+            var prefabs = BuildRegionV7();
+            var crab = ChapterVPrefab(prefabs, "Azure Clawed Crab");
+            crab.AddComponent<Animator>();
+            var bootstrap = new GameObject("Shared World").AddComponent<SharedWorldBootstrap>();
+            bootstrap.shoreWave = ChapterVPrefab(prefabs, "Shore Wave");
+            bootstrap.wake = ChapterVPrefab(prefabs, "Boat Wake");
+            bootstrap.wake.AddComponent<TrailRenderer>();
+            bootstrap.crab = crab;
+            bootstrap.hammer = ChapterVPrefab(prefabs, "Thrown Hammer");
+            bootstrap.axe = ChapterVPrefab(prefabs, "Thrown Axe");
+            bootstrap.legacyEffects = new[] { ChapterVPrefab(prefabs, "Lightning Bolt"), ChapterVPrefab(prefabs, "Frost Nova"), ChapterVPrefab(prefabs, "Healing Light") };
+            bootstrap.thrownAlbedo = new Texture2D(512, 512) { name = "Thrown Albedo" };
+            bootstrap.thrownNormal = new Texture2D(512, 512) { name = "Thrown Normal" };
+            bootstrap.classic = new RuntimeAnimatorController { name = "Classic Combat" };
+            bootstrap.nordic = new RuntimeAnimatorController { name = "Nordic Combat" };
+        }
+
+        /// <summary>The region on its own: no shared-world bootstrap, so the local entry's own paths run
+        /// (saved skiff, god mode's teleport, the local realm). It holds the lighting study the bootstrap
+        /// would otherwise add; the combat presentation is not held, as only the bootstrap brings it up.</summary>
+        static void BuildRegionQuarry()
+        {
+            var prefabs = BuildRegionV7();
+            var lighting = new GameObject("Saltrock atmosphere").AddComponent<LightingWeatherStudy>();
+            lighting.shoreWavePrefab = ChapterVPrefab(prefabs, "Shore Wave");
+            lighting.boatWakePrefab = ChapterVPrefab(prefabs, "Boat Wake");
+            lighting.boatWakePrefab.AddComponent<TrailRenderer>();
+        }
+
+        /// <summary>The RegionV7 roots both scenes hold; returns the inactive holder of their prefabs.</summary>
+        static Transform BuildRegionV7()
         {
             Sun();
             var spawn = ChapterVSpawn();
@@ -70,21 +107,6 @@ namespace Host
             // Prefab assets sit under an inactive holder: never awake, copied by Instantiate.
             var prefabs = new GameObject("Prefabs");
             prefabs.SetActive(false);
-            var crab = ChapterVPrefab(prefabs.transform, "Azure Clawed Crab");
-            crab.AddComponent<Animator>();
-
-            var bootstrap = new GameObject("Shared World").AddComponent<SharedWorldBootstrap>();
-            bootstrap.shoreWave = ChapterVPrefab(prefabs.transform, "Shore Wave");
-            bootstrap.wake = ChapterVPrefab(prefabs.transform, "Boat Wake");
-            bootstrap.wake.AddComponent<TrailRenderer>();
-            bootstrap.crab = crab;
-            bootstrap.hammer = ChapterVPrefab(prefabs.transform, "Thrown Hammer");
-            bootstrap.axe = ChapterVPrefab(prefabs.transform, "Thrown Axe");
-            bootstrap.legacyEffects = new[] { ChapterVPrefab(prefabs.transform, "Lightning Bolt"), ChapterVPrefab(prefabs.transform, "Frost Nova"), ChapterVPrefab(prefabs.transform, "Healing Light") };
-            bootstrap.thrownAlbedo = new Texture2D(512, 512) { name = "Thrown Albedo" };
-            bootstrap.thrownNormal = new Texture2D(512, 512) { name = "Thrown Normal" };
-            bootstrap.classic = new RuntimeAnimatorController { name = "Classic Combat" };
-            bootstrap.nordic = new RuntimeAnimatorController { name = "Nordic Combat" };
 
             var world = new GameObject("Saltrock Region").AddComponent<RegionWorld>();
             world.map = ChapterVMap();
@@ -182,6 +204,7 @@ namespace Host
             collider.sharedMesh = RegionBox(new Vector3(0f, -1f, 0f), new Vector3(16f, 8f, 16f), inward: true);
             Ground("Mine Floor", new Vector3(0f, -4f, 0f), 16f, mine.transform).layer = 29;
             mine.AddComponent<MineInteriorRegion>().shell = collider;
+            return prefabs.transform;
         }
     }
 }

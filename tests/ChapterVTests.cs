@@ -127,12 +127,10 @@ namespace Tests
         }
 
         [Fact]
-        public void TourLiftMineAndTheQuarrySoundtrack()
+        public void TourLiftAndMine()
         {
             using var game = World();
-            Assert.Equal(Scenes.RegionQuarry, SceneManager.GetActiveScene().path);
-            var music = Game.Find<Fenvetor.SaltrockAudio.V2.RegionAmbientMusic>();
-            Assert.True(music && music.Source && music.Source.isPlaying, music ? music.Error : "no soundtrack");
+            Assert.Null(Game.Find<Fenvetor.SaltrockAudio.V2.RegionAmbientMusic>());
 
             var lift = Game.Find<QuarryLift>();
             game.Press(KeyCode.F8);
@@ -152,6 +150,75 @@ namespace Tests
             game.Wait(1.5f);
             Assert.False(Controls.swimming, "water is ignored inside the mine");
             Assert.InRange(Hero.position.y, -4.2f, -3.8f);
+        }
+
+        // ---- the region on its own (Saltrock_Region_Quarry): the local entry, no shared-world bootstrap ----
+
+        /// <summary>The quarry region run until its travel controls are ready.</summary>
+        static Game Region()
+        {
+            var game = new Game(Scenes.RegionQuarryName);
+            game.WaitFor("SALTROCK TUNDRA · BLOCKOUT", 20f);
+            for (int i = 0; i < 100 && !Controls.Ready; i++) game.Wait(0.1f);
+            game.Wait(1f);
+            return game;
+        }
+
+        [Fact]
+        public void TheRegionPlaysTheQuarrySoundtrack()
+        {
+            using var game = Region();
+            Assert.Equal(Scenes.RegionQuarry, SceneManager.GetActiveScene().path);
+            var music = Game.Find<Fenvetor.SaltrockAudio.V2.RegionAmbientMusic>();
+            Assert.True(music && music.Source && music.Source.isPlaying, music ? music.Error : "no soundtrack");
+        }
+
+        [Fact]
+        public void TheSkiffLeftOnTheShoreIsBackWhenTheRegionStartsAgain()
+        {
+            if (File.Exists(SkiffSave)) File.Delete(SkiffSave);
+            Vector3 left;
+            using (var game = Region())
+            {
+                game.Hold(KeyCode.D, 1f);
+                game.Hold(KeyCode.W, 6f);
+                game.Press(KeyCode.R);
+                game.WaitFor("Your skiff is nearby. Right-click its hull to board.", 2f);
+                left = Game.Find<TravelVehicles>().boat.transform.position;
+            }
+            using var again = Region();
+            again.WaitFor("Your saved skiff and cargo are restored.", 1f);
+            Assert.True(Vector3.Distance(left, Game.Find<TravelVehicles>().boat.transform.position) < 0.1f);
+        }
+
+        [Fact]
+        public void GodModesMiddleClickMovesTheHeroThere()
+        {
+            using var game = Region();
+            var heroAt = Hero.position;
+            game.Press(KeyCode.G);
+            game.Hold(KeyCode.E, 0.2f);
+            game.Driver.Mouse(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height * 0.28f);
+            game.Press(KeyCode.Mouse2);
+            game.Wait(3f);
+            var god = RegionGodMode.Current;
+            Assert.True(god.LastTeleportSucceeded, god.TeleportMessage);
+            Assert.True(Vector3.Distance(god.LastTeleportPoint, Hero.position) < 2f);
+            Assert.True(Vector3.Distance(heroAt, Hero.position) > 30f, "the hero moved to the clicked point");
+        }
+
+        [Fact]
+        public void TheRealmPageConnectsToTheLocalRealm()
+        {
+            _ = RealmTests.Local.Value;
+            using var game = Region();
+            game.Press(KeyCode.O);
+            game.WaitFor("Local service · 127.0.0.1:2770", 2f);
+            Assert.Equal("", game.Driver.Execute("type Character Sigrun" + System.Guid.NewGuid().ToString("N").Substring(0, 4)));
+            Assert.True(game.Click("Connect"));
+            game.WaitFor("· local persistent realm", 10f);
+            Assert.Equal("http://127.0.0.1:2770", MeldeMex.LorbeVia.RegionV7.RealmV1.SaltrockRealm.Endpoint);
+            Assert.True(PlayerPrefs.HasKey("VALDEVIK.SaltrockRealm.v01.Profile"), "the local realm's own profile is kept");
         }
     }
 }

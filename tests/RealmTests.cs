@@ -86,7 +86,7 @@ namespace Tests
 
         // The local realm service on its own ports, sharing the hosted one's rooms; it runs until the tests end, since a stop
         // with the game's realm socket open does not return.
-        static readonly Lazy<StandIn.Server.Program.Running> Local = new Lazy<StandIn.Server.Program.Running>(() =>
+        internal static readonly Lazy<StandIn.Server.Program.Running> Local = new Lazy<StandIn.Server.Program.Running>(() =>
             Task.Run(() => StandIn.Server.Program.Start(new[] { "--ports", "2770,2771" })).GetAwaiter().GetResult());
 
         void LocalEntry()

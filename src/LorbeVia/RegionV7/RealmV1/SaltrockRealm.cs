@@ -436,7 +436,7 @@ public sealed class SaltrockRealm : MonoBehaviour {
             if (kind == "npc") {
                 TwoHandSwordFit fit = body.GetComponent<TwoHandSwordFit>();
                 if (fit) fit.enabled = false;
-                body.animator.runtimeAnimatorController = StudyCombat.Current.ResidentController(prototype);
+                if (StudyCombat.Current) body.animator.runtimeAnimatorController = StudyCombat.Current.ResidentController(prototype);
             }
             // Only the base animator layer is left weighted.
             for (int layer = 1; layer < body.animator.layerCount; layer++) body.animator.SetLayerWeight(layer, 0);
