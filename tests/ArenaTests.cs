@@ -39,9 +39,9 @@ namespace Tests
             float walked = Flat(Hero.transform.position, start);
             Assert.InRange(walked, 6f, 7.5f);
             start = Hero.transform.position;
-            HostInput.Hold(KeyCode.LeftShift, true);
+            game.Driver.Down(KeyCode.LeftShift, true);
             game.Hold(KeyCode.W, 1f);
-            HostInput.Hold(KeyCode.LeftShift, false);
+            game.Driver.Down(KeyCode.LeftShift, false);
             Assert.InRange(Flat(Hero.transform.position, start), 11f, 13.5f);
 
             // A click on the ground walks there behind the marker.
@@ -56,7 +56,7 @@ namespace Tests
             float yaw = view.yaw, distance = view.distance;
             game.Hold(KeyCode.RightArrow, 0.5f);
             Assert.True(view.yaw > yaw + 40f, "the arrows orbit the camera");
-            HostInput.Scroll(2f);
+            game.Driver.Scroll(2f);
             game.Wait(0.1f);
             Assert.True(view.distance < distance, "the wheel zooms in");
 

@@ -80,10 +80,10 @@ namespace Tests
             void Drag()
             {
                 MouseOver(combat.BarSlotRect(0));
-                HostInput.Hold(KeyCode.Mouse0, true);
+                game.Driver.Down(KeyCode.Mouse0, true);
                 game.Wait(0.1f);
                 MouseOver(combat.BarSlotRect(1));
-                HostInput.Hold(KeyCode.Mouse0, false);
+                game.Driver.Down(KeyCode.Mouse0, false);
                 game.Wait(0.1f);
             }
             Drag();

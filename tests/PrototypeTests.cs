@@ -107,15 +107,15 @@ namespace Tests
             game.Hold(KeyCode.E, 1f);
             Assert.InRange(camera.position.y - start.y, 21f, 24f);
             start = camera.position;
-            HostInput.Hold(KeyCode.LeftShift, true);
+            game.Driver.Down(KeyCode.LeftShift, true);
             game.Hold(KeyCode.W, 1f);
-            HostInput.Hold(KeyCode.LeftShift, false);
+            game.Driver.Down(KeyCode.LeftShift, false);
             Assert.InRange(Vector3.Distance(start, camera.position), 64f, 68f);
             var look = camera.rotation;
-            HostInput.Hold(KeyCode.Mouse1, true);
+            game.Driver.Down(KeyCode.Mouse1, true);
             game.Driver.Mouse(500f, 300f);
             game.Driver.Mouse(600f, 300f);
-            HostInput.Hold(KeyCode.Mouse1, false);
+            game.Driver.Down(KeyCode.Mouse1, false);
             Assert.NotEqual(look, camera.rotation);
         }
     }

@@ -100,10 +100,10 @@ namespace Tests
         /// <summary>Holds the key until the condition holds (true) or the game time runs out (false).</summary>
         static bool HoldUntil(Game game, KeyCode key, System.Func<bool> done, float seconds)
         {
-            HostInput.Hold(key, true);
+            game.Driver.Down(key, true);
             float t = 0f;
             for (; t < seconds && !done(); t += 0.25f) game.Wait(0.25f);
-            HostInput.Hold(key, false);
+            game.Driver.Down(key, false);
             game.Wait(0.05f);
             return t < seconds || done();
         }
