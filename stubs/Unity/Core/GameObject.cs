@@ -107,6 +107,19 @@ namespace UnityEngine
             }
         }
 
+        // A prefab asset is never active in a scene, yet its own active objects are searched as Unity does
+        // (prefab.GetComponentInChildren<MeshFilter>()); in a scene this is activeInHierarchy.
+        internal bool ActiveForSearch
+        {
+            get
+            {
+                if (!m_IsAsset) return activeInHierarchy;
+                if (m_Destroyed || !m_ActiveSelf) return false;
+                Transform p = transform.m_Parent;
+                return p == null || p.m_GameObject.ActiveForSearch;
+            }
+        }
+
         public void SetActive(bool value)
         {
             ThrowIfDestroyed();

@@ -22,6 +22,8 @@ namespace UnityEngine
     public enum ParticleSystemAnimationMode { Grid = 0, Sprites = 1 }
     public enum ParticleSystemCollisionQuality { High = 0, Medium = 1, Low = 2 }
 
+    // A particle system always brings its renderer, as src expects (GetComponent<ParticleSystemRenderer> after AddComponent<ParticleSystem>).
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public partial class ParticleSystem : Component
     {
         public partial struct MinMaxCurve
