@@ -23,25 +23,15 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
         public static event Action quitting;
-        public static event Func<bool> wantsToQuit;
-        public static event Action<bool> focusChanged;
 
         // The host runs a player, never the editor; it says whether it runs headless.
         public static bool isPlaying { get { return true; } }
         public static bool isEditor { get { return false; } }
         public static bool isBatchMode { get; set; }
-        public static bool isFocused { get; internal set; } = true;
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static string version { get; set; } = "1.0";
-        public static string productName { get; set; } = "Game";
-        public static string companyName { get; set; } = "";
-        public static string identifier { get; set; } = "";
-        public static string unityVersion { get { return "6000.0"; } }
-        public static bool isMobilePlatform { get { return false; } }
-        public static SystemLanguage systemLanguage { get { return SystemLanguage.English; } }
 
         public static RuntimePlatform platform
         {
@@ -56,18 +46,13 @@ namespace UnityEngine
         // The player's data folder is the host's working folder.
         public static string dataPath { get { return Directory.GetCurrentDirectory().Replace('\\', '/'); } }
         public static string streamingAssetsPath { get { return dataPath + "/StreamingAssets"; } }
-        public static string persistentDataPath { get { return dataPath + "/PersistentData"; } }
-        public static string temporaryCachePath { get { return Path.GetTempPath().Replace('\\', '/').TrimEnd('/'); } }
 
         public static bool CanStreamedLevelBeLoaded(string levelName) { return SceneManagement.SceneManager.IsRegistered(levelName); }
-        public static bool CanStreamedLevelBeLoaded(int levelIndex) { return SceneManagement.SceneManager.IsRegistered(levelIndex); }
 
-        internal static bool HasLogHandlers { get { return logMessageReceived != null || logMessageReceivedThreaded != null; } }
+        internal static bool HasLogHandlers { get { return logMessageReceived != null; } }
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
-            LogCallback threaded = logMessageReceivedThreaded;
-            if (threaded != null) threaded(condition, stackTrace, type);
             LogCallback cb = logMessageReceived;
             if (cb == null) return;
             // A handler that logs must not loop back into itself.
@@ -80,45 +65,23 @@ namespace UnityEngine
 
         [ThreadStatic] private static bool s_InLog;
 
-        // Quit asks the handlers, tells every behaviour, then raises quitting; the host stops on HostLoop.QuitRequested.
+        // Quit tells every behaviour, then raises quitting; the host stops on HostLoop.QuitRequested.
         public static void Quit() { Quit(0); }
 
         public static void Quit(int exitCode)
         {
             if (HostLoop.QuitRequested) return;
-            Func<bool> ask = wantsToQuit;
-            if (ask != null)
-            {
-                foreach (Func<bool> f in ask.GetInvocationList())
-                {
-                    if (!f()) return;
-                }
-            }
             HostLoop.QuitRequested = true;
             HostLoop.ExitCode = exitCode;
             HostLoop.Broadcast("OnApplicationQuit", null);
             quitting?.Invoke();
         }
 
-        internal static void RaiseFocus(bool focus)
-        {
-            isFocused = focus;
-            focusChanged?.Invoke(focus);
-        }
-
         internal static void ClearHandlers()
         {
             logMessageReceived = null;
-            logMessageReceivedThreaded = null;
             quitting = null;
-            wantsToQuit = null;
-            focusChanged = null;
         }
-    }
-
-    public enum SystemLanguage
-    {
-        English = 10
     }
 
     public static partial class Screen
@@ -126,15 +89,6 @@ namespace UnityEngine
         // The host sets the size; 1920x1080 unless it says otherwise.
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi { get; set; } = 96f;
-        public static bool fullScreen { get; set; }
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width;
-            Screen.height = height;
-            fullScreen = fullscreen;
-        }
     }
 
     public static partial class SystemInfo
@@ -147,7 +101,6 @@ namespace UnityEngine
         // No graphics device is present; the stand-in draws nothing.
         public static string graphicsDeviceName { get { return "Null Device"; } }
         public static int graphicsMemorySize { get { return 0; } }
-        public static string deviceUniqueIdentifier { get { return Environment.MachineName; } }
     }
 
     public static partial class QualitySettings

@@ -48,20 +48,6 @@ namespace UnityEngine
         public override void Reset() { m_Until = -1; }
     }
 
-    public sealed partial class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting { get { return !m_Predicate(); } }
-    }
-
-    public sealed partial class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting { get { return m_Predicate(); } }
-    }
-
     public sealed partial class Coroutine : YieldInstruction
     {
         internal MonoBehaviour m_Owner;
@@ -234,11 +220,6 @@ namespace UnityEngine
         internal static void CancelInvoke(MonoBehaviour owner, string method)
         {
             s_Invokes.RemoveAll(e => e.Owner == (object)owner && (method == null || e.Method == method));
-        }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-        {
-            return s_Invokes.Exists(e => e.Owner == (object)owner && (method == null || e.Method == method));
         }
 
         private static void RunInvokes()

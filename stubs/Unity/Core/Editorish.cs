@@ -12,9 +12,6 @@ namespace UnityEngine
         public static void DrawSphere(Vector3 center, float radius) { }
         public static void DrawWireSphere(Vector3 center, float radius) { }
         public static void DrawCube(Vector3 center, Vector3 size) { }
-        public static void DrawWireCube(Vector3 center, Vector3 size) { }
-        public static void DrawLine(Vector3 from, Vector3 to) { }
-        public static void DrawRay(Vector3 from, Vector3 direction) { }
     }
 
     // An object's identity, ordered as its instance id is.
@@ -43,8 +40,5 @@ namespace UnityEngine.Profiling
     {
         // The managed heap is what this player allocates.
         public static long GetTotalAllocatedMemoryLong() { return GC.GetTotalMemory(false); }
-        public static long GetTotalReservedMemoryLong() { return GC.GetGCMemoryInfo().HeapSizeBytes; }
-        public static long GetMonoUsedSizeLong() { return GC.GetTotalMemory(false); }
-        public static long GetMonoHeapSizeLong() { return GC.GetGCMemoryInfo().HeapSizeBytes; }
     }
 }

@@ -7,8 +7,6 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
-    public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
 
     [Serializable]
     public abstract partial class UnityEventBase
@@ -19,8 +17,6 @@ namespace UnityEngine.Events
         internal List<Delegate> Listeners { get { return m_Listeners ?? (m_Listeners = new List<Delegate>()); } }
 
         public void RemoveAllListeners() { Listeners.Clear(); }
-
-        public int GetPersistentEventCount() { return 0; }
 
         // Each listener runs even if an earlier one throws; the throw is logged, as Unity does.
         protected void InvokeAll(Action<Delegate> call)
@@ -37,7 +33,6 @@ namespace UnityEngine.Events
     public partial class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) { Listeners.Add(call); }
-        public void RemoveListener(UnityAction call) { Listeners.Remove(call); }
         public void Invoke() { InvokeAll(d => ((UnityAction)d)()); }
     }
 
@@ -45,7 +40,6 @@ namespace UnityEngine.Events
     public partial class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) { Listeners.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) { Listeners.Remove(call); }
         public void Invoke(T0 arg0) { InvokeAll(d => ((UnityAction<T0>)d)(arg0)); }
     }
 
@@ -53,15 +47,6 @@ namespace UnityEngine.Events
     public partial class UnityEvent<T0, T1> : UnityEventBase
     {
         public void AddListener(UnityAction<T0, T1> call) { Listeners.Add(call); }
-        public void RemoveListener(UnityAction<T0, T1> call) { Listeners.Remove(call); }
         public void Invoke(T0 arg0, T1 arg1) { InvokeAll(d => ((UnityAction<T0, T1>)d)(arg0, arg1)); }
-    }
-
-    [Serializable]
-    public partial class UnityEvent<T0, T1, T2> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1, T2> call) { Listeners.Add(call); }
-        public void RemoveListener(UnityAction<T0, T1, T2> call) { Listeners.Remove(call); }
-        public void Invoke(T0 arg0, T1 arg1, T2 arg2) { InvokeAll(d => ((UnityAction<T0, T1, T2>)d)(arg0, arg1, arg2)); }
     }
 }

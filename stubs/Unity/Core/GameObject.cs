@@ -68,8 +68,6 @@ namespace UnityEngine
         // The engine's own access, which works on destroyed objects too.
         internal Transform Tr { get { return (Transform)m_Components[0]; } }
 
-        public GameObject gameObject { get { return this; } }
-
         public int layer
         {
             get { return m_Layer; }
@@ -153,31 +151,6 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-            {
-                if (c.m_Destroyed) continue;
-                for (Type t = c.GetType(); t != null; t = t.BaseType)
-                {
-                    if (t.Name == type || t.FullName == type) return c;
-                }
-            }
-            return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             List<T> list = new List<T>();
@@ -192,16 +165,6 @@ namespace UnityEngine
             {
                 if (!c.m_Destroyed && c is T t) results.Add(t);
             }
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            List<Component> list = new List<Component>();
-            foreach (Component c in m_Components)
-            {
-                if (!c.m_Destroyed && type.IsInstanceOfType(c)) list.Add(c);
-            }
-            return list.ToArray();
         }
 
         // Depth-first over this object and its children; inactive ones only when asked.
@@ -232,39 +195,12 @@ namespace UnityEngine
             return list.Count > 0 ? list[0] : default(T);
         }
 
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            foreach (Component c in GetComponentsInChildren<Component>(includeInactive))
-            {
-                if (type.IsInstanceOfType(c)) return c;
-            }
-            return null;
-        }
-
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             List<T> list = new List<T>();
             Collect(includeInactive, list, false);
-            return list.ToArray();
-        }
-
-        public void GetComponentsInChildren<T>(List<T> results) { GetComponentsInChildren(false, results); }
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            Collect(includeInactive, results, false);
-        }
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            List<Component> list = new List<Component>();
-            foreach (Component c in GetComponentsInChildren<Component>(includeInactive))
-            {
-                if (type.IsInstanceOfType(c)) list.Add(c);
-            }
             return list.ToArray();
         }
 
@@ -285,31 +221,11 @@ namespace UnityEngine
             }
         }
 
-        public T GetComponentInParent<T>() { return GetComponentInParent<T>(false); }
-
         public T GetComponentInParent<T>(bool includeInactive)
         {
             List<T> list = new List<T>();
             CollectUp(includeInactive, list, true);
             return list.Count > 0 ? list[0] : default(T);
-        }
-
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
-        {
-            foreach (Component c in GetComponentsInParent<Component>(includeInactive))
-            {
-                if (type.IsInstanceOfType(c)) return c;
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInParent<T>() { return GetComponentsInParent<T>(false); }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            List<T> list = new List<T>();
-            CollectUp(includeInactive, list, false);
-            return list.ToArray();
         }
 
         public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
@@ -319,9 +235,6 @@ namespace UnityEngine
         }
 
         // ---- messages ----
-
-        public void SendMessage(string methodName) { SendMessage(methodName, null, SendMessageOptions.RequireReceiver); }
-        public void SendMessage(string methodName, object value) { SendMessage(methodName, value, SendMessageOptions.RequireReceiver); }
 
         public void SendMessage(string methodName, object value, SendMessageOptions options)
         {
@@ -335,15 +248,6 @@ namespace UnityEngine
                 }
             }
             if (!received && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
-            foreach (Transform child in transform.m_Children.ToArray())
-            {
-                if (child.m_GameObject.activeInHierarchy) child.m_GameObject.BroadcastMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
-            }
         }
 
         // ---- finding ----
@@ -375,8 +279,6 @@ namespace UnityEngine
             }
             return null;
         }
-
-        public static GameObject FindWithTag(string tag) { return FindGameObjectWithTag(tag); }
 
         public static GameObject FindGameObjectWithTag(string tag)
         {

@@ -17,7 +17,6 @@ namespace UnityEngine
         public static event Action AfterLateUpdate;
         public static event Action BeforeOnGUI;
         public static event Action AfterOnGUI;
-        public static event Action FrameEnd;
 
         // Set by Application.Quit; the host stops running frames.
         public static bool QuitRequested;
@@ -469,17 +468,6 @@ namespace UnityEngine
 
         // ---- the frame ----
 
-        public static void RunFrames(int n)
-        {
-            for (int i = 0; i < n && !QuitRequested; i++) Frame();
-        }
-
-        public static void RunSeconds(float s)
-        {
-            int n = Math.Max(1, (int)Math.Round(s * 60f));
-            RunFrames(n);
-        }
-
         public static void Frame(float dt = 1f / 60f)
         {
             EnsureContext();
@@ -546,7 +534,6 @@ namespace UnityEngine
             {
                 InFrame = false;
             }
-            Raise(FrameEnd);
         }
 
         private static bool Runs(Behaviour b)
@@ -585,18 +572,6 @@ namespace UnityEngine
                 MethodInfo m = FindMethod(b.GetType(), message, 1);
                 if (m != null) Call(m, b, arg);
             }
-        }
-
-        // The host tells the game that the window gained or lost focus.
-        public static void ApplicationFocus(bool focused)
-        {
-            Application.RaiseFocus(focused);
-            Broadcast("OnApplicationFocus", focused);
-        }
-
-        public static void ApplicationPause(bool paused)
-        {
-            Broadcast("OnApplicationPause", paused);
         }
 
         // ---- [RuntimeInitializeOnLoadMethod] ----

@@ -1,8 +1,6 @@
 // Stand-in for UnityEngine.Object (Unity engine): identity, the destroyed-is-null rule, Instantiate, Destroy and the Find family, written from src's calls.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -132,31 +130,6 @@ namespace UnityEngine
 
         // ---- Instantiate ----
 
-        public static Object Instantiate(Object original)
-        {
-            return Cloner.Clone(original, null, false, null, null);
-        }
-
-        public static Object Instantiate(Object original, Transform parent)
-        {
-            return Cloner.Clone(original, parent, false, null, null);
-        }
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-        {
-            return Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-        {
-            return Cloner.Clone(original, null, true, position, rotation);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        {
-            return Cloner.Clone(original, parent, true, position, rotation);
-        }
-
         public static T Instantiate<T>(T original) where T : Object
         {
             return (T)Cloner.Clone(original, null, false, null, null);
@@ -165,11 +138,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             return (T)Cloner.Clone(original, parent, false, null, null);
-        }
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-        {
-            return (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -219,7 +187,7 @@ namespace UnityEngine
             return result;
         }
 
-        // Non-scene objects made at run time (ScriptableObjects) so FindObjectsOfType can see them.
+        // Non-scene objects made at run time (ScriptableObjects) so FindObjectsByType can see them.
         [NonSerialized] internal static readonly List<Object> s_LiveOther = new List<Object>();
 
         private static T[] Typed<T>(List<Object> list) where T : Object
@@ -235,15 +203,11 @@ namespace UnityEngine
             return list;
         }
 
-        public static T FindObjectOfType<T>() where T : Object { return FindObjectOfType<T>(false); }
-
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object
         {
             List<Object> all = FindAll(typeof(T), includeInactive);
             return all.Count > 0 ? (T)all[0] : null;
         }
-
-        public static Object FindObjectOfType(Type type) { return FindObjectOfType(type, false); }
 
         public static Object FindObjectOfType(Type type, bool includeInactive)
         {
@@ -251,41 +215,17 @@ namespace UnityEngine
             return all.Count > 0 ? all[0] : null;
         }
 
-        public static T[] FindObjectsOfType<T>() where T : Object { return Typed<T>(FindAll(typeof(T), false)); }
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object { return Typed<T>(FindAll(typeof(T), includeInactive)); }
-        public static Object[] FindObjectsOfType(Type type) { return FindAll(type, false).ToArray(); }
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) { return FindAll(type, includeInactive).ToArray(); }
-
         public static T FindAnyObjectByType<T>() where T : Object { return FindObjectOfType<T>(false); }
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object { return FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include); }
         public static Object FindAnyObjectByType(Type type) { return FindObjectOfType(type, false); }
-        public static Object FindAnyObjectByType(Type type, FindObjectsInactive findObjectsInactive) { return FindObjectOfType(type, findObjectsInactive == FindObjectsInactive.Include); }
-
-        public static T FindFirstObjectByType<T>() where T : Object { return FindObjectOfType<T>(false); }
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object { return FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include); }
-        public static Object FindFirstObjectByType(Type type) { return FindObjectOfType(type, false); }
-        public static Object FindFirstObjectByType(Type type, FindObjectsInactive findObjectsInactive) { return FindObjectOfType(type, findObjectsInactive == FindObjectsInactive.Include); }
 
         public static T[] FindObjectsByType<T>() where T : Object { return Typed<T>(FindAll(typeof(T), false)); }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object { return Typed<T>(Sorted(FindAll(typeof(T), false), sortMode)); }
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object { return Typed<T>(FindAll(typeof(T), findObjectsInactive == FindObjectsInactive.Include)); }
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object { return Typed<T>(Sorted(FindAll(typeof(T), findObjectsInactive == FindObjectsInactive.Include), sortMode)); }
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) { return Sorted(FindAll(type, false), sortMode).ToArray(); }
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) { return Sorted(FindAll(type, findObjectsInactive == FindObjectsInactive.Include), sortMode).ToArray(); }
     }
 
     public partial class MissingReferenceException : Exception
     {
         public MissingReferenceException(string message) : base(message) { }
-    }
-
-    public partial class MissingComponentException : Exception
-    {
-        public MissingComponentException(string message) : base(message) { }
-    }
-
-    public partial class UnassignedReferenceException : Exception
-    {
-        public UnassignedReferenceException(string message) : base(message) { }
     }
 }

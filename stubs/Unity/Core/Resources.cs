@@ -38,7 +38,6 @@ namespace UnityEngine
         }
 
         public byte[] bytes { get { return (byte[])m_Bytes.Clone(); } }
-        public long dataSize { get { return m_Bytes.Length; } }
 
         public override string ToString() { return text; }
     }
@@ -92,8 +91,6 @@ namespace UnityEngine
         }
 
         public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
-
-        public static Object Load(string path) { return Load(path, typeof(Object)); }
 
         public static Object Load(string path, Type systemTypeInstance)
         {
@@ -180,7 +177,6 @@ namespace UnityEngine
         }
 
         public static ResourceRequest LoadAsync<T>(string path) where T : Object { return LoadAsync(path, typeof(T)); }
-        public static ResourceRequest LoadAsync(string path) { return LoadAsync(path, typeof(Object)); }
 
         public static ResourceRequest LoadAsync(string path, Type type)
         {
@@ -188,20 +184,6 @@ namespace UnityEngine
             r.m_Asset = Load(path, type);
             HostLoop.CompleteNextFrame(r);
             return r;
-        }
-
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            List<T> list = new List<T>();
-            string dir = Path.Combine(Root, path ?? "");
-            if (!Directory.Exists(dir)) return list.ToArray();
-            foreach (string f in Directory.GetFiles(dir))
-            {
-                if (f.EndsWith(".meta", StringComparison.OrdinalIgnoreCase)) continue;
-                string rel = Path.Combine(path ?? "", Path.GetFileNameWithoutExtension(f)).Replace('\\', '/');
-                if (Load(rel, typeof(T)) is T t && !list.Contains(t)) list.Add(t);
-            }
-            return list.ToArray();
         }
 
         // Built-in resources (the default font) exist in every player; they are made by name.
@@ -214,15 +196,6 @@ namespace UnityEngine
             o.m_Name = Path.GetFileNameWithoutExtension(path);
             s_Cache[("builtin:" + path, typeof(T))] = o;
             return o;
-        }
-
-        public static void UnloadAsset(Object assetToUnload) { }
-
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            AsyncOperation op = new AsyncOperation();
-            HostLoop.CompleteNextFrame(op);
-            return op;
         }
 
         // One placeholder per (type, name), so two references to the same asset meet the same object.

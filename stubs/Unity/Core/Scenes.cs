@@ -12,7 +12,6 @@ namespace UnityEngine
 
         public bool isDone { get { return m_IsDone; } }
         public float progress { get { return m_IsDone ? 1f : m_Progress; } internal set { m_Progress = value; } }
-        public int priority { get; set; }
         public bool allowSceneActivation { get; set; } = true;
 
         // Raised when the operation finishes; a handler added afterwards runs at once, as in Unity.
@@ -48,12 +47,6 @@ namespace UnityEngine.SceneManagement
         Additive = 1
     }
 
-    public enum UnloadSceneOptions
-    {
-        None = 0,
-        UnloadAllEmbeddedSceneObjects = 1
-    }
-
     public partial struct Scene : IEquatable<Scene>
     {
         internal readonly int m_Handle;
@@ -62,15 +55,10 @@ namespace UnityEngine.SceneManagement
 
         private SceneManager.SceneData Data { get { return SceneManager.DataOf(m_Handle); } }
 
-        public int handle { get { return m_Handle; } }
         public string name { get { return Data?.Name; } }
         public string path { get { return Data?.Path; } }
-        public int buildIndex { get { SceneManager.SceneData d = Data; return d != null ? d.BuildIndex : -1; } }
         public bool isLoaded { get { SceneManager.SceneData d = Data; return d != null && d.Loaded; } }
-        public bool isDirty { get { return false; } }
         public bool IsValid() { return Data != null; }
-
-        public int rootCount { get { return GetRootGameObjects().Length; } }
 
         public GameObject[] GetRootGameObjects()
         {
@@ -117,7 +105,6 @@ namespace UnityEngine.SceneManagement
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
 
         // Registered scenes survive HostLoop.Reset; loaded ones don't.
         private static readonly List<Entry> s_Registry = new List<Entry>();
@@ -173,7 +160,6 @@ namespace UnityEngine.SceneManagement
         }
 
         internal static bool IsRegistered(string nameOrPath) { return Lookup(nameOrPath) != null; }
-        internal static bool IsRegistered(int index) { return index >= 0 && index < s_Registry.Count; }
 
         private static Entry Lookup(string nameOrPath)
         {
@@ -221,22 +207,10 @@ namespace UnityEngine.SceneManagement
         // ---- queries ----
 
         public static int sceneCount { get { return s_Loaded.Count; } }
-        public static int loadedSceneCount { get { return s_Loaded.FindAll(d => d.Loaded).Count; } }
-        public static int sceneCountInBuildSettings { get { return s_Registry.Count; } }
 
         public static Scene GetActiveScene()
         {
             return new Scene(DataOf(s_Active) != null ? s_Active : 0);
-        }
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            SceneData d = DataOf(scene.m_Handle);
-            if (d == null || !d.Loaded || d.Handle == DontDestroyHandle) return false;
-            Scene old = GetActiveScene();
-            s_Active = d.Handle;
-            if (old != scene) activeSceneChanged?.Invoke(old, scene);
-            return true;
         }
 
         public static Scene GetSceneAt(int index)
@@ -263,29 +237,12 @@ namespace UnityEngine.SceneManagement
             return new Scene(0);
         }
 
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            foreach (SceneData d in s_Loaded)
-            {
-                if (d.BuildIndex == buildIndex) return new Scene(d.Handle);
-            }
-            return new Scene(0);
-        }
-
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
             if (go == null) throw new ArgumentException("gameObject is null");
             if (go.Tr.m_Parent != null) throw new ArgumentException("Gameobject is not a root in a scene");
             if (DataOf(scene.m_Handle) == null) throw new ArgumentException("Scene is invalid");
             go.m_Scene = scene.m_Handle;
-        }
-
-        public static Scene CreateScene(string sceneName)
-        {
-            SceneData d = NewScene(sceneName, "", -1);
-            d.Loaded = true;
-            s_Loaded.Add(d);
-            return new Scene(d.Handle);
         }
 
         // ---- loading ----
@@ -297,17 +254,8 @@ namespace UnityEngine.SceneManagement
             return e;
         }
 
-        private static Entry Resolve(int index)
-        {
-            if (IsRegistered(index)) return s_Registry[index];
-            Debug.LogError("Scene with build index: " + index + " couldn't be loaded because it has not been added to the build settings.");
-            return null;
-        }
-
         public static void LoadScene(string sceneName) { LoadScene(sceneName, LoadSceneMode.Single); }
-        public static void LoadScene(int sceneBuildIndex) { LoadScene(sceneBuildIndex, LoadSceneMode.Single); }
         public static void LoadScene(string sceneName, LoadSceneMode mode) { Load(Resolve(sceneName), mode); }
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) { Load(Resolve(sceneBuildIndex), mode); }
 
         // Inside a frame the load happens at the frame's end (Unity: next frame); from the host, at once.
         private static void Load(Entry e, LoadSceneMode mode)
@@ -318,9 +266,7 @@ namespace UnityEngine.SceneManagement
         }
 
         public static AsyncOperation LoadSceneAsync(string sceneName) { return LoadSceneAsync(sceneName, LoadSceneMode.Single); }
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) { return LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single); }
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) { return QueueAsync(Resolve(sceneName), mode); }
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) { return QueueAsync(Resolve(sceneBuildIndex), mode); }
 
         private static AsyncOperation QueueAsync(Entry e, LoadSceneMode mode)
         {
@@ -330,10 +276,7 @@ namespace UnityEngine.SceneManagement
             return op;
         }
 
-        public static AsyncOperation UnloadSceneAsync(string sceneName) { return QueueUnload(GetSceneByName(sceneName)); }
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) { return QueueUnload(GetSceneByBuildIndex(sceneBuildIndex)); }
         public static AsyncOperation UnloadSceneAsync(Scene scene) { return QueueUnload(scene); }
-        public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options) { return QueueUnload(scene); }
 
         private static AsyncOperation QueueUnload(Scene scene)
         {
@@ -393,7 +336,6 @@ namespace UnityEngine.SceneManagement
             }
             SceneData scene = NewScene(e.Name, e.Path, e.BuildIndex);
             s_Loaded.Add(scene);
-            Scene oldActive = GetActiveScene();
             bool activate = mode == LoadSceneMode.Single || DataOf(s_Active) == null;
             if (activate) s_Active = scene.Handle;
             int previous = s_Building;
@@ -414,7 +356,6 @@ namespace UnityEngine.SceneManagement
                 scene.Loaded = true;
                 HostLoop.EndDefer();
             }
-            if (activate && oldActive.m_Handle != scene.Handle) RaiseActiveChanged(oldActive, new Scene(scene.Handle));
             Action<Scene, LoadSceneMode> cb = sceneLoaded;
             if (cb != null)
             {
@@ -424,12 +365,6 @@ namespace UnityEngine.SceneManagement
                     catch (Exception ex) { Debug.LogException(ex); }
                 }
             }
-        }
-
-        private static void RaiseActiveChanged(Scene from, Scene to)
-        {
-            try { activeSceneChanged?.Invoke(from, to); }
-            catch (Exception ex) { Debug.LogException(ex); }
         }
 
         private static void UnloadNow(SceneData d)
@@ -461,7 +396,6 @@ namespace UnityEngine.SceneManagement
             s_Building = 0;
             sceneLoaded = null;
             sceneUnloaded = null;
-            activeSceneChanged = null;
         }
     }
 }

@@ -17,31 +17,15 @@ namespace UnityEngine
         // During FixedUpdate Unity reports the fixed step and the fixed clock.
         public static float deltaTime { get { return s_InFixed ? HostLoop.FixedDeltaTime : s_DeltaTime; } }
         public static float time { get { return s_InFixed ? s_FixedTime : s_Time; } }
-        public static double timeAsDouble { get { return s_InFixed ? s_FixedTime : s_TimeAsDouble; } }
         public static float unscaledDeltaTime { get { return s_UnscaledDeltaTime; } }
         public static float unscaledTime { get { return s_UnscaledTime; } }
-        public static float fixedTime { get { return s_FixedTime; } }
-        public static float fixedUnscaledDeltaTime { get { return HostLoop.FixedDeltaTime; } }
-        public static float smoothDeltaTime { get { return s_SmoothDelta; } }
-        public static float timeSinceLevelLoad { get { return s_Time - s_LevelLoadTime; } }
         public static int frameCount { get { return s_FrameCount; } }
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
-        public static bool inFixedTimeStep { get { return s_InFixed; } }
 
         public static float fixedDeltaTime
         {
             get { return HostLoop.FixedDeltaTime; }
             set { HostLoop.FixedDeltaTime = Math.Max(0.0001f, value); }
-        }
-
-        public static float timeScale
-        {
-            get { return s_TimeScale; }
-            set
-            {
-                if (value < 0f) throw new ArgumentException("Time.timeScale can't be negative");
-                s_TimeScale = value;
-            }
         }
 
         // Real time runs at least as fast as the frames the host runs, and never behind the wall clock,

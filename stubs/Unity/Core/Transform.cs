@@ -12,39 +12,30 @@ namespace UnityEngine
         [NonSerialized] internal Vector3 m_LocalPosition;
         [NonSerialized] internal Quaternion m_LocalRotation = Quaternion.identity;
         [NonSerialized] internal Vector3 m_LocalScale = Vector3.one;
-        [NonSerialized] private bool m_HasChanged = true;
 
         protected Transform() { }
 
         // RectTransform hears of re-parenting through this.
         internal virtual void ParentChanged() { }
 
-        private void Changed() { m_HasChanged = true; }
-
-        public bool hasChanged
-        {
-            get { return m_HasChanged; }
-            set { m_HasChanged = value; }
-        }
-
         // ---- local ----
 
         public Vector3 localPosition
         {
             get { return m_LocalPosition; }
-            set { m_LocalPosition = value; Changed(); }
+            set { m_LocalPosition = value; }
         }
 
         public Quaternion localRotation
         {
             get { return m_LocalRotation; }
-            set { m_LocalRotation = Quaternion.Normalize(value); Changed(); }
+            set { m_LocalRotation = Quaternion.Normalize(value); }
         }
 
         public Vector3 localScale
         {
             get { return m_LocalScale; }
-            set { m_LocalScale = value; Changed(); }
+            set { m_LocalScale = value; }
         }
 
         public Vector3 localEulerAngles
@@ -106,33 +97,10 @@ namespace UnityEngine
             }
         }
 
-        public Matrix4x4 worldToLocalMatrix
-        {
-            get { return localToWorldMatrix.inverse; }
-        }
-
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
             this.rotation = rotation;
             this.position = position;
-        }
-
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            this.localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation)
-        {
-            position = this.position;
-            rotation = this.rotation;
-        }
-
-        public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation)
-        {
-            localPosition = m_LocalPosition;
-            localRotation = m_LocalRotation;
         }
 
         // ---- conversions ----
@@ -148,20 +116,14 @@ namespace UnityEngine
             return m_Parent == null ? p : m_Parent.TransformPoint(p);
         }
 
-        public Vector3 TransformPoint(float x, float y, float z) { return TransformPoint(new Vector3(x, y, z)); }
-
         public Vector3 InverseTransformPoint(Vector3 position)
         {
             Vector3 p = m_Parent == null ? position : m_Parent.InverseTransformPoint(position);
             return Divide(Quaternion.Inverse(m_LocalRotation) * (p - m_LocalPosition), m_LocalScale);
         }
 
-        public Vector3 InverseTransformPoint(float x, float y, float z) { return InverseTransformPoint(new Vector3(x, y, z)); }
-
         public Vector3 TransformDirection(Vector3 direction) { return rotation * direction; }
-        public Vector3 TransformDirection(float x, float y, float z) { return TransformDirection(new Vector3(x, y, z)); }
         public Vector3 InverseTransformDirection(Vector3 direction) { return Quaternion.Inverse(rotation) * direction; }
-        public Vector3 InverseTransformDirection(float x, float y, float z) { return InverseTransformDirection(new Vector3(x, y, z)); }
 
         public Vector3 TransformVector(Vector3 vector)
         {
@@ -169,33 +131,18 @@ namespace UnityEngine
             return m_Parent == null ? v : m_Parent.TransformVector(v);
         }
 
-        public Vector3 TransformVector(float x, float y, float z) { return TransformVector(new Vector3(x, y, z)); }
-
         public Vector3 InverseTransformVector(Vector3 vector)
         {
             Vector3 v = m_Parent == null ? vector : m_Parent.InverseTransformVector(vector);
             return Divide(Quaternion.Inverse(m_LocalRotation) * v, m_LocalScale);
         }
 
-        public Vector3 InverseTransformVector(float x, float y, float z) { return InverseTransformVector(new Vector3(x, y, z)); }
-
         // ---- motion ----
-
-        public void Translate(Vector3 translation) { Translate(translation, Space.Self); }
 
         public void Translate(Vector3 translation, Space relativeTo)
         {
             if (relativeTo == Space.World) position += translation;
             else position += TransformDirection(translation);
-        }
-
-        public void Translate(float x, float y, float z) { Translate(new Vector3(x, y, z), Space.Self); }
-        public void Translate(float x, float y, float z, Space relativeTo) { Translate(new Vector3(x, y, z), relativeTo); }
-
-        public void Translate(Vector3 translation, Transform relativeTo)
-        {
-            if (relativeTo != null) position += relativeTo.TransformDirection(translation);
-            else position += translation;
         }
 
         public void Rotate(Vector3 eulers) { Rotate(eulers, Space.Self); }
@@ -208,8 +155,6 @@ namespace UnityEngine
         }
 
         public void Rotate(float xAngle, float yAngle, float zAngle) { Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self); }
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) { Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo); }
-        public void Rotate(Vector3 axis, float angle) { Rotate(axis, angle, Space.Self); }
 
         public void Rotate(Vector3 axis, float angle, Space relativeTo)
         {
@@ -217,15 +162,6 @@ namespace UnityEngine
             rotation = Quaternion.AngleAxis(angle, worldAxis) * rotation;
         }
 
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-
-        public void LookAt(Transform target) { LookAt(target.position, Vector3.up); }
-        public void LookAt(Transform target, Vector3 worldUp) { LookAt(target.position, worldUp); }
         public void LookAt(Vector3 worldPosition) { LookAt(worldPosition, Vector3.up); }
 
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
@@ -277,7 +213,6 @@ namespace UnityEngine
                 m_LocalPosition = p == null ? worldPos : p.InverseTransformPoint(worldPos);
                 m_LocalScale = p == null ? worldScale : Divide(worldScale, p.lossyScale);
             }
-            Changed();
             ParentChanged();
             HostLoop.HierarchyMoved(m_GameObject, wasActive);
         }
@@ -330,11 +265,6 @@ namespace UnityEngine
                 cur = next;
             }
             return cur;
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_Children.ToArray()) c.SetParent(null, true);
         }
 
         // Roots are ordered by their place in the live list, children by their parent's list.

@@ -40,43 +40,6 @@ namespace UnityEngine
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
         }
 
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-            => new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-            => new AnimationCurve(new Keyframe(timeStart, value, 0f, 0f), new Keyframe(timeEnd, value, 0f, 0f));
-
-        // A key at an existing time is refused (-1), as in Unity.
-        public int AddKey(Keyframe key)
-        {
-            int i = 0;
-            while (i < m_Keys.Count && m_Keys[i].time < key.time) i++;
-            if (i < m_Keys.Count && m_Keys[i].time == key.time) return -1;
-            m_Keys.Insert(i, key);
-            return i;
-        }
-
-        // The plain form smooths the new key's tangents from its neighbours.
-        public int AddKey(float time, float value)
-        {
-            int i = AddKey(new Keyframe(time, value));
-            if (i >= 0) SmoothTangent(i);
-            return i;
-        }
-
-        public void RemoveKey(int index) { m_Keys.RemoveAt(index); }
-
-        void SmoothTangent(int i)
-        {
-            if (m_Keys.Count < 2) return;
-            Keyframe k = m_Keys[i];
-            Keyframe prev = m_Keys[Math.Max(0, i - 1)], next = m_Keys[Math.Min(m_Keys.Count - 1, i + 1)];
-            float dt = next.time - prev.time;
-            float slope = dt == 0f ? 0f : (next.value - prev.value) / dt;
-            k.inTangent = k.outTangent = slope;
-            m_Keys[i] = k;
-        }
-
         // Cubic Hermite between neighbouring keys using their tangents; held flat beyond the ends.
         public float Evaluate(float time)
         {

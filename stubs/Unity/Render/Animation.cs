@@ -22,10 +22,8 @@ namespace UnityEngine
     public partial class AnimationClip : Motion
     {
         readonly Dictionary<string, AnimationCurve> curves = new Dictionary<string, AnimationCurve>();
-        public float frameRate = 60f;
         // The clip's loop setting, an import option in Unity.
         internal bool loopTime;
-        public bool legacy;
 
         public AnimationClip() { }
 
@@ -44,7 +42,6 @@ namespace UnityEngine
         }
 
         public bool isLooping => loopTime;
-        public bool empty => curves.Count == 0;
 
         public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
         {
@@ -52,11 +49,6 @@ namespace UnityEngine
             if (curve == null) curves.Remove(key);
             else curves[key] = curve;
         }
-
-        public void ClearCurves() => curves.Clear();
-
-        // Posing objects from curves is not modelled; sampling leaves the object as it is.
-        public void SampleAnimation(GameObject go, float time) { }
     }
 
     public partial class RuntimeAnimatorController : Object
@@ -79,46 +71,30 @@ namespace UnityEngine
     public partial class Avatar : Object
     {
         public bool isHuman;
-        public bool isValid = true;
 
         public Avatar() { }
     }
 
     public partial struct AnimatorStateInfo
     {
-        internal int full, shortHash, tag;
+        internal int full, shortHash;
         internal float time, len, spd, mult;
         internal bool looping;
 
-        public int fullPathHash => full;
-        public int shortNameHash => shortHash;
-        public int nameHash => full;
-        public int tagHash => tag;
         public float normalizedTime => time;
-        public float length => len;
-        public float speed => spd;
-        public float speedMultiplier => mult;
-        public bool loop => looping;
 
         public bool IsName(string name)
         {
             int h = Animator.StringToHash(name);
             return h == full || h == shortHash;
         }
-
-        public bool IsTag(string tag) => Animator.StringToHash(tag) == this.tag;
     }
 
     public partial struct AnimatorTransitionInfo
     {
         internal float time, dur;
-        internal int full;
 
         public float normalizedTime => time;
-        public float duration => dur;
-        public int fullPathHash => full;
-        public bool anyState => false;
-        public bool IsName(string name) => Animator.StringToHash(name) == full;
     }
 
     public partial struct AnimatorClipInfo
@@ -127,7 +103,6 @@ namespace UnityEngine
         internal float w;
 
         public AnimationClip clip => c;
-        public float weight => w;
     }
 
     public partial class Animator : Behaviour
@@ -152,7 +127,6 @@ namespace UnityEngine
         public float speed = 1f;
         public bool applyRootMotion;
         public bool fireEvents = true;
-        public bool keepAnimatorStateOnDisable;
         public AnimatorCullingMode cullingMode;
         public AnimatorUpdateMode updateMode;
 
@@ -174,8 +148,6 @@ namespace UnityEngine
         }
 
         public bool isHuman => avatar != null && avatar.isHuman;
-        public bool isInitialized => controller != null;
-        public bool hasBoundPlayables => controller != null;
         public int layerCount => controller != null ? layers.Count : 0;
 
         public static int StringToHash(string name)
@@ -190,7 +162,6 @@ namespace UnityEngine
             return (int)~crc;
         }
 
-        public string GetLayerName(int layerIndex) => layerIndex == 0 ? "Base Layer" : null;
         public int GetLayerIndex(string layerName) => controller != null && layerName == "Base Layer" ? 0 : -1;
         public float GetLayerWeight(int layerIndex) => Valid(layerIndex) ? (layerIndex == 0 ? 1f : layers[layerIndex].weight) : 0f;
 
@@ -202,24 +173,14 @@ namespace UnityEngine
         bool Valid(int layer) => layer >= 0 && layer < layers.Count;
 
         public void SetFloat(string name, float value) => floats[Hash(name)] = value;
-        public void SetFloat(int id, float value) => floats[id] = value;
         public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(name, value);
         public float GetFloat(string name) => floats.TryGetValue(Hash(name), out var v) ? v : 0f;
-        public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
-        public void SetInteger(string name, int value) => ints[Hash(name)] = value;
-        public void SetInteger(int id, int value) => ints[id] = value;
-        public int GetInteger(string name) => ints.TryGetValue(Hash(name), out var v) ? v : 0;
-        public int GetInteger(int id) => ints.TryGetValue(id, out var v) ? v : 0;
         public void SetBool(string name, bool value) => bools[Hash(name)] = value;
-        public void SetBool(int id, bool value) => bools[id] = value;
         public bool GetBool(string name) => bools.TryGetValue(Hash(name), out var v) && v;
-        public bool GetBool(int id) => bools.TryGetValue(id, out var v) && v;
 
         // A trigger is a bool that stays set until a transition would consume it or it is reset.
         public void SetTrigger(string name) => bools[Hash(name)] = true;
-        public void SetTrigger(int id) => bools[id] = true;
         public void ResetTrigger(string name) => bools[Hash(name)] = false;
-        public void ResetTrigger(int id) => bools[id] = false;
 
         int Hash(string name)
         {
@@ -286,24 +247,6 @@ namespace UnityEngine
             l.fading = false;
         }
 
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = float.NegativeInfinity)
-        {
-            int s = ShortOf(Hash(stateName));
-            Play(s, layer, float.IsNegativeInfinity(fixedTime) ? fixedTime : fixedTime / LengthOf(s));
-        }
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
-        {
-            int s = ShortOf(Hash(stateName));
-            CrossFadeInFixedTime(s, normalizedTransitionDuration * LengthOf(CurrentState(layer)), layer, (float.IsNegativeInfinity(normalizedTimeOffset) ? 0f : normalizedTimeOffset) * LengthOf(s));
-        }
-
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
-        {
-            int s = ShortOf(stateHashName);
-            CrossFadeInFixedTime(s, normalizedTransitionDuration * LengthOf(CurrentState(layer)), layer, (float.IsNegativeInfinity(normalizedTimeOffset) ? 0f : normalizedTimeOffset) * LengthOf(s));
-        }
-
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f, float normalizedTransitionTime = 0f)
             => CrossFadeInFixedTime(Hash(stateName), fixedTransitionDuration, layer, fixedTimeOffset, normalizedTransitionTime);
 
@@ -326,8 +269,6 @@ namespace UnityEngine
             l.fadeElapsed = normalizedTransitionTime * fixedTransitionDuration;
             l.fadeDuration = fixedTransitionDuration;
         }
-
-        int CurrentState(int layer) => layers[Valid(layer) ? layer : 0].state;
 
         AnimatorStateInfo Info(int state, float time)
         {

@@ -4,9 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
-
     public sealed partial class AudioClip : Object
     {
         float[] data = new float[0];
@@ -17,9 +14,6 @@ namespace UnityEngine
         public AudioClip() { }
 
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -44,14 +38,6 @@ namespace UnityEngine
             data = copy;
             return true;
         }
-
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            int start = offsetSamples * channels;
-            if (start < 0 || start > data.Length) return false;
-            Array.Copy(data, start, values, 0, Math.Min(values.Length, data.Length - start));
-            return true;
-        }
     }
 
     public sealed partial class AudioSource : Behaviour
@@ -63,15 +49,9 @@ namespace UnityEngine
         public bool mute;
         public bool playOnAwake = true;
         public float spatialBlend;
-        public float minDistance = 1f;
-        public float maxDistance = 500f;
-        public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
         public float dopplerLevel = 1f;
-        public float spread;
         public int priority = 128;
-        public float panStereo;
         public bool ignoreListenerPause;
-        public bool bypassEffects;
         float position;
         bool playing, paused;
         float delay;
@@ -85,18 +65,6 @@ namespace UnityEngine
         // Playing while the clip has time left at its pitch, or while a one-shot still sounds.
         public bool isPlaying => (playing && !paused) || oneShots.Count > 0;
 
-        public float time
-        {
-            get { return position; }
-            set { position = clip != null ? Mathf.Clamp(value, 0f, clip.length) : 0f; }
-        }
-
-        public int timeSamples
-        {
-            get { return clip != null ? (int)(position * clip.frequency) : 0; }
-            set { time = clip != null ? (float)value / clip.frequency : 0f; }
-        }
-
         public void Play()
         {
             if (clip == null) return;
@@ -105,20 +73,6 @@ namespace UnityEngine
             paused = false;
             delay = 0f;
         }
-
-        public void Play(ulong delaySamples)
-        {
-            Play();
-            if (clip != null) delay = (float)delaySamples / clip.frequency;
-        }
-
-        public void PlayDelayed(float seconds)
-        {
-            Play();
-            delay = Mathf.Max(0f, seconds);
-        }
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
@@ -133,30 +87,6 @@ namespace UnityEngine
             paused = false;
             position = 0f;
             oneShots.Clear();
-        }
-
-        public void Pause()
-        {
-            if (playing) paused = true;
-        }
-
-        public void UnPause()
-        {
-            paused = false;
-        }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f)
-        {
-            // Unity makes a temporary object that plays the clip and removes itself once it ends.
-            if (clip == null) return;
-            var go = new GameObject("One shot audio");
-            go.transform.position = position;
-            var s = go.AddComponent<AudioSource>();
-            s.clip = clip;
-            s.volume = volume;
-            s.spatialBlend = 1f;
-            s.Play();
-            Object.Destroy(go, clip.length);
         }
 
         // Called once a frame: the clip advances at its pitch; a non-looping clip stops at its end.

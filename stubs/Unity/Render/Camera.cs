@@ -46,9 +46,6 @@ namespace UnityEngine
             }
         }
 
-        public static Camera[] allCameras => SortedEnabled().ToArray();
-        public static int allCamerasCount => SortedEnabled().Count;
-
         // Enabled cameras in render order (depth ascending), as the pipeline would draw them.
         internal static List<Camera> SortedEnabled()
         {
@@ -77,9 +74,6 @@ namespace UnityEngine
             }
         }
 
-        public int pixelWidth => (int)pixelRect.width;
-        public int pixelHeight => (int)pixelRect.height;
-
         public float aspect
         {
             get
@@ -89,11 +83,6 @@ namespace UnityEngine
                 return r.height > 0f ? r.width / r.height : 1f;
             }
             set { aspectSet = value; }
-        }
-
-        public void ResetAspect()
-        {
-            aspectSet = -1f;
         }
 
         // Takes every camera setting of the other camera, its transform placement included, as Unity's CopyFrom does.
@@ -117,14 +106,6 @@ namespace UnityEngine
             aspectSet = other.aspectSet;
             transform.position = other.transform.position;
             transform.rotation = other.transform.rotation;
-        }
-
-        public void Render()
-        {
-            // Nothing is drawn; the pipeline's events still run for this camera as for a real render.
-            var ctx = new UnityEngine.Rendering.ScriptableRenderContext();
-            UnityEngine.Rendering.RenderPipelineManager.RaiseBegin(ctx, this);
-            UnityEngine.Rendering.RenderPipelineManager.RaiseEnd(ctx, this);
         }
 
         // Half extents of the view at distance 1 (perspective) or absolute (orthographic).
@@ -160,22 +141,6 @@ namespace UnityEngine
         {
             var r = pixelRect;
             return new Vector3((position.x - r.x) / r.width, (position.y - r.y) / r.height, position.z);
-        }
-
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            float hh = HalfHeight;
-            float hw = hh * aspect;
-            float nx = position.x * 2f - 1f, ny = position.y * 2f - 1f;
-            Vector3 local = orthographic
-                ? new Vector3(nx * hw, ny * hh, position.z)
-                : new Vector3(nx * hw * position.z, ny * hh * position.z, position.z);
-            return transform.position + transform.rotation * local;
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-        {
-            return ViewportToWorldPoint(ScreenToViewportPoint(position));
         }
 
         public Ray ViewportPointToRay(Vector3 position)

@@ -19,8 +19,6 @@ namespace Unity.Cinemachine
         public Vector3 DefaultVelocity = Vector3.down;
 
         public void GenerateImpulse() => GenerateImpulseWithVelocity(DefaultVelocity);
-        public void GenerateImpulse(float force) => GenerateImpulseWithVelocity(DefaultVelocity * force);
-        public void GenerateImpulse(Vector3 velocity) => GenerateImpulseWithVelocity(velocity);
 
         public void GenerateImpulseWithVelocity(Vector3 velocity)
         {

@@ -53,15 +53,12 @@ namespace UnityEngine
         }
 
         public T LoadAsset<T>(string name) where T : Object => null;
-        public Object LoadAsset(string name, Type type) => null;
 
         public void Unload(bool unloadAllLoadedObjects)
         {
             loaded.Remove(this);
             Object.Destroy(this);
         }
-
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => loaded.ToArray();
     }
 }
 
@@ -105,15 +102,8 @@ namespace UnityEngine.Rendering
         readonly List<string> commands = new List<string>();
         public string name = "";
 
-        public int sizeInBytes => commands.Count * 16;
-
         public void SetShadowSamplingMode(RenderTargetIdentifier shadowmap, ShadowSamplingMode mode) => commands.Add("SetShadowSamplingMode " + mode);
         public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) => commands.Add("SetGlobalTexture " + nameID);
-        public void SetGlobalTexture(string name, RenderTargetIdentifier value) => commands.Add("SetGlobalTexture " + name);
-        public void SetGlobalFloat(int nameID, float value) => commands.Add("SetGlobalFloat " + nameID);
-        public void SetGlobalVector(int nameID, Vector4 value) => commands.Add("SetGlobalVector " + nameID);
-        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest) => commands.Add("Blit");
-        public void Clear() => commands.Clear();
         public void Release() => commands.Clear();
         public void Dispose() => Release();
     }

@@ -17,16 +17,12 @@ namespace UnityEngine
         public Color color = Color.white;
         public float intensity = 1f;
         public float range = 10f;
-        public float spotAngle = 30f;
-        public float innerSpotAngle = 21.8f;
         public LightShadows shadows = LightShadows.None;
         public float shadowStrength = 1f;
         public float shadowBias = 0.05f;
         public float shadowNormalBias = 0.4f;
         public LightRenderMode renderMode;
         public int cullingMask = -1;
-        public float bounceIntensity = 1f;
-        public Texture cookie;
         readonly Dictionary<LightEvent, List<CommandBuffer>> buffers = new Dictionary<LightEvent, List<CommandBuffer>>();
 
         public Light()
@@ -57,10 +53,7 @@ namespace UnityEngine
         public Texture bakedTexture;
         public Texture customBakedTexture;
         public RenderTexture realtimeTexture;
-        public Vector3 size = new Vector3(10f, 10f, 10f);
-        public Vector3 center;
         public float intensity = 1f;
-        public int importance = 1;
     }
 
     public partial class Skybox : Behaviour
@@ -84,13 +77,6 @@ namespace UnityEngine
         public static float reflectionIntensity = 1f;
         public static Material skybox;
         static Light sunSet;
-
-        // Flat ambient is the sky colour, as in Unity.
-        public static Color ambientLight
-        {
-            get { return ambientSkyColor; }
-            set { ambientSkyColor = value; }
-        }
 
         // With no sun assigned, Unity takes the brightest directional light.
         public static Light sun

@@ -36,8 +36,6 @@ namespace UnityEngine
         internal bool Has(int id) =>
             floats.ContainsKey(id) || vectors.ContainsKey(id) || textures.ContainsKey(id) || arrays.ContainsKey(id) || matrices.ContainsKey(id);
 
-        internal bool IsEmpty => floats.Count == 0 && vectors.Count == 0 && textures.Count == 0 && arrays.Count == 0 && matrices.Count == 0;
-
         internal static Vector4 ToVector(Color c) => new Vector4(c.r, c.g, c.b, c.a);
         internal static Color ToColor(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
     }
@@ -83,24 +81,11 @@ namespace UnityEngine
         }
 
         public static void SetGlobalFloat(string name, float value) => globals.floats[PropertyToID(name)] = value;
-        public static void SetGlobalFloat(int nameID, float value) => globals.floats[nameID] = value;
-        public static float GetGlobalFloat(string name) => globals.floats.TryGetValue(PropertyToID(name), out var v) ? v : 0f;
-        public static float GetGlobalFloat(int nameID) => globals.floats.TryGetValue(nameID, out var v) ? v : 0f;
-        public static void SetGlobalInt(string name, int value) => SetGlobalFloat(name, value);
         public static void SetGlobalVector(string name, Vector4 value) => globals.vectors[PropertyToID(name)] = value;
-        public static void SetGlobalVector(int nameID, Vector4 value) => globals.vectors[nameID] = value;
-        public static Vector4 GetGlobalVector(string name) => globals.vectors.TryGetValue(PropertyToID(name), out var v) ? v : default;
-        public static Vector4 GetGlobalVector(int nameID) => globals.vectors.TryGetValue(nameID, out var v) ? v : default;
         public static void SetGlobalColor(string name, Color value) => globals.vectors[PropertyToID(name)] = PropertyStore.ToVector(value);
-        public static void SetGlobalColor(int nameID, Color value) => globals.vectors[nameID] = PropertyStore.ToVector(value);
-        public static Color GetGlobalColor(string name) => PropertyStore.ToColor(GetGlobalVector(name));
         public static void SetGlobalTexture(string name, Texture value) => globals.textures[PropertyToID(name)] = value;
         public static void SetGlobalTexture(int nameID, Texture value) => globals.textures[nameID] = value;
         public static Texture GetGlobalTexture(string name) => globals.textures.TryGetValue(PropertyToID(name), out var v) ? v : null;
-        public static Texture GetGlobalTexture(int nameID) => globals.textures.TryGetValue(nameID, out var v) ? v : null;
-        public static void EnableKeyword(string keyword) => globals.keywords.Add(keyword);
-        public static void DisableKeyword(string keyword) => globals.keywords.Remove(keyword);
-        public static bool IsKeywordEnabled(string keyword) => globals.keywords.Contains(keyword);
     }
 
     public partial class Material : Object
@@ -179,12 +164,6 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) { Store.floats[nameID] = value; Declare(nameID); }
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => Store.floats.TryGetValue(nameID, out var v) ? v : 0f;
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
-        public void SetInteger(string name, int value) => SetFloat(name, value);
-        public int GetInteger(string name) => (int)GetFloat(name);
 
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) { Store.vectors[nameID] = value; Declare(nameID); }
@@ -193,7 +172,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => SetVector(name, PropertyStore.ToVector(value));
         public void SetColor(int nameID, Color value) => SetVector(nameID, PropertyStore.ToVector(value));
         public Color GetColor(string name) => PropertyStore.ToColor(GetVector(name));
-        public Color GetColor(int nameID) => PropertyStore.ToColor(GetVector(nameID));
 
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) { Store.textures[nameID] = value; Declare(nameID); }
@@ -202,64 +180,27 @@ namespace UnityEngine
 
         public void SetVectorArray(string name, Vector4[] values) => SetVectorArray(Shader.PropertyToID(name), values);
         public void SetVectorArray(int nameID, Vector4[] values) { Store.arrays[nameID] = (Vector4[])values.Clone(); Declare(nameID); }
-        public void SetVectorArray(string name, List<Vector4> values) => SetVectorArray(name, values.ToArray());
-        public Vector4[] GetVectorArray(string name) => Store.arrays.TryGetValue(Shader.PropertyToID(name), out var v) ? (Vector4[])v.Clone() : null;
-
-        public void SetMatrix(string name, Matrix4x4 value) => SetMatrix(Shader.PropertyToID(name), value);
-        public void SetMatrix(int nameID, Matrix4x4 value) { Store.matrices[nameID] = value; Declare(nameID); }
 
         public void EnableKeyword(string keyword) => Store.keywords.Add(keyword);
         public void DisableKeyword(string keyword) => Store.keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => Store.keywords.Contains(keyword);
 
-        public string[] shaderKeywords
-        {
-            get { return new List<string>(Store.keywords).ToArray(); }
-            set
-            {
-                Store.keywords.Clear();
-                if (value != null) foreach (var k in value) Store.keywords.Add(k);
-            }
-        }
-
         public void SetOverrideTag(string tag, string val) => Store.tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => Store.tags.TryGetValue(tag, out var v) ? v : defaultValue;
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            store = mat.Store.Copy(this);
-        }
     }
 
     public sealed partial class MaterialPropertyBlock
     {
         internal PropertyStore store = new PropertyStore(null);
 
-        public bool isEmpty => store.IsEmpty;
-
-        public void Clear() => store = new PropertyStore(null);
-
         public void SetFloat(string name, float value) => store.floats[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int nameID, float value) => store.floats[nameID] = value;
-        public float GetFloat(string name) => store.floats.TryGetValue(Shader.PropertyToID(name), out var v) ? v : 0f;
-        public float GetFloat(int nameID) => store.floats.TryGetValue(nameID, out var v) ? v : 0f;
-        public void SetInt(string name, int value) => SetFloat(name, value);
         public void SetVector(string name, Vector4 value) => store.vectors[Shader.PropertyToID(name)] = value;
         public void SetVector(int nameID, Vector4 value) => store.vectors[nameID] = value;
         public Vector4 GetVector(string name) => store.vectors.TryGetValue(Shader.PropertyToID(name), out var v) ? v : default;
-        public Vector4 GetVector(int nameID) => store.vectors.TryGetValue(nameID, out var v) ? v : default;
         public void SetColor(string name, Color value) => SetVector(name, PropertyStore.ToVector(value));
         public void SetColor(int nameID, Color value) => SetVector(nameID, PropertyStore.ToVector(value));
         public Color GetColor(string name) => PropertyStore.ToColor(GetVector(name));
-        public Color GetColor(int nameID) => PropertyStore.ToColor(GetVector(nameID));
         public void SetTexture(string name, Texture value) => store.textures[Shader.PropertyToID(name)] = value;
-        public void SetTexture(int nameID, Texture value) => store.textures[nameID] = value;
         public Texture GetTexture(string name) => store.textures.TryGetValue(Shader.PropertyToID(name), out var v) ? v : null;
-        public Texture GetTexture(int nameID) => store.textures.TryGetValue(nameID, out var v) ? v : null;
-        public void SetVectorArray(string name, Vector4[] values) => store.arrays[Shader.PropertyToID(name)] = (Vector4[])values.Clone();
-        public void SetVectorArray(int nameID, Vector4[] values) => store.arrays[nameID] = (Vector4[])values.Clone();
-        public void SetMatrix(string name, Matrix4x4 value) => store.matrices[Shader.PropertyToID(name)] = value;
-        public bool HasProperty(string name) => store.Has(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => store.Has(nameID);
     }
 }

@@ -12,7 +12,6 @@ namespace UnityEngine
         // Arrays are never changed in place, only replaced, so a field-by-field copy of a mesh can share them safely.
         Vector3[] verts = new Vector3[0];
         Vector3[] norms = new Vector3[0];
-        Vector4[] tans = new Vector4[0];
         Color[] cols = new Color[0];
         Vector2[][] uvs = new Vector2[8][];
         int[][] subMeshes = { new int[0] };
@@ -26,8 +25,6 @@ namespace UnityEngine
             name = "";
         }
 
-        public bool isReadable => true;
-        public int vertexCount => verts.Length;
         public Bounds bounds { get { return box; } set { box = value; } }
 
         public Vector3[] vertices
@@ -42,28 +39,9 @@ namespace UnityEngine
         }
 
         public Vector3[] normals { get { return (Vector3[])norms.Clone(); } set { norms = Sized(value); } }
-        public Vector4[] tangents { get { return (Vector4[])tans.Clone(); } set { tans = Sized(value); } }
         public Color[] colors { get { return (Color[])cols.Clone(); } set { cols = Sized(value); } }
         public Vector2[] uv { get { return GetUV(0); } set { SetChannel(0, Sized(value)); } }
-        public Vector2[] uv2 { get { return GetUV(1); } set { SetChannel(1, Sized(value)); } }
         public Matrix4x4[] bindposes { get { return (Matrix4x4[])poses.Clone(); } set { poses = value != null ? (Matrix4x4[])value.Clone() : new Matrix4x4[0]; } }
-
-        public Color32[] colors32
-        {
-            get
-            {
-                var r = new Color32[cols.Length];
-                for (int i = 0; i < r.Length; i++) r[i] = cols[i];
-                return r;
-            }
-            set
-            {
-                if (value == null) { cols = new Color[0]; return; }
-                var c = new Color[value.Length];
-                for (int i = 0; i < c.Length; i++) c[i] = value[i];
-                cols = Sized(c);
-            }
-        }
 
         // Per-vertex channels must match the vertex count (Unity logs and ignores a mismatch).
         T[] Sized<T>(T[] value)
@@ -82,16 +60,6 @@ namespace UnityEngine
             var u = (Vector2[][])uvs.Clone();
             u[channel] = data;
             uvs = u;
-        }
-
-        // A copy with its own identity; the arrays can be shared because they are only ever replaced.
-        internal Mesh Duplicate()
-        {
-            return new Mesh
-            {
-                name = name, verts = verts, norms = norms, tans = tans, cols = cols, uvs = uvs, subMeshes = subMeshes,
-                topologies = topologies, poses = poses, box = box, indexFormat = indexFormat,
-            };
         }
 
         Vector2[] GetUV(int channel) => uvs[channel] != null ? (Vector2[])uvs[channel].Clone() : new Vector2[0];
@@ -147,11 +115,8 @@ namespace UnityEngine
             return (int[])indices.Clone();
         }
 
-        public int[] GetTriangles(int submesh) => (int[])subMeshes[submesh].Clone();
         public int[] GetIndices(int submesh) => (int[])subMeshes[submesh].Clone();
         public MeshTopology GetTopology(int submesh) => topologies[submesh];
-
-        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
         {
@@ -159,7 +124,6 @@ namespace UnityEngine
         }
 
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true);
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true)
         {
@@ -174,21 +138,9 @@ namespace UnityEngine
         }
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
-        public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();
         public void SetUVs(int channel, List<Vector2> uvList) => SetChannel(channel, Sized(uvList.ToArray()));
-        public void SetUVs(int channel, Vector2[] uvArray) => SetChannel(channel, Sized(uvArray));
-
-        public void GetVertices(List<Vector3> list) { list.Clear(); list.AddRange(verts); }
-        public void GetNormals(List<Vector3> list) { list.Clear(); list.AddRange(norms); }
-        public void GetUVs(int channel, List<Vector2> list) { list.Clear(); if (uvs[channel] != null) list.AddRange(uvs[channel]); }
-        public void GetColors(List<Color> list) { list.Clear(); list.AddRange(cols); }
-        public void GetTriangles(List<int> list, int submesh) { list.Clear(); list.AddRange(subMeshes[submesh]); }
 
         public void Clear() => Clear(true);
 
@@ -196,7 +148,6 @@ namespace UnityEngine
         {
             verts = new Vector3[0];
             norms = new Vector3[0];
-            tans = new Vector4[0];
             cols = new Color[0];
             uvs = new Vector2[8][];
             subMeshes = new[] { new int[0] };
@@ -242,34 +193,10 @@ namespace UnityEngine
         }
 
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
     }
 
     public sealed partial class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        bool instanced;
-
-        // Reading mesh gives this filter its own copy of the shared mesh, as in Unity.
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh != null && !instanced)
-                {
-                    var copy = sharedMesh.Duplicate();
-                    copy.name = sharedMesh.name + " Instance";
-                    sharedMesh = copy;
-                    instanced = true;
-                }
-                return sharedMesh;
-            }
-            set
-            {
-                sharedMesh = value;
-                instanced = value != null;
-            }
-        }
     }
 }

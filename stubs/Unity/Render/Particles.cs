@@ -14,11 +14,9 @@ namespace UnityEngine
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
     public enum ParticleSystemSortMode { None = 0, Distance = 1, OldestInFront = 2, YoungestInFront = 3, Depth = 4 }
-    public enum ParticleSystemRenderSpace { View = 0, World = 1, Local = 2, Facing = 3, Velocity = 4 }
     public enum ParticleSystemNoiseQuality { Low = 0, Medium = 1, High = 2 }
     public enum ParticleSystemCollisionType { Planes = 0, World = 1 }
     public enum ParticleSystemCollisionMode { Collision3D = 0, Collision2D = 1 }
-    public enum ParticleSystemAnimationType { WholeSheet = 0, SingleRow = 1 }
     public enum ParticleSystemAnimationMode { Grid = 0, Sprites = 1 }
     public enum ParticleSystemCollisionQuality { High = 0, Medium = 1, Low = 2 }
 
@@ -59,25 +57,10 @@ namespace UnityEngine
                 curveMax = curve;
             }
 
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max)
-            {
-                mode = ParticleSystemCurveMode.TwoCurves;
-                constantMin = constantMax = 0f;
-                curveMultiplier = multiplier;
-                curveMin = min;
-                curveMax = max;
-            }
-
             public float constant
             {
                 get { return constantMax; }
                 set { constantMax = value; }
-            }
-
-            public AnimationCurve curve
-            {
-                get { return curveMax; }
-                set { curveMax = value; }
             }
 
             // t is the position along the particle's life or the system's duration; lerp picks between min and max.
@@ -130,14 +113,6 @@ namespace UnityEngine
                 gradientMin = gradientMax = null;
             }
 
-            public MinMaxGradient(Color min, Color max)
-            {
-                mode = ParticleSystemGradientMode.TwoColors;
-                colorMin = min;
-                colorMax = max;
-                gradientMin = gradientMax = null;
-            }
-
             public MinMaxGradient(Gradient gradient)
             {
                 mode = ParticleSystemGradientMode.Gradient;
@@ -146,24 +121,10 @@ namespace UnityEngine
                 gradientMax = gradient;
             }
 
-            public MinMaxGradient(Gradient min, Gradient max)
-            {
-                mode = ParticleSystemGradientMode.TwoGradients;
-                colorMin = colorMax = default;
-                gradientMin = min;
-                gradientMax = max;
-            }
-
             public Color color
             {
                 get { return colorMax; }
                 set { colorMax = value; }
-            }
-
-            public Gradient gradient
-            {
-                get { return gradientMax; }
-                set { gradientMax = value; }
             }
 
             public Color Evaluate(float time, float lerpFactor = 1f)
@@ -192,9 +153,6 @@ namespace UnityEngine
             public float repeatInterval;
             public float probability;
 
-            public Burst(float time, short count) : this(time, new MinMaxCurve(count)) { }
-            public Burst(float time, short minCount, short maxCount) : this(time, new MinMaxCurve(minCount, maxCount)) { }
-
             public Burst(float time, MinMaxCurve count)
             {
                 this.time = time;
@@ -203,22 +161,12 @@ namespace UnityEngine
                 repeatInterval = 0.01f;
                 probability = 1f;
             }
-
-            public Burst(float time, MinMaxCurve count, int cycleCount, float repeatInterval) : this(time, count)
-            {
-                this.cycleCount = cycleCount;
-                this.repeatInterval = repeatInterval;
-            }
-
-            public short minCount { get { return (short)count.constantMin; } set { count.constantMin = value; } }
-            public short maxCount { get { return (short)count.constantMax; } set { count.constantMax = value; } }
         }
 
         public partial struct Particle
         {
             public Vector3 position;
             public Vector3 velocity;
-            public Vector3 angularVelocity3D;
             public Vector3 rotation3D;
             public Vector3 startSize3D;
             public Color32 startColor;
@@ -237,14 +185,6 @@ namespace UnityEngine
                 get { return rotation3D.z; }
                 set { rotation3D = new Vector3(0f, 0f, value); }
             }
-
-            public float angularVelocity
-            {
-                get { return angularVelocity3D.z; }
-                set { angularVelocity3D = new Vector3(0f, 0f, value); }
-            }
-
-            public Vector3 totalVelocity => velocity;
         }
 
         public partial struct EmitParams
@@ -260,18 +200,16 @@ namespace UnityEngine
             public float startLifetime { get { return life; } set { life = value; hasLifetime = true; } }
             public Color32 startColor { get { return col; } set { col = value; hasColor = true; } }
             public float rotation { get { return rot; } set { rot = value; hasRotation = true; } }
-            public bool applyShapeToPosition { get; set; }
         }
 
         // Module data lives in value-typed fields of the system, so a field-by-field copy of the component is a real copy.
         internal struct MainData
         {
             internal float duration;
-            internal bool loop, prewarm, playOnAwake, startSize3D, startRotation3D, useUnscaledTime;
-            internal MinMaxCurve startDelay, startLifetime, startSpeed, startSizeX, startSizeY, startSizeZ, startRotationX, startRotationY, startRotationZ, gravityModifier;
+            internal bool loop, playOnAwake, startSize3D, startRotation3D, useUnscaledTime;
+            internal MinMaxCurve startDelay, startLifetime, startSpeed, startSizeX, startSizeY, startSizeZ, startRotationZ, gravityModifier;
             internal MinMaxGradient startColor;
             internal ParticleSystemSimulationSpace simulationSpace;
-            internal Transform customSimulationSpace;
             internal float simulationSpeed;
             internal ParticleSystemScalingMode scalingMode;
             internal int maxParticles;
@@ -290,16 +228,13 @@ namespace UnityEngine
         {
             internal bool enabled;
             internal ParticleSystemShapeType shapeType;
-            internal float radius, radiusThickness, angle, arc, length, randomDirectionAmount;
+            internal float radius, radiusThickness, angle, arc, length;
             internal Vector3 position, rotation, scale;
-            internal bool alignToDirection;
-            internal Mesh mesh;
-            internal MeshRenderer meshRenderer;
         }
 
         internal struct AxesData
         {
-            internal bool enabled, separateAxes;
+            internal bool enabled;
             internal MinMaxCurve x, y, z;
             internal ParticleSystemSimulationSpace space;
             internal MinMaxCurve speedModifier;
@@ -307,7 +242,7 @@ namespace UnityEngine
 
         internal struct NoiseData
         {
-            internal bool enabled, damping, separateAxes;
+            internal bool enabled, damping;
             internal MinMaxCurve strength, scrollSpeed;
             internal float frequency;
             internal int octaveCount;
@@ -317,9 +252,8 @@ namespace UnityEngine
         internal struct SheetData
         {
             internal bool enabled;
-            internal int numTilesX, numTilesY, cycleCount, rowIndex;
+            internal int numTilesX, numTilesY, cycleCount;
             internal MinMaxCurve frameOverTime, startFrame;
-            internal ParticleSystemAnimationType animation;
             internal ParticleSystemAnimationMode mode;
         }
 
@@ -343,7 +277,7 @@ namespace UnityEngine
             internal Particle[] items;
             internal int count;
             internal float time, emitCarry;
-            internal bool playing, emitting, paused, awakePending, wasAlive;
+            internal bool playing, emitting, paused, awakePending;
             internal int burstFired;
         }
 
@@ -356,7 +290,7 @@ namespace UnityEngine
         internal NoiseData noiseData;
         internal SheetData sheetData;
         internal CollisionData collisionData;
-        internal bool lightsEnabled, trailsEnabled;
+        internal bool lightsEnabled;
         Sim sim;
         readonly System.Random rng = new System.Random();
 
@@ -389,25 +323,13 @@ namespace UnityEngine
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
         public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(this);
-        public ForceOverLifetimeModule forceOverLifetime => new ForceOverLifetimeModule(this);
         public NoiseModule noise => new NoiseModule(this);
         public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule(this);
         public CollisionModule collision => new CollisionModule(this);
         public LightsModule lights => new LightsModule(this);
-        public TrailModule trails => new TrailModule(this);
 
         public bool isPlaying => sim.playing && !sim.paused;
-        public bool isEmitting => sim.playing && sim.emitting && !sim.paused;
-        public bool isStopped => !sim.playing && sim.count == 0;
-        public bool isPaused => sim.paused;
         public int particleCount => sim.count;
-        public float totalTime => sim.time;
-
-        public float time
-        {
-            get { return sim.time; }
-            set { sim.time = Mathf.Max(0f, value); }
-        }
 
         List<ParticleSystem> Family(bool withChildren)
         {
@@ -442,9 +364,6 @@ namespace UnityEngine
             sim.emitting = true;
         }
 
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
-
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var p in Family(withChildren))
@@ -461,24 +380,10 @@ namespace UnityEngine
             }
         }
 
-        public void Pause() => Pause(true);
-
-        public void Pause(bool withChildren)
-        {
-            foreach (var p in Family(withChildren))
-            {
-                if (p.sim.playing) p.sim.paused = true;
-            }
-        }
-
-        public void Clear() => Clear(true);
-
         public void Clear(bool withChildren)
         {
             foreach (var p in Family(withChildren)) p.sim.count = 0;
         }
-
-        public bool IsAlive() => IsAlive(true);
 
         public bool IsAlive(bool withChildren)
         {
@@ -487,23 +392,6 @@ namespace UnityEngine
                 if (p.sim.count > 0 || (p.sim.playing && p.sim.emitting && (p.mainData.loop || p.sim.time < p.mainData.duration))) return true;
             }
             return false;
-        }
-
-        public void Simulate(float t, bool withChildren = true, bool restart = true, bool fixedTimeStep = true)
-        {
-            foreach (var p in Family(withChildren))
-            {
-                if (restart)
-                {
-                    p.sim.count = 0;
-                    p.sim.time = 0f;
-                    p.sim.burstFired = 0;
-                }
-                p.sim.playing = true;
-                p.sim.emitting = true;
-                p.Step(t);
-                p.sim.paused = true;
-            }
         }
 
         public void Emit(int count)
@@ -524,8 +412,6 @@ namespace UnityEngine
             Array.Copy(sim.items, offset, particles, 0, n);
             return n;
         }
-
-        public void SetParticles(Particle[] particles) => SetParticles(particles, particles.Length, 0);
 
         public void SetParticles(Particle[] particles, int size, int offset = 0)
         {
@@ -703,9 +589,7 @@ namespace UnityEngine
 
             public float duration { get { return ps.mainData.duration; } set { ps.mainData.duration = Mathf.Max(0.05f, value); } }
             public bool loop { get { return ps.mainData.loop; } set { ps.mainData.loop = value; } }
-            public bool prewarm { get { return ps.mainData.prewarm; } set { ps.mainData.prewarm = value; } }
             public bool playOnAwake { get { return ps.mainData.playOnAwake; } set { ps.mainData.playOnAwake = value; } }
-            public MinMaxCurve startDelay { get { return ps.mainData.startDelay; } set { ps.mainData.startDelay = value; } }
             public float startDelayMultiplier { get { return ps.mainData.startDelay.Multiplier; } set { ps.mainData.startDelay = ps.mainData.startDelay.WithMultiplier(value); } }
             public MinMaxCurve startLifetime { get { return ps.mainData.startLifetime; } set { ps.mainData.startLifetime = value; } }
             public float startLifetimeMultiplier { get { return ps.mainData.startLifetime.Multiplier; } set { ps.mainData.startLifetime = ps.mainData.startLifetime.WithMultiplier(value); } }
@@ -719,16 +603,10 @@ namespace UnityEngine
             public MinMaxCurve startSizeZ { get { return ps.mainData.startSizeZ; } set { ps.mainData.startSizeZ = value; } }
             public bool startRotation3D { get { return ps.mainData.startRotation3D; } set { ps.mainData.startRotation3D = value; } }
             public MinMaxCurve startRotation { get { return ps.mainData.startRotationZ; } set { ps.mainData.startRotationZ = value; } }
-            public MinMaxCurve startRotationX { get { return ps.mainData.startRotationX; } set { ps.mainData.startRotationX = value; } }
-            public MinMaxCurve startRotationY { get { return ps.mainData.startRotationY; } set { ps.mainData.startRotationY = value; } }
-            public MinMaxCurve startRotationZ { get { return ps.mainData.startRotationZ; } set { ps.mainData.startRotationZ = value; } }
             public MinMaxGradient startColor { get { return ps.mainData.startColor; } set { ps.mainData.startColor = value; } }
             public MinMaxCurve gravityModifier { get { return ps.mainData.gravityModifier; } set { ps.mainData.gravityModifier = value; } }
-            public float gravityModifierMultiplier { get { return ps.mainData.gravityModifier.Multiplier; } set { ps.mainData.gravityModifier = ps.mainData.gravityModifier.WithMultiplier(value); } }
             public ParticleSystemSimulationSpace simulationSpace { get { return ps.mainData.simulationSpace; } set { ps.mainData.simulationSpace = value; } }
-            public Transform customSimulationSpace { get { return ps.mainData.customSimulationSpace; } set { ps.mainData.customSimulationSpace = value; } }
             public float simulationSpeed { get { return ps.mainData.simulationSpeed; } set { ps.mainData.simulationSpeed = value; } }
-            public bool useUnscaledTime { get { return ps.mainData.useUnscaledTime; } set { ps.mainData.useUnscaledTime = value; } }
             public ParticleSystemScalingMode scalingMode { get { return ps.mainData.scalingMode; } set { ps.mainData.scalingMode = value; } }
             public int maxParticles { get { return ps.mainData.maxParticles; } set { ps.mainData.maxParticles = Math.Max(0, value); } }
             public ParticleSystemCullingMode cullingMode { get { return ps.mainData.cullingMode; } set { ps.mainData.cullingMode = value; } }
@@ -743,7 +621,6 @@ namespace UnityEngine
             public bool enabled { get { return ps.emissionData.enabled; } set { ps.emissionData.enabled = value; } }
             public MinMaxCurve rateOverTime { get { return ps.emissionData.rateOverTime; } set { ps.emissionData.rateOverTime = value; } }
             public float rateOverTimeMultiplier { get { return ps.emissionData.rateOverTime.Multiplier; } set { ps.emissionData.rateOverTime = ps.emissionData.rateOverTime.WithMultiplier(value); } }
-            public MinMaxCurve rateOverDistance { get { return ps.emissionData.rateOverDistance; } set { ps.emissionData.rateOverDistance = value; } }
             public float rateOverDistanceMultiplier { get { return ps.emissionData.rateOverDistance.Multiplier; } set { ps.emissionData.rateOverDistance = ps.emissionData.rateOverDistance.WithMultiplier(value); } }
             public int burstCount
             {
@@ -793,16 +670,9 @@ namespace UnityEngine
             public ParticleSystemShapeType shapeType { get { return ps.shapeData.shapeType; } set { ps.shapeData.shapeType = value; } }
             public float radius { get { return ps.shapeData.radius; } set { ps.shapeData.radius = value; } }
             public float radiusThickness { get { return ps.shapeData.radiusThickness; } set { ps.shapeData.radiusThickness = Mathf.Clamp01(value); } }
-            public float angle { get { return ps.shapeData.angle; } set { ps.shapeData.angle = value; } }
-            public float arc { get { return ps.shapeData.arc; } set { ps.shapeData.arc = value; } }
-            public float length { get { return ps.shapeData.length; } set { ps.shapeData.length = value; } }
-            public float randomDirectionAmount { get { return ps.shapeData.randomDirectionAmount; } set { ps.shapeData.randomDirectionAmount = value; } }
-            public bool alignToDirection { get { return ps.shapeData.alignToDirection; } set { ps.shapeData.alignToDirection = value; } }
             public Vector3 position { get { return ps.shapeData.position; } set { ps.shapeData.position = value; } }
             public Vector3 rotation { get { return ps.shapeData.rotation; } set { ps.shapeData.rotation = value; } }
             public Vector3 scale { get { return ps.shapeData.scale; } set { ps.shapeData.scale = value; } }
-            public Mesh mesh { get { return ps.shapeData.mesh; } set { ps.shapeData.mesh = value; } }
-            public MeshRenderer meshRenderer { get { return ps.shapeData.meshRenderer; } set { ps.shapeData.meshRenderer = value; } }
         }
 
         public partial struct ColorOverLifetimeModule
@@ -820,12 +690,7 @@ namespace UnityEngine
             internal SizeOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
 
             public bool enabled { get { return ps.sizeData.enabled; } set { ps.sizeData.enabled = value; } }
-            public bool separateAxes { get { return ps.sizeData.separateAxes; } set { ps.sizeData.separateAxes = value; } }
             public MinMaxCurve size { get { return ps.sizeData.x; } set { ps.sizeData.x = value; } }
-            public float sizeMultiplier { get { return ps.sizeData.x.Multiplier; } set { ps.sizeData.x = ps.sizeData.x.WithMultiplier(value); } }
-            public MinMaxCurve x { get { return ps.sizeData.x; } set { ps.sizeData.x = value; } }
-            public MinMaxCurve y { get { return ps.sizeData.y; } set { ps.sizeData.y = value; } }
-            public MinMaxCurve z { get { return ps.sizeData.z; } set { ps.sizeData.z = value; } }
         }
 
         public partial struct VelocityOverLifetimeModule
@@ -837,11 +702,7 @@ namespace UnityEngine
             public MinMaxCurve x { get { return ps.velocityData.x; } set { ps.velocityData.x = value; } }
             public MinMaxCurve y { get { return ps.velocityData.y; } set { ps.velocityData.y = value; } }
             public MinMaxCurve z { get { return ps.velocityData.z; } set { ps.velocityData.z = value; } }
-            public float xMultiplier { get { return ps.velocityData.x.Multiplier; } set { ps.velocityData.x = ps.velocityData.x.WithMultiplier(value); } }
-            public float yMultiplier { get { return ps.velocityData.y.Multiplier; } set { ps.velocityData.y = ps.velocityData.y.WithMultiplier(value); } }
-            public float zMultiplier { get { return ps.velocityData.z.Multiplier; } set { ps.velocityData.z = ps.velocityData.z.WithMultiplier(value); } }
             public ParticleSystemSimulationSpace space { get { return ps.velocityData.space; } set { ps.velocityData.space = value; } }
-            public MinMaxCurve speedModifier { get { return ps.velocityData.speedModifier; } set { ps.velocityData.speedModifier = value; } }
         }
 
         public partial struct RotationOverLifetimeModule
@@ -850,23 +711,7 @@ namespace UnityEngine
             internal RotationOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
 
             public bool enabled { get { return ps.rotationData.enabled; } set { ps.rotationData.enabled = value; } }
-            public bool separateAxes { get { return ps.rotationData.separateAxes; } set { ps.rotationData.separateAxes = value; } }
-            public MinMaxCurve x { get { return ps.rotationData.x; } set { ps.rotationData.x = value; } }
-            public MinMaxCurve y { get { return ps.rotationData.y; } set { ps.rotationData.y = value; } }
             public MinMaxCurve z { get { return ps.rotationData.z; } set { ps.rotationData.z = value; } }
-            public float zMultiplier { get { return ps.rotationData.z.Multiplier; } set { ps.rotationData.z = ps.rotationData.z.WithMultiplier(value); } }
-        }
-
-        public partial struct ForceOverLifetimeModule
-        {
-            readonly ParticleSystem ps;
-            internal ForceOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
-
-            public bool enabled { get { return ps.forceData.enabled; } set { ps.forceData.enabled = value; } }
-            public MinMaxCurve x { get { return ps.forceData.x; } set { ps.forceData.x = value; } }
-            public MinMaxCurve y { get { return ps.forceData.y; } set { ps.forceData.y = value; } }
-            public MinMaxCurve z { get { return ps.forceData.z; } set { ps.forceData.z = value; } }
-            public ParticleSystemSimulationSpace space { get { return ps.forceData.space; } set { ps.forceData.space = value; } }
         }
 
         public partial struct NoiseModule
@@ -875,13 +720,10 @@ namespace UnityEngine
             internal NoiseModule(ParticleSystem ps) { this.ps = ps; }
 
             public bool enabled { get { return ps.noiseData.enabled; } set { ps.noiseData.enabled = value; } }
-            public bool separateAxes { get { return ps.noiseData.separateAxes; } set { ps.noiseData.separateAxes = value; } }
             public MinMaxCurve strength { get { return ps.noiseData.strength; } set { ps.noiseData.strength = value; } }
-            public float strengthMultiplier { get { return ps.noiseData.strength.Multiplier; } set { ps.noiseData.strength = ps.noiseData.strength.WithMultiplier(value); } }
             public float frequency { get { return ps.noiseData.frequency; } set { ps.noiseData.frequency = value; } }
             public MinMaxCurve scrollSpeed { get { return ps.noiseData.scrollSpeed; } set { ps.noiseData.scrollSpeed = value; } }
             public bool damping { get { return ps.noiseData.damping; } set { ps.noiseData.damping = value; } }
-            public int octaveCount { get { return ps.noiseData.octaveCount; } set { ps.noiseData.octaveCount = value; } }
             public ParticleSystemNoiseQuality quality { get { return ps.noiseData.quality; } set { ps.noiseData.quality = value; } }
         }
 
@@ -894,11 +736,8 @@ namespace UnityEngine
             public int numTilesX { get { return ps.sheetData.numTilesX; } set { ps.sheetData.numTilesX = Math.Max(1, value); } }
             public int numTilesY { get { return ps.sheetData.numTilesY; } set { ps.sheetData.numTilesY = Math.Max(1, value); } }
             public int cycleCount { get { return ps.sheetData.cycleCount; } set { ps.sheetData.cycleCount = value; } }
-            public int rowIndex { get { return ps.sheetData.rowIndex; } set { ps.sheetData.rowIndex = value; } }
-            public ParticleSystemAnimationType animation { get { return ps.sheetData.animation; } set { ps.sheetData.animation = value; } }
             public ParticleSystemAnimationMode mode { get { return ps.sheetData.mode; } set { ps.sheetData.mode = value; } }
             public MinMaxCurve frameOverTime { get { return ps.sheetData.frameOverTime; } set { ps.sheetData.frameOverTime = value; } }
-            public MinMaxCurve startFrame { get { return ps.sheetData.startFrame; } set { ps.sheetData.startFrame = value; } }
         }
 
         public partial struct CollisionModule
@@ -909,8 +748,6 @@ namespace UnityEngine
             public bool enabled { get { return ps.collisionData.enabled; } set { ps.collisionData.enabled = value; } }
             public ParticleSystemCollisionType type { get { return ps.collisionData.type; } set { ps.collisionData.type = value; } }
             public ParticleSystemCollisionMode mode { get { return ps.collisionData.mode; } set { ps.collisionData.mode = value; } }
-            public MinMaxCurve bounce { get { return ps.collisionData.bounce; } set { ps.collisionData.bounce = value; } }
-            public MinMaxCurve dampen { get { return ps.collisionData.dampen; } set { ps.collisionData.dampen = value; } }
             public MinMaxCurve lifetimeLoss { get { return ps.collisionData.lifetimeLoss; } set { ps.collisionData.lifetimeLoss = value; } }
             public float radiusScale { get { return ps.collisionData.radiusScale; } set { ps.collisionData.radiusScale = value; } }
             public LayerMask collidesWith { get { return ps.collisionData.collidesWith; } set { ps.collisionData.collidesWith = value; } }
@@ -926,14 +763,6 @@ namespace UnityEngine
 
             public bool enabled { get { return ps.lightsEnabled; } set { ps.lightsEnabled = value; } }
         }
-
-        public partial struct TrailModule
-        {
-            readonly ParticleSystem ps;
-            internal TrailModule(ParticleSystem ps) { this.ps = ps; }
-
-            public bool enabled { get { return ps.trailsEnabled; } set { ps.trailsEnabled = value; } }
-        }
     }
 
     public partial class ParticleSystemRenderer : Renderer
@@ -941,16 +770,10 @@ namespace UnityEngine
         public ParticleSystemRenderMode renderMode = ParticleSystemRenderMode.Billboard;
         public float velocityScale;
         public float lengthScale = 2f;
-        public float cameraVelocityScale;
         public ParticleSystemSortMode sortMode;
-        public float sortingFudge;
         public float minParticleSize;
         public float maxParticleSize = 0.5f;
-        public float normalDirection = 1f;
         public Material trailMaterial;
-        public Mesh mesh;
-        public ParticleSystemRenderSpace alignment = ParticleSystemRenderSpace.View;
-        public Vector3 pivot;
 
         // The box around the live particles, in the space they are simulated in.
         internal override Bounds? LocalBox(out bool world)

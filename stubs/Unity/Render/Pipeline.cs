@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.Rendering and UnityEngine.Rendering.Universal (Unity's render pipeline packages): settings kept as data, camera events raised.
 using System;
 using System.Collections.Generic;
-using UnityEngine;
 
 namespace UnityEngine
 {
@@ -16,7 +15,6 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
     public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
     public enum ReflectionProbeMode { Baked = 0, Realtime = 1, Custom = 2 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
@@ -160,21 +158,13 @@ namespace UnityEngine.Rendering
         }
     }
 
-    public partial class BoolParameter : VolumeParameter<bool>
-    {
-        public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState) { }
-    }
-
     public partial class ColorParameter : VolumeParameter<Color>
     {
         public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { }
-        public ColorParameter(Color value, bool hdr, bool showAlpha, bool showEyeDropper, bool overrideState = false) : base(value, overrideState) { }
     }
 
     public partial class VolumeComponent : ScriptableObject
     {
-        public bool active = true;
-
         // Every parameter field of the override, found once per instance.
         public IEnumerable<VolumeParameter> parameters
         {
@@ -214,25 +204,6 @@ namespace UnityEngine.Rendering
             }
             return false;
         }
-
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            foreach (var c in components)
-            {
-                if (c is T t)
-                {
-                    component = t;
-                    return true;
-                }
-            }
-            component = null;
-            return false;
-        }
-
-        public void Remove<T>() where T : VolumeComponent
-        {
-            components.RemoveAll(c => c is T);
-        }
     }
 
     public partial class Volume : MonoBehaviour
@@ -240,7 +211,6 @@ namespace UnityEngine.Rendering
         public bool isGlobal = true;
         public float priority;
         public float weight = 1f;
-        public float blendDistance;
         public VolumeProfile sharedProfile;
         VolumeProfile instanceProfile;
 
@@ -262,16 +232,12 @@ namespace UnityEngine.Rendering
             }
             set { instanceProfile = value; }
         }
-
-        public bool HasInstantiatedProfile() => instanceProfile != null;
     }
 }
 
 namespace UnityEngine.Rendering.Universal
 {
     public enum TonemappingMode { None = 0, Neutral = 1, ACES = 2 }
-    public enum CameraRenderType { Base = 0, Overlay = 1 }
-    public enum AntialiasingMode { None = 0, FastApproximateAntialiasing = 1, SubpixelMorphologicalAntiAliasing = 2, TemporalAntiAliasing = 3 }
 
     public partial class TonemappingModeParameter : VolumeParameter<TonemappingMode>
     {
@@ -283,7 +249,6 @@ namespace UnityEngine.Rendering.Universal
         public MinFloatParameter threshold = new MinFloatParameter(0.9f, 0f);
         public MinFloatParameter intensity = new MinFloatParameter(0f, 0f);
         public ClampedFloatParameter scatter = new ClampedFloatParameter(0.7f, 0f, 1f);
-        public ColorParameter tint = new ColorParameter(Color.white);
     }
 
     public sealed partial class Vignette : VolumeComponent
@@ -291,7 +256,6 @@ namespace UnityEngine.Rendering.Universal
         public ColorParameter color = new ColorParameter(Color.black);
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
         public ClampedFloatParameter smoothness = new ClampedFloatParameter(0.2f, 0.01f, 1f);
-        public BoolParameter rounded = new BoolParameter(false);
     }
 
     public sealed partial class ColorAdjustments : VolumeComponent
@@ -299,7 +263,6 @@ namespace UnityEngine.Rendering.Universal
         public FloatParameter postExposure = new FloatParameter(0f);
         public ClampedFloatParameter contrast = new ClampedFloatParameter(0f, -100f, 100f);
         public ColorParameter colorFilter = new ColorParameter(Color.white);
-        public ClampedFloatParameter hueShift = new ClampedFloatParameter(0f, -180f, 180f);
         public ClampedFloatParameter saturation = new ClampedFloatParameter(0f, -100f, 100f);
     }
 
@@ -310,12 +273,6 @@ namespace UnityEngine.Rendering.Universal
 
     public abstract partial class ScriptableRendererFeature : ScriptableObject
     {
-        public bool isActive { get; private set; } = true;
-
-        public void SetActive(bool active)
-        {
-            isActive = active;
-        }
     }
 
     public abstract partial class ScriptableRendererData : ScriptableObject
@@ -340,8 +297,6 @@ namespace UnityEngine.Rendering.Universal
         public int mainLightShadowmapResolution = 2048;
         public int maxAdditionalLightsCount = 4;
         public bool supportsCameraDepthTexture;
-        public bool supportsCameraOpaqueTexture;
-        public bool supportsHDR = true;
 
         public UniversalRenderPipelineAsset()
         {
@@ -355,10 +310,6 @@ namespace UnityEngine.Rendering.Universal
         public bool requiresDepthTexture;
         public bool requiresColorTexture;
         public bool renderPostProcessing;
-        public bool renderShadows = true;
-        public CameraRenderType renderType = CameraRenderType.Base;
-        public AntialiasingMode antialiasing;
-        public List<Camera> cameraStack = new List<Camera>();
     }
 
     public static partial class CameraExtensions

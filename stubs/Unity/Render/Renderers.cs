@@ -6,8 +6,6 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     public enum LineAlignment { View = 0, TransformZ = 1 }
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
 
     public partial class Renderer : Component
     {
@@ -18,23 +16,13 @@ namespace UnityEngine
         readonly Dictionary<int, MaterialPropertyBlock> slotBlocks = new Dictionary<int, MaterialPropertyBlock>();
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
-        public int sortingOrder;
-        public int sortingLayerID;
-        public string sortingLayerName = "Default";
         public bool forceRenderingOff;
-        public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
-        public uint renderingLayerMask = 1;
-        public bool allowOcclusionWhenDynamic = true;
 
         public bool enabled
         {
             get { return on; }
             set { on = value; }
         }
-
-        // Visible when it would be drawn: enabled on an active object, with something to draw (Unity also culls by camera).
-        public bool isVisible => on && !forceRenderingOff && gameObject.activeInHierarchy && shared.Length > 0 && Camera.SortedEnabled().Count > 0;
 
         public Material sharedMaterial
         {
@@ -83,20 +71,6 @@ namespace UnityEngine
             }
         }
 
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < shared.Length; i++) Instance(i);
-                return (Material[])shared.Clone();
-            }
-            set
-            {
-                sharedMaterials = value;
-                for (int i = 0; i < instanced.Length; i++) instanced[i] = true;
-            }
-        }
-
         void Instance(int i)
         {
             if (instanced.Length != shared.Length) instanced = new bool[shared.Length];
@@ -108,8 +82,6 @@ namespace UnityEngine
             shared = s;
             instanced = f;
         }
-
-        public bool HasPropertyBlock() => block != null && !block.isEmpty;
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
@@ -141,15 +113,6 @@ namespace UnityEngine
             return null;
         }
 
-        public Bounds localBounds
-        {
-            get
-            {
-                var b = LocalBox(out bool world);
-                return b ?? new Bounds();
-            }
-        }
-
         public Bounds bounds
         {
             get
@@ -178,8 +141,6 @@ namespace UnityEngine
 
     public partial class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams;
-
         internal override Bounds? LocalBox(out bool world)
         {
             world = false;
@@ -192,9 +153,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh;
         public Transform[] bones = new Transform[0];
-        public Transform rootBone;
-        public bool updateWhenOffscreen;
-        public SkinQuality quality;
 
         internal override Bounds? LocalBox(out bool world)
         {
@@ -230,7 +188,6 @@ namespace UnityEngine
         public int numCapVertices;
         public int numCornerVertices;
         public LineAlignment alignment = LineAlignment.View;
-        public LineTextureMode textureMode = LineTextureMode.Stretch;
 
         public int positionCount
         {
@@ -247,20 +204,6 @@ namespace UnityEngine
         {
             if (index < 0 || index >= points.Length) throw new ArgumentOutOfRangeException(nameof(index));
             points[index] = position;
-        }
-
-        public Vector3 GetPosition(int index) => points[index];
-
-        public void SetPositions(Vector3[] positions)
-        {
-            Array.Copy(positions, points, Math.Min(positions.Length, points.Length));
-        }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, points.Length);
-            Array.Copy(points, positions, n);
-            return n;
         }
 
         // The width at the ends is the curve's value there times the multiplier, as Unity exposes it.
@@ -337,12 +280,7 @@ namespace UnityEngine
             RenderLoop.Track(RenderLoop.Trails, this);
         }
 
-        public int positionCount => points.Count;
-        public Vector3 GetPosition(int index) => points[index].position;
-
         public void Clear() => points.Clear();
-
-        public void AddPosition(Vector3 position) => points.Add((position, Time.time));
 
         // Once a frame: the moving transform lays a point every minVertexDistance; points older than time fade away.
         internal void Advance()

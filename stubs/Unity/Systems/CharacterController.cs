@@ -23,7 +23,6 @@ namespace UnityEngine
         public float slopeLimit { get { return m_SlopeLimit; } set { m_SlopeLimit = Mathf.Clamp(value, 0f, 180f); } }
         public float stepOffset { get { return m_StepOffset; } set { m_StepOffset = Math.Max(0f, value); } }
         public bool isGrounded { get { return (m_Flags & CollisionFlags.Below) != 0; } }
-        public CollisionFlags collisionFlags { get { return m_Flags; } }
         public Vector3 velocity { get { return m_Velocity; } }
 
         // The capsule stays upright whatever the rotation; scale widens it by x/z and stretches it by y.

@@ -12,7 +12,6 @@ namespace UnityEngine
 
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers = true;
-        public static bool autoSyncTransforms;
 
         // Transforms are read live by every query, so there is nothing to push.
         public static void SyncTransforms() { }
@@ -36,11 +35,6 @@ namespace UnityEngine
             return any;
         }
 
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
@@ -61,11 +55,6 @@ namespace UnityEngine
             return Fill(RayHits(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
         }
 
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return Linecast(start, end, out _, layerMask, queryTriggerInteraction);
@@ -84,29 +73,14 @@ namespace UnityEngine
             return First(SweepHits(QueryShape.MakeSphere(origin, radius), direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
         }
 
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return SweepHits(QueryShape.MakeSphere(origin, radius), direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
         }
 
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
         public static RaycastHit[] BoxCastAll(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return SweepHits(QueryShape.MakeBox(center, halfExtents, orientation), direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
-        }
-
-        public static RaycastHit[] BoxCastAll(Vector3 center, Vector3 halfExtents, Vector3 direction)
-        {
-            return BoxCastAll(center, halfExtents, direction, Quaternion.identity);
         }
 
         // ---- overlaps ----
@@ -134,11 +108,6 @@ namespace UnityEngine
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return Overlaps(QueryShape.MakeBox(center, halfExtents, orientation), layerMask, queryTriggerInteraction).ToArray();
-        }
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents)
-        {
-            return OverlapBox(center, halfExtents, Quaternion.identity);
         }
 
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

@@ -71,35 +71,9 @@ namespace UnityEngine
     {
         private int m_Mask;
 
-        // Unity's built-in layers; the rest are unnamed in a project without its settings file.
-        private static readonly string[] s_Names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
-
         public int value { get { return m_Mask; } set { m_Mask = value; } }
 
         public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
         public static implicit operator LayerMask(int intVal) { LayerMask m; m.m_Mask = intVal; return m; }
-
-        public static string LayerToName(int layer)
-        {
-            return layer >= 0 && layer < s_Names.Length ? s_Names[layer] ?? "" : "";
-        }
-
-        public static int NameToLayer(string layerName)
-        {
-            for (int i = 0; i < s_Names.Length; i++) if (s_Names[i] == layerName) return i;
-            return -1;
-        }
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            if (layerNames == null) return 0;
-            foreach (string n in layerNames)
-            {
-                int l = NameToLayer(n);
-                if (l != -1) mask |= 1 << l;
-            }
-            return mask;
-        }
     }
 }

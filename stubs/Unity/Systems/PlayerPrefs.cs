@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.PlayerPrefs (Unity engine): keys kept in a JSON file, written from src's calls.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Text.Json;
 
@@ -64,7 +63,6 @@ namespace UnityEngine
         }
 
         public static void SetInt(string key, int value) { lock (typeof(PlayerPrefs)) { Values[key] = value; } }
-        public static void SetFloat(string key, float value) { lock (typeof(PlayerPrefs)) { Values[key] = value; } }
         public static void SetString(string key, string value) { lock (typeof(PlayerPrefs)) { Values[key] = value ?? ""; } }
 
         // A key of another kind reads as the default, as in Unity.
@@ -73,19 +71,12 @@ namespace UnityEngine
             lock (typeof(PlayerPrefs)) { return Values.TryGetValue(key, out object v) && v is int i ? i : defaultValue; }
         }
 
-        public static float GetFloat(string key, float defaultValue = 0f)
-        {
-            lock (typeof(PlayerPrefs)) { return Values.TryGetValue(key, out object v) && v is float f ? f : defaultValue; }
-        }
-
         public static string GetString(string key, string defaultValue = "")
         {
             lock (typeof(PlayerPrefs)) { return Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue; }
         }
 
-        public static bool HasKey(string key) { lock (typeof(PlayerPrefs)) { return Values.ContainsKey(key); } }
         public static void DeleteKey(string key) { lock (typeof(PlayerPrefs)) { Values.Remove(key); } }
-        public static void DeleteAll() { lock (typeof(PlayerPrefs)) { Values.Clear(); } }
 
         // Writes every key to the file; Unity also saves on quit, which the host does by calling this.
         public static void Save()

@@ -30,8 +30,6 @@ namespace UnityEngine
             PhysicsWorld.Hook();
         }
 
-        public Vector3 velocity { get { return linearVelocity; } set { linearVelocity = value; } }
-
         // The body's pose is its transform's; setting it teleports.
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
         public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -24,7 +23,6 @@ namespace UnityEngine.Networking
         private static readonly HttpClient s_Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
 
         private readonly Dictionary<string, string> m_RequestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private Dictionary<string, string> m_ResponseHeaders;
         private UnityWebRequestAsyncOperation m_Operation;
         private CancellationTokenSource m_Cancel;
         private bool m_Disposed;
@@ -50,11 +48,6 @@ namespace UnityEngine.Networking
         {
             if (string.IsNullOrEmpty(name)) throw new ArgumentException("Cannot set a request header with an empty name");
             m_RequestHeaders[name] = value;
-        }
-
-        public string GetResponseHeader(string name)
-        {
-            return m_ResponseHeaders != null && m_ResponseHeaders.TryGetValue(name, out string v) ? v : null;
         }
 
         // Starts the exchange on a worker; the outcome is applied and the operation completed on the thread that runs the frames.
@@ -89,7 +82,6 @@ namespace UnityEngine.Networking
         {
             public long Code;
             public byte[] Data;
-            public Dictionary<string, string> Headers;
             public Result Result;
             public string Error;
         }
@@ -132,9 +124,6 @@ namespace UnityEngine.Networking
                             }
                             o.Code = code;
                             o.Data = await res.Content.ReadAsByteArrayAsync(token).ConfigureAwait(false);
-                            o.Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                            foreach (var hh in res.Headers) o.Headers[hh.Key] = string.Join(", ", hh.Value);
-                            foreach (var hh in res.Content.Headers) o.Headers[hh.Key] = string.Join(", ", hh.Value);
                             // Unity's result: statuses of 400 and up are protocol errors, with the body still delivered.
                             if (code >= 400)
                             {
@@ -165,7 +154,6 @@ namespace UnityEngine.Networking
             responseCode = o.Code;
             result = o.Result;
             error = o.Error;
-            m_ResponseHeaders = o.Headers;
             if (o.Data != null && downloadHandler != null) downloadHandler.Receive(o.Data);
             m_Operation.Complete();
         }
@@ -188,7 +176,6 @@ namespace UnityEngine.Networking
     {
         private byte[] m_Data;
 
-        public byte[] data { get { return m_Data; } }
         public string text { get { return m_Data == null ? "" : Encoding.UTF8.GetString(m_Data); } }
         internal void Receive(byte[] bytes) { m_Data = bytes; }
 

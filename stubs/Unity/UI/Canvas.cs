@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.Canvas, CanvasRenderer and UnityEngine.UI's CanvasScaler/GraphicRaycaster (Unity UI): canvases sized to the screen, graphics rebuilt each frame.
-using System.Collections.Generic;
 using UnityEngine.UI;
 
 namespace UnityEngine
@@ -12,9 +11,6 @@ namespace UnityEngine
         public int sortingOrder;
         public bool overrideSorting;
         public Camera worldCamera;
-        public bool pixelPerfect;
-        public float planeDistance = 100f;
-        public string sortingLayerName = "Default";
         float m_ScaleFactor = 1f;
 
         public Canvas() { CanvasDriver.Hook(); }
@@ -58,18 +54,11 @@ namespace UnityEngine
 
     public sealed partial class CanvasRenderer : Component
     {
-        Color m_Color = Color.white;
-        Mesh m_Mesh;
         public bool cull;
-        public bool cullTransparentMesh;
         public int absoluteDepth { get; internal set; } = -1;
-        public void SetColor(Color color) { m_Color = color; }
-        public Color GetColor() { return m_Color; }
-        public void SetAlpha(float alpha) { m_Color.a = alpha; }
-        public float GetAlpha() { return m_Color.a; }
-        public void SetMesh(Mesh mesh) { m_Mesh = mesh; }
-        public Mesh GetMesh() { return m_Mesh; }
-        public void Clear() { m_Mesh = null; }
+        // Nothing is drawn, so the colour and mesh handed over are not kept.
+        public void SetColor(Color color) { }
+        public void SetMesh(Mesh mesh) { }
     }
 }
 
@@ -85,8 +74,6 @@ namespace UnityEngine.UI
         public ScreenMatchMode screenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
         public float matchWidthOrHeight;
         public float scaleFactor = 1f;
-        public float referencePixelsPerUnit = 100f;
-        public float dynamicPixelsPerUnit = 1f;
 
         // The factor CanvasScaler writes into its canvas for the current screen size.
         internal float ComputeScaleFactor()
@@ -108,7 +95,6 @@ namespace UnityEngine.UI
 
     public partial class GraphicRaycaster : EventSystems.UIBehaviour
     {
-        public bool ignoreReversedGraphics = true;
     }
 
     // The canvas update: root canvases follow the screen, dirty graphics rebuild their meshes after LateUpdate.

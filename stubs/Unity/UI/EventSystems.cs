@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine.EventSystems (Unity UI package): event system, pointer data, handler interfaces, written from src's calls.
 using System.Collections.Generic;
-using UnityEngine.UI;
 
 namespace UnityEngine.EventSystems
 {
@@ -26,28 +25,22 @@ namespace UnityEngine.EventSystems
     {
         public BaseEventData(EventSystem eventSystem) { currentInputModule = eventSystem ? eventSystem.GetComponent<BaseInputModule>() : null; }
         public BaseInputModule currentInputModule { get; private set; }
-        public bool used { get; private set; }
-        public void Use() { used = true; }
-        public GameObject selectedObject { get { return EventSystem.current ? EventSystem.current.currentSelectedGameObject : null; } }
     }
 
     public partial struct RaycastResult
     {
         public GameObject gameObject;
-        public float distance;
         public int index;
         public int depth;
         public int sortingOrder;
         public Vector3 worldPosition;
         public Vector2 screenPosition;
-        public bool isValid { get { return gameObject != null; } }
     }
 
     public partial class PointerEventData : BaseEventData
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { eligibleForClick = true; }
-        public int pointerId;
         public Vector2 position;
         public Vector2 delta;
         public Vector2 pressPosition;
@@ -66,9 +59,7 @@ namespace UnityEngine.EventSystems
         public RaycastResult pointerPressRaycast;
         public List<GameObject> hovered = new List<GameObject>();
         // Overlay canvases need no camera for their conversions.
-        public Camera enterEventCamera { get { return null; } }
         public Camera pressEventCamera { get { return null; } }
-        public bool IsPointerMoving() { return delta.sqrMagnitude > 0f; }
     }
 
     public abstract partial class BaseInputModule : UIBehaviour { }
@@ -80,8 +71,6 @@ namespace UnityEngine.EventSystems
         static EventSystem s_Current;
         GameObject m_Selected;
         public int pixelDragThreshold = 10;
-        public bool sendNavigationEvents = true;
-        public GameObject firstSelectedGameObject;
 
         // Unity's current is the most recently enabled system; an inactive one hands over to any other live one.
         public static EventSystem current
@@ -120,12 +109,6 @@ namespace UnityEngine.EventSystems
         public bool IsPointerOverGameObject(int pointerId)
         {
             return PointerInput.RaycastAll(Input.mousePosition).Count > 0;
-        }
-
-        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
-        {
-            raycastResults.Clear();
-            raycastResults.AddRange(PointerInput.RaycastAll(eventData.position));
         }
 
         void Awake() { if (!s_Current) s_Current = this; }

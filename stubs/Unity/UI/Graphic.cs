@@ -10,8 +10,6 @@ namespace UnityEngine
         public Vector4 tangent;
         public Color32 color;
         public Vector4 uv0;
-        public Vector4 uv1;
-        public static UIVertex simpleVert = new UIVertex { position = Vector3.zero, normal = Vector3.back, tangent = new Vector4(1f, 0f, 0f, -1f), color = new Color32(255, 255, 255, 255) };
     }
 }
 
@@ -34,7 +32,6 @@ namespace UnityEngine.UI
         public VertexHelper() { }
 
         public int currentVertCount { get { return m_Positions.Count; } }
-        public int currentIndexCount { get { return m_Indices.Count; } }
 
         public void Clear()
         {
@@ -59,22 +56,9 @@ namespace UnityEngine.UI
             m_Indices.Add(idx0); m_Indices.Add(idx1); m_Indices.Add(idx2);
         }
 
-        public void AddUIVertexQuad(UIVertex[] verts)
-        {
-            int start = currentVertCount;
-            for (int i = 0; i < 4; i++) AddVert(verts[i]);
-            AddTriangle(start, start + 1, start + 2);
-            AddTriangle(start + 2, start + 3, start);
-        }
-
         public void PopulateUIVertex(ref UIVertex vertex, int i)
         {
             vertex.position = m_Positions[i]; vertex.color = m_Colors[i]; vertex.uv0 = m_Uv0[i]; vertex.normal = m_Normals[i]; vertex.tangent = m_Tangents[i];
-        }
-
-        public void SetUIVertex(UIVertex vertex, int i)
-        {
-            m_Positions[i] = vertex.position; m_Colors[i] = vertex.color; m_Uv0[i] = vertex.uv0; m_Normals[i] = vertex.normal; m_Tangents[i] = vertex.tangent;
         }
 
         // One vertex per triangle corner, as Unity hands the stream to mesh effects.
@@ -156,8 +140,6 @@ namespace UnityEngine.UI
             set { if (m_Material == value) return; m_Material = value; SetMaterialDirty(); }
         }
 
-        public virtual Material materialForRendering { get { return material; } }
-
         // What the canvas samples: white unless a subclass names a texture.
         public virtual Texture mainTexture { get { return Texture2D.whiteTexture; } }
 
@@ -187,8 +169,6 @@ namespace UnityEngine.UI
                 return r ? r : gameObject.AddComponent<CanvasRenderer>();
             }
         }
-
-        public int depth { get { return canvasRenderer.absoluteDepth; } }
 
         public virtual void SetAllDirty() { SetLayoutDirty(); SetVerticesDirty(); SetMaterialDirty(); }
         public virtual void SetLayoutDirty() { }
@@ -238,14 +218,10 @@ namespace UnityEngine.UI
         }
 
         public Rect GetPixelAdjustedRect() { return rectTransform ? rectTransform.rect : new Rect(0f, 0f, 0f, 0f); }
-
-        internal bool HostDirty { get { return m_VertsDirty || m_MaterialDirty; } }
     }
 
     public abstract partial class MaskableGraphic : Graphic
     {
-        public bool maskable = true;
-        public bool isMaskingGraphic;
     }
 
     public abstract partial class BaseMeshEffect : EventSystems.UIBehaviour, IMeshModifier
@@ -308,7 +284,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public partial class Mask : EventSystems.UIBehaviour
     {
-        public bool showMaskGraphic = true;
         public RectTransform rectTransform { get { return transform as RectTransform; } }
     }
 
@@ -316,6 +291,5 @@ namespace UnityEngine.UI
     public partial class RectMask2D : EventSystems.UIBehaviour
     {
         public RectTransform rectTransform { get { return transform as RectTransform; } }
-        public Rect canvasRect { get { return rectTransform.rect; } }
     }
 }

@@ -253,18 +253,6 @@ namespace UnityEngine
             return false;
         }
 
-        // Presses on the named control, moves by the offset in screen pixels and releases, delivering the drag and drop handlers.
-        public static bool Drag(string nameOrLabel, Vector2 offset)
-        {
-            foreach (var target in DragTargets())
-            {
-                if (!Matches(target.name, nameOrLabel, true) && !Matches(Label(target, new HashSet<Graphic>()), nameOrLabel, true)) continue;
-                PointerInput.Drag(target, offset);
-                return true;
-            }
-            return false;
-        }
-
         static bool Matches(string candidate, string wanted, bool exact)
         {
             if (string.IsNullOrEmpty(candidate) || string.IsNullOrEmpty(wanted)) return false;
@@ -279,18 +267,6 @@ namespace UnityEngine
                 foreach (var handler in canvas.GetComponentsInChildren<IPointerClickHandler>())
                 {
                     if (handler is Behaviour b && b.isActiveAndEnabled && !(b is Selectable s && !s.IsInteractable())) yield return b.gameObject;
-                }
-            }
-        }
-
-        static IEnumerable<GameObject> DragTargets()
-        {
-            foreach (var canvas in Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None))
-            {
-                if (!canvas || !canvas.isActiveAndEnabled || !canvas.isRootCanvas) continue;
-                foreach (var handler in canvas.GetComponentsInChildren<IDragHandler>())
-                {
-                    if (handler is Behaviour b && b.isActiveAndEnabled) yield return b.gameObject;
                 }
             }
         }

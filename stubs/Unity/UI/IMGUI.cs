@@ -15,27 +15,15 @@ namespace UnityEngine
         public EventModifiers modifiers;
         public Vector2 mousePosition;
         public int button;
-        public Vector2 delta;
         public static Event current { get; set; }
         public bool shift { get { return (modifiers & EventModifiers.Shift) != 0; } }
-        public bool control { get { return (modifiers & EventModifiers.Control) != 0; } }
-        public bool alt { get { return (modifiers & EventModifiers.Alt) != 0; } }
-        public bool command { get { return (modifiers & EventModifiers.Command) != 0; } }
-        public bool isKey { get { return type == EventType.KeyDown || type == EventType.KeyUp; } }
-        public bool isMouse { get { return type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag || type == EventType.MouseMove; } }
-        public void Use() { type = EventType.Used; }
     }
 
     public partial class GUIContent
     {
         public string text = "";
-        public Texture image;
-        public string tooltip = "";
         public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
-        public GUIContent(string text, string tooltip) { this.text = text ?? ""; this.tooltip = tooltip ?? ""; }
-        public GUIContent(GUIContent src) { text = src.text; image = src.image; tooltip = src.tooltip; }
-        public static GUIContent none { get { return new GUIContent(""); } }
     }
 
     public partial class GUIStyleState
@@ -72,8 +60,6 @@ namespace UnityEngine
 
         static GUIStyleState Copy(GUIStyleState s) { return new GUIStyleState { textColor = s.textColor, background = s.background }; }
 
-        public static GUIStyle none { get { return new GUIStyle { name = "none" }; } }
-
         internal float Size { get { return fontSize > 0 ? fontSize : 13f; } }
 
         // Text extent plus the skin's padding, from the same glyph estimates the uGUI text uses.
@@ -97,13 +83,7 @@ namespace UnityEngine
         public GUIStyle label = new GUIStyle { name = "label", wordWrap = true };
         public GUIStyle button = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
         public GUIStyle toggle = new GUIStyle { name = "toggle" };
-        public GUIStyle window = new GUIStyle { name = "window", alignment = TextAnchor.UpperCenter };
-        public GUIStyle textField = new GUIStyle { name = "textfield" };
-        public GUIStyle textArea = new GUIStyle { name = "textarea", wordWrap = true };
         public GUIStyle horizontalSlider = new GUIStyle { name = "horizontalslider", fixedHeight = 12f };
-        public GUIStyle horizontalSliderThumb = new GUIStyle { name = "horizontalsliderthumb" };
-        public GUIStyle verticalSlider = new GUIStyle { name = "verticalslider" };
-        public GUIStyle scrollView = new GUIStyle { name = "scrollview" };
     }
 
     public sealed partial class GUILayoutOption
@@ -128,17 +108,11 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text) { Label(position, text, skin.label); }
         public static void Label(Rect position, string text, GUIStyle style) { GuiRecorder.Add("label", text, position, style); }
-        public static void Label(Rect position, GUIContent content) { Label(position, content.text, skin.label); }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { Label(position, content.text, style); }
 
         public static void Box(Rect position, string text) { Box(position, text, skin.box); }
         public static void Box(Rect position, string text, GUIStyle style) { GuiRecorder.Add("box", text, position, style); }
-        public static void Box(Rect position, GUIContent content) { Box(position, content.text, skin.box); }
-        public static void Box(Rect position, GUIContent content, GUIStyle style) { Box(position, content.text, style); }
 
         public static bool Button(Rect position, string text) { return Button(position, text, skin.button); }
-        public static bool Button(Rect position, GUIContent content) { return Button(position, content.text, skin.button); }
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) { return Button(position, content.text, style); }
         public static bool Button(Rect position, string text, GUIStyle style)
         {
             bool clicked = GuiRecorder.Add("button", text, position, style);
@@ -147,7 +121,6 @@ namespace UnityEngine
         }
 
         public static bool Toggle(Rect position, bool value, string text) { return Toggle(position, value, text, skin.toggle); }
-        public static bool Toggle(Rect position, bool value, GUIContent content) { return Toggle(position, value, content.text, skin.toggle); }
         public static bool Toggle(Rect position, bool value, string text, GUIStyle style)
         {
             bool clicked = GuiRecorder.Add("toggle", text, position, style, value ? "on" : "off");
@@ -165,14 +138,7 @@ namespace UnityEngine
     {
         public static GUILayoutOption Width(float width) { return new GUILayoutOption(GUILayoutOption.Kind.Width, width); }
         public static GUILayoutOption Height(float height) { return new GUILayoutOption(GUILayoutOption.Kind.Height, height); }
-        public static GUILayoutOption MinWidth(float w) { return new GUILayoutOption(GUILayoutOption.Kind.MinWidth, w); }
-        public static GUILayoutOption MinHeight(float h) { return new GUILayoutOption(GUILayoutOption.Kind.MinHeight, h); }
-        public static GUILayoutOption MaxWidth(float w) { return new GUILayoutOption(GUILayoutOption.Kind.MaxWidth, w); }
-        public static GUILayoutOption MaxHeight(float h) { return new GUILayoutOption(GUILayoutOption.Kind.MaxHeight, h); }
-        public static GUILayoutOption ExpandWidth(bool expand) { return new GUILayoutOption(GUILayoutOption.Kind.ExpandWidth, expand ? 1f : 0f); }
-        public static GUILayoutOption ExpandHeight(bool expand) { return new GUILayoutOption(GUILayoutOption.Kind.ExpandHeight, expand ? 1f : 0f); }
 
-        public static void BeginArea(Rect screenRect) { BeginArea(screenRect, GUIStyle.none); }
         public static void BeginArea(Rect screenRect, GUIStyle style)
         {
             if (style != null && style.name == "box") GuiRecorder.Add("box", "", screenRect, style);
@@ -180,20 +146,14 @@ namespace UnityEngine
         }
         public static void EndArea() { GuiLayoutFlow.EndArea(); }
         public static void BeginHorizontal(params GUILayoutOption[] options) { GuiLayoutFlow.BeginGroup(true, options); }
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { GuiLayoutFlow.BeginGroup(true, options); }
         public static void EndHorizontal() { GuiLayoutFlow.EndGroup(); }
-        public static void BeginVertical(params GUILayoutOption[] options) { GuiLayoutFlow.BeginGroup(false, options); }
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { GuiLayoutFlow.BeginGroup(false, options); }
-        public static void EndVertical() { GuiLayoutFlow.EndGroup(); }
         public static void Space(float pixels) { GuiLayoutFlow.Space(pixels); }
-        public static void FlexibleSpace() { }
 
         public static void Label(string text, params GUILayoutOption[] options) { Label(text, GUI.skin.label, options); }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options)
         {
             GUI.Label(GuiLayoutFlow.Next(style, text, options), text, style);
         }
-        public static void Box(string text, params GUILayoutOption[] options) { GUI.Box(GuiLayoutFlow.Next(GUI.skin.box, text, options), text, GUI.skin.box); }
 
         public static bool Button(string text, params GUILayoutOption[] options) { return Button(text, GUI.skin.button, options); }
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options)

@@ -15,14 +15,10 @@ namespace UnityEngine.UI
         float m_PixelsPerUnitMultiplier = 1f;
 
         public Sprite sprite { get { return m_Sprite; } set { if (m_Sprite == value) return; m_Sprite = value; SetAllDirty(); } }
-        public Sprite overrideSprite { get { return m_Sprite; } set { sprite = value; } }
         public Type type { get { return m_Type; } set { m_Type = value; SetVerticesDirty(); } }
         public bool preserveAspect { get { return m_PreserveAspect; } set { m_PreserveAspect = value; SetVerticesDirty(); } }
         public bool fillCenter { get { return m_FillCenter; } set { m_FillCenter = value; SetVerticesDirty(); } }
-        public float fillAmount { get { return m_FillAmount; } set { m_FillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
-        public FillMethod fillMethod { get { return m_FillMethod; } set { m_FillMethod = value; SetVerticesDirty(); } }
         public float pixelsPerUnitMultiplier { get { return m_PixelsPerUnitMultiplier; } set { m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); SetVerticesDirty(); } }
-        public float alphaHitTestMinimumThreshold;
 
         public override Texture mainTexture { get { return m_Sprite ? m_Sprite.texture : Texture2D.whiteTexture; } }
 

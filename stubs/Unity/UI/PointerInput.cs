@@ -107,12 +107,6 @@ namespace UnityEngine.EventSystems
             return a.Count.CompareTo(b.Count);
         }
 
-        static GameObject TopAt(Vector2 screen)
-        {
-            var hits = RaycastAll(screen);
-            return hits.Count > 0 ? hits[0].gameObject : null;
-        }
-
         // One frame of the standalone module: hover, three mouse buttons, drags, scroll and typed text.
         public static void Process(EventSystem system)
         {
@@ -244,25 +238,6 @@ namespace UnityEngine.EventSystems
             data.pointerPressRaycast = data.pointerCurrentRaycast;
             Press(system, target, data);
             Release(target, data);
-        }
-
-        // The host's drag: press on the source, move by the given offset, release over whatever lies there.
-        public static void Drag(GameObject source, Vector2 offset)
-        {
-            var system = EventSystem.current;
-            Vector2 start = ScreenCentre(source);
-            var data = new PointerEventData(system) { position = start, pressPosition = start, button = PointerEventData.InputButton.Left };
-            Press(system, source, data);
-            if (data.pointerDrag)
-            {
-                data.dragging = true;
-                ExecuteEvents.Execute<IBeginDragHandler>(data.pointerDrag, data, (h, e) => h.OnBeginDrag((PointerEventData)e));
-                data.delta = offset; data.position = start + offset;
-                ExecuteEvents.Execute<IDragHandler>(data.pointerDrag, data, (h, e) => h.OnDrag((PointerEventData)e));
-            }
-            var end = TopAt(start + offset);
-            data.pointerCurrentRaycast = new RaycastResult { gameObject = end, screenPosition = start + offset };
-            Release(end, data);
         }
 
         public static Vector2 ScreenCentre(GameObject go)

@@ -6,7 +6,6 @@ namespace UnityEngine
     public partial class RectTransform : Transform
     {
         public enum Axis { Horizontal = 0, Vertical = 1 }
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
 
         Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
         Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
@@ -25,12 +24,6 @@ namespace UnityEngine
         {
             get { Sync(); Vector3 p = localPosition; return new Vector2(p.x - m_AnchorRef.x, p.y - m_AnchorRef.y); }
             set { Sync(); Vector3 p = localPosition; localPosition = new Vector3(m_AnchorRef.x + value.x, m_AnchorRef.y + value.y, p.z); SyncChildren(); }
-        }
-
-        public Vector3 anchoredPosition3D
-        {
-            get { Vector2 a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); }
-            set { Sync(); localPosition = new Vector3(m_AnchorRef.x + value.x, m_AnchorRef.y + value.y, value.z); SyncChildren(); }
         }
 
         public Vector2 offsetMin
@@ -74,19 +67,6 @@ namespace UnityEngine
             sizeDelta = s;
         }
 
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            bool vertical = edge == Edge.Top || edge == Edge.Bottom;
-            bool far = edge == Edge.Top || edge == Edge.Right;
-            float anchor = far ? 1f : 0f;
-            Vector2 min = anchorMin, max = anchorMax, s = sizeDelta, a = anchoredPosition, p = pivot;
-            float pv = vertical ? p.y : p.x;
-            float pos = far ? -inset - size * (1f - pv) : inset + size * pv;
-            if (vertical) { min.y = anchor; max.y = anchor; s.y = size; a.y = pos; }
-            else { min.x = anchor; max.x = anchor; s.x = size; a.x = pos; }
-            anchorMin = min; anchorMax = max; sizeDelta = s; anchoredPosition = a;
-        }
-
         // Corners in order bottom-left, top-left, top-right, bottom-right.
         public void GetLocalCorners(Vector3[] fourCornersArray)
         {
@@ -104,8 +84,6 @@ namespace UnityEngine
             GetLocalCorners(fourCornersArray);
             for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
         }
-
-        public void ForceUpdateRectTransforms() { Sync(); SyncChildren(); }
 
         // A new parent brings a new anchor reference; anchoredPosition is kept, as SetParent(p, false) keeps it.
         internal override void ParentChanged() { Sync(); SyncChildren(); }

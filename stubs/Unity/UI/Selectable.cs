@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.UI's Selectable, Button, ScrollRect and InputField (Unity UI package), written from src's calls.
-using System.Collections.Generic;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -43,7 +42,6 @@ namespace UnityEngine.UI
         public bool interactable { get { return m_Interactable; } set { m_Interactable = value; Tint(); } }
         public ColorBlock colors { get { return m_Colors; } set { m_Colors = value; Tint(); } }
         public Graphic targetGraphic { get { return m_TargetGraphic; } set { m_TargetGraphic = value; Tint(); } }
-        public Image image { get { return m_TargetGraphic as Image; } set { targetGraphic = value; } }
 
         public virtual bool IsInteractable() { return m_Interactable; }
 
@@ -99,16 +97,12 @@ namespace UnityEngine.UI
     public partial class ScrollRect : UIBehaviour, IScrollHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
-        public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1, AutoHideAndExpandViewport = 2 }
 
         public RectTransform content;
         public RectTransform viewport;
         public bool horizontal = true;
         public bool vertical = true;
         public MovementType movementType = MovementType.Elastic;
-        public float elasticity = 0.1f;
-        public bool inertia = true;
-        public float decelerationRate = 0.135f;
         public float scrollSensitivity = 1f;
         public Vector2 velocity;
         public ScrollRectEvent onValueChanged = new ScrollRectEvent();
@@ -268,8 +262,6 @@ namespace UnityEngine.UI
         public LineType lineType = LineType.SingleLine;
         public int characterLimit;
         public bool readOnly;
-        public Color caretColor = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
-        public Color selectionColor = new Color(168f / 255f, 206f / 255f, 255f / 255f, 192f / 255f);
         public SubmitEvent onSubmit = new SubmitEvent();
         public EndEditEvent onEndEdit = new EndEditEvent();
         public OnChangeEvent onValueChanged = new OnChangeEvent();

@@ -22,8 +22,6 @@ namespace TMPro
         CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196, CaplineJustified = 8200, CaplineFlush = 8208, CaplineGeoAligned = 8224,
         Converted = 65535
     }
-    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
-    public enum VerticalAlignmentOptions { Top = 256, Middle = 512, Bottom = 1024, Baseline = 2048, Geometry = 4096, Capline = 8192 }
     [System.Flags]
     public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
     public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
@@ -44,9 +42,6 @@ namespace TMPro
         public AtlasPopulationMode atlasPopulationMode;
         public int atlasWidth, atlasHeight, atlasPadding;
         public float samplingPointSize;
-        public List<TMP_FontAsset> fallbackFontAssetTable = new List<TMP_FontAsset>();
-
-        public static TMP_FontAsset CreateFontAsset(Font font) { return CreateFontAsset(font, 90, 9, UnityEngine.TextCore.LowLevel.GlyphRenderMode.SDFAA, 1024, 1024, AtlasPopulationMode.Dynamic, true); }
 
         // No atlas is rendered; the asset keeps its source font and settings and gets its own SDF material, as TMP builds one.
         public static TMP_FontAsset CreateFontAsset(Font font, int samplingPointSize, int atlasPadding, UnityEngine.TextCore.LowLevel.GlyphRenderMode renderMode, int atlasWidth, int atlasHeight, AtlasPopulationMode atlasPopulationMode = AtlasPopulationMode.Dynamic, bool enableMultiAtlasSupport = true)
@@ -65,16 +60,6 @@ namespace TMPro
         }
     }
 
-    public partial class TMP_LineInfo { public int characterCount; public float width; }
-
-    public partial class TMP_TextInfo
-    {
-        public int characterCount;
-        public int lineCount;
-        public int wordCount;
-        public TMP_LineInfo[] lineInfo = new TMP_LineInfo[0];
-    }
-
     public abstract partial class TMP_Text : MaskableGraphic
     {
         protected string m_text = "";
@@ -85,12 +70,10 @@ namespace TMPro
         TextWrappingModes m_Wrapping = TextWrappingModes.Normal;
         TextOverflowModes m_Overflow = TextOverflowModes.Overflow;
         Vector4 m_Margin;
-        float m_CharacterSpacing, m_LineSpacing, m_WordSpacing;
+        float m_CharacterSpacing, m_LineSpacing;
         bool m_RichText = true, m_AutoSize;
         float m_OutlineWidth;
         Color32 m_OutlineColor = new Color32(0, 0, 0, 255);
-        Material m_FontMaterial;
-        readonly TMP_TextInfo m_TextInfo = new TMP_TextInfo();
         float m_ShownSize;
 
         public float fontSizeMin = 18f;
@@ -98,56 +81,26 @@ namespace TMPro
         public bool extraPadding;
         public bool enableVertexGradient;
         public VertexGradient colorGradient = new VertexGradient(Color.white);
-        public bool parseCtrlCharacters = true;
-        public int maxVisibleCharacters = 99999;
-        public bool enableKerning = true;
 
         public virtual string text
         {
             get { return m_text; }
             set { value = value ?? ""; if (m_text == value) return; m_text = value; SetVerticesDirty(); }
         }
-        public void SetText(string sourceText) { text = sourceText; }
-        public void SetText(string sourceText, bool syncTextInputBox) { text = sourceText; }
 
         public TMP_FontAsset font { get { return m_Font; } set { if (m_Font == value) return; m_Font = value; SetAllDirty(); } }
         public float fontSize { get { return m_FontSize; } set { m_FontSize = value; SetVerticesDirty(); } }
         public bool enableAutoSizing { get { return m_AutoSize; } set { m_AutoSize = value; SetVerticesDirty(); } }
         public TextAlignmentOptions alignment { get { return m_Alignment; } set { m_Alignment = value; SetVerticesDirty(); } }
-        public HorizontalAlignmentOptions horizontalAlignment
-        {
-            get { return (HorizontalAlignmentOptions)((int)m_Alignment & 0xFF); }
-            set { alignment = (TextAlignmentOptions)(((int)m_Alignment & 0xFF00) | (int)value); }
-        }
-        public VerticalAlignmentOptions verticalAlignment
-        {
-            get { return (VerticalAlignmentOptions)((int)m_Alignment & 0xFF00); }
-            set { alignment = (TextAlignmentOptions)(((int)m_Alignment & 0xFF) | (int)value); }
-        }
         public FontStyles fontStyle { get { return m_FontStyle; } set { m_FontStyle = value; SetVerticesDirty(); } }
         public TextWrappingModes textWrappingMode { get { return m_Wrapping; } set { m_Wrapping = value; SetVerticesDirty(); } }
-        public bool enableWordWrapping { get { return m_Wrapping == TextWrappingModes.Normal || m_Wrapping == TextWrappingModes.PreserveWhitespace; } set { textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; } }
         public TextOverflowModes overflowMode { get { return m_Overflow; } set { m_Overflow = value; SetVerticesDirty(); } }
-        public Vector4 margin { get { return m_Margin; } set { m_Margin = value; SetVerticesDirty(); } }
         public float characterSpacing { get { return m_CharacterSpacing; } set { m_CharacterSpacing = value; SetVerticesDirty(); } }
         public float lineSpacing { get { return m_LineSpacing; } set { m_LineSpacing = value; SetVerticesDirty(); } }
-        public float wordSpacing { get { return m_WordSpacing; } set { m_WordSpacing = value; SetVerticesDirty(); } }
         public bool richText { get { return m_RichText; } set { m_RichText = value; SetVerticesDirty(); } }
         public float outlineWidth { get { return m_OutlineWidth; } set { m_OutlineWidth = value; SetMaterialDirty(); } }
         public Color32 outlineColor { get { return m_OutlineColor; } set { m_OutlineColor = value; SetMaterialDirty(); } }
-        public Color faceColor { get { return color; } set { color = value; } }
         public float alpha { get { return color.a; } set { Color c = color; c.a = value; color = c; } }
-
-        // The font asset's material, copied on first access as TMP gives each text its own instance.
-        public Material fontSharedMaterial { get { return m_Font ? m_Font.material : null; } set { if (m_Font) m_Font.material = value; SetMaterialDirty(); } }
-        public Material fontMaterial
-        {
-            get { if (m_FontMaterial == null && fontSharedMaterial != null) m_FontMaterial = new Material(fontSharedMaterial); return m_FontMaterial; }
-            set { m_FontMaterial = value; SetMaterialDirty(); }
-        }
-
-        public TMP_TextInfo textInfo { get { ForceMeshUpdate(); return m_TextInfo; } }
-        public bool isTextOverflowing { get { return IsOverflowing(); } }
 
         // ---- measuring ----
 
@@ -171,9 +124,7 @@ namespace TMPro
             return new Rect(r.x + m_Margin.x, r.y + m_Margin.w, r.width - m_Margin.x - m_Margin.z, r.height - m_Margin.y - m_Margin.w);
         }
 
-        public Vector2 GetPreferredValues() { return GetPreferredValues(m_text, float.PositiveInfinity, float.PositiveInfinity); }
         public Vector2 GetPreferredValues(string text) { return GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity); }
-        public Vector2 GetPreferredValues(float width, float height) { return GetPreferredValues(m_text, width, height); }
 
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
@@ -184,11 +135,6 @@ namespace TMPro
             return new Vector2(TextMetrics.MaxWidth(lines) + m_Margin.x + m_Margin.z, lines.Count * LineHeight(size) + m_Margin.y + m_Margin.w);
         }
 
-        public float preferredWidth { get { return GetPreferredValues(m_text, float.PositiveInfinity, float.PositiveInfinity).x; } }
-        public float preferredHeight { get { return GetPreferredValues(m_text, rectTransform ? rectTransform.rect.width : float.PositiveInfinity, float.PositiveInfinity).y; } }
-        public float renderedWidth { get { ForceMeshUpdate(); return m_RenderedSize.x; } }
-        public float renderedHeight { get { ForceMeshUpdate(); return m_RenderedSize.y; } }
-        Vector2 m_RenderedSize;
 
         // Auto-size steps the size down until the text fits the rect, between fontSizeMin and fontSizeMax.
         float FittedSize(Rect inner)
@@ -201,14 +147,6 @@ namespace TMPro
                 if (TextMetrics.MaxWidth(lines) <= inner.width && lines.Count * LineHeight(size) <= inner.height) return size;
             }
             return fontSizeMin;
-        }
-
-        bool IsOverflowing()
-        {
-            Rect inner = InnerRect();
-            float size = FittedSize(inner);
-            var lines = TextMetrics.Layout(Visible(), size, Spacing(size), inner.width, Wraps);
-            return lines.Count * LineHeight(size) > inner.height + 0.01f || (!Wraps && TextMetrics.MaxWidth(lines) > inner.width + 0.01f);
         }
 
         List<TextMetrics.Line> LaidOut(Rect inner, float size)
@@ -238,27 +176,11 @@ namespace TMPro
         public void ForceMeshUpdate() { ForceMeshUpdate(false, false); }
         public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing = false)
         {
-            Rect inner = InnerRect();
-            float size = FittedSize(inner);
-            var lines = LaidOut(inner, size);
-            m_ShownSize = size;
-            m_TextInfo.lineCount = lines.Count;
-            m_TextInfo.lineInfo = new TMP_LineInfo[lines.Count];
-            int chars = 0, words = 0;
-            for (int i = 0; i < lines.Count; i++)
-            {
-                m_TextInfo.lineInfo[i] = new TMP_LineInfo { characterCount = lines[i].text.Length, width = lines[i].width };
-                chars += lines[i].text.Length;
-                words += lines[i].text.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries).Length;
-            }
-            m_TextInfo.characterCount = chars;
-            m_TextInfo.wordCount = words;
-            m_RenderedSize = new Vector2(TextMetrics.MaxWidth(lines), lines.Count * LineHeight(size));
+            m_ShownSize = FittedSize(InnerRect());
         }
 
         // The text the player would read (tags removed), for the host's screen listing.
         internal string HostVisibleText { get { return TextMetrics.Visible(Styled(m_text), m_RichText); } }
-        internal float shownFontSize { get { return m_ShownSize > 0f ? m_ShownSize : m_FontSize; } }
 
         protected override void OnPopulateMesh(VertexHelper vh)
         {
@@ -278,8 +200,6 @@ namespace TMPro
 
     public partial class TextMeshPro : TMP_Text
     {
-        public int sortingOrder;
-        public string sortingLayerName = "Default";
     }
 
     public partial class TMP_InputField : Selectable, IHostTextField, IPointerClickHandler
@@ -299,9 +219,6 @@ namespace TMPro
         public LineType lineType = LineType.SingleLine;
         public int characterLimit;
         public bool readOnly;
-        public bool customCaretColor;
-        public bool onFocusSelectAll = true;
-        public bool resetOnDeActivation = true;
         public Color caretColor = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
         public Color selectionColor = new Color(168f / 255f, 206f / 255f, 255f / 255f, 192f / 255f);
         public SubmitEvent onSubmit = new SubmitEvent();
@@ -321,8 +238,6 @@ namespace TMPro
             set { SetText(value, true); }
         }
 
-        public void SetTextWithoutNotify(string input) { SetText(input, false); }
-
         void SetText(string value, bool notify)
         {
             value = value ?? "";
@@ -339,9 +254,6 @@ namespace TMPro
             if (m_TextComponent) m_TextComponent.text = FieldEditing.Shown(m_Text, contentType == ContentType.Password || contentType == ContentType.Pin);
             if (m_Placeholder) m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
         }
-
-        public void MoveTextEnd(bool shift) { caretPosition = m_Text.Length; }
-        public void MoveTextStart(bool shift) { caretPosition = 0; }
 
         public void ActivateInputField()
         {

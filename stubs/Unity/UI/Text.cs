@@ -7,18 +7,10 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
     public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
     public enum HorizontalWrapMode { Wrap = 0, Overflow = 1 }
-    public enum VerticalWrapMode { Truncate = 0, Overflow = 1 }
 
     public partial class Font : Object
     {
         public Font() { }
-        public Font(string name) { this.name = name; }
-        public Material material;
-        public string[] fontNames = new string[0];
-        public bool dynamic { get { return true; } }
-        public int fontSize { get; internal set; }
-
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) { return new Font(fontname) { fontNames = new[] { fontname }, fontSize = size }; }
     }
 
     // Glyph advances are estimated from character classes (no font files are read); both Text and TMP_Text lay out with these.
@@ -127,7 +119,6 @@ namespace UnityEngine.UI
         Font m_Font;
         int m_FontSize = 14;
         TextAnchor m_Alignment = TextAnchor.UpperLeft;
-        FontStyle m_FontStyle = FontStyle.Normal;
         bool m_RichText = true;
         float m_LineSpacing = 1f;
 
@@ -135,21 +126,8 @@ namespace UnityEngine.UI
         public Font font { get { return m_Font; } set { m_Font = value; SetAllDirty(); } }
         public int fontSize { get { return m_FontSize; } set { m_FontSize = value; SetVerticesDirty(); } }
         public TextAnchor alignment { get { return m_Alignment; } set { m_Alignment = value; SetVerticesDirty(); } }
-        public FontStyle fontStyle { get { return m_FontStyle; } set { m_FontStyle = value; SetVerticesDirty(); } }
         public bool supportRichText { get { return m_RichText; } set { m_RichText = value; SetVerticesDirty(); } }
-        public float lineSpacing { get { return m_LineSpacing; } set { m_LineSpacing = value; SetVerticesDirty(); } }
         public HorizontalWrapMode horizontalOverflow = HorizontalWrapMode.Wrap;
-        public VerticalWrapMode verticalOverflow = VerticalWrapMode.Truncate;
-
-        public float preferredWidth { get { return TextMetrics.MaxWidth(TextMetrics.Layout(TextMetrics.Visible(m_Text, m_RichText), m_FontSize, 0f, 0f, false)); } }
-        public float preferredHeight
-        {
-            get
-            {
-                float w = rectTransform ? rectTransform.rect.width : 0f;
-                return TextMetrics.Layout(TextMetrics.Visible(m_Text, m_RichText), m_FontSize, 0f, w, horizontalOverflow == HorizontalWrapMode.Wrap).Count * m_FontSize * 1.15f * m_LineSpacing;
-            }
-        }
 
         protected override void OnPopulateMesh(VertexHelper vh)
         {
