@@ -17,17 +17,11 @@ namespace Colyseus
 {
     public delegate void CloseWithCodeEventHandler(int code);
     public delegate void StateChangeEventHandler<T>(T state, bool isFirstState);
-    public delegate void ErrorEventHandler(int code, string message);
 
     // The server refused the join; Message is the server's own text.
     public partial class MatchMakeException : Exception
     {
-        public int Code;
-
-        public MatchMakeException(string message, int code) : base(message)
-        {
-            Code = code;
-        }
+        public MatchMakeException(string message) : base(message) { }
     }
 
     public partial class Client
@@ -63,20 +57,15 @@ namespace Colyseus
                 byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(join, Options);
                 await socket.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None).ConfigureAwait(false);
                 string reply = await Receive(socket).ConfigureAwait(false);
-                if (reply == null) throw new MatchMakeException("The server closed the connection while joining.", (int)(socket.CloseStatus ?? 0));
+                if (reply == null) throw new MatchMakeException("The server closed the connection while joining.");
                 using (var document = JsonDocument.Parse(reply))
                 {
                     var root = document.RootElement;
                     string op = root.GetProperty("op").GetString();
-                    if (op == "error")
-                    {
-                        int code = root.TryGetProperty("code", out var c) && c.ValueKind == JsonValueKind.Number ? c.GetInt32() : 0;
-                        throw new MatchMakeException(root.GetProperty("message").GetString(), code);
-                    }
+                    if (op == "error") throw new MatchMakeException(root.GetProperty("message").GetString());
                     var room = new Room<T>(roomName, socket, context)
                     {
                         SessionId = root.GetProperty("sessionId").GetString(),
-                        Id = root.GetProperty("roomId").GetString(),
                     };
                     room.Start();
                     return room;
@@ -110,13 +99,11 @@ namespace Colyseus
     public partial class Room<T> where T : Schema.Schema
     {
         public string SessionId { get; internal set; }
-        public string Id { get; internal set; }
         public string Name { get; }
         public T State { get; }
 
         public event StateChangeEventHandler<T> OnStateChange;
         public event CloseWithCodeEventHandler OnLeave;
-        public event ErrorEventHandler OnError;
 
         internal StateCallbackStrategy<T> callbacks;
 
@@ -212,8 +199,7 @@ namespace Colyseus
             }
             catch (Exception e) when (e is WebSocketException || e is JsonException || e is ObjectDisposedException)
             {
-                string message = e.Message;
-                Dispatch(() => OnError?.Invoke(code, message));
+                // A broken connection ends the room as a close does: OnLeave below tells the game.
             }
             if (Interlocked.Exchange(ref left, 1) == 0)
                 Dispatch(() =>

@@ -8,21 +8,18 @@ using System.Text.Json;
 
 namespace Colyseus.Schema
 {
-    // Marks a synchronised field; the wire here is JSON keyed by field name, so the index only orders the fields.
+    // Marks a synchronised field; the wire here is JSON keyed by field name, so the index only orders the fields
+    // and the child types the attribute names are not needed (the field's own type says how to read it).
     [AttributeUsage(AttributeTargets.Field)]
     public partial class TypeAttribute : Attribute
     {
         public int Index;
         public string FieldType;
-        public System.Type ChildType;
-        public string ChildPrimitiveType;
 
         public TypeAttribute(int index, string type, System.Type childType = null, string childPrimitiveType = null)
         {
             Index = index;
             FieldType = type;
-            ChildType = childType;
-            ChildPrimitiveType = childPrimitiveType;
         }
     }
 
