@@ -218,7 +218,7 @@ namespace Tests
             Assert.True(game.Click("Connect"));
             game.WaitFor("· local persistent realm", 10f);
             Assert.Equal("http://127.0.0.1:2770", MeldeMex.LorbeVia.RegionV7.RealmV1.SaltrockRealm.Endpoint);
-            Assert.True(PlayerPrefs.HasKey("VALDEVIK.SaltrockRealm.v01.Profile"), "the local realm's own profile is kept");
+            Assert.NotEqual("", PlayerPrefs.GetString("VALDEVIK.SaltrockRealm.v01.Profile"));
         }
     }
 }

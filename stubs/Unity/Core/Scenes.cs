@@ -146,19 +146,6 @@ namespace UnityEngine.SceneManagement
             s_Registry.Add(new Entry { Name = name, Path = path, BuildIndex = s_Registry.Count, Build = build });
         }
 
-        // Loading by either the name or the path builds the one scene, whose Scene.path reads as the path.
-        public static void Register(string name, string path, Action build)
-        {
-            Entry existing = s_Registry.Find(e => e.Path == path);
-            if (existing != null)
-            {
-                existing.Name = name;
-                existing.Build = build;
-                return;
-            }
-            s_Registry.Add(new Entry { Name = name, Path = path, BuildIndex = s_Registry.Count, Build = build });
-        }
-
         internal static bool IsRegistered(string nameOrPath) { return Lookup(nameOrPath) != null; }
 
         private static Entry Lookup(string nameOrPath)
