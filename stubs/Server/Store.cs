@@ -30,7 +30,7 @@ namespace StandIn.Server
 
     public sealed class RealmProfile
     {
-        public string Id, Name, Token, AccountId;
+        public string Id, Name, Token;
     }
 
     // Everything lives behind one lock: the traffic is a few players on one machine.
@@ -159,7 +159,7 @@ namespace StandIn.Server
                 if (profilesByAccount.TryGetValue(account.Id, out var profile)) return profile;
                 string stem = account.Email.Split('@')[0], name = stem;
                 for (int n = 2; !realmNames.Add(name); n++) name = stem + n;
-                profile = new RealmProfile { Id = NewId(8), Name = name, AccountId = account.Id };
+                profile = new RealmProfile { Id = NewId(8), Name = name };
                 profilesByAccount[account.Id] = profile;
                 return profile;
             }
