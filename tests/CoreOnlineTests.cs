@@ -232,6 +232,18 @@ namespace Tests
             Assert.Null(hero.Find("Mount nightmare"));
         }
 
+        /// <summary>Issue 38: a monster the other has hurt shows, on joining, the health the server holds.</summary>
+        [Fact]
+        public void AJoiningPlayerSeesTheMonstersHealthTheServerHolds()
+        {
+            using var other = OtherPlayer.SignUp(Unique("Nina")).Join();
+            // The other's ice orb at the home tile's cyclops, where the guardian stands.
+            other.Cast("ice", -12f, 0.1f, 18f, "t11:cyclops");
+            using var game = EnterOnline(Unique("Otto"));
+            var cyclops = UnityEngine.Object.FindObjectsByType<ExplorationMob>(FindObjectsSortMode.None).First(m => m.NetworkId == "t11:cyclops");
+            Until(game, () => cyclops.Health == 37f, "the cyclops shows the server's 37");
+        }
+
         // Steps with the movement keys, a quarter second at a time, towards a point on the ground.
         static void Walk(Game game, Vector3 to, float seconds = 30f)
         {

@@ -78,9 +78,9 @@ namespace Tests
 
         public void Chat(string text) => Send("chat", new Dictionary<string, object> { { "text", text }, { "channel", "Geral" } });
 
-        public void Cast(string spell, float x, float y, float z) => Send("cast", new Dictionary<string, object>
+        public void Cast(string spell, float x, float y, float z, string target = "") => Send("cast", new Dictionary<string, object>
         {
-            { "spell", spell }, { "target", "" }, { "x", x }, { "y", y }, { "z", z },
+            { "spell", spell }, { "target", target }, { "x", x }, { "y", y }, { "z", z },
         });
 
         void Send(string type, object message) => Room.Send(type, message).GetAwaiter().GetResult();

@@ -1,4 +1,4 @@
-// Stand-in for the game server's "map" room (NetworkWorld, MapState): the joined players' state, chat and casts relayed, bag and vitals answered, monsters hit, tamed and ridden.
+// Stand-in for the game server's "map" room (NetworkWorld, MapState): the joined players' state, chat and casts relayed, bag and vitals answered, monsters hit, brought back, tamed and ridden.
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
@@ -23,8 +23,11 @@ namespace StandIn.Server
         sealed class Mob
         {
             public string id;
-            public double x, y, z, hp = 100, maxHp = 100;
+            public double x, y, z, hp = 100, maxHp = 100, diedAt;
         }
+
+        // A fallen monster comes back at full health after this long.
+        const double RespawnMs = 30000;
 
         // What a cast at a monster takes from its health (the client's own damage at level 1); other spells don't aim at one.
         static readonly Dictionary<string, double> damage = new Dictionary<string, double> { { "bolt", 35 }, { "ice", 63 }, { "thunder", 12 }, { "portal", 18 } };
@@ -53,8 +56,8 @@ namespace StandIn.Server
             if (character == null) return "Personagem não encontrado";
             if (players.Values.Any(p => p.character == character)) return "Esse personagem já está online";
             var player = new Player { character = character };
+            // A new character starts at the arena's centre.
             if (character.placed) (player.x, player.y, player.z, player.ry) = (character.x, character.y, character.z, character.ry);
-            else (player.x, player.y, player.z) = Rooms.Spawn;
             players[session.Id] = player;
             return null;
         }
@@ -73,11 +76,7 @@ namespace StandIn.Server
             }),
         };
 
-        protected override void SendState(Session session)
-        {
-            session.Send(new { op = "state", state = State() });
-            if (mobs.Count > 0) session.Message("mobs", Mobs());
-        }
+        protected override void SendState(Session session) => session.Send(new { op = "state", state = State() });
 
         object Mobs() => new { mobs = mobs.Values.Select(b => new { b.id, b.x, b.y, b.z, hp = (int)b.hp, maxHp = (int)b.maxHp }).ToArray() };
 
@@ -91,6 +90,9 @@ namespace StandIn.Server
             }
             // Latency probe: the client echoes t, and the next ping carries the measured round trip.
             double now = Rooms.Now;
+            var back = mobs.Values.Where(b => b.hp <= 0 && now - b.diedAt >= RespawnMs).ToArray();
+            foreach (var mob in back) mob.hp = mob.maxHp;
+            if (back.Length > 0) Broadcast("mobs", Mobs());
             if (now < nextPing) return;
             nextPing = now + 5000;
             foreach (var s in sessions.Values)
@@ -126,6 +128,7 @@ namespace StandIn.Server
                 mobs[target] = mob = new Mob { id = target, x = Rooms.Number(cast, "x"), y = Rooms.Number(cast, "y"), z = Rooms.Number(cast, "z") };
             if (mob.hp <= 0) return;
             mob.hp = System.Math.Max(0, mob.hp - amount);
+            if (mob.hp <= 0) mob.diedAt = Rooms.Now;
             Broadcast("mobs", Mobs());
         }
 
@@ -156,8 +159,10 @@ namespace StandIn.Server
                     Hit(Program.Text(m, "target") ?? "", Program.Text(m, "spell") ?? "", m);
                     break;
                 case "sync":
+                    // The client asks once it has placed itself and knows its tile's monsters, so their health goes out here.
                     Vitals(session, p);
                     Inventory(session, p);
+                    if (mobs.Count > 0) session.Message("mobs", Mobs());
                     break;
                 case "unequip":
                     string slot = Program.Text(m, "slot") ?? "";
@@ -205,7 +210,7 @@ namespace StandIn.Server
                     break;
                 case "respawn":
                     p.hp = p.maxHp;
-                    (p.x, p.y, p.z) = Rooms.Spawn;
+                    (p.x, p.y, p.z) = (0, 0, 0);
                     Correct(session, p);
                     Vitals(session, p);
                     dirty = true;
