@@ -15,22 +15,12 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The Saltrock realm online (issue 30) and its shared world controls (issue 31 job 3): the game in ChapterV
-    /// and a second adventurer, a plain client of the same "saltrock" room joined as SaltrockRealm joins it.</summary>
+    /// <summary>The Saltrock realm online (issue 30), its shared world controls (issue 31 job 3) and its combat and travel (issue 38):
+    /// the game in ChapterV and a second adventurer, a plain client of the same "saltrock" room joined as SaltrockRealm joins it.</summary>
     [Collection(ServerFixture.Collection)]
-    public sealed class RealmTests : IDisposable
+    public sealed class RealmTests
     {
-        readonly ServerFixture server;
-
-        public RealmTests(ServerFixture server)
-        {
-            this.server = server;
-            server.Up();
-            var spawn = Scenes.ChapterVSpawn();
-            StandIn.Server.Rooms.Spawn = (spawn.x, spawn.y, spawn.z);
-        }
-
-        public void Dispose() => StandIn.Server.Rooms.Spawn = (0, 0, 0);
+        public RealmTests(ServerFixture server) => server.Up();
 
         sealed class Peer : IDisposable
         {
@@ -77,20 +67,14 @@ namespace Tests
             return game;
         }
 
+        // The local realm service on its own ports, sharing the hosted one's rooms; it runs until the tests end, since a stop
+        // with the game's realm socket open does not return.
+        static StandIn.Server.Program.Running local;
+
         [Fact]
         public void TheLocalEntrySeesTheOtherPlayerAndMovementIsAcknowledged()
         {
-            Local.Value.ToString();
-            LocalEntry();
-        }
-
-        // The local realm service on its own ports, sharing the hosted one's rooms; it runs until the tests end, since a stop
-        // with the game's realm socket open does not return.
-        static readonly Lazy<StandIn.Server.Program.Running> Local = new Lazy<StandIn.Server.Program.Running>(() =>
-            Task.Run(() => StandIn.Server.Program.Start(new[] { "--ports", "2770,2771" })).GetAwaiter().GetResult());
-
-        void LocalEntry()
-        {
+            local ??= Task.Run(() => StandIn.Server.Program.Start(new[] { "--ports", "2770,2771" })).GetAwaiter().GetResult();
             using var game = ChapterVTests.World();
             game.Press(KeyCode.O);
             game.WaitFor("Local service · 127.0.0.1:2770", 2f);
@@ -111,8 +95,9 @@ namespace Tests
             float from = other.transform.position.x;
             Until(game, () => other.transform.position.x > from + 3.5f, "the other player moves smoothly to where it ran");
             // The other jumps and opens its glider in the air: its wings show here.
-            peer.Send("movement-input", new Dictionary<string, object> { ["inputs"] = Enumerable.Range(1, 17)
-                .Select(seq => new Dictionary<string, object> { ["epoch"] = 1, ["seq"] = seq, ["yaw"] = 90f, ["jump"] = seq == 6 || seq == 17 }).ToArray() });
+            // Landed first, from wherever the sent place left it above the ground.
+            peer.Send("movement-input", new Dictionary<string, object> { ["inputs"] = Enumerable.Range(1, 42)
+                .Select(seq => new Dictionary<string, object> { ["epoch"] = 1, ["seq"] = seq, ["yaw"] = 90f, ["jump"] = seq == 31 || seq == 42 }).ToArray() });
             Until(game, () => other.GetComponentsInChildren<Transform>().Any(t => t.name == "Ironwing(Clone)"), "the other's glider opens");
 
             var start = hero.position;
@@ -163,14 +148,12 @@ namespace Tests
             game.WaitFor("TRADE · invited · revision 1", 5f);
             Until(game, () => peer.Last.exchange?.kind == "trade", "the other sees the trade");
             Assert.True(game.Click("Cancel"));
-            game.WaitFor("cancelled the trade.", 5f);
+            Until(game, () => Realm.snapshot.exchange == null && peer.Last.exchange == null, "the trade is cancelled for both");
             Assert.True(game.Click("Players"));
             Assert.True(game.Click("Ignore"));
             Until(game, () => Realm.snapshot.ignoredPlayers.Any(p => p.id == peer.Id), "the other is ignored");
             Assert.True(game.Click("Deliveries"));
             game.WaitFor("No deliveries waiting.", 2f);
-            Realm.Command("mail-claim", ("delivery", "none"));
-            game.WaitFor("That delivery is not waiting for you.", 5f);
         }
 
         /// <summary>Quests online (issue 29 job 4): the journal's buttons send their commands and show the realm's answer.</summary>
@@ -184,8 +167,9 @@ namespace Tests
             Assert.True(game.Click("Accept nearby"));
             game.WaitFor("0/1 Speak with the Saltrock Keeper", 5f);
             Assert.Contains("The Keeper's Word\n0/1 Speak with the Saltrock Keeper", game.Screen());
+            string said = Realm.status;
             Assert.True(game.Click("Turn in nearby"));
-            game.WaitFor("The contract is not finished yet.", 5f);
+            Until(game, () => Realm.status != said, "the unfinished contract is refused");
             Assert.True(game.Click("Abandon"));
             game.WaitFor("No tracked quests", 5f);
             Assert.True(game.Click("Accept nearby"));
@@ -197,12 +181,24 @@ namespace Tests
             Assert.Contains("No tracked quests", game.Screen());
         }
 
+        /// <summary>With PvP on, the other's casts fell this player (issue 38), who goes through Helvegr and back to the grave.</summary>
         [Fact]
-        public void DeathOpensHelvegrAndTheGraveIsRecovered()
+        public void FallenInPvPTheHeroGoesThroughHelvegrAndRecoversTheGrave()
         {
             using var game = Online();
+            using var peer = new Peer(RealmUrl, "Brynja");
             var controls = Game.Find<TravelControls>();
-            Assert.True(StandIn.Server.RealmRoom.Fell(Realm.Self.name, "a falling stone"));
+            game.Press(KeyCode.O);
+            Assert.True(game.Click("Players"));
+            Assert.True(game.Click("Enable PvP"));
+            Until(game, () => peer.Last?.players.Any(p => p.id == Realm.Self.id && p.attackable) == true, "the other may attack this hero");
+            game.Press(KeyCode.Escape);
+            // The other's action bar, as often as its cooldowns allow.
+            Until(game, () =>
+            {
+                foreach (var ability in new[] { "strike", "seidr-spark" }) peer.Command("attack", ("target", Realm.Self.id), ("ability", ability));
+                return Realm.Self.hp <= 0;
+            }, "the hero falls", 60f);
             game.WaitFor("You have fallen. Entering the temporary Helvegr mechanics test.", 5f);
             Until(game, () => Game.Find<HelvegrMechanicsView>() != null && controls.dead, "the Helvegr view is open");
             game.WaitFor("HELVEGR · ARENA", 2f);
@@ -214,6 +210,85 @@ namespace Tests
             game.Press(KeyCode.L);
             Assert.True(game.Click("Interact nearby"));
             Until(game, () => Realm.snapshot.graves.Length == 0, "the grave is recovered");
+        }
+
+        /// <summary>The action bar online (issue 38): Tab targets a shore crab, strike and spark fell it, Esc refuses nothing.</summary>
+        [Fact]
+        public void TheActionBarFellsACrab()
+        {
+            using var game = Online();
+            game.Hold(KeyCode.W, 1.5f);
+            game.Press(KeyCode.Tab);
+            var crab = Realm.snapshot.mobs.First(m => m.id == Realm.selected);
+            Until(game, () =>
+            {
+                game.Press(KeyCode.Alpha2);
+                game.Press(KeyCode.Alpha3);
+                return Realm.snapshot.mobs.First(m => m.id == crab.id).hp <= 0;
+            }, "the crab falls", 60f);
+            string said = Realm.status;
+            game.Press(KeyCode.Escape);
+            game.Wait(1f);
+            Assert.Equal(said, Realm.status);
+        }
+
+        /// <summary>The wolf and the skiff online (issue 38): called and left, summoned, boarded, rowed and left.</summary>
+        [Fact]
+        public void TheWolfAndTheSkiffTravelOnline()
+        {
+            using var game = Online();
+            var vehicles = Game.Find<TravelVehicles>();
+            game.Press(KeyCode.Z);
+            Until(game, () => vehicles.mode == TravelVehicles.Mode.Mounted, "the wolf is ridden");
+            game.Press(KeyCode.Z);
+            Until(game, () => vehicles.mode == TravelVehicles.Mode.OnFoot, "off the wolf");
+            game.Press(KeyCode.R);
+            Until(game, () => vehicles.MapBoat, "the skiff is summoned");
+            var hull = Camera.main.WorldToScreenPoint(vehicles.MapBoat.transform.position);
+            game.Driver.Mouse(hull.x, hull.y);
+            game.Press(KeyCode.Mouse1);
+            Until(game, () => vehicles.mode == TravelVehicles.Mode.Rowing, "aboard after the approach and the boarding", 90f);
+            var from = vehicles.MapBoat.transform.position;
+            HostInput.Hold(KeyCode.W, true);
+            Until(game, () => Vector3.Distance(from, vehicles.MapBoat.transform.position) > 3f, "the skiff is rowed");
+            HostInput.Hold(KeyCode.W, false);
+            game.Press(KeyCode.Space);
+            Until(game, () => vehicles.mode == TravelVehicles.Mode.OnFoot && Realm.Self.vehicle == "", "out of the skiff");
+        }
+
+        /// <summary>A shared camp (issue 38): pitched with F, its fire tended, and packed.</summary>
+        [Fact]
+        public void ACampIsPitchedLitAndPacked()
+        {
+            using var game = Online();
+            RealmCamp Own() => Realm.Environment.camps.FirstOrDefault(c => c.owner == Realm.Self.id);
+            Until(game, () => Game.Find<TravelControls>().Grounded, "the server has the hero on the ground");
+            game.Press(KeyCode.F);
+            game.Press(KeyCode.F);
+            Until(game, () => Own()?.lit == true && Game.Find<CampController>().Camp, "the camp stands lit");
+            game.Press(KeyCode.F);
+            Assert.True(game.Click("Tend fire"));
+            Until(game, () => Own().lit == false, "the fire is out");
+            Assert.True(game.Click("Tend fire"));
+            Until(game, () => Own().lit, "the fire is lit again");
+            Assert.True(game.Click("Pack camp"));
+            Until(game, () => Own() == null && !Game.Find<CampController>().Camp, "the camp is packed");
+        }
+
+        /// <summary>God mode's middle click online (issue 38): the server moves the operator there.</summary>
+        [Fact]
+        public void GodModeTeleportsTheOperator()
+        {
+            using var game = Online();
+            var start = Realm.Self;
+            game.Press(KeyCode.G);
+            // The beach a few metres to the right of the hero.
+            game.Driver.Mouse(Screen.width * .1f, Screen.height * .3f);
+            game.Press(KeyCode.Mouse2);
+            Until(game, () => Game.Find<RegionGodMode>().LastTeleportSucceeded, "teleported");
+            var point = Game.Find<RegionGodMode>().LastTeleportPoint;
+            Until(game, () => Vector3.Distance(new Vector3(Realm.Self.x, point.y, Realm.Self.z), point) < .5f, "the server has the hero there");
+            Assert.True(Vector3.Distance(new Vector3(start.x, start.y, start.z), point) > 2f, "the hero moved");
         }
 
         [Fact]

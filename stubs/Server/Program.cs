@@ -1,14 +1,13 @@
 // Stand-in for the game's servers (Supabase sign-in, the game server's HTTP API and rooms, the Saltrock realm): one plain ASP.NET Core process on 127.0.0.1.
 //
 //   dotnet run --project stubs/Server -- [PORT ...] [--ports 2567,2770,2771] [--https PORT] [--host realm.saltrock.test]
-//       [--cert FILE.pem] [--cert-only] [--key APIKEY | --netconfig src/Resources/netconfig.txt] [--spawn X,Y,Z]
+//       [--cert FILE.pem] [--cert-only] [--netconfig src/Resources/netconfig.txt]
 //
 // Without ports it listens where netconfig.txt points (loopback http/ws addresses; the https address on a mapped name),
 // else on 2567. Plain ports serve http and ws; the https port serves https and wss with a self-signed certificate for --host,
 // kept at --cert (its key beside it as FILE.pem.key) and reused while it is valid. --cert-only writes it and exits.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -70,13 +69,7 @@ namespace StandIn.Server
                 else if (a == "--host") host = Next();
                 else if (a == "--cert") certPath = Next();
                 else if (a == "--cert-only") certOnly = true;
-                else if (a == "--key") keys.Add(Next());
                 else if (a == "--netconfig") netconfig = Next();
-                else if (a == "--spawn")
-                {
-                    var p = Next().Split(',').Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-                    Rooms.Spawn = (p[0], p[1], p[2]);
-                }
                 else ports.AddRange(a.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse));
             }
             if (certOnly)
@@ -88,7 +81,7 @@ namespace StandIn.Server
             netconfig ??= FindNetconfig();
             if (ports.Count == 0 && httpsPort == 0) Addresses(netconfig, ports, ref httpsPort, ref host);
             if (ports.Count == 0 && httpsPort == 0) ports.Add(2567);
-            if (keys.Count == 0) ReadKeys(netconfig);
+            ReadKeys(netconfig);
 
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = Array.Empty<string>() });
             builder.Logging.SetMinimumLevel(LogLevel.Warning);

@@ -1,9 +1,14 @@
-// Stand-in for the Saltrock realm's "saltrock" room (SaltrockRealm, NativeRealmState): each session's own view, movement stepped by the game's motor and acknowledged,
-// chat relayed, the shared world state (time, weather, mist, hazard) kept, and the social, death, recovery and quest commands answered.
+// Stand-in for the Saltrock realm's "saltrock" room (SaltrockRealm, NativeRealmState): each session's own view, movement stepped by the game's motor on the
+// world's ground and acknowledged, chat relayed, the shared world state (time, weather, mist, hazard, camps, skiffs) kept, a few crabs to fight, and the
+// combat, travel, social, death, recovery and quest commands answered.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
+using MeldeMex.LorbeVia.RegionV7;
+using MeldeMex.LorbeVia.RegionV7.CombatV1;
 using MeldeMex.LorbeVia.RegionV7.NetworkV5;
 using MeldeMex.LorbeVia.RegionV7.RealmV1;
 
@@ -17,8 +22,13 @@ namespace StandIn.Server
             public bool views;               // schema-v1: state views; otherwise "snapshot" messages
             public double x, y, z, yaw, pitch;
             public RealmMovementState motor;    // null until the next input: set from x, y, z when they were placed
-            public string motion = "Idle";
-            public double hp = 100, maxHp = 100, mana = 100;
+            public string motion = "Idle", vehicle = "";
+            public double hp = 100, maxHp = 100, mana = 100, mountAt;
+            public bool mounted;
+            public Boarding boarding;
+            public Cast cast;
+            public object talents;
+            public readonly Dictionary<string, double> cooldowns = new Dictionary<string, double>();
             public int stream, epoch = 1, seq, step;
             public bool voluntary;
             public string oath = "", zone = "Saltrock Tundra", cause = "";
@@ -28,6 +38,39 @@ namespace StandIn.Server
             public Trial trial;
             public Exchange exchange;
             public readonly Dictionary<string, QuestState> quests = new Dictionary<string, QuestState>();
+        }
+
+        sealed class Boarding
+        {
+            public string boat;
+            public double until;
+        }
+
+        // An ability on its way: released (its damage and cooldown applied) once its cast time is up.
+        sealed class Cast
+        {
+            public StudyAbility ability;
+            public string target;
+            public double at;
+        }
+
+        sealed class Mob
+        {
+            public string id = Store.NewId(4);
+            public double x, y, z, hp = 100, maxHp = 100, diedAt;
+        }
+
+        sealed class Boat
+        {
+            public string id = Store.NewId(4), owner, pilot = "", passenger = "";
+            public double x, z, yaw, health = TravelBoat.MaximumHullHealth, speed, throttle, heading, anchorAt;
+        }
+
+        sealed class Camp
+        {
+            public string id = Store.NewId(4), owner;
+            public double x, y, z, yaw;
+            public bool lit = true;
         }
 
         sealed class QuestState
@@ -81,9 +124,15 @@ namespace StandIn.Server
             public double hazardEnd;
         }
 
+        static double GroundAt(double x, double z) => RegionLayout.Height((float)x, (float)z);
+
+        // New players start where the ChapterV scene starts its hero: on the beach below the Whalebone Shore (the region's first place),
+        // 300 m south where the cliff has come down to the sea, on the world's ground.
+        public static readonly (double x, double y, double z) Spawn = (RegionLayout.Places[0].x, GroundAt(RegionLayout.Places[0].x, RegionLayout.Places[0].y - 300) + .3, RegionLayout.Places[0].y - 300);
+
         // One keeper a few metres from the spawn and one contract given and turned in there: speak with the keeper once accepted.
-        static double KeeperX => Rooms.Spawn.x + 4;
-        static object Keeper => new { id = "keeper", name = "Saltrock Keeper", role = "quest", item = "", ready = true, x = KeeperX, Rooms.Spawn.y, z = Rooms.Spawn.z, yaw = 0 };
+        static double KeeperX => Spawn.x + 4;
+        static object Keeper => new { id = "keeper", name = "Saltrock Keeper", role = "quest", item = "", ready = true, x = KeeperX, y = GroundAt(KeeperX, Spawn.z), z = Spawn.z, yaw = 0 };
         const string Contract = "keepers-word";
 
         static object QuestOf(Player p)
@@ -98,38 +147,32 @@ namespace StandIn.Server
             };
         }
 
-        static bool NearKeeper(Player p) => Math.Sqrt(Math.Pow(p.x - KeeperX, 2) + Math.Pow(p.z - Rooms.Spawn.z, 2)) <= 12;
+        static bool NearKeeper(Player p) => Math.Sqrt(Math.Pow(p.x - KeeperX, 2) + Math.Pow(p.z - Spawn.z, 2)) <= 12;
 
-        static readonly List<RealmRoom> all = new List<RealmRoom>();
+        static double Distance(double ax, double az, double bx, double bz) => Math.Sqrt(Math.Pow(ax - bx, 2) + Math.Pow(az - bz, 2));
+
         readonly List<Invite> invites = new List<Invite>();
         readonly List<Grave> graves = new List<Grave>();
+        readonly List<Boat> boats = new List<Boat>();
+        readonly List<Camp> camps = new List<Camp>();
         readonly World world = new World();
+        // Three shore crabs between the spawn and the sea, as the offline coast has (StudyCombat's Azure Clawed Crab).
+        readonly Mob[] mobs = new[] { -5, 0, 5 }.Select(dx => new Mob { x = Spawn.x + dx, z = Spawn.z - 10 - Math.Abs(dx) / 2.5 }).ToArray();
+        double lastTick = Rooms.Now;
 
         public RealmRoom()
         {
-            lock (all) all.Add(this);
+            foreach (var mob in mobs) mob.y = GroundAt(mob.x, mob.z);
         }
 
-        /// <summary>Fells the named character wherever it is (the operator's hand, for playtests): a grave where it fell,
-        /// the private Helvegr arena, and the "death" message.</summary>
-        public static bool Fell(string name, string cause)
+        // A fallen player: a grave where it fell, the private Helvegr arena, and the "death" message.
+        void Fall(Player p, string cause)
         {
-            RealmRoom[] rooms;
-            lock (all) rooms = all.ToArray();
-            foreach (var room in rooms)
-                lock (room.gate)
-                {
-                    var entry = room.players.FirstOrDefault(e => e.Value.profile.Name == name);
-                    if (entry.Value == null) continue;
-                    var p = entry.Value;
-                    p.hp = 0; p.cause = cause; p.deathAt = Rooms.Now; p.trial = new Trial();
-                    room.graves.Add(new Grave { owner = p.profile.Id, x = p.x, y = p.y, z = p.z, until = Rooms.Now + 30 * 60 * 1000 });
-                    room.revision++;
-                    room.dirty = true;
-                    room.sessions[entry.Key].Message("death", new { cause, at = p.deathAt });
-                    return true;
-                }
-            return false;
+            p.hp = 0; p.cause = cause; p.deathAt = Rooms.Now; p.trial = new Trial();
+            p.mounted = false; p.mountAt = 0; p.boarding = null; p.cast = null;
+            if (boats.FirstOrDefault(b => b.id == p.vehicle) is { } boat) LeaveBoat(p, boat);
+            graves.Add(new Grave { owner = p.profile.Id, x = p.x, y = p.y, z = p.z, until = Rooms.Now + 30 * 60 * 1000 });
+            SessionOf(p)?.Message("death", new { cause, at = p.deathAt });
         }
 
         readonly Dictionary<string, Player> players = new Dictionary<string, Player>();
@@ -142,7 +185,8 @@ namespace StandIn.Server
             if (profile == null) return "This realm does not know your character. Create it again or sign in again.";
             if (players.Values.Any(p => p.profile == profile)) return "That character is already in the realm.";
             var player = new Player { profile = profile, views = Program.Text(options, "stateSync") == "schema-v1" };
-            (player.x, player.y, player.z) = Rooms.Spawn;
+            // Facing the sea, as the scene's hero does.
+            (player.x, player.y, player.z, player.yaw) = (Spawn.x, Spawn.y, Spawn.z, 180);
             players[session.Id] = player;
             revision++;
             return null;
@@ -152,25 +196,35 @@ namespace StandIn.Server
         {
             var p = players[session.Id];
             if (p.exchange != null) EndExchange(p.exchange, p.profile.Name + " left. The exchange was cancelled.");
+            if (boats.FirstOrDefault(b => b.id == p.vehicle) is { } boat) LeaveBoat(p, boat);
             LeaveGroup(p);
             invites.RemoveAll(i => i.from == p.profile.Id || i.to == p.profile.Id);
             players.Remove(session.Id);
             revision++;
         }
 
-        static Dictionary<string, object> Record(Player p) => new Dictionary<string, object>
+        // As the viewer sees it: attackable when either has PvP on or they duel.
+        static Dictionary<string, object> Record(Player p, Player viewer) => new Dictionary<string, object>
         {
             ["id"] = p.profile.Id, ["name"] = p.profile.Name, ["x"] = p.x, ["y"] = p.y, ["z"] = p.z, ["yaw"] = p.yaw,
-            ["motion"] = p.motion, ["motionPitch"] = p.pitch, ["vehicle"] = "", ["gliding"] = p.motor?.mode == "glide", ["group"] = p.group?.id ?? "", ["oath"] = p.oath, ["zone"] = p.zone,
+            ["motion"] = p.motion, ["motionPitch"] = p.pitch, ["vehicle"] = p.vehicle, ["gliding"] = p.motor?.mode == "glide", ["group"] = p.group?.id ?? "", ["oath"] = p.oath, ["zone"] = p.zone,
+            ["mounted"] = p.mounted, ["mountAt"] = p.mountAt, ["boarding"] = p.boarding == null ? null : new { p.boarding.boat, p.boarding.until },
+            ["attackable"] = p != viewer && Hostile(p, viewer), ["talents"] = p.talents, ["learned"] = Learned,
+            ["cooldowns"] = p.cooldowns.Select(c => new { ability = c.Key, until = c.Value }).ToArray(),
             ["level"] = 1, ["xp"] = 0, ["gold"] = 0, ["hp"] = p.hp, ["maxHp"] = p.maxHp, ["mana"] = p.mana, ["rage"] = 0,
             ["movementScale"] = 1, ["durability"] = p.durability, ["online"] = true, ["voluntary"] = p.voluntary, ["ignores"] = p.ignores.ToArray(),
-            ["death"] = p.hp > 0 ? null : new { p.cause, at = p.deathAt, protectionUntil = p.deathAt, returnPoint = new { x = Rooms.Spawn.x, y = Rooms.Spawn.y, z = Rooms.Spawn.z, yaw = 0 } },
+            ["death"] = p.hp > 0 ? null : new { p.cause, at = p.deathAt, protectionUntil = p.deathAt, returnPoint = new { x = Spawn.x, y = Spawn.y, z = Spawn.z, yaw = 0 } },
         };
 
         object Environment() => new
         {
             world.epoch, world.waterEpoch, world.dayMs, world.weatherStart, world.baseHour, hour = world.baseHour, seaState = world.weather >= 2 ? 1 : 0,
             world.weather, @operator = true, @event = world.hazard, world.mist,
+            camps = camps.Select(c => new { c.id, c.owner, c.x, c.y, c.z, c.yaw, c.lit, fire = new { c.x, c.y, c.z }, radius = CampController.HeatRadius }).ToArray(),
+            boats = boats.Select(b => new
+            {
+                b.id, b.owner, b.pilot, b.passenger, b.x, y = 0, b.z, b.yaw, b.health, b.speed, b.anchorAt, anchored = b.pilot == "" && Rooms.Now >= b.anchorAt,
+            }).ToArray(),
         };
 
         object GroupOf(Group g) => g == null ? null : new { g.id, g.leader, g.raid, members = g.members.ToArray(), size = g.members.Count };
@@ -200,11 +254,12 @@ namespace StandIn.Server
             var view = new Dictionary<string, object>
             {
                 ["streamSequence"] = ++self.stream, ["revision"] = revision, ["now"] = Rooms.Now,
-                ["self"] = Record(self), ["players"] = players.Values.Where(q => !self.ignores.Contains(q.profile.Id)).Select(Record).ToArray(),
-                ["ignoredPlayers"] = players.Values.Where(q => self.ignores.Contains(q.profile.Id)).Select(Record).ToArray(),
+                ["self"] = Record(self, self), ["players"] = players.Values.Where(q => !self.ignores.Contains(q.profile.Id)).Select(q => Record(q, self)).ToArray(),
+                ["ignoredPlayers"] = players.Values.Where(q => self.ignores.Contains(q.profile.Id)).Select(q => Record(q, self)).ToArray(),
                 ["environment"] = Environment(), ["group"] = GroupOf(self.group), ["exchange"] = ExchangeOf(self.exchange), ["helvegr"] = TrialOf(self.trial),
                 ["invites"] = invites.Where(i => i.to == self.profile.Id && i.kind == "group").Select(i => new { i.id, i.from, i.to, i.name, i.kind, i.expires }).ToArray(),
                 ["npcs"] = new[] { Keeper }, ["quests"] = new[] { QuestOf(self) },
+                ["mobs"] = mobs.Select(b => new { b.id, name = "Azure Clawed Crab", kind = "crab", b.x, b.y, b.z, yaw = 0, b.hp, b.maxHp }).ToArray(),
                 ["graves"] = graves.Select(g => new { g.id, g.owner, g.x, g.y, g.z, yaw = 0, exclusiveMs = 0, remainingMs = g.until - Rooms.Now }).ToArray(),
             };
             if (self.views) view["movement"] = Ack(self);
@@ -221,9 +276,19 @@ namespace StandIn.Server
         // Changes go out at up to 10 a second; a quiet room still sends once a second so the clock and stream advance.
         protected override void Tick()
         {
-            double now = Rooms.Now;
+            double now = Rooms.Now, dt = Math.Min(now - lastTick, 200) / 1000;
+            lastTick = now;
             // A hazard ends on its own when its time is up.
             if (world.hazard != null && now >= world.hazardEnd) { world.hazard = null; dirty = true; }
+            // Casts, the wolf's call and boarding finish when their time is up; a fallen crab comes back after half a minute.
+            foreach (var p in players.Values.ToArray())
+            {
+                if (p.cast != null && now >= p.cast.at) Release(p);
+                if (p.mountAt > 0 && now >= p.mountAt) { p.mountAt = 0; p.mounted = true; dirty = true; }
+                if (p.boarding != null && now >= p.boarding.until) Board(p);
+            }
+            foreach (var mob in mobs.Where(b => b.hp <= 0 && now - b.diedAt >= 30000)) { mob.hp = mob.maxHp; dirty = true; }
+            foreach (var boat in boats) Row(boat, dt);
             if (!(dirty && now - lastSent >= 100) && now - lastSent < 1000) return;
             dirty = false;
             lastSent = now;
@@ -253,36 +318,52 @@ namespace StandIn.Server
                         foreach (var input in inputs.EnumerateArray()) Step(p, input);
                     dirty = true;
                     break;
+                case "boat-input":
+                    var rowed = boats.FirstOrDefault(b => b.pilot == p.profile.Id);
+                    if (rowed != null) (rowed.throttle, rowed.heading) = (Math.Clamp(Rooms.Number(m, "throttle"), -1, 1), Rooms.Number(m, "heading", rowed.yaw));
+                    break;
                 case "command":
                     Command(session, p, m);
                     break;
             }
         }
 
-        // Open ground level with the spawn: the stand-in has no terrain, props or sea.
+        // The world's ground: the region's own height field (RegionLayout), which the scene's terrain follows, with the sea at 0; no props.
         sealed class Ground : IMotionWorld
         {
-            public bool Capsule(MotionVector a, MotionVector b, double radius) => Math.Min(a.y, b.y) - radius < Rooms.Spawn.y;
-            public bool Box(MotionVector center, MotionVector half, double yaw) => center.y - half.y < Rooms.Spawn.y;
-            public MotionSurface? Floor(double x, double z, double top, double bottom) =>
-                Rooms.Spawn.y <= top && Rooms.Spawn.y >= bottom ? new MotionSurface { point = new MotionVector(x, Rooms.Spawn.y, z), normal = new MotionVector(0, 1, 0) } : null;
+            public bool Capsule(MotionVector a, MotionVector b, double radius) => Math.Min(a.y, b.y) - radius < GroundAt(a.x, a.z);
+            public bool Box(MotionVector center, MotionVector half, double yaw) => center.y - half.y < GroundAt(center.x, center.z);
+            public MotionSurface? Floor(double x, double z, double top, double bottom)
+            {
+                double y = GroundAt(x, z);
+                if (y > top || y < bottom) return null;
+                var normal = new MotionVector(GroundAt(x - .5, z) - GroundAt(x + .5, z), 1, GroundAt(x, z - .5) - GroundAt(x, z + .5));
+                return new MotionSurface { point = new MotionVector(x, y, z), normal = normal * (1 / normal.Length) };
+            }
         }
 
         static readonly JsonSerializerOptions Fields = new JsonSerializerOptions { IncludeFields = true };
 
-        // A body placed under the open ground stands on it.
-        static RealmMovementState Motor(Player p) => p.motor ??= TravelMotor.Origin(p.x, Math.Max(p.y, Rooms.Spawn.y), p.z, p.yaw);
+        // A body placed under the ground stands on it.
+        static RealmMovementState Motor(Player p) => p.motor ??= TravelMotor.Origin(p.x, Math.Max(p.y, GroundAt(p.x, p.z)), p.z, p.yaw);
 
-        // One 20 ms tick an input, through the game's own motor, as the client predicts it.
-        static void Step(Player p, JsonElement input)
+        // One 20 ms tick an input, through the game's own motor, as the client predicts it. Jumping gets off the wolf or out of the skiff.
+        void Step(Player p, JsonElement input)
         {
             var i = input.Deserialize<RealmMoveInput>(Fields);
             if (i.epoch != p.epoch || i.seq <= p.seq) return;
             bool alive = p.hp > 0 && p.trial == null;
-            var s = p.motor = TravelMotor.Advance(new Ground(), Motor(p), i, new MotionAuthority { alive = alive, canGlide = alive, surfaceAt = _ => double.NegativeInfinity, dryInterior = _ => false });
+            var boat = boats.FirstOrDefault(b => b.id == p.vehicle);
+            var s = p.motor = TravelMotor.Advance(new Ground(), Motor(p), i, new MotionAuthority
+            {
+                alive = alive, mounted = p.mounted, canGlide = alive && !p.mounted && boat == null, surfaceAt = _ => 0, dryInterior = _ => false,
+                boatPose = boat == null ? null : new RealmMotorBody { x = boat.x, z = boat.z, yaw = boat.yaw },
+            });
             (p.x, p.y, p.z, p.yaw, p.motion, p.pitch) = (s.body.x, s.body.y, s.body.z, s.body.yaw, s.motion, i.pitch);
             p.seq = i.seq;
             p.step++;
+            if (i.jump && p.mounted) p.mounted = false;
+            if (i.jump && boat != null) LeaveBoat(p, boat);
         }
 
         void Command(Session session, Player p, JsonElement m)
@@ -304,11 +385,195 @@ namespace StandIn.Server
                 session.Message("result", new { id, ok = true, code = "ok", message = "" });
                 return;
             }
-            string error = Social(session, p, type, m) ?? "";
+            string error = Act(session, p, type, id, m);
+            if (error == "unknown") error = Social(session, p, type, m);
+            error ??= "";
             if (error == "unknown") error = "This realm server does not handle \"" + type + "\" commands.";
             session.Message("result", new { id, ok = error.Length == 0, code = error.Length == 0 ? "ok" : "refused", message = error });
             revision++;
             dirty = true;
+        }
+
+        // The game's own ability catalog: its cooldowns, cast times and ranges, and the damage its texts give ("for 25 damage").
+        // Auto-attack swings every two seconds for the offline swing's 9 (StudyCombat).
+        static readonly StudyAbility[] Abilities = JsonSerializer.Deserialize<StudyCatalog>(
+            File.ReadAllText(Path.Combine(UnityEngine.Resources.Root, "CombatStudy", "v01", "ability-catalog.json")), Fields).abilities;
+        static double Damage(StudyAbility a) => a.id == "auto-attack" ? 9 : Regex.Match(a.wiki, @"(\d+) damage") is { Success: true } d ? double.Parse(d.Groups[1].Value) : 0;
+        static double Cooldown(StudyAbility a) => a.id == "auto-attack" ? 2 : a.cooldown;
+
+        // A level-1 character knows the Viking abilities of its level, as the offline bar does.
+        static readonly string[] Learned = Abilities.Where(a => a.family == "Viking" && a.level <= 1).Select(a => a.id).ToArray();
+
+        static bool Hostile(Player a, Player b) => a.voluntary || b.voluntary || a.exchange != null && a.exchange == b.exchange && a.exchange.kind != "trade" && a.exchange.phase != "invited";
+
+        // A living crab or attackable player: its place, or null.
+        (double x, double z)? Foe(Player p, string id)
+        {
+            var mob = mobs.FirstOrDefault(b => b.id == id && b.hp > 0);
+            if (mob != null) return (mob.x, mob.z);
+            var q = ById(id);
+            return q != null && q != p && q.hp > 0 && q.trial == null && Hostile(p, q) ? (q.x, q.z) : null;
+        }
+
+        // The ability lands: its damage on the target, its cooldown on the caster; a player brought to 0 falls.
+        void Release(Player p)
+        {
+            var c = p.cast;
+            p.cast = null;
+            p.cooldowns[c.ability.id] = Rooms.Now + Cooldown(c.ability) * 1000;
+            Broadcast("cast", new { from = p.profile.Id, c.target, ability = c.ability.id, phase = "release", duration = 0 });
+            double damage = Damage(c.ability);
+            dirty = true;
+            if (damage <= 0 || c.ability.target != "Enemy" || Foe(p, c.target) == null) return;
+            var mob = mobs.FirstOrDefault(b => b.id == c.target);
+            var q = ById(c.target);
+            double hp = mob != null ? mob.hp = Math.Max(0, mob.hp - damage) : q.hp = Math.Max(0, q.hp - damage);
+            if (mob != null && hp <= 0) mob.diedAt = Rooms.Now;
+            Broadcast("combat", new { from = p.profile.Id, c.target, kind = "hit", ability = c.ability.id, hp, damage });
+            if (q != null && hp <= 0) Fall(q, "Slain by " + p.profile.Name);
+            revision++;
+        }
+
+        void Board(Player p)
+        {
+            var boat = boats.FirstOrDefault(b => b.id == p.boarding.boat);
+            p.boarding = null;
+            dirty = true;
+            if (boat == null) return;
+            if (boat.pilot == "" && boat.owner == p.profile.Id) boat.pilot = p.profile.Id;
+            else if (boat.pilot == boat.owner && boat.passenger == "") boat.passenger = p.profile.Id;
+            else return;
+            p.vehicle = boat.id;
+            (p.x, p.y, p.z, p.yaw, p.motion) = (boat.x, 0, boat.z, boat.yaw, "Rowing");
+        }
+
+        // Where the skiff's hull (2.25 m fore and aft, 0.55 m abeam) has at least 0.52 m of water under it, as TravelBoat.Navigable asks.
+        static bool Navigable(double x, double z, double yaw)
+        {
+            double r = yaw * Math.PI / 180, sin = Math.Sin(r), cos = Math.Cos(r);
+            return new[] { (0.0, 0.0), (0, 2.25), (0, -2.25), (.55, 0), (-.55, 0) }.All(o => GroundAt(x + o.Item1 * cos + o.Item2 * sin, z - o.Item1 * sin + o.Item2 * cos) <= -.52);
+        }
+
+        // The skiff as the client rows it (TravelBoat): it turns toward the pilot's heading at 75° a second and eases by 2.4 m/s² toward the
+        // throttle's speed (swimming's 2.2 m/s times 2.5 for one rower, 3.5 for two; astern at 35 %), stopping where the water gets shallow.
+        void Row(Boat b, double dt)
+        {
+            if (b.pilot == "") { b.speed = 0; return; }
+            double turn = ((b.heading - b.yaw) % 360 + 540) % 360 - 180, target = b.throttle * 2.2 * (b.passenger == "" ? 2.5 : 3.5);
+            b.yaw = (b.yaw + Math.Clamp(turn, -75 * dt, 75 * dt) + 360) % 360;
+            if (target < 0) target *= .35;
+            b.speed = b.speed < target ? Math.Min(target, b.speed + 2.4 * dt) : Math.Max(target, b.speed - 2.4 * dt);
+            double r = b.yaw * Math.PI / 180, x = b.x + Math.Sin(r) * b.speed * dt, z = b.z + Math.Cos(r) * b.speed * dt;
+            if (Navigable(x, z, b.yaw)) (b.x, b.z) = (x, z);
+            else b.speed = 0;
+            foreach (var q in players.Values.Where(q => q.vehicle == b.id)) (q.x, q.y, q.z, q.yaw) = (b.x, 0, b.z, b.yaw);
+            if (turn != 0 || b.speed != 0) dirty = true;
+        }
+
+        // Out over the side, onto the ground there or into the water; the pilot's leaving puts the passenger out too.
+        void LeaveBoat(Player p, Boat b)
+        {
+            foreach (var q in players.Values.Where(q => q.vehicle == b.id && (q == p || b.pilot == p.profile.Id)))
+            {
+                double r = (b.yaw + (q.profile.Id == b.pilot ? 90 : -90)) * Math.PI / 180, x = b.x + Math.Sin(r) * 1.8, z = b.z + Math.Cos(r) * 1.8;
+                q.vehicle = "";
+                Place(q, x, Math.Max(GroundAt(x, z), -1), z);
+            }
+            if (b.pilot == p.profile.Id) (b.pilot, b.passenger, b.anchorAt) = ("", "", Rooms.Now + 3000);
+            else b.passenger = "";
+            revision++;
+        }
+
+        // Combat and travel: the action bar, the wolf, the skiff, the camp and the operator's teleport; null when done, else the refusal.
+        string Act(Session session, Player p, string type, string id, JsonElement m)
+        {
+            bool afoot = p.hp > 0 && p.trial == null && !p.mounted && p.vehicle == "";
+            var boat = boats.FirstOrDefault(b => b.id == (Program.Text(m, "boat") ?? p.vehicle));
+            var camp = camps.FirstOrDefault(c => c.owner == p.profile.Id);
+            switch (type)
+            {
+                case "attack":
+                {
+                    var a = Abilities.FirstOrDefault(x => x.id == Program.Text(m, "ability"));
+                    if (a == null || !Learned.Contains(a.id)) return "That ability is not learned.";
+                    if (!afoot) return "Return on foot to use abilities.";
+                    if (p.cast != null || p.cooldowns.TryGetValue(a.id, out var until) && until > Rooms.Now) return "That ability is not ready.";
+                    string target = a.target == "Enemy" ? Program.Text(m, "target") ?? "" : p.profile.Id;
+                    if (a.target == "Enemy")
+                    {
+                        if (Foe(p, target) is not { } foe) return "Select a living enemy.";
+                        // The catalog's range, plus a body's width; auto-attack waits for its target to come into reach.
+                        if (Distance(p.x, p.z, foe.x, foe.z) > a.range + 1) return a.id == "auto-attack" ? null : "Out of range.";
+                    }
+                    p.cast = new Cast { ability = a, target = target, at = Rooms.Now + a.cast * 1000 };
+                    if (a.cast > 0) Broadcast("cast", new { from = p.profile.Id, target, ability = a.id, phase = "start", duration = a.cast });
+                    else Release(p);
+                    return null;
+                }
+                case "cast-cancel":
+                    if (p.cast != null) Broadcast("cast", new { from = p.profile.Id, p.cast.target, ability = p.cast.ability.id, phase = "cancel", duration = 0 });
+                    p.cast = null;
+                    return null;
+                case "mount":
+                    if (!afoot || p.boarding != null) return "Stand on clear land to call your wolf.";
+                    p.mountAt = Rooms.Now + 1500;
+                    return null;
+                case "dismount":
+                    p.mounted = false;
+                    return null;
+                case "travel-cancel":
+                    (p.mountAt, p.boarding) = (0, null);
+                    return null;
+                case "talents":
+                    p.talents = m.TryGetProperty("plan", out var plan) ? plan.Clone() : null;
+                    return null;
+                case "camp-place":
+                    if (!afoot) return "Stand on dry ground on foot to set up camp.";
+                    camps.Remove(camp);
+                    double cx = Rooms.Number(m, "x"), cz = Rooms.Number(m, "z");
+                    camps.Add(new Camp { owner = p.profile.Id, x = cx, y = GroundAt(cx, cz), z = cz, yaw = Rooms.Number(m, "yaw") });
+                    return null;
+                case "camp-fire":
+                case "camp-pack":
+                    if (camp == null) return "You have no camp.";
+                    if (type == "camp-pack") camps.Remove(camp);
+                    else camp.lit = Rooms.Number(m, "lit") != 0;
+                    return null;
+                case "boat-summon":
+                {
+                    if (!afoot) return "Leave your current travel state first.";
+                    if (!m.TryGetProperty("candidates", out var candidates) || candidates.ValueKind != JsonValueKind.Array || candidates.GetArrayLength() == 0)
+                        return "Reach a coast with enough water for the skiff.";
+                    var own = boats.FirstOrDefault(b => b.owner == p.profile.Id);
+                    if (own?.pilot.Length > 0) return "The skiff is occupied.";
+                    if (own == null) boats.Add(own = new Boat { owner = p.profile.Id });
+                    var spot = candidates[0];
+                    (own.x, own.z, own.yaw, own.speed, own.anchorAt) = (Rooms.Number(spot, "x"), Rooms.Number(spot, "z"), Rooms.Number(spot, "yaw"), 0, 0);
+                    return null;
+                }
+                case "boat-board":
+                    if (boat == null) return "That skiff is gone.";
+                    if (!afoot || Distance(p.x, p.z, boat.x, boat.z) > 6) return "Move closer to the skiff.";
+                    if (boat.owner != p.profile.Id && (p.group == null || !p.group.members.Contains(boat.owner))) return "Only your party or raid can board.";
+                    // Ten seconds standing still, as the offline skiff asks (TravelVehicles.boardingSeconds).
+                    p.boarding = new Boarding { boat = boat.id, until = Rooms.Now + 10000 };
+                    return null;
+                case "boat-leave":
+                    if (boat == null || p.vehicle != boat.id) return "You are not aboard.";
+                    LeaveBoat(p, boat);
+                    return null;
+                case "boat-repair":
+                    if (boat == null || boat.owner != p.profile.Id) return "That skiff is not yours.";
+                    boat.health = TravelBoat.MaximumHullHealth;
+                    return null;
+                case "operator-teleport":
+                    if (p.vehicle != "") return "Leave the skiff first.";
+                    Place(p, Rooms.Number(m, "x"), Rooms.Number(m, "y"), Rooms.Number(m, "z"));
+                    p.yaw = Rooms.Number(m, "yaw");
+                    session.Message("teleport", new { p.x, p.y, p.z, p.yaw, requestId = id });
+                    return null;
+            }
+            return "unknown";
         }
 
         Session SessionOf(Player p) => sessions.Values.FirstOrDefault(s => players.TryGetValue(s.Id, out var q) && q == p);
@@ -435,15 +700,6 @@ namespace StandIn.Server
                     if (p.exchange == null) return "There is no exchange to cancel.";
                     EndExchange(p.exchange, p.profile.Name + " cancelled the " + p.exchange.kind + ".");
                     return null;
-                case "auction-list":
-                case "auction-bid":
-                case "auction-buy":
-                case "auction-cancel":
-                    return "Visit the Auction House in Valorakk.";
-                case "mail-claim":
-                    return "That delivery is not waiting for you.";
-                case "marks":
-                    return "You have no Marks to turn in.";
                 case "helvegr":
                 {
                     var t = p.trial;
@@ -462,7 +718,7 @@ namespace StandIn.Server
                 }
                 case "return":
                     if (p.hp > 0) return "You are alive.";
-                    Revive(p, Rooms.Spawn.x, Rooms.Spawn.y, Rooms.Spawn.z);
+                    Revive(p, Spawn.x, Spawn.y, Spawn.z);
                     return null;
                 case "quest-accept":
                 case "quest-turnin":
@@ -502,6 +758,11 @@ namespace StandIn.Server
         void Revive(Player p, double x, double y, double z)
         {
             p.hp = p.maxHp; p.trial = null; p.cause = "";
+            Place(p, x, y, z);
+        }
+
+        static void Place(Player p, double x, double y, double z)
+        {
             (p.x, p.y, p.z) = (x, y, z);
             p.motor = null;
             // A new movement epoch: the client rebases its motor on the server's pose.

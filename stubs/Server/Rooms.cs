@@ -20,7 +20,6 @@ namespace StandIn.Server
 {
     public static class Rooms
     {
-        public static (double x, double y, double z) Spawn = (0, 0, 0);
         static readonly Dictionary<string, Room> open = new Dictionary<string, Room>();
 
         public static async Task Accept(HttpContext context, string name)
