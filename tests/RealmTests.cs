@@ -161,23 +161,26 @@ namespace Tests
         public void AContractIsAcceptedAbandonedSpokenForAndTurnedIn()
         {
             using var game = Online();
-            game.WaitFor("Saltrock Keeper", 2f);
+            // The realm's own contract and keeper, as its snapshot names them.
+            var quest = Realm.snapshot.quests[0];
+            string objective = quest.objectives[0].text;
+            game.WaitFor(Realm.snapshot.npcs[0].name, 2f);
             game.Press(KeyCode.L);
-            game.WaitFor("The Keeper's Word · Lv 1\nAvailable", 5f);
+            game.WaitFor(quest.name + " · Lv " + quest.level + "\nAvailable", 5f);
             Assert.True(game.Click("Accept nearby"));
-            game.WaitFor("0/1 Speak with the Saltrock Keeper", 5f);
-            Assert.Contains("The Keeper's Word\n0/1 Speak with the Saltrock Keeper", game.Screen());
+            game.WaitFor("0/1 " + objective, 5f);
+            Assert.Contains(quest.name + "\n0/1 " + objective, game.Screen());
             string said = Realm.status;
             Assert.True(game.Click("Turn in nearby"));
             Until(game, () => Realm.status != said, "the unfinished contract is refused");
             Assert.True(game.Click("Abandon"));
             game.WaitFor("No tracked quests", 5f);
             Assert.True(game.Click("Accept nearby"));
-            game.WaitFor("0/1 Speak with the Saltrock Keeper", 5f);
+            game.WaitFor("0/1 " + objective, 5f);
             Assert.True(game.Click("Interact nearby"));
-            game.WaitFor("1/1 Speak with the Saltrock Keeper", 5f);
+            game.WaitFor("1/1 " + objective, 5f);
             Assert.True(game.Click("Turn in nearby"));
-            game.WaitFor("The Keeper's Word · Lv 1\nCompleted", 5f);
+            game.WaitFor(quest.name + " · Lv " + quest.level + "\nCompleted", 5f);
             Assert.Contains("No tracked quests", game.Screen());
         }
 
