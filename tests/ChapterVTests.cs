@@ -210,7 +210,7 @@ namespace Tests
         [Fact]
         public void TheRealmPageConnectsToTheLocalRealm()
         {
-            _ = RealmTests.Local.Value;
+            RealmTests.StartLocal();
             using var game = Region();
             game.Press(KeyCode.O);
             game.WaitFor("Local service · 127.0.0.1:2770", 2f);
