@@ -20,15 +20,6 @@ namespace StandIn.Server
         // The slot each item of the starter kit is worn in.
         static readonly Dictionary<string, string> slots = new Dictionary<string, string> { { "apprentice_staff", "weapon" }, { "leather_tunic", "armor" } };
 
-        sealed class Mob
-        {
-            public string id;
-            public double x, y, z, hp = 100, maxHp = 100, diedAt;
-        }
-
-        // A fallen monster comes back at full health after this long.
-        const double RespawnMs = 30000;
-
         // What a cast at a monster takes from its health (the client's own damage at level 1); other spells don't aim at one.
         static readonly Dictionary<string, double> damage = new Dictionary<string, double> { { "bolt", 35 }, { "ice", 63 }, { "thunder", 12 }, { "portal", 18 } };
 
@@ -90,9 +81,9 @@ namespace StandIn.Server
             }
             // Latency probe: the client echoes t, and the next ping carries the measured round trip.
             double now = Rooms.Now;
-            var back = mobs.Values.Where(b => b.hp <= 0 && now - b.diedAt >= RespawnMs).ToArray();
-            foreach (var mob in back) mob.hp = mob.maxHp;
-            if (back.Length > 0) Broadcast("mobs", Mobs());
+            bool back = false;
+            foreach (var mob in mobs.Values) back |= mob.Return(now);
+            if (back) Broadcast("mobs", Mobs());
             if (now < nextPing) return;
             nextPing = now + 5000;
             foreach (var s in sessions.Values)
@@ -127,8 +118,7 @@ namespace StandIn.Server
             if (!mobs.TryGetValue(target, out var mob))
                 mobs[target] = mob = new Mob { id = target, x = Rooms.Number(cast, "x"), y = Rooms.Number(cast, "y"), z = Rooms.Number(cast, "z") };
             if (mob.hp <= 0) return;
-            mob.hp = System.Math.Max(0, mob.hp - amount);
-            if (mob.hp <= 0) mob.diedAt = Rooms.Now;
+            mob.Hit(amount);
             Broadcast("mobs", Mobs());
         }
 

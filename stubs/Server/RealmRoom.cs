@@ -54,12 +54,6 @@ namespace StandIn.Server
             public double at;
         }
 
-        sealed class Mob
-        {
-            public string id = Store.NewId(4);
-            public double x, y, z, hp = 100, maxHp = 100, diedAt;
-        }
-
         sealed class Boat
         {
             public string id = Store.NewId(4), owner, pilot = "", passenger = "";
@@ -147,7 +141,7 @@ namespace StandIn.Server
             };
         }
 
-        static bool NearKeeper(Player p) => Math.Sqrt(Math.Pow(p.x - KeeperX, 2) + Math.Pow(p.z - Spawn.z, 2)) <= 12;
+        static bool NearKeeper(Player p) => Distance(p.x, p.z, KeeperX, Spawn.z) <= 12;
 
         static double Distance(double ax, double az, double bx, double bz) => Math.Sqrt(Math.Pow(ax - bx, 2) + Math.Pow(az - bz, 2));
 
@@ -287,7 +281,7 @@ namespace StandIn.Server
                 if (p.mountAt > 0 && now >= p.mountAt) { p.mountAt = 0; p.mounted = true; dirty = true; }
                 if (p.boarding != null && now >= p.boarding.until) Board(p);
             }
-            foreach (var mob in mobs.Where(b => b.hp <= 0 && now - b.diedAt >= 30000)) { mob.hp = mob.maxHp; dirty = true; }
+            foreach (var mob in mobs) if (mob.Return(now)) dirty = true;
             foreach (var boat in boats) Row(boat, dt);
             if (!(dirty && now - lastSent >= 100) && now - lastSent < 1000) return;
             dirty = false;
@@ -427,8 +421,7 @@ namespace StandIn.Server
             if (damage <= 0 || c.ability.target != "Enemy" || Foe(p, c.target) == null) return;
             var mob = mobs.FirstOrDefault(b => b.id == c.target);
             var q = ById(c.target);
-            double hp = mob != null ? mob.hp = Math.Max(0, mob.hp - damage) : q.hp = Math.Max(0, q.hp - damage);
-            if (mob != null && hp <= 0) mob.diedAt = Rooms.Now;
+            double hp = mob != null ? mob.Hit(damage) : q.hp = Math.Max(0, q.hp - damage);
             Broadcast("combat", new { from = p.profile.Id, c.target, kind = "hit", ability = c.ability.id, hp, damage });
             if (q != null && hp <= 0) Fall(q, "Slain by " + p.profile.Name);
             revision++;

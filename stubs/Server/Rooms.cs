@@ -87,6 +87,31 @@ namespace StandIn.Server
     }
 
     // One client connection; frames are queued and written in order by one writer, so rooms can send while holding their lock.
+    // A monster a room keeps: where it stands and its health; fallen, it comes back whole after half a minute.
+    public sealed class Mob
+    {
+        const double RespawnMs = 30000;
+
+        public string id = Store.NewId(4);
+        public double x, y, z, hp = 100, maxHp = 100, diedAt;
+
+        // Takes a hit's damage and returns the health left.
+        public double Hit(double damage)
+        {
+            hp = Math.Max(0, hp - damage);
+            if (hp <= 0) diedAt = Rooms.Now;
+            return hp;
+        }
+
+        // True when a fallen monster comes back now.
+        public bool Return(double now)
+        {
+            if (hp > 0 || now - diedAt < RespawnMs) return false;
+            hp = maxHp;
+            return true;
+        }
+    }
+
     public sealed class Session
     {
         public readonly string Id = Store.NewId(5);
