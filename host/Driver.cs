@@ -97,8 +97,13 @@ namespace Host
                     if (label == null || parameters.Length > 1 || parameters.Length == 1 && parameters[0].ParameterType != typeof(string)) continue;
                     string argument = rest.Substring(label.Length).Trim();
                     if ((parameters.Length == 1) != (argument.Length > 0)) continue;
-                    object result = method.Invoke(component, parameters.Length == 1 ? new object[] { argument } : null);
-                    if (result is IEnumerator routine) component.StartCoroutine(routine);
+                    // As the editor's menu items do, an exception is logged and the session goes on.
+                    try
+                    {
+                        object result = method.Invoke(component, parameters.Length == 1 ? new object[] { argument } : null);
+                        if (result is IEnumerator routine) component.StartCoroutine(routine);
+                    }
+                    catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
                     HostLoop.Frame(FrameTime);
                     return true;
                 }
