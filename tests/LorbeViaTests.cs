@@ -259,10 +259,11 @@ namespace Tests
                     Assert.True(game.Click("CARGO") && game.Click(leave));
                     Assert.Contains("You left the skiff", game.Screen());
                     left = boat.transform.position;
-                    // Then swimming into the hull leaves the hero beside it.
+                    // Then swimming into the hull from its side leaves the hero beside it (the hull is 1.6 m wide).
+                    var hull = boat.GetComponentsInChildren<Renderer>().First(r => r.name == "Hull" && r.gameObject.layer == 29).transform;
                     Hero.rotation = Quaternion.LookRotation(Vector3.ProjectOnPlane(boat.transform.position - Hero.position, Vector3.up));
                     game.Hold(KeyCode.W, 1f);
-                    Assert.InRange(Vector3.Distance(Hero.position, boat.transform.position), 0.5f, 4f);
+                    Assert.InRange(Mathf.Abs(hull.InverseTransformPoint(Hero.position).x), 0.8f, 1.5f);
                 }
                 Assert.True(File.Exists(path));
                 using (var game = new Game(scene))

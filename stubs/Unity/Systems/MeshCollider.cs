@@ -177,8 +177,8 @@ namespace UnityEngine
                 float side = Vector3.Dot(core - a, fn);
                 Vector3 n;
                 float dep;
-                // A core that has sunk behind a face leaves through the face's front, not back out of its back.
-                if (side < 0f) { n = fn; dep = q.R - side; }
+                // A core that has sunk behind a face, within it, leaves through the face's front, not back out of its back.
+                if (side < 0f && (core - fn * side - on).sqrMagnitude < 1e-6f) { n = fn; dep = q.R - side; }
                 else if (d > 1e-5f) { n = (core - on) / d; dep = q.R - d; }
                 else { n = fn; dep = q.R; }
                 if (dep > depth) { depth = dep; normal = n; contact = on; }
