@@ -98,12 +98,7 @@ namespace Host
                     string argument = rest.Substring(label.Length).Trim();
                     if ((parameters.Length == 1) != (argument.Length > 0)) continue;
                     // As the editor's menu items do, an exception is logged and the session goes on.
-                    try
-                    {
-                        object result = method.Invoke(component, parameters.Length == 1 ? new object[] { argument } : null);
-                        if (result is IEnumerator routine) component.StartCoroutine(routine);
-                    }
-                    catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+                    if (HostLoop.Call(method, component, argument) is IEnumerator routine) component.StartCoroutine(routine);
                     HostLoop.Frame(FrameTime);
                     return true;
                 }

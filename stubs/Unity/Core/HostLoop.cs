@@ -93,7 +93,7 @@ namespace UnityEngine
         }
 
         // Calls a message; an exception is logged and the loop goes on, as Unity does.
-        internal static object Call(MethodInfo m, object target, object arg = null)
+        public static object Call(MethodInfo m, object target, object arg = null)
         {
             if (m == null) return null;
             EnsureContext();
