@@ -362,7 +362,7 @@ namespace MeldeMex
             if (Target && Vector3.Distance(transform.position, Target.transform.position) > 40f)
             { target = null; holdAttack = false; Notify("Alvo fora de alcance"); }
 
-            if (transform.position.y < -10f) Respawn();
+            if (!NetworkWorld.Active && transform.position.y < -10f) Respawn();
 
             UpdateCloak();
             TargetLight.Track(Target);
