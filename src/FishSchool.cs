@@ -192,7 +192,10 @@ public class FishSchool : MonoBehaviour
         foreach (Transform child in children)
         {
             if (Application.isPlaying)
+            {
+                child.SetParent(null);
                 Destroy(child.gameObject);
+            }
             else
                 DestroyImmediate(child.gameObject);
         }
