@@ -89,7 +89,7 @@ namespace MeldeMex
             hitUntil = Time.time + .22f;
             // At zero health the hero is restored to full and moved back to the start point
             // instead of dying.
-            if (Health <= 0) { Health = 100; transform.position = new Vector3(0, 0, 2); PrototypeGame.Instance.Notify("Você recuperou o fôlego. Tente novamente!"); }
+            if (Health <= 0) { Health = 100; controller.enabled = false; transform.position = new Vector3(0, 0, 2); controller.enabled = true; PrototypeGame.Instance.Notify("Você recuperou o fôlego. Tente novamente!"); }
         }
     }
 }
