@@ -58,9 +58,15 @@ public class LocalFog : MonoBehaviour
         UpdateMaterial();
     }
 
+    void OnEnable()
+    {
+        CacheReferences();
+        UpdateMaterial();
+    }
+
     void OnDisable()
     {
-        // The material copy is destroyed. A new one is made on the next OnValidate.
+        // The material copy is destroyed. A new one is made on the next OnEnable or OnValidate.
         DestroyMaterialInstance();
     }
 
