@@ -288,6 +288,7 @@ namespace MeldeMex.LorbeVia.ExpansionV2
         readonly List<TMP_Text> cooldowns = new List<TMP_Text>();
         readonly List<Image> shades = new List<Image>();
         float noticeUntil;
+        int chatSentFrame = -1;
         string log = "<color=#b9bdc2>Local preview</color>\nWelcome to the Saltrock coast.";
         static readonly Color Iron = new Color(.06f, .07f, .08f, .96f), Silver = new Color(.6f, .62f, .63f), TextColor = new Color(.88f, .88f, .84f), Gold = new Color(.85f, .71f, .43f);
 
@@ -598,6 +599,7 @@ namespace MeldeMex.LorbeVia.ExpansionV2
             }
             // Clearing focus and selection makes Typing false again so hotkeys resume.
             input.text = ""; input.DeactivateInputField(false); EventSystem.current.SetSelectedGameObject(null);
+            chatSentFrame = Time.frameCount;
         }
 
         void Menus()
@@ -699,7 +701,7 @@ namespace MeldeMex.LorbeVia.ExpansionV2
             // open windows.
             if (!Typing)
             {
-                if (Input.GetKeyDown(KeyCode.Return)) input.ActivateInputField();
+                if (Input.GetKeyDown(KeyCode.Return) && chatSentFrame != Time.frameCount) input.ActivateInputField();
                 if (Input.GetKeyDown(KeyCode.C)) Open(1);
                 if(Input.GetKeyDown(KeyCode.B))ToggleBackpack();
                 if(Input.GetKeyDown(KeyCode.P))OpenJournal(0);
