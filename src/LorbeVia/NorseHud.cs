@@ -20,7 +20,7 @@ public sealed class NorseHud:MonoBehaviour{
  /// </summary>
  readonly string[] names={"Arcane bolt","Frost nova","Thunder","Ice shard","Invisibility","Guiding light","Portal","Healing"};readonly int[] kinds={0,1,4,5,6,7,2,3};readonly List<Image>shades=new();
  Material healthMat,manaMat,disc;Image timeIcon,weatherIcon;RectTransform mapArrow;CozyTimeModule cozyTime;CozyWeatherModule cozyWeather;string log="<color=#b9bdc2>Local preview</color>\nWelcome to the Saltrock coast.";
- float noticeUntil;
+ float noticeUntil;int sentFrame=-1;
  public static bool Typing=>current&&current.input&&current.input.isFocused;
  /// <summary>
  /// Only rects registered in blocks count. A screen point test without a camera is enough because
@@ -134,7 +134,7 @@ public sealed class NorseHud:MonoBehaviour{
  /// are kept, so six lines drop the first two. Input is cleared and deselected even for blank text,
  /// so Typing turns false and hotkeys resume.
  /// </summary>
- void SendChat(string value){if(!string.IsNullOrWhiteSpace(value)){log+="\nYou: "+value.Replace("<","‹").Replace(">","›");var lines=log.Split('\n');log=string.Join("\n",lines.Skip(Math.Max(0,lines.Length-4)));chat.text=log;}input.text="";input.DeactivateInputField();EventSystem.current.SetSelectedGameObject(null);}
+ void SendChat(string value){if(!string.IsNullOrWhiteSpace(value)){log+="\nYou: "+value.Replace("<","‹").Replace(">","›");var lines=log.Split('\n');log=string.Join("\n",lines.Skip(Math.Max(0,lines.Length-4)));chat.text=log;}input.text="";input.DeactivateInputField();EventSystem.current.SetSelectedGameObject(null);sentFrame=Time.frameCount;}
  /// <summary>
  /// The root's last child is the Character button just created, so it ends with both anchors at the
  /// bottom-right corner, like the other two.
@@ -183,7 +183,7 @@ public sealed class NorseHud:MonoBehaviour{
  /// closes the window, and otherwise opens controls. Alpha1 + i relies on the digit key codes being
  /// consecutive.
  /// </summary>
- void Update(){if(!controls||!controls.Ready||!canvas)return;Show();UpdateSurvival();if(!Typing){if(Input.GetKeyDown(KeyCode.Return))input.ActivateInputField();if(Input.GetKeyDown(KeyCode.C)||Input.GetKeyDown(KeyCode.B))Open(1);if(Input.GetKeyDown(KeyCode.M))Open(2);if(Input.GetKeyDown(KeyCode.Escape)){if(worldMap.gameObject.activeSelf){worldMap.gameObject.SetActive(false);mapCamera.orthographicSize=70f;}else if(window.gameObject.activeSelf)window.gameObject.SetActive(false);else Open(3);}for(int i=0;i<8;i++)if(Input.GetKeyDown(KeyCode.Alpha1+i))Cast(i);}
+ void Update(){if(!controls||!controls.Ready||!canvas)return;Show();UpdateSurvival();if(!Typing){if(Input.GetKeyDown(KeyCode.Return)&&Time.frameCount!=sentFrame)input.ActivateInputField();if(Input.GetKeyDown(KeyCode.C)||Input.GetKeyDown(KeyCode.B))Open(1);if(Input.GetKeyDown(KeyCode.M))Open(2);if(Input.GetKeyDown(KeyCode.Escape)){if(worldMap.gameObject.activeSelf){worldMap.gameObject.SetActive(false);mapCamera.orthographicSize=70f;}else if(window.gameObject.activeSelf)window.gameObject.SetActive(false);else Open(3);}for(int i=0;i<8;i++)if(Input.GetKeyDown(KeyCode.Alpha1+i))Cast(i);}
   // Mana is shown against a fixed maximum of 100. Health reads as 0 while dead.
   var p=controls.world.player;healthMat.SetFloat("_Fill",controls.dead?0:p.Health/p.MaxHealth);manaMat.SetFloat("_Fill",p.Mana/100f);hp.text=(controls.dead?0:Mathf.CeilToInt(p.Health))+" / "+Mathf.CeilToInt(p.MaxHealth);mp.text=Mathf.CeilToInt(p.Mana)+" / 100";status.text=(controls.dead?"Fallen":controls.swimming?"Swimming":(controls.state=="Idle"?"Ready":controls.state))+(survival.MockData?" · Survival preview":"");if(Time.time>noticeUntil)notice.text="";
   // A cooldown shows only above 0.05 s and is rounded up, so 2.3 displays 3.
