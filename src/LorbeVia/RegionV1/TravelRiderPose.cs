@@ -58,7 +58,7 @@ namespace MeldeMex.LorbeVia.RegionV1
                 Vector3 foot = seat.position + transform.right * s * (rowing ? .22f : .38f) + transform.forward * (rowing ? .52f : .18f) + Vector3.down * (rowing ? .21f : .62f);
                 if (thighs[i] && knees[i] && feet[i]) Solve(thighs[i], knees[i], feet[i], foot, feet[i].rotation, transform.forward);
                 Transform grip = i == 0 ? leftGrip : rightGrip;
-                if (rowing && grip)
+                if (rowing && grip && hands[i])
                 {
                     // The contact point is 0.035 along the hand's up. The wrist goal is offset so
                     // that point lands on the grip.
