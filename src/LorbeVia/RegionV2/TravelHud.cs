@@ -54,6 +54,7 @@ namespace MeldeMex.LorbeVia.RegionV2
         DistantLands.Cozy.CozyTimeModule cozyTime;
         DistantLands.Cozy.CozyWeatherModule cozyWeather;
         float noticeUntil;
+        int chatSentFrame = -1;
         readonly List<RectTransform> blocks = new List<RectTransform>();
         readonly List<Object> owned = new List<Object>();
         readonly List<TMP_Text> cooldowns = new List<TMP_Text>();
@@ -651,7 +652,7 @@ namespace MeldeMex.LorbeVia.RegionV2
             }
             // Clearing the selection as well as deactivating the field makes Typing false again,
             // so hotkeys work on the next frame.
-            input.text = ""; input.DeactivateInputField(false); EventSystem.current.SetSelectedGameObject(null);
+            input.text = ""; input.DeactivateInputField(false); EventSystem.current.SetSelectedGameObject(null); chatSentFrame = Time.frameCount;
         }
         void Menus()
         {
@@ -761,7 +762,7 @@ namespace MeldeMex.LorbeVia.RegionV2
             UpdateDock(); UpdateTravel();
             if (!Typing)
             {
-                if (Input.GetKeyDown(KeyCode.Return)) input.ActivateInputField();
+                if (Input.GetKeyDown(KeyCode.Return) && Time.frameCount != chatSentFrame) input.ActivateInputField();
                 // Panel hotkeys; skipped while the chat field owns keyboard input.
                 if (Input.GetKeyDown(KeyCode.C)) Open(1);                 // Character / Viking
                 if (Input.GetKeyDown(KeyCode.B)) ToggleBackpack();        // Bags
