@@ -142,6 +142,7 @@ namespace MeldeMex.LorbeVia.RegionV4
         /// </summary>
         void OnDisable()
         {
+            Returning = false;
             if (God) Restore();
         }
 
