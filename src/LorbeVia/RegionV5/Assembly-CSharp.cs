@@ -95,7 +95,7 @@ namespace MeldeMex.LorbeVia.RegionV5
                 if (thighs[w] && knees[w] && feet[w]) Solve(thighs[w], knees[w], feet[w], foot, feet[w].rotation, transform.forward);
                 // Each hand reaches its own grip.
                 Transform grip = w == 0 ? leftGrip : rightGrip;
-                if (rowing && grip)
+                if (rowing && grip && hands[w])
                 {
                     // Measure the palm offset from the hand bone, so the palm
                     // rather than the bone lands on the grip.
