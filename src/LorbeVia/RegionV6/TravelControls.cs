@@ -271,7 +271,7 @@ namespace MeldeMex.LorbeVia.RegionV6
                 // doesn't depend on frame rate. With 7.95 and 19.3 the apex is about 7.95² / (2 ×
                 // 19.3) ≈ 1.64 m.
                 var flags = body.Move((motion + Vector3.up * ((previousSpeed + verticalSpeed) * 0.5f)) * Time.deltaTime);
-                if ((flags & CollisionFlags.CollidedBelow) != 0 && verticalSpeed > 0) verticalSpeed = 0;
+                if ((flags & CollisionFlags.CollidedAbove) != 0 && verticalSpeed > 0) verticalSpeed = 0;
                 // Land shows for 0.12 s after touchdown, and only when there is no movement input.
                 if (!dead) SetState(airborne ? verticalSpeed > 0 ? "Jump" : "Fall"
                     : Time.time < landUntil && forward.sqrMagnitude < .001f ? "Land"
