@@ -385,7 +385,7 @@ public sealed class TravelHud : MonoBehaviour {
  /// five-line log drops its first line. The field is always cleared and deselected, even for blank
  /// input, so Enter leaves typing mode.
  /// </summary>
- void SendChat(string value){ if(!string.IsNullOrWhiteSpace(value)){log+="\nYou: "+value.Replace("<","‹").Replace(">","›");var lines=log.Split('\n');log=string.Join("\n",lines.Skip(Math.Max(0,lines.Length-4)));chat.text=log;} input.text="";input.DeactivateInputField();EventSystem.current.SetSelectedGameObject(null); }
+ void SendChat(string value){ if(!string.IsNullOrWhiteSpace(value)){log+="\nYou: "+value.Replace("<","‹").Replace(">","›");var lines=log.Split('\n');log=string.Join("\n",lines.Skip(Math.Max(0,lines.Length-4)));chat.text=log;} input.text="";input.DeactivateInputField();EventSystem.current.SetSelectedGameObject(null);chatClosedFrame=Time.frameCount; }int chatClosedFrame=-1;
  void Menus(){
   BuildDock();
   window=Rect(root,"Menu window",0,40,490,410,new Vector2(.5f,.5f));blocks.Add(window);
@@ -437,7 +437,7 @@ public sealed class TravelHud : MonoBehaviour {
   // Key 49 plus i is Alpha1 to Alpha8. Escape closes the top layer first: auxiliary windows, then
   // the atlas (restoring minimap zoom to 70), then the menu. With nothing open it shows the
   // controls.
-  if(!Typing){ if(Input.GetKeyDown(KeyCode.Return))input.ActivateInputField();if(Input.GetKeyDown(KeyCode.C))Open(1);if(Input.GetKeyDown(KeyCode.B))ToggleBackpack();if(Input.GetKeyDown(KeyCode.P))OpenJournal(0);if(Input.GetKeyDown(KeyCode.L))OpenJournal(1);if(Input.GetKeyDown(KeyCode.O))OpenJournal(2);if(Input.GetKeyDown(KeyCode.M))Open(2);if(Input.GetKeyDown(KeyCode.Escape)){ if(AuxiliaryOpen)CloseAuxiliary();else if(worldMap.gameObject.activeSelf){worldMap.gameObject.SetActive(false);mapCamera.orthographicSize=70;}else if(window.gameObject.activeSelf)window.gameObject.SetActive(false);else Open(3);}for(int i=0;i<8;i++)if(Input.GetKeyDown((KeyCode)(49+i)))Cast(i);}
+  if(!Typing){ if(Input.GetKeyDown(KeyCode.Return)&&chatClosedFrame!=Time.frameCount)input.ActivateInputField();if(Input.GetKeyDown(KeyCode.C))Open(1);if(Input.GetKeyDown(KeyCode.B))ToggleBackpack();if(Input.GetKeyDown(KeyCode.P))OpenJournal(0);if(Input.GetKeyDown(KeyCode.L))OpenJournal(1);if(Input.GetKeyDown(KeyCode.O))OpenJournal(2);if(Input.GetKeyDown(KeyCode.M))Open(2);if(Input.GetKeyDown(KeyCode.Escape)){ if(AuxiliaryOpen)CloseAuxiliary();else if(worldMap.gameObject.activeSelf){worldMap.gameObject.SetActive(false);mapCamera.orthographicSize=70;}else if(window.gameObject.activeSelf)window.gameObject.SetActive(false);else Open(3);}for(int i=0;i<8;i++)if(Input.GetKeyDown((KeyCode)(49+i)))Cast(i);}
   // Mana fill and label assume a maximum of 100. A dead player shows zero health.
   var p=controls.world.player;healthMat.SetFloat("_Fill",controls.dead?0:p.Health/p.MaxHealth);manaMat.SetFloat("_Fill",p.Mana/100);hp.text=(controls.dead?0:Mathf.CeilToInt(p.Health))+" / "+Mathf.CeilToInt(p.MaxHealth);mp.text=Mathf.CeilToInt(p.Mana)+" / 100";status.text=(controls.dead?"Fallen":controls.swimming?"Swimming":controls.state=="Idle"?"Ready":controls.state)+(survival.MockData?" · Survival preview":"");
   // The 0.05 threshold hides tiny remainders, and ceiling rounding shows 0.3 s as 1.
