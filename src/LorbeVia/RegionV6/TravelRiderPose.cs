@@ -65,7 +65,7 @@ namespace MeldeMex.LorbeVia.RegionV6
                 Vector3 foot = seat.position + transform.right * (s * (rowing ? .22f : .38f)) + transform.forward * (rowing ? .52f : .18f) + Vector3.down * (rowing ? .21f : .62f);
                 if (thighs[i] && knees[i] && feet[i]) Solve(thighs[i], knees[i], feet[i], foot, feet[i].rotation, transform.forward);
                 Transform grip = i == 0 ? leftGrip : rightGrip;
-                if (rowing && grip)
+                if (rowing && grip && hands[i])
                 {
                     // The grip point sits 0.035 up the hand from the wrist. The goal is shifted so
                     // this point, not the wrist, meets the grip.
