@@ -49,6 +49,8 @@ namespace MeldeMex.LorbeVia.RegionV7.CombatV1
         float autoAt, poseUntil;
         int castToken, actionRevision;
         public bool rushing;
+        bool rushInput;
+        TravelControls.InputFrame rushFrame;
         LineRenderer selectionRing;
         Material selectionMaterial;
         public GameObject crabPrefab;
@@ -595,6 +597,7 @@ namespace MeldeMex.LorbeVia.RegionV7.CombatV1
             // Input state is saved and restored in finally, so it comes back after a normal end or
             // a yield break.
             bool previousInput=controls.testInput;var previousFrame=controls.injected;
+            if(!rushing){rushInput=previousInput;rushFrame=previousFrame;}
             rushing=true;
             if(!leap)SpellFx("thor-s-stride",player.transform.position+Vector3.up*.1f,2,1,player.transform,-1);
             // An empty injected input frame keeps player input from driving the hero while the
@@ -2055,6 +2058,7 @@ namespace MeldeMex.LorbeVia.RegionV7.CombatV1
         IEnumerator RealmTravelMotion(RealmTravel travel,SaltrockRealm realm)
         {
             bool previous=controls.testInput;var frame=controls.injected;
+            if(!rushing){rushInput=previous;rushFrame=frame;}
             controls.testInput=true;controls.injected=default(TravelControls.InputFrame);
             rushing=true;bool lowered=false;
             var body=controls.Hero.GetComponent<CharacterController>();
@@ -2170,6 +2174,7 @@ namespace MeldeMex.LorbeVia.RegionV7.CombatV1
 
         public void ClearRealmPresentation()
         {
+            if(rushing){controls.testInput=rushInput;controls.injected=rushFrame;}
             StopAllCoroutines();ResetRealmActions();target=null;cooldowns.Clear();
             globalUntil=0;SyncTalents(false);RefreshSlots();UpdateHud();
         }
