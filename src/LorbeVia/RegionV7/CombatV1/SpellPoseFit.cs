@@ -58,5 +58,5 @@ namespace MeldeMex.LorbeVia.RegionV7.CombatV1 {
  /// <summary>
  /// Removes the applied lift so a disabled fitter leaves the body unshifted.
  /// </summary>
- void OnDisable(){ if(offset!=0) transform.position-=Vector3.up*offset; holster=0; }
+ void OnDisable(){ if(offset!=0) transform.position-=Vector3.up*offset; offset=0; holster=0; }
 }}
