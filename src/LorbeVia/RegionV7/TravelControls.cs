@@ -265,7 +265,8 @@ namespace MeldeMex.LorbeVia.RegionV7
                 if (id != movementLoadId || !InputAuthority) yield break;
                 // Realm travel may finish while terrain is loading. If so, never rebase onto
                 // the source-realm point captured for the original asynchronous request.
-                ack = SaltrockRealm.Shared.snapshot?.movement ?? ack;
+                var latest = SaltrockRealm.Shared.snapshot?.movement;
+                if (latest?.state?.body != null) ack = latest;
                 RealmMotorBody settled = ack.state.body;
                 // If the server pose moved more than 32 m from the prepared point, the loop
                 // prepares terrain again at the new point before rebasing.
