@@ -82,7 +82,7 @@ namespace MeldeMex.LorbeVia.RegionV7
             }
             // Destroys boats the server no longer lists. The keys are copied first because entries
             // are removed inside the loop.
-            foreach(var id in sharedBoats.Keys.ToArray())if(!ids.Contains(id)){Destroy(sharedBoats[id].gameObject);sharedBoats.Remove(id);}
+            foreach(var id in sharedBoats.Keys.ToArray())if(!ids.Contains(id)){if(sharedBoats[id])Destroy(sharedBoats[id].gameObject);sharedBoats.Remove(id);}
             var self=realm.Self;var own=SharedBoat(self.vehicle);
             if(own)
             {
