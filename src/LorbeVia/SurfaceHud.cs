@@ -48,6 +48,7 @@ namespace MeldeMex.LorbeVia
         CozyTimeModule cozyTime;
         CozyWeatherModule cozyWeather;
         float noticeUntil;
+        int chatSentFrame = -1;
         readonly List<(RectTransform area, string text)> dockHints = new();
         readonly List<Image> bagItems = new(); readonly List<TMP_Text> bagQuantities = new(); readonly List<GameObject> spellRows = new();
         /// <summary>
@@ -532,7 +533,7 @@ namespace MeldeMex.LorbeVia
             }
             // The field is cleared and deselected even for blank input. Typing depends on
             // isFocused, so this is what hands the hotkeys back.
-            input.text = ""; input.DeactivateInputField(); EventSystem.current.SetSelectedGameObject(null);
+            input.text = ""; input.DeactivateInputField(); EventSystem.current.SetSelectedGameObject(null); chatSentFrame = Time.frameCount;
         }
         void Menus()
         {
@@ -644,7 +645,7 @@ namespace MeldeMex.LorbeVia
             {
                 // Return focuses the chat field; none of these hotkeys fire while the field has
                 // focus.
-                if (Input.GetKeyDown(KeyCode.Return)) input.ActivateInputField();
+                if (Input.GetKeyDown(KeyCode.Return) && Time.frameCount != chatSentFrame) input.ActivateInputField();
                 if (Input.GetKeyDown(KeyCode.C)) Open(1);
                 if (Input.GetKeyDown(KeyCode.B)) ToggleBackpack();
                 if (Input.GetKeyDown(KeyCode.P)) OpenJournal(0);
