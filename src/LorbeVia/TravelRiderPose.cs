@@ -42,7 +42,7 @@ namespace MeldeMex.LorbeVia
                 var foot = seat.position + transform.right * side * (rowing ? .22f : .38f) + transform.forward * (rowing ? .52f : .18f) + Vector3.down * (rowing ? .21f : .62f);
                 if (thighs[i] && knees[i] && feet[i]) Solve(thighs[i], knees[i], feet[i], foot, feet[i].rotation, transform.forward);
                 var grip = i == 0 ? leftGrip : rightGrip;
-                if (rowing && grip)
+                if (rowing && grip && hands[i])
                 {
                     // Aims so the point 0.035 along the hand's up lands on the grip, not the hand
                     // pivot.
