@@ -686,6 +686,7 @@ namespace MeldeMex.LorbeVia.TravelV2
             }
             // Clears and drops focus so Typing turns false and hotkeys work again.
             input.text = ""; input.DeactivateInputField(); EventSystem.current.SetSelectedGameObject(null);
+            chatSubmitFrame = Time.frameCount;
         }
         void Menus()
         {
@@ -784,6 +785,7 @@ namespace MeldeMex.LorbeVia.TravelV2
         }
         public void Notify(string value) { notice.text = value; noticeUntil = Time.time + 3; }
         float noticeUntil;
+        int chatSubmitFrame = -1;
         DistantLands.Cozy.CozyTimeModule cozyTime;
         DistantLands.Cozy.CozyWeatherModule cozyWeather;
         void Update()
@@ -796,7 +798,7 @@ namespace MeldeMex.LorbeVia.TravelV2
             UpdateTravel();
             if (!Typing)
             {
-                if (Input.GetKeyDown(KeyCode.Return)) input.ActivateInputField();
+                if (Input.GetKeyDown(KeyCode.Return) && chatSubmitFrame != Time.frameCount) input.ActivateInputField();
                 if (Input.GetKeyDown(KeyCode.C)) Open(1);
                 if (Input.GetKeyDown(KeyCode.B)) ToggleBackpack();
                 if (Input.GetKeyDown(KeyCode.P)) OpenJournal(0);
