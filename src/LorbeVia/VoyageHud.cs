@@ -63,6 +63,7 @@ namespace MeldeMex.LorbeVia
         CozyTimeModule cozyTime;
         CozyWeatherModule cozyWeather;
         float noticeUntil;
+        int chatSentFrame = -1;
 
         /// <summary>
         /// These are normalized atlas-image coordinates that the world bounds below map onto.
@@ -683,6 +684,7 @@ namespace MeldeMex.LorbeVia
             // Dropping focus and selection makes Typing false again, so hotkeys work right after
             // Enter.
             input.DeactivateInputField();
+            chatSentFrame = Time.frameCount;
             EventSystem.current.SetSelectedGameObject(null);
         }
 
@@ -822,7 +824,7 @@ namespace MeldeMex.LorbeVia
             UpdateDock();
             if (!Typing)
             {
-                if (Input.GetKeyDown(KeyCode.Return)) input.ActivateInputField();
+                if (Input.GetKeyDown(KeyCode.Return) && Time.frameCount != chatSentFrame) input.ActivateInputField();
                 if (Input.GetKeyDown(KeyCode.C)) Open(1);
                 if (Input.GetKeyDown(KeyCode.B)) ToggleBackpack();
                 if (Input.GetKeyDown(KeyCode.P)) OpenJournal(0);
