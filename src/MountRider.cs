@@ -79,7 +79,7 @@ namespace MeldeMex
             mount.transform.localPosition = Vector3.zero;
             mount.transform.localRotation = model.transform.localRotation;
             // A floor of 0.1 avoids dividing by zero for a flat model.
-            float height = Mathf.Max(0.1f, HeightOf(model));
+            float height = Mathf.Max(0.1f, HeightOf(mount) * model.transform.lossyScale.y / mount.transform.lossyScale.y);
             // When this object is unscaled, the mount comes out about 2.1 tall. A 4.2-tall model
             // at scale 1 gets 0.5.
             mount.transform.localScale = model.transform.lossyScale * (MountHeight / height);
