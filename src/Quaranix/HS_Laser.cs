@@ -419,7 +419,7 @@ namespace Quaranix
                 // Disabling the component stops the segment's own LateUpdate, so the parent drives
                 // its flicker, rendering and fade. The scale is reset because this object may
                 // currently carry the laserSize factor that Fire applies.
-                visual.enabled = false; visual.transform.localScale = originalScale; visual.Initialize(); visual.gameObject.SetActive(false);
+                visual.enabled = false; visual.transform.localScale = originalScale; visual.Initialize(); visual.originalWidth = originalWidth; visual.gameObject.SetActive(false);
                 // Segments are moved to the scene root of this laser's scene, so OnDestroy must
                 // destroy them explicitly.
                 visual.transform.SetParent(null, false);
