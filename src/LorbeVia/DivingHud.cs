@@ -37,6 +37,7 @@ namespace MeldeMex.LorbeVia
         private CozyTimeModule cozyTime;
         private CozyWeatherModule cozyWeather;
         private float noticeUntil;
+        private int chatSentFrame = -1;
         public static bool Typing => current && current.input && current.input.isFocused;
 
         public static bool PointerBlocked()
@@ -332,6 +333,7 @@ namespace MeldeMex.LorbeVia
             }
             input.text = ""; input.DeactivateInputField();
             EventSystem.current.SetSelectedGameObject(null);
+            chatSentFrame = Time.frameCount;
         }
 
         void Menus()
@@ -431,7 +433,7 @@ namespace MeldeMex.LorbeVia
             Show(); UpdateSurvival(); UpdateBreath();
             if (!Typing)
             {
-                if (Input.GetKeyDown(KeyCode.Return)) input.ActivateInputField();
+                if (Input.GetKeyDown(KeyCode.Return) && Time.frameCount != chatSentFrame) input.ActivateInputField();
                 if (Input.GetKeyDown(KeyCode.C) || Input.GetKeyDown(KeyCode.B)) Open(1);
                 if (Input.GetKeyDown(KeyCode.M)) Open(2);
                 if (Input.GetKeyDown(KeyCode.Escape))

@@ -172,7 +172,7 @@ namespace MeldeMex.LorbeVia {
         TMP_FontAsset font,titleFont;Sprite panelFrame,slimFrame;Material healthMat,manaMat,disc;
         TMP_Text hp,mp,clock,weather,notice,chat,status,windowTitle,windowText;
         Image timeIcon,weatherIcon;RectTransform mapArrow,breathPanel;Image breathFill;TMP_Text breathLabel;
-        CozyTimeModule cozyTime;CozyWeatherModule cozyWeather;float noticeUntil;
+        CozyTimeModule cozyTime;CozyWeatherModule cozyWeather;float noticeUntil;int chatSentFrame=-1;
         readonly List<TMP_Text> cooldowns=new();readonly List<Image> shades=new();
         readonly string[] names={"Arcane bolt","Frost nova","Thunder","Ice shard","Invisibility","Guiding light","Portal","Healing"};
         readonly int[] kinds={0,1,4,5,6,7,2,3};string log="<color=#b9bdc2>Local preview</color>\nWelcome to the Saltrock coast.";
@@ -423,7 +423,7 @@ namespace MeldeMex.LorbeVia {
             if(!string.IsNullOrWhiteSpace(value)){log+="\nYou: "+value.Replace("<","‹").Replace(">","›");
                 var lines=log.Split('\n');log=string.Join("\n",lines.Skip(Math.Max(0,lines.Length-4)));chat.text=log;}
             // Clearing the field and the selection ends Typing, so hotkeys work again after Enter.
-            input.text="";input.DeactivateInputField();EventSystem.current.SetSelectedGameObject(null);
+            input.text="";input.DeactivateInputField();EventSystem.current.SetSelectedGameObject(null);chatSentFrame=Time.frameCount;
         }
         void Menus(){
             BuildDock();
@@ -542,7 +542,7 @@ namespace MeldeMex.LorbeVia {
             if(!controls||!controls.Ready||!canvas)return;Show();UpdateSurvival();UpdateBreath();UpdateDock();UpdateTravel();
             // Hotkeys are skipped while the chat field has focus.
             if(!Typing){
-                if(Input.GetKeyDown(KeyCode.Return))input.ActivateInputField();
+                if(Input.GetKeyDown(KeyCode.Return)&&Time.frameCount!=chatSentFrame)input.ActivateInputField();
                 // C character, B backpack, P/L/O journals and M atlas.
                 if(Input.GetKeyDown(KeyCode.C))Open(1);
                 if(Input.GetKeyDown(KeyCode.B))ToggleBackpack();

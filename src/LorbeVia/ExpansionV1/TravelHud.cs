@@ -73,7 +73,7 @@ namespace MeldeMex.LorbeVia.ExpansionV1
         readonly int[] kinds = { 0, 1, 4, 5, 6, 7, 2, 3 };
         string log = "<color=#b9bdc2>Local preview</color>\nWelcome to the Saltrock coast.";
         DistantLands.Cozy.CozyTimeModule cozyTime; DistantLands.Cozy.CozyWeatherModule cozyWeather;
-        public TravelControls controls; public Canvas canvas; public RectTransform root; float noticeUntil;
+        public TravelControls controls; public Canvas canvas; public RectTransform root; float noticeUntil; int chatSentFrame = -1;
         public bool BoatMarkerVisible =>
             boatMarker && boatMarker.gameObject.activeSelf;
         public Vector2 BoatMarkerPosition =>
@@ -740,7 +740,7 @@ namespace MeldeMex.LorbeVia.ExpansionV1
                 string[] lines = log.Split('\n'); log = string.Join("\n", lines.Skip(Math.Max(0, lines.Length - 4))); chat.text = log; }
             // The field is cleared and deselected even for blank input, so Typing turns false and
             // the hotkeys work again.
-            input.text = ""; input.DeactivateInputField(); EventSystem.current.SetSelectedGameObject(null);
+            input.text = ""; input.DeactivateInputField(); EventSystem.current.SetSelectedGameObject(null); chatSentFrame = Time.frameCount;
         }
 
         void Menus()
@@ -855,7 +855,7 @@ namespace MeldeMex.LorbeVia.ExpansionV1
             // windows.
             if (!Typing)
             {
-                if (Input.GetKeyDown(KeyCode.Return)) input.ActivateInputField();
+                if (Input.GetKeyDown(KeyCode.Return) && Time.frameCount != chatSentFrame) input.ActivateInputField();
                 if (Input.GetKeyDown(KeyCode.C)) Open(1);
                 if (Input.GetKeyDown(KeyCode.B)) ToggleBackpack();
                 if (Input.GetKeyDown(KeyCode.P)) OpenJournal(0);

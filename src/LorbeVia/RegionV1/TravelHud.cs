@@ -23,7 +23,7 @@ namespace MeldeMex.LorbeVia.RegionV1
         private RectTransform window, worldMap, regionMarker, regionImage; private TMP_Text regionPosition; private TMP_InputField input;
         private Camera mapCamera, portraitCamera; private RenderTexture mapTexture, portraitTexture; private Material healthMat, manaMat, disc;
         private Image timeIcon, weatherIcon; private RectTransform mapArrow;
-        private CozyTimeModule cozyTime; private CozyWeatherModule cozyWeather; private float noticeUntil;
+        private CozyTimeModule cozyTime; private CozyWeatherModule cozyWeather; private float noticeUntil; private int chatSentFrame = -1;
         /// <summary>
         /// Hints are checked in insertion order, and the first hit supplies the tooltip.
         /// </summary>
@@ -543,6 +543,7 @@ namespace MeldeMex.LorbeVia.RegionV1
             input.text="";
             input.DeactivateInputField();
             EventSystem.current.SetSelectedGameObject(null);
+            chatSentFrame=Time.frameCount;
         }
 
         private void Menus()
@@ -628,7 +629,7 @@ namespace MeldeMex.LorbeVia.RegionV1
             UpdateTravel();
             if(!Typing)
             {
-                if(Input.GetKeyDown(KeyCode.Return))input.ActivateInputField();
+                if(Input.GetKeyDown(KeyCode.Return)&&Time.frameCount!=chatSentFrame)input.ActivateInputField();
                 if(Input.GetKeyDown(KeyCode.C))Open(1);
                 if(Input.GetKeyDown(KeyCode.B))ToggleBackpack();
                 if(Input.GetKeyDown(KeyCode.P))OpenJournal(0);

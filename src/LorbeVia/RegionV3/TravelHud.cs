@@ -46,6 +46,7 @@ public sealed class TravelHud : MonoBehaviour
   RectTransform breathPanel; Image breathFill; TMP_Text breathLabel;
   CozyTimeModule cozyTime; CozyWeatherModule cozyWeather;
   float noticeUntil;
+  int chatSentFrame=-1;
 
   RectTransform boatMarker; TMP_Text boatPosition;
   /// <summary>
@@ -615,7 +616,7 @@ public sealed class TravelHud : MonoBehaviour
     if(!string.IsNullOrWhiteSpace(value))
     { log+="\nYou: "+value.Replace("<","‹").Replace(">","›"); var lines=log.Split('\n'); log=string.Join("\n",lines.Skip(Math.Max(0,lines.Length-4)).ToArray()); chat.text=log; }
     // Clearing the selection removes focus, which makes Typing false so hotkeys work again.
-    input.text=""; input.DeactivateInputField(); EventSystem.current.SetSelectedGameObject(null);
+    input.text=""; input.DeactivateInputField(); EventSystem.current.SetSelectedGameObject(null); chatSentFrame=Time.frameCount;
   }
   void Menus()
   {
@@ -718,7 +719,7 @@ public sealed class TravelHud : MonoBehaviour
     UpdateTravel();
     if(!Typing)
     {
-      if(Input.GetKeyDown(KeyCode.Return)) input.ActivateInputField();
+      if(Input.GetKeyDown(KeyCode.Return) && Time.frameCount!=chatSentFrame) input.ActivateInputField();
       if(Input.GetKeyDown(KeyCode.C)) Open(1);
       if(Input.GetKeyDown(KeyCode.B)) ToggleBackpack();
       if(Input.GetKeyDown(KeyCode.P)) OpenJournal(0);

@@ -101,6 +101,7 @@ namespace MeldeMex.LorbeVia.RegionV4
         private CozyWeatherModule cozyWeather;
         string log = "<color=#b9bdc2>Local preview</color>\nWelcome to the Saltrock coast.";
         float noticeUntil;
+        int chatSentFrame = -1;
 
         public bool BoatMarkerVisible => boatMarker && boatMarker.gameObject.activeSelf;
         public Vector2 BoatMarkerPosition => boatMarker ? boatMarker.anchoredPosition : Vector2.zero;
@@ -998,6 +999,7 @@ namespace MeldeMex.LorbeVia.RegionV4
             input.DeactivateInputField();
             // Clearing the selection lets Typing turn false, so hotkeys resume on the next frame.
             EventSystem.current.SetSelectedGameObject(null);
+            chatSentFrame = Time.frameCount;
         }
 
         // ---------- clean icon menus and connected atlas ----------
@@ -1128,7 +1130,7 @@ namespace MeldeMex.LorbeVia.RegionV4
             UpdateTravel();
             if (!Typing)
             {
-                if (Input.GetKeyDown(KeyCode.Return))
+                if (Input.GetKeyDown(KeyCode.Return) && Time.frameCount != chatSentFrame)
                     input.ActivateInputField();
                 if (Input.GetKeyDown(KeyCode.C)) Open(1);
                 if (Input.GetKeyDown(KeyCode.B)) ToggleBackpack();

@@ -14,7 +14,7 @@ namespace MeldeMex.LorbeVia.RegionV5 {
  RectTransform breathPanel;Image breathFill;TMP_Text breathLabel;
  RectTransform dock,bagWindow,journalWindow,dockTip,travelPanel,travelCast,cargoWindow;TMP_Text dockTipText,bagFooter,bagDetail,bagCount,journalTitle,journalBody,travelCastLabel,travelReadout,cargoText;Image travelCastFill;Button leaveBoat,crewPreview;
  public TravelSurvivalReadout survival;Image coldFill,foodFill;TMP_Text coldLabel,foodLabel,protectionLabel,tooltipText;RectTransform coldArea,foodArea,protectionArea,tooltip;
- public TravelControls controls;static TravelHud current;Sprite panelFrame,slimFrame;float noticeUntil;
+ public TravelControls controls;static TravelHud current;Sprite panelFrame,slimFrame;float noticeUntil;int chatSentFrame=-1;
  readonly string[] names={"Arcane bolt","Frost nova","Thunder","Ice shard","Invisibility","Guiding light","Portal","Healing"};readonly int[] kinds={0,1,4,5,6,7,2,3};
  RectTransform boatMarker;TMP_Text boatPosition;
  public bool BoatMarkerVisible=>boatMarker&&boatMarker.gameObject.activeSelf;
@@ -330,7 +330,7 @@ namespace MeldeMex.LorbeVia.RegionV5 {
  /// four lines are kept, so five lines skip one. Focus is released so hotkeys work again. A blank
  /// message only clears the field.
  /// </summary>
- void SendChat(string value){if(!string.IsNullOrWhiteSpace(value)){log+="\nYou: "+value.Replace("<","‹").Replace(">","›");var lines=log.Split('\n');log=string.Join("\n",lines.Skip(Math.Max(0,lines.Length-4)));chat.text=log;}input.text="";input.DeactivateInputField();EventSystem.current.SetSelectedGameObject(null);}
+ void SendChat(string value){if(!string.IsNullOrWhiteSpace(value)){log+="\nYou: "+value.Replace("<","‹").Replace(">","›");var lines=log.Split('\n');log=string.Join("\n",lines.Skip(Math.Max(0,lines.Length-4)));chat.text=log;}input.text="";input.DeactivateInputField();EventSystem.current.SetSelectedGameObject(null);chatSentFrame=Time.frameCount;}
  void Menus(){
   BuildDock();
   window=Rect(root,"Menu window",0,40,490,410,Vector2.one*.5f);blocks.Add(window);Fill(window,"Background",245,205,490,410,new Color(.025f,.035f,.043f,.98f));Fill(window,"Top silver",245,409,490,2,Silver);windowTitle=Text(window,"Character",245,370,410,38,25,TextAlignmentOptions.Center,Gold);windowText=Text(window,"",245,250,410,170,16,TextAlignmentOptions.TopLeft);windowText.textWrappingMode=TextWrappingModes.Normal;
@@ -394,7 +394,7 @@ namespace MeldeMex.LorbeVia.RegionV5 {
   if(!controls||!controls.Ready||!canvas)return;Show();UpdateSurvival();UpdateBreath();UpdateDock();UpdateTravel();
   // Escape closes the innermost layer first: auxiliary windows, then the atlas (resetting zoom),
   // then the menu. If nothing is open it shows the controls. Alpha1+i covers keys 1 to 8.
-  if(!Typing){if(Input.GetKeyDown(KeyCode.Return))input.ActivateInputField();if(Input.GetKeyDown(KeyCode.C))Open(1);if(Input.GetKeyDown(KeyCode.B))ToggleBackpack();if(Input.GetKeyDown(KeyCode.P))OpenJournal(0);if(Input.GetKeyDown(KeyCode.L))OpenJournal(1);if(Input.GetKeyDown(KeyCode.O))OpenJournal(2);if(Input.GetKeyDown(KeyCode.M))Open(2);if(Input.GetKeyDown(KeyCode.Escape)){if(AuxiliaryOpen)CloseAuxiliary();else if(worldMap.gameObject.activeSelf){worldMap.gameObject.SetActive(false);mapCamera.orthographicSize=70;}else if(window.gameObject.activeSelf)window.gameObject.SetActive(false);else Open(3);}for(int i=0;i<8;i++)if(Input.GetKeyDown(KeyCode.Alpha1+i))Cast(i);}
+  if(!Typing){if(Input.GetKeyDown(KeyCode.Return)&&Time.frameCount!=chatSentFrame)input.ActivateInputField();if(Input.GetKeyDown(KeyCode.C))Open(1);if(Input.GetKeyDown(KeyCode.B))ToggleBackpack();if(Input.GetKeyDown(KeyCode.P))OpenJournal(0);if(Input.GetKeyDown(KeyCode.L))OpenJournal(1);if(Input.GetKeyDown(KeyCode.O))OpenJournal(2);if(Input.GetKeyDown(KeyCode.M))Open(2);if(Input.GetKeyDown(KeyCode.Escape)){if(AuxiliaryOpen)CloseAuxiliary();else if(worldMap.gameObject.activeSelf){worldMap.gameObject.SetActive(false);mapCamera.orthographicSize=70;}else if(window.gameObject.activeSelf)window.gameObject.SetActive(false);else Open(3);}for(int i=0;i<8;i++)if(Input.GetKeyDown(KeyCode.Alpha1+i))Cast(i);}
   // The mana orb and label assume a maximum of 100.
   var world=controls.world.player;healthMat.SetFloat("_Fill",controls.dead?0:world.Health/world.MaxHealth);manaMat.SetFloat("_Fill",world.Mana/100);
   hp.text=(controls.dead?0:Mathf.CeilToInt(world.Health))+" / "+Mathf.CeilToInt(world.MaxHealth);mp.text=Mathf.CeilToInt(world.Mana)+" / 100";status.text=(controls.dead?"Fallen":controls.swimming?"Swimming":controls.state=="Idle"?"Ready":controls.state)+(survival.MockData?" · Survival preview":"");

@@ -91,7 +91,7 @@ void Map(){
   }
   // This runs even for blank input, so Enter on an empty field still clears it and drops focus
   // back to the game.
-  input.text="";input.DeactivateInputField(false);UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(null);
+  input.text="";input.DeactivateInputField(false);UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(null);chatSentFrame=Time.frameCount;
  }
  void Menus(){
   BuildDock();
@@ -160,7 +160,7 @@ void Map(){
  void Update(){
   if(!controls||!controls.Ready||!canvas)return;Show();UpdateSurvival();UpdateBreath();UpdateDock();UpdateTravel();UpdateCoreMenus();UpdateCamping();UpdateRealmMenu();UpdateChatScope();
   // Hotkeys are ignored while typing or when realm reports InHelvegr.
-  if(!Typing){if(!(realm&&realm.InHelvegr)){if(Input.GetKeyDown(KeyCode.Return))input.ActivateInputField();if(Input.GetKeyDown(KeyCode.C))Open(1);if(Input.GetKeyDown(KeyCode.B))ToggleBackpack();if(Input.GetKeyDown(KeyCode.P))OpenJournal(0);if(Input.GetKeyDown(KeyCode.N))OpenCore(2,true);if(Input.GetKeyDown(KeyCode.L))OpenJournal(1);if(Input.GetKeyDown(KeyCode.O))OpenJournal(2);if(Input.GetKeyDown(KeyCode.M))Open(2);
+  if(!Typing){if(!(realm&&realm.InHelvegr)){if(Input.GetKeyDown(KeyCode.Return)&&Time.frameCount!=chatSentFrame)input.ActivateInputField();if(Input.GetKeyDown(KeyCode.C))Open(1);if(Input.GetKeyDown(KeyCode.B))ToggleBackpack();if(Input.GetKeyDown(KeyCode.P))OpenJournal(0);if(Input.GetKeyDown(KeyCode.N))OpenCore(2,true);if(Input.GetKeyDown(KeyCode.L))OpenJournal(1);if(Input.GetKeyDown(KeyCode.O))OpenJournal(2);if(Input.GetKeyDown(KeyCode.M))Open(2);
   // Escape closes one layer per press: auxiliary, then atlas (also resetting minimap zoom to 70),
   // then menu; with nothing open it calls Open(3).
   if(Input.GetKeyDown(KeyCode.Escape)&&!(combatPreview&&combatPreview.EscapeConsumed)){if(AuxiliaryOpen)CloseAuxiliary();else if(worldMap.gameObject.activeSelf){worldMap.gameObject.SetActive(false);mapCamera.orthographicSize=70;}else if(window.gameObject.activeSelf)window.gameObject.SetActive(false);else Open(3);}

@@ -87,6 +87,7 @@ public sealed partial class TravelHud : MonoBehaviour {
     CozyTimeModule cozyTime;
     CozyWeatherModule cozyWeather;
     float noticeUntil;
+    int chatSentFrame = -1;
     public TravelControls controls;
     public Canvas canvas;
     public RectTransform root;
