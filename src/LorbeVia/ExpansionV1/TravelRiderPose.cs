@@ -49,7 +49,7 @@ namespace MeldeMex.LorbeVia.ExpansionV1 {
                 // down, otherwise 0.38, 0.18 and 0.62.
                 var foot=seat.position+transform.right*(sgn*(rowing?.22f:.38f))+transform.forward*(rowing?.52f:.18f)+Vector3.down*(rowing?.21f:.62f);
                 if(thighs[side]&&knees[side]&&feet[side])Solve(thighs[side],knees[side],feet[side],foot,feet[side].rotation,transform.forward);
-                var grip=side==0?leftGrip:rightGrip;if(!rowing||!grip)continue;
+                var grip=side==0?leftGrip:rightGrip;if(!rowing||!grip||!hands[side])continue;
                 // Shifts the target back by the hand-to-fingertip offset (0.035 along the hand's
                 // up), so the fingertip rather than the wrist lands on the grip.
                 var tip=hands[side].position+hands[side].up*.035f;var wrist=grip.position-(tip-hands[side].position);

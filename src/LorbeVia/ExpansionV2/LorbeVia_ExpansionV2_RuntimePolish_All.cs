@@ -22,7 +22,7 @@ namespace MeldeMex.LorbeVia.ExpansionV2 {
    // Targets sit just below the palm point .035 along the hand's up axis, so that point meets the
    // grip. Elbows bend forward and .4 outward per side. The error stays nonzero when Solve clamps
    // the reach.
-   for(int i=0;i<2;i++){float s=i==0?-1:1;Vector3 foot=seat.position+transform.right*(s*(rowing?.22f:.38f))+transform.forward*(rowing?.52f:.18f)+Vector3.down*(rowing?.21f:.62f);if(thighs[i]&&knees[i]&&feet[i])Solve(thighs[i],knees[i],feet[i],foot,feet[i].rotation,transform.forward);var gr=i==0?leftGrip:rightGrip;if(rowing&&gr){var sh=hands[i].position+hands[i].up*.035f;var grip=gr.position-(sh-hands[i].position);Solve(arms[i],elbows[i],hands[i],grip,hands[i].rotation,transform.forward+transform.right*s*.4f);float err=Vector3.Distance(hands[i].position+hands[i].up*.035f,gr.position);if(i==0)leftError=err;else rightError=err;}}
+   for(int i=0;i<2;i++){float s=i==0?-1:1;Vector3 foot=seat.position+transform.right*(s*(rowing?.22f:.38f))+transform.forward*(rowing?.52f:.18f)+Vector3.down*(rowing?.21f:.62f);if(thighs[i]&&knees[i]&&feet[i])Solve(thighs[i],knees[i],feet[i],foot,feet[i].rotation,transform.forward);var gr=i==0?leftGrip:rightGrip;if(rowing&&gr&&hands[i]){var sh=hands[i].position+hands[i].up*.035f;var grip=gr.position-(sh-hands[i].position);Solve(arms[i],elbows[i],hands[i],grip,hands[i].rotation,transform.forward+transform.right*s*.4f);float err=Vector3.Distance(hands[i].position+hands[i].up*.035f,gr.position);if(i==0)leftError=err;else rightError=err;}}
    subject.RefreshPose();}
   /// <summary>
   /// Two-bone IK by the law of cosines. With a=b=.3 and d=.4, x=(.09+.16-.09)/.8=.2 and

@@ -143,7 +143,7 @@ namespace MeldeMex.LorbeVia.RegionV2
                     Solve(thighs[i], knees[i], feet[i], z,
                         feet[i].rotation, transform.forward);
                 Transform grip = i == 0 ? leftGrip : rightGrip;
-                if (rowing && grip)
+                if (rowing && grip && hands[i])
                 {
                     Vector3 handContact =
                         hands[i].position +

@@ -89,7 +89,7 @@ namespace MeldeMex.LorbeVia.RegionV3
                 Vector3 foot = seat.position + transform.right * (side * (rowing ? .22f : .38f)) + transform.forward * (rowing ? .52f : .18f) + Vector3.down * (rowing ? .21f : .62f);
                 if (thighs[i] && knees[i] && feet[i]) Solve(thighs[i], knees[i], feet[i], foot, feet[i].rotation, transform.forward);
                 var oar = i == 0 ? leftGrip : rightGrip;
-                if (rowing && oar)
+                if (rowing && oar && hands[i])
                 {
                     Vector3 handAnchor = hands[i].position + hands[i].up * .035f;
                     // Offsets the goal so a point 3.5 cm along the hand's up axis, not the hand

@@ -47,7 +47,7 @@ namespace MeldeMex.LorbeVia.RegionV4
     var foot=seat.position+transform.right*(side*(rowing?.22f:.38f))+transform.forward*(rowing?.52f:.18f)+Vector3.down*(rowing?.21f:.62f);
     if(thighs[i]&&knees[i]&&feet[i]) Solve(thighs[i],knees[i],feet[i],foot,feet[i].rotation,transform.forward);
     var grip=i==0?leftGrip:rightGrip;
-    if(rowing&&grip)
+    if(rowing&&grip&&hands[i])
     {
      // Find the wrist origin which puts the knuckle centre where the authored grip sits.
      var knuckle=hands[i].position+hands[i].up*.035f;

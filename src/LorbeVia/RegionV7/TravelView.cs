@@ -270,7 +270,7 @@ namespace MeldeMex.LorbeVia.RegionV7
                 if (thighs[i] && knees[i] && feet[i])
                     Solve(thighs[i], knees[i], feet[i], target, feet[i].rotation, transform.forward);
                 Transform grip = i == 0 ? leftGrip : rightGrip;
-                if (rowing && grip)
+                if (rowing && grip && hands[i])
                 {
                     // Place the palm, slightly above the hand bone, on the grip.
                     Vector3 palm = hands[i].up * .035f;
