@@ -73,7 +73,7 @@ public sealed class RegionGodMode : MonoBehaviour {
     /// Restoring here keeps a disable during free flight from leaving the player controls
     /// suspended.
     /// </summary>
-    void OnDisable(){ if (God) Restore(); }
+    void OnDisable(){ Returning=false; if (God) Restore(); }
     void OnDestroy(){ if(Current==this) Current=null; }
     /// <summary>
     /// Each wheel notch multiplies speed by 1.25, for example 240 to 300. The result is held

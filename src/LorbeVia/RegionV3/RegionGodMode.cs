@@ -141,6 +141,7 @@ namespace MeldeMex.LorbeVia.RegionV3
         {
             // Disabling mid-flight would otherwise leave the player controls, HUD and animators
             // suspended.
+            Returning = false;
             if (God) Restore();
         }
 

@@ -63,7 +63,7 @@ namespace MeldeMex.LorbeVia.RegionV5
         /// <summary>
         /// Puts the character, camera and panel back if disabled mid-flight.
         /// </summary>
-        void OnDisable(){ if(God)Restore(); }
+        void OnDisable(){ Returning=false; if(God)Restore(); }
         void OnDestroy(){ if(Current==this)Current=null; }
         public void SetSpeed(float value){ speed=Mathf.Clamp(value,20,1200); }
         public void Look(float horizontal,float vertical){ yaw+=horizontal; pitch=Mathf.Clamp(pitch+vertical,-89,89); follow.transform.rotation=Quaternion.Euler(pitch,yaw,0); }

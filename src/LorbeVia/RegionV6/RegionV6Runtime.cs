@@ -38,7 +38,7 @@ namespace MeldeMex.LorbeVia.RegionV6 {
  /// <summary>
  /// Disabling this while flying must not leave the player's controls, HUD and animators suspended.
  /// </summary>
- void OnDisable(){ if(God) Restore(); }
+ void OnDisable(){ Returning=false; if(God) Restore(); }
  void OnDestroy(){ if(Current==this) Current=null; }
  public void SetSpeed(float value){ speed=Mathf.Clamp(value,20,1200); }
  public void Look(float horizontal,float vertical){ yaw+=horizontal;pitch=Mathf.Clamp(pitch+vertical,-89,89);follow.transform.rotation=Quaternion.Euler(pitch,yaw,0); }

@@ -151,7 +151,7 @@ public sealed class RegionGodMode : MonoBehaviour {
     /// <summary>
     /// Restores on disable so the player, HUD and animators are not left suspended.
     /// </summary>
-    private void OnDisable() { if (God) Restore(); }
+    private void OnDisable() { Returning = false; if (God) Restore(); }
     private void OnDestroy() { if (Current==this) Current=null; }
     public void SetSpeed(float value) { speed = Mathf.Clamp(value, 20f, 1200f); }
     public void Look(float horizontal, float vertical) { yaw += horizontal; pitch = Mathf.Clamp(pitch + vertical, -89f, 89f); follow.transform.rotation = Quaternion.Euler(pitch, yaw, 0f); }
