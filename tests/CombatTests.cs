@@ -189,6 +189,11 @@ namespace Tests
             game.Wait(0.1f);
             Assert.Contains("You: skaal", game.Screen());
             Assert.False(TravelHud.Typing);
+            // The Enter key that sends a line also leaves the chat.
+            game.Press(KeyCode.Return);
+            HostInput.Type("skaal");
+            game.Press(KeyCode.Return);
+            Assert.False(TravelHud.Typing);
         }
 
         [Fact]

@@ -190,6 +190,13 @@ namespace Tests
             game.WaitFor("CATCHING BREATH", 2f);
             game.Driver.Down(KeyCode.Space, false);
             Assert.False((bool)root.submerged);
+            // The Enter key that sends a line also leaves the chat, so the diver swims on.
+            game.Press(KeyCode.Return);
+            HostInput.Type("skaal");
+            game.Press(KeyCode.Return);
+            var sent = Hero.position;
+            game.Hold(KeyCode.W, 0.5f);
+            Assert.True(Vector3.Distance(sent, Hero.position) > 0.3f, "the chat let go of the keys");
             if (scene == "DivingControls") return;
             game.Press(KeyCode.B);
             Assert.Contains("Offline inventory · 0 / 40 spaces", game.Screen());

@@ -235,6 +235,12 @@ namespace Tests
             game.Press(KeyCode.Return);
             HostInput.Type("hello north\n");
             game.WaitFor("You: hello north", 1f);
+            // The Enter key that sends a line also leaves the chat, so the hotkeys answer again.
+            game.Press(KeyCode.Return);
+            HostInput.Type("skaal");
+            game.Press(KeyCode.Return);
+            game.Press(KeyCode.M);
+            Assert.Contains("WORLD ATLAS", game.Screen());
         }
 
         [Theory, MemberData(nameof(All))]
