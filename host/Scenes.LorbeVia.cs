@@ -8,7 +8,7 @@ using UnityEngine.SceneManagement;
 
 namespace Host
 {
-    /// <summary>The LorbeVia studies (issues 18–20): the Westfall coast worlds, the comparison world the
+    /// <summary>The LorbeVia studies: the Westfall coast worlds, the comparison world the
     /// rig and control studies stand on, and the capture studios. The coast is 25 chunk scenes of the
     /// 500 m Westfall map that the study scenes open beside themselves, as the Editor keeps them open.</summary>
     public static partial class Scenes

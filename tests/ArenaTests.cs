@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The core arena game offline in MeldeMex_Demo (issue 14): the hero, the spells, the
+    /// <summary>The core arena game offline in MeldeMex_Demo: the hero, the spells, the
     /// waves, death, the HUD windows, the chunk world and the scene's ambience.</summary>
     public sealed class ArenaTests
     {

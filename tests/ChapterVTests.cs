@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>RegionV7 "Saltrock Online" offline (issue 28): the ChapterV scene's local entry, one test per job.</summary>
+    /// <summary>RegionV7 "Saltrock Online" offline: the ChapterV scene's local entry, one test per job.</summary>
     public sealed class ChapterVTests
     {
         static string SkiffSave => Path.GetFullPath(Path.Combine(Application.dataPath, "../AssetsRaw/SaltrockRegion/v07/LocalSave/owned-skiff.json"));

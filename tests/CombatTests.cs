@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>RegionV7 "Saltrock Online" in the ChapterV scene (issue 29): action-bar combat, talents,
+    /// <summary>RegionV7 "Saltrock Online" in the ChapterV scene: action-bar combat, talents,
     /// the HUD windows and the quest journal, played offline.</summary>
     public sealed class CombatTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The core game online (issue 16): this run signs in through the login scene and enters
+    /// <summary>The core game online: this run signs in through the login scene and enters
     /// MeldeMex_Demo; the other player is a plain client of the same server (OtherPlayer).</summary>
     [Collection(ServerFixture.Collection)]
     public sealed class CoreOnlineTests : IDisposable
@@ -232,7 +232,7 @@ namespace Tests
             Assert.Null(hero.Find("Mount nightmare"));
         }
 
-        /// <summary>Issue 38: a monster the other has hurt shows, on joining, the health the server holds.</summary>
+        /// <summary>A monster the other has hurt shows, on joining, the health the server holds.</summary>
         [Fact]
         public void AJoiningPlayerSeesTheMonstersHealthTheServerHolds()
         {

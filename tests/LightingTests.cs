@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>RegionV7 time of day, weather, mist and weather events offline (issue 31), in the ChapterV scene.</summary>
+    /// <summary>RegionV7 time of day, weather, mist and weather events offline, in the ChapterV scene.</summary>
     public sealed class LightingTests
     {
         [Fact]

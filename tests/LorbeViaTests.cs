@@ -10,7 +10,7 @@ using Object = UnityEngine.Object;
 
 namespace Tests
 {
-    /// <summary>The LorbeVia studies (issues 18–20), one test per job. Studies of one shape share a
+    /// <summary>The LorbeVia studies, one test per job. Studies of one shape share a
     /// test run per scene; their roots share field names, so they are read through dynamic.</summary>
     public sealed class LorbeViaTests
     {

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Saltrock Online sign-in and the hosted entry (issue 27), against the server stand-in's https realm.</summary>
+    /// <summary>Saltrock Online sign-in and the hosted entry, against the server stand-in's https realm.</summary>
     [Collection(ServerFixture.Collection)]
     public sealed class OnlineLoginTests : IDisposable
     {

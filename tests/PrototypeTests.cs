@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The old quest prototype "Vale do Musgo" and the tundra map preview (issue 17).</summary>
+    /// <summary>The old quest prototype "Vale do Musgo" and the tundra map preview.</summary>
     public sealed class PrototypeTests
     {
         /// <summary>Walk to the guide and talk (E), let the guardian come and cut it down (Space),

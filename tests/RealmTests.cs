@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The Saltrock realm online (issue 30), its shared world controls (issue 31 job 3) and its combat and travel (issue 38):
+    /// <summary>The Saltrock realm online, its shared world controls and its combat and travel:
     /// the game in ChapterV and a second adventurer, a plain client of the same "saltrock" room joined as SaltrockRealm joins it.</summary>
     [Collection(ServerFixture.Collection)]
     public sealed class RealmTests
@@ -159,7 +159,7 @@ namespace Tests
             game.WaitFor("No deliveries waiting.", 2f);
         }
 
-        /// <summary>Quests online (issue 29 job 4): the journal's buttons send their commands and show the realm's answer.</summary>
+        /// <summary>Quests online: the journal's buttons send their commands and show the realm's answer.</summary>
         [Fact]
         public void AContractIsAcceptedAbandonedSpokenForAndTurnedIn()
         {
@@ -187,7 +187,7 @@ namespace Tests
             Assert.Contains("No tracked quests", game.Screen());
         }
 
-        /// <summary>With PvP on, the other's casts fell this player (issue 38), who goes through Helvegr and back to the grave.</summary>
+        /// <summary>With PvP on, the other's casts fell this player, who goes through Helvegr and back to the grave.</summary>
         [Fact]
         public void FallenInPvPTheHeroGoesThroughHelvegrAndRecoversTheGrave()
         {
@@ -218,7 +218,7 @@ namespace Tests
             Until(game, () => Realm.snapshot.graves.Length == 0, "the grave is recovered");
         }
 
-        /// <summary>The action bar online (issue 38): Tab targets a shore crab, strike and spark fell it, Esc refuses nothing.</summary>
+        /// <summary>The action bar online: Tab targets a shore crab, strike and spark fell it, Esc refuses nothing.</summary>
         [Fact]
         public void TheActionBarFellsACrab()
         {
@@ -238,7 +238,7 @@ namespace Tests
             Assert.Equal(said, Realm.status);
         }
 
-        /// <summary>The wolf and the skiff online (issue 38): called and left, summoned, boarded, rowed and left.</summary>
+        /// <summary>The wolf and the skiff online: called and left, summoned, boarded, rowed and left.</summary>
         [Fact]
         public void TheWolfAndTheSkiffTravelOnline()
         {
@@ -262,7 +262,7 @@ namespace Tests
             Until(game, () => vehicles.mode == TravelVehicles.Mode.OnFoot && Realm.Self.vehicle == "", "out of the skiff");
         }
 
-        /// <summary>A shared camp (issue 38): pitched with F, its fire tended, and packed.</summary>
+        /// <summary>A shared camp: pitched with F, its fire tended, and packed.</summary>
         [Fact]
         public void ACampIsPitchedLitAndPacked()
         {
@@ -281,7 +281,7 @@ namespace Tests
             Until(game, () => Own() == null && !Game.Find<CampController>().Camp, "the camp is packed");
         }
 
-        /// <summary>God mode's middle click online (issue 38): the server moves the operator there.</summary>
+        /// <summary>God mode's middle click online: the server moves the operator there.</summary>
         [Fact]
         public void GodModeTeleportsTheOperator()
         {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The Saltrock Tundra blockouts RegionV1 … RegionV6 (issues 21–26): one test per job,
+    /// <summary>The Saltrock Tundra blockouts RegionV1 … RegionV6: one test per job,
     /// run for each version that has it. The versions share class names, so their objects are read
     /// through dynamic.</summary>
     public sealed class RegionTests

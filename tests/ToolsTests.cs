@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The tool and effect components (issue 32), each in its host scene.</summary>
+    /// <summary>The tool and effect components, each in its host scene.</summary>
     public sealed class ToolsTests
     {
         const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;

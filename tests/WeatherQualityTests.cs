@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>Weather, graphics quality and the performance overlay of the core game in
-    /// MeldeMex_Demo (issue 15).</summary>
+    /// MeldeMex_Demo.</summary>
     public sealed class WeatherQualityTests
     {
         static ColorAdjustments Grade() =>
