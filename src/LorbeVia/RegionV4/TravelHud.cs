@@ -1152,7 +1152,7 @@ namespace MeldeMex.LorbeVia.RegionV4
                     else Open(3);
                 }
                 for (int k = 0; k < 8; k++)
-                    if (Input.GetKeyDown((KeyCode)((int)KeyCode.Alpha1 + k))) Cast(k);
+                    if (Input.GetKeyDown(KeyCode.Alpha1 + k)) Cast(k);
             }
 
             var p = controls.world.player;
