@@ -63,7 +63,10 @@ namespace MeldeMex
                 case ActionKind.Relic:
                     ImpactFx.Spawn(transform.position, new Color(1f, 0.76f, 0.23f), 0.85f, 0.6f);
                     PrototypeGame.Instance.OnRelicCollected();
-                    // The relic's object is switched off so it stops offering itself.
+                    // The relic's object is switched off so it stops offering itself, and its prompt
+                    // and the on-screen button go with it.
+                    Current = null;
+                    PrototypeGame.Instance.ClearPrompt();
                     gameObject.SetActive(false);
                     break;
                 case ActionKind.Exit:

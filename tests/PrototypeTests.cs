@@ -36,6 +36,8 @@ namespace Tests
             game.Hold(KeyCode.W, 3.5f);
             game.Press(KeyCode.E);
             Assert.Contains("OBJETIVO  •  Alcance o arco de saída", game.Screen());
+            // The taken relic offers itself no more.
+            Assert.DoesNotContain("[E] Interagir", game.Screen());
             game.Hold(KeyCode.W, 4.5f);
             game.Press(KeyCode.E);
             var screen = game.Screen();
