@@ -45,6 +45,12 @@ namespace Tests
             lake.GetComponent<MeshRenderer>().GetPropertyBlock(block);
             Assert.Equal("Lake reflection", block.GetTexture("_ReflectionProbeTexture").name);
             Assert.NotNull(block.GetTexture("_TerrainHeightMap"));
+            // Switched off and on again where it stands, the lake brings its overlay back.
+            lake.enabled = false;
+            game.Wait(0.1f);
+            lake.enabled = true;
+            game.Wait(0.1f);
+            Assert.NotNull(Camera.main.transform.Find("UnderwaterQuad"));
         }
 
         [Fact]

@@ -225,6 +225,8 @@ namespace Elsalio
                 // not allowed.
                 DestroyImmediate(quadObject);
             }
+            // The next Update rebuilds the lake and its quad when it is enabled again.
+            prevScale = Vector3.zero;
         }
 
         void CreateQuad()
