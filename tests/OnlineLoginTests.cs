@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using Host;
 using MeldeMex.LorbeVia.RegionV7;
@@ -96,18 +95,29 @@ namespace Tests
             Assert.Equal(Scenes.ChapterV, SceneManager.GetActiveScene().name);
         }
 
-        /// <summary>A service on the realm's address that answers for another realm is refused before any sign-in.</summary>
-        [Fact]
-        public void ARealmOfAnotherKindIsRefused()
+        /// <summary>Stops the server and serves the realm's address with the routes that <paramref name="map"/> adds, under the
+        /// server's certificate; stopped again with <see cref="Stop"/>.</summary>
+        WebApplication Realm(Action<WebApplication> map)
         {
             server.Down();
             string pem = Path.Combine(Path.GetTempPath(), "saltrock-realm.pem");
             var builder = WebApplication.CreateBuilder();
             builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, new Uri(ServerFixture.Setting("VALDEVIK_REALM_URL")).Port,
                 l => l.UseHttps(X509Certificate2.CreateFromPemFile(pem, pem + ".key"))));
-            using var other = builder.Build();
-            other.MapGet("/api/health", () => Results.Json(new { ok = true, local = false, realm = "westfall", auth = "supabase", protocol = 4 }));
-            System.Threading.Tasks.Task.Run(() => other.StartAsync()).GetAwaiter().GetResult();
+            var realm = builder.Build();
+            map(realm);
+            System.Threading.Tasks.Task.Run(() => realm.StartAsync()).GetAwaiter().GetResult();
+            return realm;
+        }
+
+        // Requests still open are cut at once.
+        static void Stop(WebApplication realm) => System.Threading.Tasks.Task.Run(() => realm.StopAsync(new System.Threading.CancellationToken(true))).GetAwaiter().GetResult();
+
+        /// <summary>A service on the realm's address that answers for another realm is refused before any sign-in.</summary>
+        [Fact]
+        public void ARealmOfAnotherKindIsRefused()
+        {
+            using var other = Realm(r => r.MapGet("/api/health", () => Results.Json(new { ok = true, local = false, realm = "westfall", auth = "supabase", protocol = 4 })));
             try
             {
                 using var game = new Game(Scenes.ChapterVLogin);
@@ -118,7 +128,7 @@ namespace Tests
             }
             finally
             {
-                System.Threading.Tasks.Task.Run(() => other.StopAsync()).GetAwaiter().GetResult();
+                Stop(other);
             }
         }
 
@@ -140,15 +150,20 @@ namespace Tests
             Assert.True(Vector3.Distance(start, controls.Hero.position) > 2f, "the hero walks");
         }
 
-        /// <summary>A realm that never answers: after 40 s the realm is dropped and the login says so.</summary>
+        /// <summary>A realm that loads the Viking but never answers the world's join: after 40 s the realm is dropped and the
+        /// login says so. (The account's requests are answered, so their own 12 s timeout, counted on the wall clock,
+        /// doesn't race the 40 s.)</summary>
         [Fact]
         public void ARealmThatNeverAnswersTimesOutBackToTheLogin()
         {
             using var game = Enter();
-            // Frames stand still while the realm is swapped for a silent listener.
-            server.Down();
-            var silent = new TcpListener(IPAddress.Loopback, new Uri(ServerFixture.Setting("VALDEVIK_REALM_URL")).Port);
-            silent.Start();
+            // Frames stand still while the realm is swapped for one whose rooms never answer.
+            using var silent = Realm(r =>
+            {
+                r.MapGet("/api/health", () => Results.Json(new { ok = true, local = false, realm = "saltrock", auth = "supabase", protocol = 4 }));
+                r.MapGet("/api/profile", () => Results.Json(new { id = "viking", name = "Viking" }));
+                r.Map("/rooms/{name}", (HttpContext context) => System.Threading.Tasks.Task.Delay(-1, context.RequestAborted));
+            });
             try
             {
                 game.Wait(45f);
@@ -157,7 +172,7 @@ namespace Tests
             }
             finally
             {
-                silent.Stop();
+                Stop(silent);
             }
         }
 
